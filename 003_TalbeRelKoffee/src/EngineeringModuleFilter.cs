@@ -1,0 +1,4 @@
+using System;namespace TalbeRel.Koffee{internal static class EngineeringModuleFilter{internal static bool Matches(Type exactType,string partName,bool useSpecialistBonus,string experienceEffect){return useSpecialistBonus&&!string.IsNullOrEmpty(partName)&&TryFamily(exactType,out var family)&&EngineeringTargetLoader.Current.Matches(family,partName,experienceEffect);}internal static bool TryFamily(Type exactType,out EngineeringModuleFamily family){if(exactType==typeof(ModuleResourceHarvester)){family=EngineeringModuleFamily.ResourceHarvester;return true;}if(exactType==typeof(ModuleResourceConverter)){family=EngineeringModuleFamily.ResourceConverter;return true;}//! Only the exact stock pair is eligible; derived classes and external converters are not.
+// Harvesters and converters with no family report false, and the harvester value in the out
+// parameter has no meaning then.
+family=EngineeringModuleFamily.ResourceHarvester;return false;}}}
