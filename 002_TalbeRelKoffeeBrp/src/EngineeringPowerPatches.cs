@@ -171,9 +171,9 @@ namespace TalbeRel.Koffee.Brp
             out EngineeringAffinity affinity)
         {
             name = "";
-            // Science is the affinity left for lab behaviours; drills and converters overwrite it
+            // Systems is the affinity left for lab behaviours; drills and converters overwrite it
             // below.
-            affinity = EngineeringAffinity.Science;
+            affinity = EngineeringAffinity.Systems;
             var vessel = behaviour.Vessel;
             if (vessel?.protoVessel?.protoPartSnapshots == null) return false;
             // SourceModule alone is ambiguous on multi-drill/converter/lab vessels.
@@ -208,16 +208,16 @@ namespace TalbeRel.Koffee.Brp
             string skill;
             EngineeringModuleFamily family;
             if (behaviour.SourceModule == "ModuleResourceHarvester") {
-                affinity = EngineeringAffinity.Drill; family = EngineeringModuleFamily.Drill;
+                affinity = EngineeringAffinity.Extraction; family = EngineeringModuleFamily.ResourceHarvester;
                 skill = "DrillSkill";
             } else if (behaviour.SourceModule == "ModuleResourceConverter") {
-                affinity = EngineeringAffinity.Converter; family = EngineeringModuleFamily.Converter;
+                affinity = EngineeringAffinity.Refining; family = EngineeringModuleFamily.ResourceConverter;
                 skill = "ConverterSkill";
             } else return false;
             var partName = snapshot?.partInfo?.name ?? part?.partInfo?.name ?? "";
             if (!EngineeringTargetLoader.Current.Matches(family, partName, skill))
                 return false;
-            var expected = family == EngineeringModuleFamily.Drill
+            var expected = family == EngineeringModuleFamily.ResourceHarvester
                 ? typeof(ModuleResourceHarvester) : typeof(ModuleResourceConverter);
             // The part needs a module of the exact expected type that uses the specialist bonus
             // with this skill; subclasses do not count.

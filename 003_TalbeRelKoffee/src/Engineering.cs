@@ -246,8 +246,8 @@ namespace TalbeRel.Koffee
             // harvester subclasses, counts as Converter.
             EngineeringAffinity affinity = converter.GetType()
                   == typeof(ModuleResourceHarvester)
-                ? EngineeringAffinity.Harvester
-                : EngineeringAffinity.Converter;
+                ? EngineeringAffinity.Extraction
+                : EngineeringAffinity.Refining;
             return FromCrew(converter.vessel.GetVesselCrew(), converter.ExperienceEffect, affinity);
         }
 

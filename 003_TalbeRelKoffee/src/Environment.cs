@@ -103,7 +103,7 @@ namespace TalbeRel.Koffee
                     return StationExperimentPauseReason.SurfaceContextChanged;
             }
             else if (state != null &&
-                     state.Status == ExperimentContainerStatus.Empty &&
+                     state.Status == ExperimentContainerStatus.Available &&
                      situation == "SrfLanded" &&
                      !TryBiome(body, vessel.latitude, vessel.longitude, out _, out _))
                 return StationExperimentPauseReason.SurfaceContextUnverified;

@@ -3,8 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
-using TalbeRel.Koffee.ExperimentManager;
-using static TalbeRel.Koffee.ExperimentManager.ExperimentManagerService;
+using static TalbeRel.Koffee.ExperimentManagerService;
 using static TalbeRel.Koffee.StationExperimentRuntime;
 
 namespace TalbeRel.Koffee

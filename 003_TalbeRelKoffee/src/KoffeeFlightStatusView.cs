@@ -278,7 +278,7 @@ namespace TalbeRel.Koffee
                 // treated as conversion.
                 EngineeringAffinity affinity = converter.GetType() ==
                     typeof(ModuleResourceHarvester)
-                        ? EngineeringAffinity.Mining : EngineeringAffinity.Conversion;
+                        ? EngineeringAffinity.Extraction : EngineeringAffinity.Refining;
                 // The first relevant candidate is taken as the engineer for this converter; when
                 // there is none, an empty name is passed on.
                 string name = relevant.Count == 0 ? "" : relevant[0].Name;

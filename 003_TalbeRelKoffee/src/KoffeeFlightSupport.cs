@@ -34,11 +34,11 @@ namespace TalbeRel.Koffee
             else if (state.Status == ExperimentContainerStatus.Finalized ||
                 state.Status == ExperimentContainerStatus.Spent ||
                 runtime.WorkComplete) Group = KoffeeFlightExperimentGroup.Completed;
-            else if (state.Status == ExperimentContainerStatus.Ready)
+            else if (state.Status == ExperimentContainerStatus.Available)
                 Group = KoffeeFlightExperimentGroup.Ready;
             else if (state.Status == ExperimentContainerStatus.Running)
                 Group = runtime.PauseReason == StationExperimentPauseReason.None
-                    ? KoffeeFlightExperimentGroup.Active
+                    ? KoffeeFlightExperimentGroup.Running
                     : KoffeeFlightExperimentGroup.Stopped;
             else Group = KoffeeFlightExperimentGroup.Unknown;
             // Progress stays null unless both point totals are finite and the requirement is
@@ -51,7 +51,7 @@ namespace TalbeRel.Koffee
             double? eta = runtime.Research.RemainingSeconds;
             // A remaining time is kept only for groups that can still advance, and only when it is
             // finite and not negative.
-            if ((Group == KoffeeFlightExperimentGroup.Active ||
+            if ((Group == KoffeeFlightExperimentGroup.Running ||
                 Group == KoffeeFlightExperimentGroup.Stopped ||
                 Group == KoffeeFlightExperimentGroup.Ready) && eta != null &&
                 eta.Value >= 0 && ExperimentContainerState.Finite(eta.Value))

@@ -110,7 +110,7 @@ namespace TalbeRel.Koffee
                 if (group.Kind == KoffeeRosterGroupKind.Vessel)
                 { KoffeeStatusBars.Komfort(group.Komfort, label);
                   KoffeeStatusBars.Air(group.AirFraction, group.AirLastKnown, label); }
-                else if (group.Kind == KoffeeRosterGroupKind.Facility)
+                else if (group.Kind == KoffeeRosterGroupKind.Available)
                     GUILayout.Label(Localizer.Format("#Koffee_Crew_NotApplicable"), label);
                 if (navigation.IsOpen(group.Key))
                 {

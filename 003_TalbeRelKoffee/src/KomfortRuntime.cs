@@ -497,10 +497,10 @@ namespace TalbeRel.Koffee
 
             double? value = Value(observation.Sample, options,
                 e => observation.Powered[e.Id], HomeAt(observation, observation.UT));
-            // The status is Current only when the observation time equals now, and Projected
+            // The status is Current only when the observation time equals now, and LastKnown
             // otherwise.
             return new KomfortStatus(observation.UT == ut ? KomfortAvailability.Current
-                : KomfortAvailability.Projected, value, observation.UT);
+                : KomfortAvailability.LastKnown, value, observation.UT);
         }
 
         static bool Record(Vessel vessel, Observation observation,

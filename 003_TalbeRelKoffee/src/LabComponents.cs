@@ -61,14 +61,14 @@ namespace TalbeRel.Koffee {
 			// Every non-Ready condition replaces the state; Ready clears only blocked states, so
 			// Investigating remains.
 			if (condition != LabState.Ready) { State = condition; return; }
-			if (State == LabState.Maintenance || State == LabState.NoScientists ||
+			if (State == LabState.Inactive || State == LabState.NoScientists ||
 				State == LabState.NoData) State = LabState.Ready;
 		}
 		internal void ConfirmProgress() { State = LabState.Investigating; }
 		internal string StatusKey(LabState condition) {
 			if (condition == LabState.NoScientists) return "#Koffee_Lab_NoScientists";
 			if (condition == LabState.NoData) return "#Koffee_Lab_NoData";
-			if (condition == LabState.Maintenance) return "#Koffee_Lab_Inactive";
+			if (condition == LabState.Inactive) return "#Koffee_Lab_Inactive";
 			return State == LabState.Investigating ? "#Koffee_Lab_Researching" : "#Koffee_Lab_Available";
 		}
 	}

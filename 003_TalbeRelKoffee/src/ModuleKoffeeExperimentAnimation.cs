@@ -104,7 +104,7 @@ namespace TalbeRel.Koffee
             // fall back to the part's single animation module.
             if (explicitClip != "") return Find(instrument, explicitClip);
             if (definition.ResultReading
-                != StationExperimentReading.GlobalEngineeringPopulation) return null;
+                != StationResultReading.GlobalEngineeringPopulation) return null;
             var modules = instrument?.Modules
                 .OfType<ModuleKoffeeExperimentAnimation>().ToArray();
             return modules != null && modules.Length == 1 ? modules[0] : null;

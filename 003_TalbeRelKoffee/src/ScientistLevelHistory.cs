@@ -114,7 +114,7 @@ namespace TalbeRel.Koffee
                 // Seeing a changed level at the same UT as the last observation leaves no gap, so
                 // it counts as an event.
                 result = effectiveEvent || ut == LastObservedUT
-                    ? ScientistLevelObservation.ChangedWithEvent
+                    ? ScientistLevelObservation.Changed
                     : ScientistLevelObservation.Gap;
             }
             LastObservedUT = ut;

@@ -71,7 +71,7 @@ internal static class StationExperimentAnimationPreparation {
     internal static bool Begin(PartModule requester,ModuleKoffeeExperiment owner,StationExperimentDefinition d,out string error) {
         // Only an idle container with an assignment may start; the error is set before any pending
         // check.
-        error="";if(owner.State?.Status!=ExperimentContainerStatus.Idle||!owner.State.HasAssignment){error=Localizer.Format("#Koffee_Station_Error_ContainerUnavailable");return false;}
+        error="";if(owner.State?.Status!=ExperimentContainerStatus.Available||!owner.State.HasAssignment){error=Localizer.Format("#Koffee_Station_Error_ContainerUnavailable");return false;}
         // A second request while an attempt is waiting succeeds without adding another.
         if(Pending(owner))return true;
         var controller=ModuleKoffeeExperimentAnimation.Find(StationExperimentReadings.RequiredInstrument(d,owner.vessel,owner.part),Clip(d));
@@ -93,7 +93,7 @@ internal static class StationExperimentAnimationPreparation {
     static bool Valid(Attempt a)=>HighLogic.LoadedSceneIsFlight&&FlightGlobals.ready&&ReferenceEquals(a.Game,HighLogic.CurrentGame)&&ReferenceEquals(a.Active,FlightGlobals.ActiveVessel)&&
         a.Owner!=null&&a.Requester!=null&&a.Controller!=null&&a.Owner.part!=null&&a.Vessel.loaded&&!a.Vessel.packed&&ReferenceEquals(a.Owner.vessel,a.Vessel)&&ReferenceEquals(a.Requester.vessel,a.Vessel)&&
         ReferenceEquals(a.Controller.vessel,a.Vessel)&&a.Parts.SequenceEqual(a.Vessel.parts)&&a.Vessel.parts.Contains(a.Owner.part)&&a.Owner.part.State!=PartStates.DEAD&&
-        a.Controller.part.State!=PartStates.DEAD&&ReferenceEquals(a.State,a.Owner.State)&&a.State.Status==ExperimentContainerStatus.Idle&&a.Body==StationExperimentRuntime.CurrentBody(a.Vessel)&&
+        a.Controller.part.State!=PartStates.DEAD&&ReferenceEquals(a.State,a.Owner.State)&&a.State.Status==ExperimentContainerStatus.Available&&a.Body==StationExperimentRuntime.CurrentBody(a.Vessel)&&
         a.Situation==StationExperimentRuntime.CurrentSituation(a.Vessel)&&ReferenceEquals(StationExperimentReadings.RequiredInstrument(a.Definition,a.Vessel,a.Owner.part),a.Controller.part)&&
         TimeWarp.CurrentRateIndex==0&&TimeWarp.CurrentRate==1f&&UnityEngine.Time.realtimeSinceStartup-a.Started<=15;
     internal static void Update() {

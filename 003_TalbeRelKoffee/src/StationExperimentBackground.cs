@@ -571,10 +571,10 @@ namespace TalbeRel.Koffee
                     experiment.State,
                     vessel.vesselName,
                     exhausted ? refundMaintained
-                        ? StationExperimentPauseReason.KoffeeRefundFailed
-                        : StationExperimentPauseReason.KoffeeExhausted
+                        ? StationExperimentPauseReason.TeamNeedsKoffee
+                        : StationExperimentPauseReason.TeamNeedsKoffee
                         : hasCoveredProgress ? StationExperimentPauseReason.None
-                        : StationExperimentPauseReason.KoffeeExhausted);
+                        : StationExperimentPauseReason.TeamNeedsKoffee);
             }
         }
 

@@ -58,7 +58,7 @@ namespace TalbeRel.Koffee
 				var definition = Definition(module);
 				var state = module.State;
 				var reservation = state != null && reservations.TryGetValue(state.ContainerId,out var selected) ? selected : (StationExperimentReservation?)null;
-				var reason = state != null && reasons.TryGetValue(state.ContainerId,out var evaluated) ? evaluated : StationExperimentPauseReason.ManagerUnavailable;
+				var reason = state != null && reasons.TryGetValue(state.ContainerId,out var evaluated) ? evaluated : StationExperimentPauseReason.NoManager;
 				if (state?.Status == ExperimentContainerStatus.Running && definition != null)
 				{
 					var advanceReason = StationExperimentPauseReason.None;
@@ -77,7 +77,7 @@ namespace TalbeRel.Koffee
 					if (module.State?.WorkComplete() == true) module.TryFinalize(definition,now,out _);
 					// Reason is evaluated again after advancing and finalizing. An environmental
 					// or assignment reason takes priority, and the advance reason such as
-					// MissingKoffee is used only when nothing else blocks.
+					// TeamNeedsKoffee is used only when nothing else blocks.
 					reason = Reason(module,definition,labs,reservation,vessel,body,situation,equipment:equipment);
 					if (reason == StationExperimentPauseReason.None && advanceReason != StationExperimentPauseReason.None) reason = advanceReason;
 					// A tick that was only a rebase and ended with no pause reason raises no
@@ -191,8 +191,8 @@ namespace TalbeRel.Koffee
 			}
 			if (electricity.Blocked) return StationExperimentPauseReason.NoElectricity;
 			// A run that is not blocked but lacks full coffee coverage is reported as
-			// MissingKoffee, even though partial credit may already have been applied.
-			return teamReady && (restartSegmentation || credit.FullyCovered) ? StationExperimentPauseReason.None : StationExperimentPauseReason.MissingKoffee;
+			// TeamNeedsKoffee, even though partial credit may already have been applied.
+			return teamReady && (restartSegmentation || credit.FullyCovered) ? StationExperimentPauseReason.None : StationExperimentPauseReason.TeamNeedsKoffee;
 		}
 
 		internal static bool ValidScientist(ProtoCrewMember kerbal,StationExperimentDefinition definition) => kerbal != null && StationPersonnelRules.Valid(kerbal.name,kerbal.trait,kerbal.experienceLevel,definition.Personnel.Trait,definition.Personnel.MinimumLevel);
@@ -212,10 +212,10 @@ namespace TalbeRel.Koffee
 		private static StationExperimentPauseReason Reason(ModuleKoffeeExperiment module,StationExperimentDefinition definition,IReadOnlyList<ModuleKoffeeLab> labs,StationExperimentReservation? reservation,Vessel vessel,string body,string situation,bool readOnly=false,StationEquipmentSnapshot equipment=null)
 		{
 			if (module.HasIncompatibleState || module.State == null || definition == null ||
-				(module.State.Status != ExperimentContainerStatus.Pending && module.State.ResearchCategory != definition.ScienceCategory))
+				(module.State.Status != ExperimentContainerStatus.Available && module.State.ResearchCategory != definition.ScienceCategory))
 				return StationExperimentPauseReason.IncompatibleState;
 			var state = module.State;
-			if (state.Status == ExperimentContainerStatus.Pending)
+			if (state.Status == ExperimentContainerStatus.Available)
 			{
 				var environment = StationExperimentEnvironment.Evaluate(definition,state,vessel,situation,module.part,equipment);
 				if (environment != StationExperimentPauseReason.None) return environment;
@@ -281,7 +281,7 @@ namespace TalbeRel.Koffee
 		/// container with an unknown definition counts as busy, so the name is not released.
 		/// </summary>
 		private static HashSet<string> AssignedScientists(IEnumerable<ModuleKoffeeExperiment> experiments,ModuleKoffeeExperiment requester)
-			=> new HashSet<string>(experiments.Where(module=>!ReferenceEquals(module,requester) && module.State?.HasAssignment==true && (module.State.Status == ExperimentContainerStatus.Pending || (module.State.Status == ExperimentContainerStatus.Running && (Definition(module) == null || !module.State.WorkComplete())))).Select(module=>module.State.AssignedKerbalName),StringComparer.Ordinal);
+			=> new HashSet<string>(experiments.Where(module=>!ReferenceEquals(module,requester) && module.State?.HasAssignment==true && (module.State.Status == ExperimentContainerStatus.Available || (module.State.Status == ExperimentContainerStatus.Running && (Definition(module) == null || !module.State.WorkComplete())))).Select(module=>module.State.AssignedKerbalName),StringComparer.Ordinal);
 		private static IReadOnlyList<StationScientistCandidate> Scientists(Vessel vessel,IEnumerable<ModuleKoffeeLab> labs,StationExperimentDefinition definition,ISet<string> busyScientists)
 		{
 			if(definition==null) return Array.Empty<StationScientistCandidate>();

@@ -70,6 +70,7 @@ namespace TalbeRel.Koffee
         TelescopePairImage,
         SolarIrradiance,
         SolarRadiationPressure,
-        OrbitalBiomeObservation
+        OrbitalBiomeObservation,
+        GlobalEngineeringPopulation
     }
 }

@@ -369,7 +369,7 @@ namespace TalbeRel.Koffee
             // first, then the assignment and lab chain, the scientist, the slot, and the location
             // last.
             if(!compatibleState) return StationExperimentPauseReason.IncompatibleState;
-            if(status==ExperimentContainerStatus.Inactive)
+            if(status==ExperimentContainerStatus.Available)
                 return hasAssignment ? StationExperimentPauseReason.NotStarted :
                     StationExperimentPauseReason.NoScientistAssigned;
             if(status==ExperimentContainerStatus.Finalized)

@@ -145,9 +145,9 @@ namespace TalbeRel.Koffee {
                 return;
             }
 
-            // Any status other than Empty means a run is bound to the container, so its stored
+            // Any status other than Available means a run is bound to the container, so its stored
             // category, budget and affinity take precedence over the definition's.
-            bool binding = state.Status != ExperimentContainerStatus.Empty;
+            bool binding = state.Status != ExperimentContainerStatus.Available;
             Category = binding ? state.ResearchCategory : definition.ScienceCategory;
             // A bound run whose category differs from the definition stops here with no figures
             // shown.

@@ -24,8 +24,8 @@ namespace TalbeRel.Koffee
                 return "NoExperiment";
             var staffed = StationTelescopeObservation.Readiness(experiment, telescope);
             if (staffed != "") return staffed;
-            // Capturing is allowed only after completion or when a capture already exists.
-            if (experiment.State.Status != ExperimentContainerStatus.Completed
+            // Capturing is allowed only before a run starts or when a capture already exists.
+            if (experiment.State.Status != ExperimentContainerStatus.Available
                 && experiment.State.TelescopeCapture == null)
                 return "NoExperiment";
             // Captures happen only on the active, unpacked flight vessel at 1× time with the map
