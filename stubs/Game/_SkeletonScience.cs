@@ -3,5 +3,4 @@ namespace Experience { public class ExperienceEffect {} }
 public class ScienceData {} public class ScienceSubject {} public class RDTech { public enum OperationResult {} public enum State { Unavailable, Available } }
 public class ResearchAndDevelopment { public static bool Tracking => false; public static RDTech.State GetTechnologyState(string id) => RDTech.State.Available; }
 public interface IScienceDataContainer {} public class ModuleScienceExperiment : PartModule {} public class ModuleScienceContainer : PartModule {} public class ModuleScienceLab : PartModule {}
-public class ScienceLabSearch {} public class ModuleDataTransmitter : PartModule {} public class FlightIntegrator {} public class ScaledSpaceFader {}
-public class KerbalEVA : PartModule {}
+public class ModuleDataTransmitter : PartModule {} public class FlightIntegrator {} public class ScaledSpaceFader {}

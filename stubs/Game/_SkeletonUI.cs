@@ -11,3 +11,4 @@ public class UISkinDef : UnityEngine.Object {}
 public class EditorLogic { public static void Create() {} }
 public class ShipConstruct {} public class VesselCrewManifest {}
 public class PreFlightTests { public interface IPreFlightTest {} } public class PreFlightCheck {}
+public class ScienceLabSearch {}
