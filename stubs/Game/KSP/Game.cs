@@ -140,6 +140,7 @@ public class FlightState
     public List<ProtoVessel> protoVessels = new List<ProtoVessel>();
     public double universalTime;
     public int activeVesselIdx = -1;
+    public bool compatible = true;
     public FlightState() { }
     public FlightState(ConfigNode node, Game game)
     {

@@ -39,6 +39,8 @@ public class OrbitSnapshot
         FlightGlobals.Bodies.FirstOrDefault(b => b.flightGlobalsIndex == ReferenceBodyIndex));
 }
 
+namespace CommNet
+{
 public class CommNetVessel : VesselModule
 {
     public event Action OnNetworkUpdate;
@@ -48,6 +50,7 @@ public class CommNetVessel : VesselModule
     public double SignalStrength => IsConnectedHome ? 1 : 0;
     /// <summary>Sets the home link, as the network's path search would, and tells listeners.</summary>
     public void SetHome(bool connected) { home = connected; OnNetworkUpdate?.Invoke(); }
+}
 }
 
 public class Vessel : MonoBehaviour
@@ -68,7 +71,7 @@ public class Vessel : MonoBehaviour
     public bool directSunlight;
     public KerbalEVA evaController;
     public Part rootPart;
-    public CommNetVessel Connection;
+    public CommNet.CommNetVessel Connection;
     public List<VesselModule> vesselModules = new List<VesselModule>();
     /// <summary>The vessel's orientation in the world frame; parts keep their place in it.</summary>
     public Quaternion attitude = Quaternion.identity;
@@ -445,7 +448,7 @@ public class ProtoVessel
             var saved = vesselModules.GetNode(type.Name);
             if (saved != null) vm.Load(saved);
         }
-        v.Connection = v.FindVesselModuleImplementing<CommNetVessel>();
+        v.Connection = v.FindVesselModuleImplementing<CommNet.CommNetVessel>();
         return v;
     }
 }
