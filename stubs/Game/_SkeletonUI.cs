@@ -1,14 +1,10 @@
 // Placeholder declarations, replaced by the real stand-ins for the game's UI.
 namespace KSP.Localization { public static class Localizer {} }
 namespace KSP.UI { }
-namespace KSP.UI.Screens { public class MissionRecoveryDialog {} public class ApplicationLauncherButton {} public class ApplicationLauncher { public static void Create() {} } public class MessageSystem {} }
+namespace KSP.UI.Screens { public class ApplicationLauncherButton {} public class ApplicationLauncher { public static void Create() {} } public class MessageSystem {} }
 namespace KSP.UI.TooltipTypes { public class TooltipController_CrewAC {} public class TooltipController_Text {} }
-namespace KSP.UI.Screens.Flight.Dialogs { public class ExperimentsResultDialog {} }
-namespace KSP.UI.Screens.SpaceCenter.MissionSummaryDialog { public class CrewWidget {} public class ScienceSubjectWidget {} }
-public class ExperimentResultDialogPage {}
 public class PopupDialog { public static void ClearAll() {} }
 public class UISkinDef : UnityEngine.Object {}
 public class EditorLogic { public static void Create() {} }
 public class ShipConstruct {} public class VesselCrewManifest {}
 public class PreFlightTests { public interface IPreFlightTest {} } public class PreFlightCheck {}
-public class ScienceLabSearch {}
