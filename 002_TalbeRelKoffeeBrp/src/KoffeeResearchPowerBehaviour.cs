@@ -208,7 +208,7 @@ namespace TalbeRel.Koffee.Brp
             {
                 ExperimentContainerState state = null;
                 string error = null;
-                if (ExperimentContainerSnapshotAdapter.Read(part, ExperimentContainerSnapshotAdapter.ExperimentId(part), ref state, ref error) != ExperimentContainerReadResult.Ok || state == null ||
+                if (ExperimentContainerSnapshotAdapter.Read(part, ExperimentContainerSnapshotAdapter.ExperimentId(part), out state, out error) != ExperimentContainerReadResult.Valid || state == null ||
                     !plan.Work.Any(w => w.ContainerId == state.ContainerId && w.RunId == state.RunId))
                     continue;
                 matching.Add(state.ContainerId);

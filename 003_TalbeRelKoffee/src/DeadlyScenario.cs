@@ -62,7 +62,7 @@ namespace TalbeRel.Koffee
       foreach (var vessel in FlightGlobals.Vessels.ToArray())
       {
         if (vessel == null) continue;
-        if (vessel.loaded) StationExperimentRuntime.Tick(vessel, now, closing: false);
+        if (vessel.loaded) StationExperimentRuntime.Tick(vessel, now, electricalMode: false);
         else if (StationBackgroundElectricity.Provider is IStationBackgroundSaveFlush provider) provider.FlushBeforeSave(vessel, now);
         else StationExperimentBackground.Tick(vessel, now);
       }
@@ -71,7 +71,7 @@ namespace TalbeRel.Koffee
     {
       if (applying || vessel == null || Current != this || !OptionsAt(Planetarium.GetUniversalTime()).Enabled) return;
       double now = Planetarium.GetUniversalTime();
-      if (vessel.loaded) StationExperimentRuntime.Tick(vessel, now, closing: false); else StationExperimentBackground.Tick(vessel, now);
+      if (vessel.loaded) StationExperimentRuntime.Tick(vessel, now, electricalMode: false); else StationExperimentBackground.Tick(vessel, now);
     }
     public void OnDestroy()
     {
@@ -143,13 +143,13 @@ namespace TalbeRel.Koffee
     }
     internal static void SetEmergency(Vessel vessel, bool enabled)
     {
-      double now=Planetarium.GetUniversalTime(); if(vessel==null||!vessel.loaded||!OptionsAt(now).Enabled||!KomfortRuntime.OptionsAt(now).Enabled)return; StationExperimentRuntime.Tick(vessel, now, closing:false); Baseline(vessel, now);
+      double now=Planetarium.GetUniversalTime(); if(vessel==null||!vessel.loaded||!OptionsAt(now).Enabled||!KomfortRuntime.OptionsAt(now).Enabled)return; StationExperimentRuntime.Tick(vessel, now, electricalMode:false); Baseline(vessel, now);
       // Turning the emergency on needs at least one device. Asking for the state the vessel is
       // already in does nothing.
       var state=Read(vessel.id); var suppliers=EmergencySupport.Capture(vessel); if(state==null||(enabled&&suppliers.Count==0)||state.Emergency==enabled)return;
       state.Emergency=enabled;if(enabled)Current.vessels[vessel.id].ShortagePending=false;else state.Episode=false;if(enabled)EnergySupportControl.Suppress(vessel);
       foreach(var device in suppliers) device.Switch?.Invoke(enabled);
-      if(!enabled)EnergySupportControl.Restore(vessel,now);Revision++;KomfortRuntime.Invalidate(vessel);KomfortRuntime.Observe(vessel,now);StationExperimentRuntime.Tick(vessel, now, closing:false);KoffeeLonapse.EmergencyChanged(vessel,enabled);
+      if(!enabled)EnergySupportControl.Restore(vessel,now);Revision++;KomfortRuntime.Invalidate(vessel);KomfortRuntime.Observe(vessel,now);StationExperimentRuntime.Tick(vessel, now, electricalMode:false);KoffeeLonapse.EmergencyChanged(vessel,enabled);
     }
     internal static void Advance(Vessel vessel, double from, double to, KomfortOptions komfort, Func<DeadlyConditions> conditions, Action<int> crewChanged, Func<uint, bool> suppliedDevice = null)
     {

@@ -232,7 +232,7 @@ namespace TalbeRel.Koffee {
         internal void MarkProgress() { Observe(1); }
 
         /// <summary>Releases this invocation's references without double-settling nested use.</summary>
-        internal void Complete(Exception error)
+        internal void Complete(Exception error = null)
         {
             // Complete and Cancel together settle only once, so a nested path cannot release the
             // references twice.
@@ -331,7 +331,7 @@ namespace TalbeRel.Koffee {
                 // An existing reservation for the same kerbal and UT is shared; this lease adds at
                 // most one reference to it.
                 if (Pending.TryGetValue(key, out var existing)) { Attach(existing, processing); return existing.Window; }
-                var attempt = KerbalWorkState.TryBeginKaffeination(kerbal, consumer, activationUT);
+                var attempt = KerbalWorkState.TryBeginKaffeination(kerbal, consumer, activationUT, false);
                 if (attempt == null) return null;
                 // An attempt that did not newly activate is disposed at once; the existing window
                 // is returned only if it contains activationUT.

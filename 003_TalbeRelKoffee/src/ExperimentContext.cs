@@ -48,7 +48,7 @@ namespace TalbeRel.Koffee
             // Ticking before a manual pause brings the run up to the current time, so work done up
             // to now is counted before the clock stops.
             if (paused && !module.manuallyPaused)
-                Tick(module.vessel, now, advanceThermal: true);
+                Tick(module.vessel, now, electricalMode: true);
             return module.TrySetPaused(paused, now, out error);
         }
         internal static bool ClearAssignment(PartModule requester, Guid containerId, out string error)
@@ -170,9 +170,9 @@ namespace TalbeRel.Koffee
                 }
                 if (preparedInstrument == null)
                 {
-                    // Without an engineer context, even ignoring secondary candidates, the call
+                    // Without an engineer context, checked here without updating it, the call
                     // fails here and leaves error as set by earlier steps.
-                    if (Select(vessel, now, includeSecondary: false, out _) == null) return false;
+                    if (Select(vessel, now, update: false, out _) == null) return false;
                     var instrument = StationExperimentReadings.RequiredInstrument(
                         definition,
                         vessel,
@@ -200,7 +200,7 @@ namespace TalbeRel.Koffee
                 }
             }
             var hostSession = new StationKoffeeSession();
-            var context = Select(vessel, now, includeSecondary: true, out var reason);
+            var context = Select(vessel, now, update: true, out var reason);
             if (context?.Part == null)
             {
                 // The reason code from Select forms the localisation key, so each code needs a
@@ -330,10 +330,10 @@ namespace TalbeRel.Koffee
             foreach (var vessel in FlightGlobals.Vessels.ToArray())
                 if (vessel != null && vessel.loaded)
                 {
-                    // Thermal state moves forward only when leaving a warp that was not high, or
+                    // Power accounting closes the interval only when leaving a warp that was not high, or
                     // when the integration handles it; wasHighWarp still holds the rate from
                     // before this change.
-                    StationExperimentRuntime.Tick(vessel, now, advanceThermal: !wasHighWarp || StationDbsIntegration.Active);
+                    StationExperimentRuntime.Tick(vessel, now, electricalMode: !wasHighWarp || StationDbsIntegration.Active);
                     StationLaboratoryPower.OnWarp(vessel);
                 }
 

@@ -13,7 +13,7 @@ internal sealed class ExperimentManagerContext {
 
 internal static class ExperimentManagerService {
     internal static bool ValidEngineer(ProtoCrewMember crew) {
-        return crew != null && StationPersonnelRules.Valid(crew.name, crew.trait, crew.experienceLevel, "Engineer");
+        return crew != null && StationPersonnelRules.Valid(crew.name, crew.trait, crew.experienceLevel, "Engineer", 0);
     }
 
     internal static IEnumerable<ModuleKoffeeExperimentManager> Managers(Vessel vessel) {

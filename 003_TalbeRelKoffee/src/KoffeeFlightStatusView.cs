@@ -134,7 +134,7 @@ namespace TalbeRel.Koffee
                 if (GUILayout.Button(experiment.Title + " — " + experiment.Attention,
                         button))
                 {
-                    navigation.SelectExperiment(experiment.Runtime.Module, expand: true);
+                    navigation.SelectExperiment(experiment.Runtime.Module, fromAttention: true);
                     scrollToExperiment = experiment.Runtime.Module;
                 }
             }

@@ -359,7 +359,7 @@ namespace TalbeRel.Koffee
                         manuallyPaused ? StationExperimentPauseReason.ManuallyPaused : currentPauseReason);
                 }
             }
-            var snapshot = StationExperimentRuntime.Capture(vessel, this, refreshCheckpoint: true)
+            var snapshot = StationExperimentRuntime.Capture(vessel, this, includeCandidates: true)
                 .FirstOrDefault(e => e.Module == this);
             // A lack of electricity is left out of the rebase here, so that pause reason does not
             // move the checkpoint on this path.
@@ -398,7 +398,7 @@ namespace TalbeRel.Koffee
                 scientistCandidate = state.AssignedLaboratoryPersistentId
                     .ToString(CultureInfo.InvariantCulture) + ":" + state.AssignedKerbalName;
                 StationPersonnelSelector.Refresh(Fields["scientistCandidate"], new[] { scientistCandidate },
-                    new[] { state.AssignedKerbalName });
+                    new[] { state.AssignedKerbalName }, false);
             }
             else
             {

@@ -102,8 +102,8 @@ namespace TalbeRel.Koffee
                     // These three parts are optional consumers; only a non-stock lab is mandatory,
                     // and stock labs are removed from Consumers after the loop because their power
                     // is owned elsewhere.
-                    result.Add(parts.FirstOrDefault(p => p.persistentId == manager.Id), mandatory: false);
-                    result.Add(experiment.Part, mandatory: false);
+                    result.Add(parts.FirstOrDefault(p => p.persistentId == manager.Id), laboratory: false);
+                    result.Add(experiment.Part, laboratory: false);
                     var required = StationExperimentCatalogLoader.EquipmentPart(
                         experiment.Definition.RequiredPartName);
                     result.Add(
@@ -113,9 +113,9 @@ namespace TalbeRel.Koffee
                             .OrderBy(p => p.persistentId)
                             .ThenBy(p => p.flightID)
                             .FirstOrDefault(),
-                        mandatory: false);
+                        laboratory: false);
                     if (!dedicated)
-                        result.Add(lab.Part, mandatory: true);
+                        result.Add(lab.Part, laboratory: true);
                     else
                         powerOwners.Add(lab.Part.persistentId);
                     // The plan must end no later than the moment either member's caffeinated
@@ -278,7 +278,7 @@ namespace TalbeRel.Koffee
             {
                 var runtimeAccounts = KoffeeAccounts(
                     vessel.protoVessel?.protoPartSnapshots ?? new List<ProtoPartSnapshot>());
-                KomfortRuntime.Observe(vessel, now, accounts: runtimeAccounts);
+                KomfortRuntime.Observe(vessel, now, maintenanceAccounts: runtimeAccounts);
             }
             if (vessel == null || (vessel.isEVA && DeadlyScenario.Members(vessel).Length == 0))
                 return;
@@ -415,12 +415,12 @@ namespace TalbeRel.Koffee
                 experiment.Part,
                 equipment,
                 now,
-                loaded: authorize != null ? false : (bool?)null);
+                loadedOverride: authorize != null ? false : (bool?)null);
             var surfaceContinuity = StationSurfaceContinuity.Observe(
                 state,
                 vessel,
                 now,
-                loaded: authorize != null ? false : (bool?)null)
+                loadedOverride: authorize != null ? false : (bool?)null)
                 && equipmentContinuity;
             // An ineligible container is checkpointed with zero progress; the pause reason is
             // chosen in order: manual pause, then execution rules, then equipment, then manager

@@ -105,7 +105,7 @@ namespace TalbeRel.Koffee
                 || telescope.part.persistentId != experiment.State.AssignedLaboratoryPersistentId))
                 return "InstrumentUnavailable";
             var snapshots = StationExperimentRuntime.Capture(experiment.vessel,
-                refreshCatalog: true);
+                includeCandidates: true);
             var snapshot = snapshots
                 .FirstOrDefault(e => e.Module == experiment);
             if (snapshot?.Definition == null || !Required(snapshot.Definition))
@@ -133,7 +133,7 @@ namespace TalbeRel.Koffee
             // Any pause reason from the team selection blocks readiness, whatever its kind.
             ExperimentManagerService.Select(experiment.vessel,
                 Planetarium.GetUniversalTime(), false, out var pause,
-                latestCatalog: true);
+                readOnly: true);
             return pause == StationExperimentPauseReason.None ? "" : "Team";
         }
         internal static void Open(ModuleKoffeeExperiment experiment)

@@ -183,8 +183,15 @@ public class Game
         foreach (var n in root.GetNodes("SCENARIO")) scenarios.Add(new ProtoScenarioModule(n));
     }
 
+    /// <summary>Takes in the live state (see Updated(GameScenes)) and returns a separate copy of the game as it now stands.</summary>
+    public Game Updated()
+    {
+        Updated(HighLogic.LoadedScene);
+        var node = new ConfigNode("GAME");
+        Save(node);
+        return new Game(node) { Title = Title };
+    }
     /// <summary>Takes in the live state: loaded vessels backed up into their snapshots, scenario modules saved.</summary>
-    public void Updated() => Updated(HighLogic.LoadedScene);
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Updated(GameScenes scene)
     {

@@ -419,7 +419,7 @@ public class Part : MonoBehaviour
     public int CrewCapacity;
     public double temperature = 290, skinTemperature = 290, maxTemp = 2000, skinMaxTemp = 2400, thermalMass = 1000, heatConductivity = 0.12;
     public double thermalConductionFlux, thermalConvectionFlux, thermalRadiationFlux, thermalInternalFlux;
-    public double explosionPotential = 0.5;
+    public float explosionPotential = 0.5f;
     public float mass, resourcePriorityOffset;
     public bool explodeOverheat;
     public bool ShieldedFromAirstream;
