@@ -234,6 +234,10 @@ public class TimeWarp : MonoBehaviour
         int index = Math.Max(0, Math.Min(Rates.Length - 1, rateIndex));
         if (index == CurrentRateIndex) return;
         CurrentRateIndex = index;
+        // On-rails warp packs the loaded vessels; back at 1x they are unpacked again.
+        foreach (var v in FlightGlobals.VesselsLoaded)
+            if (index > 0 && WarpMode == Modes.HIGH) { if (!v.packed) v.GoOnRails(); }
+            else if (v.packed) v.GoOffRails();
         GameEvents.onTimeWarpRateChanged.Fire();
     }
     public void CancelAutoWarp() { }

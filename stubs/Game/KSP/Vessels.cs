@@ -118,6 +118,19 @@ public class Vessel : MonoBehaviour
         GameEvents.onVesselDestroy.Fire(this);
         Destroy(gameObject);
     }
+    /// <summary>The vessel is recovered: onVesselRecovered fires with its snapshot, its crew go back to the roster as
+    /// available, and it leaves the game.</summary>
+    public void Recover()
+    {
+        var pv = loaded ? BackupVessel() : protoVessel;
+        GameEvents.onVesselRecovered.Fire(pv, false);
+        foreach (var c in pv.GetVesselCrew()) if (c.rosterStatus != ProtoCrewMember.RosterStatus.Dead) { c.rosterStatus = ProtoCrewMember.RosterStatus.Available; c.seat = null; c.seatIdx = -1; }
+        foreach (var p in parts.ToArray()) Destroy(p.gameObject);
+        parts.Clear();
+        loaded = false;
+        FlightGlobals.RemoveVessel(this);
+        Destroy(gameObject);
+    }
     internal void RemovePart(Part p)
     {
         parts.Remove(p);

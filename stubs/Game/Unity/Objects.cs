@@ -75,7 +75,13 @@ namespace UnityEngine
 
         public bool activeSelf => active;
         public bool activeInHierarchy => active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
-        public void SetActive(bool value) => active = value;
+        public void SetActive(bool value)
+        {
+            active = value;
+            // Behaviours added while the object was inactive wake when it becomes active, as in the engine.
+            if (value && activeInHierarchy)
+                foreach (var mb in GetComponentsInChildren<MonoBehaviour>(false).Where(b => !b.awoken)) Engine.Awake(mb);
+        }
 
         Component Attach(Component c)
         {
@@ -90,7 +96,7 @@ namespace UnityEngine
         {
             var c = (Component)Activator.CreateInstance(type, true);
             Attach(c);
-            if (c is MonoBehaviour mb) Engine.Awake(mb);
+            if (c is MonoBehaviour mb && activeInHierarchy) Engine.Awake(mb);
             return c;
         }
 

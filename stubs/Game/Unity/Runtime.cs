@@ -29,7 +29,6 @@ namespace UnityEngine
 
     public static class Time
     {
-        static readonly System.Diagnostics.Stopwatch watch = System.Diagnostics.Stopwatch.StartNew();
         public static float time { get; private set; }
         public static float deltaTime { get; private set; } = 0.02f;
         public static float fixedDeltaTime { get; set; } = 0.02f;
@@ -37,7 +36,8 @@ namespace UnityEngine
         public static float unscaledTime => time;
         public static float timeScale { get; set; } = 1;
         public static int frameCount { get; private set; }
-        public static float realtimeSinceStartup => (float)watch.Elapsed.TotalSeconds;
+        // Real time is the host's frames: each frame stands for its delta of a player's time.
+        public static float realtimeSinceStartup => time;
         internal static void Advance(float dt) { deltaTime = dt; time += dt; frameCount++; }
     }
 

@@ -1,0 +1,274 @@
+// The host's loop and commands. The game's objects and rules live in the stand-in (stubs/Game); this file only starts
+// it, advances its clock frame by frame, and turns each typed command into what a player's click or key would do.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Reflection.Metadata;
+using System.Reflection.PortableExecutable;
+using UnityEngine;
+
+namespace KoffeeHost
+{
+    public sealed class Host
+    {
+        readonly TextWriter output;
+        readonly List<string> mods;
+        readonly string root, saves;
+        public int Failures { get; private set; }
+        static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
+
+        public Host(TextWriter output, IEnumerable<string> mods, string saves)
+        {
+            this.output = output;
+            this.mods = mods.ToList();
+            this.saves = saves;
+            root = FindRoot();
+        }
+
+        static string FindRoot()
+        {
+            for (var d = new DirectoryInfo(AppContext.BaseDirectory); d != null; d = d.Parent)
+                if (File.Exists(Path.Combine(d.FullName, "Koffee.sln"))) return d.FullName;
+            return Directory.GetCurrentDirectory();
+        }
+
+        void Say(string text) => output.WriteLine(text);
+        void Fail(string text) { Failures++; Say("[fail] " + text); }
+
+        /// <summary>Loads the assemblies and GameData, then starts the main menu.</summary>
+        public void Start()
+        {
+            Debug.Written += e => Say((e.Type == LogType.Log ? "[log] " : e.Type == LogType.Warning ? "[warning] " : "[error] ") + e.Text);
+            Engine.MessageFailed += (e, mb, message) => Fail("exception in " + mb.GetType().Name + "." + message + ": " + e);
+            GamePersistence.RootPath = saves;
+            string bin = AppContext.BaseDirectory;
+            AssemblyLoader.Add(typeof(Part).Assembly);
+            // A plug-in or mod assembly loads when everything it references is installed: the game, the framework,
+            // Harmony, and the mods named on the command line.
+            var installed = new HashSet<string>(new[] { "Assembly-CSharp", "0Harmony", "Koffee" }.Concat(mods));
+            foreach (var name in mods.Concat(new[] { "Koffee", "Koffee.BRP", "Koffee.Contracts" }).Distinct())
+            {
+                string path = Path.Combine(bin, name + ".dll");
+                if (!File.Exists(path)) { if (mods.Contains(name)) Fail("mod not found: " + name); continue; }
+                var missing = References(path).Where(r => !installed.Contains(r) && !Framework(r)).ToList();
+                if (missing.Count > 0) { Say("[host] " + name + " not loaded: needs " + string.Join(", ", missing)); continue; }
+                AssemblyLoader.Add(Assembly.LoadFrom(path));
+                Say("[host] loaded " + name);
+            }
+            var folders = new List<string> { Path.Combine(root, "stubs", "Game", "GameData"), Path.Combine(root, "GameData") };
+            folders.AddRange(mods.Select(m => Path.Combine(root, "stubs", m, "GameData")));
+            GameLoader.Load(folders.Where(Directory.Exists).ToArray());
+            HighLogic.LoadScene(GameScenes.MAINMENU);
+            Frames(1);
+        }
+
+        static IEnumerable<string> References(string path)
+        {
+            using var pe = new PEReader(File.OpenRead(path));
+            var md = pe.GetMetadataReader();
+            return md.AssemblyReferences.Select(h => md.GetString(md.GetAssemblyReference(h).Name)).ToList();
+        }
+        static bool Framework(string name) => name == "netstandard" || name == "mscorlib" || name.StartsWith("System") || name.StartsWith("Microsoft.");
+
+        public void Stop() { }
+
+        // ---- time ----
+
+        void Frame(float dt)
+        {
+            Planetarium.SetUniversalTime(Planetarium.GetUniversalTime() + dt * TimeWarp.CurrentRate);
+            Engine.Frame(dt);
+            GuiScreen.BeginPass();
+            Engine.Gui();
+            GuiScreen.EndPass();
+        }
+        void Frames(int n) { for (int i = 0; i < n; i++) Frame(Time.fixedDeltaTime); }
+        void Run(double seconds, int warp)
+        {
+            TimeWarp.SetRate(warp, true, false);
+            double end = Planetarium.GetUniversalTime() + seconds;
+            while (Planetarium.GetUniversalTime() < end - 1e-9)
+            {
+                double left = end - Planetarium.GetUniversalTime();
+                float step = Time.fixedDeltaTime;
+                if (left < step * TimeWarp.CurrentRate) step = (float)(left / TimeWarp.CurrentRate);
+                Frame(Math.Max(step, 1e-6f));
+            }
+            TimeWarp.SetRate(0, true, false);
+        }
+
+        // ---- commands ----
+
+        /// <summary>Runs one command line; false ends the session.</summary>
+        public bool Execute(string line)
+        {
+            line = line.Trim();
+            if (line.Length == 0 || line.StartsWith("#")) return true;
+            Say("> " + line);
+            var words = Split(line);
+            string verb = words[0].ToLowerInvariant();
+            try
+            {
+                switch (verb)
+                {
+                    case "quit": return false;
+                    case "load": Load(words[1]); break;
+                    case "save": Save(words[1]); break;
+                    case "scene": HighLogic.LoadScene((GameScenes)Enum.Parse(typeof(GameScenes), words[1], true)); Frames(1); break;
+                    case "focus": Focus(string.Join(" ", words.Skip(1))); break;
+                    case "run": Run(double.Parse(words[1], Inv), words.Length > 2 ? int.Parse(words[2]) : 0); break;
+                    case "frames": Frames(int.Parse(words[1])); break;
+                    case "screen": Screen(); break;
+                    case "event": Module(words[1], words[2]).Events[words[3]].Invoke(); Frames(1); break;
+                    case "action": Module(words[1], words[2]).Actions[words[3]].Invoke(new KSPActionParam(KSPActionGroup.None, KSPActionType.Toggle)); Frames(1); break;
+                    case "field": SetField(Module(words[1], words[2]), words[3], string.Join(" ", words.Skip(4))); Frames(1); break;
+                    case "click": Click(string.Join(" ", words.Skip(1))); break;
+                    case "type": GuiScreen.Type(string.Join(" ", words.Skip(1))); break;
+                    case "recover": Vessel(string.Join(" ", words.Skip(1))).Recover(); Frames(1); break;
+                    case "print": Print(words[1], string.Join(" ", words.Skip(2))); break;
+                    default: Fail("unknown command: " + verb); break;
+                }
+            }
+            catch (Exception e) when (!(e is OutOfMemoryException))
+            {
+                Fail(e is HostError ? e.Message : e.GetType().Name + ": " + e.Message);
+            }
+            return true;
+        }
+
+        sealed class HostError : Exception { public HostError(string m) : base(m) { } }
+
+        static string[] Split(string line)
+        {
+            var words = new List<string>();
+            var cur = new System.Text.StringBuilder();
+            bool quoted = false;
+            foreach (char c in line)
+            {
+                if (c == '"') { quoted = !quoted; continue; }
+                if (char.IsWhiteSpace(c) && !quoted) { if (cur.Length > 0) { words.Add(cur.ToString()); cur.Clear(); } continue; }
+                cur.Append(c);
+            }
+            if (cur.Length > 0) words.Add(cur.ToString());
+            return words.ToArray();
+        }
+
+        string Resolve(string path) => Path.IsPathRooted(path) || File.Exists(path) ? path : Path.Combine(root, path);
+
+        void Load(string path)
+        {
+            var node = ConfigNode.Load(Resolve(path))?.GetNode("GAME") ?? throw new HostError("no GAME node in " + path);
+            var game = GamePersistence.LoadGameCfg(node, Path.GetFileNameWithoutExtension(path), true, false);
+            HighLogic.CurrentGame = game;
+            HighLogic.LoadScene(game.startScene == GameScenes.FLIGHT && game.flightState.activeVesselIdx < 0 ? GameScenes.SPACECENTER : game.startScene);
+            Frames(1);
+        }
+
+        void Save(string path)
+        {
+            var game = HighLogic.CurrentGame ?? throw new HostError("no game");
+            game.Updated();
+            var root = new ConfigNode("GAME");
+            game.Save(root);
+            var file = new ConfigNode();
+            file.AddNode(root);
+            File.WriteAllText(path, file.ToString());
+            Say("[host] saved " + path);
+        }
+
+        Vessel Vessel(string name) =>
+            FlightGlobals.Vessels.FirstOrDefault(v => v.vesselName == name) ?? throw new HostError("no vessel " + name);
+
+        void Focus(string name)
+        {
+            var v = Vessel(name);
+            if (HighLogic.LoadedSceneIsFlight) FlightGlobals.SetActiveVessel(v);
+            else FlightDriver.StartAndFocusVessel(HighLogic.CurrentGame, HighLogic.CurrentGame.flightState.protoVessels.IndexOf(v.protoVessel));
+            Frames(1);
+        }
+
+        /// <summary>A part of the active vessel (or of the ship in the editor) by name, name#N or persistentId.</summary>
+        Part Part(string spec)
+        {
+            var parts = HighLogic.LoadedSceneIsEditor ? EditorLogic.fetch.ship.parts : FlightGlobals.ActiveVessel?.parts ?? new List<Part>();
+            int index = 1, hash = spec.LastIndexOf('#');
+            string name = spec;
+            if (hash > 0) { index = int.Parse(spec.Substring(hash + 1)); name = spec.Substring(0, hash); }
+            var found = uint.TryParse(name, out uint id) ? parts.Where(p => p.persistentId == id) : parts.Where(p => p.partInfo?.name == name);
+            return found.ElementAtOrDefault(index - 1) ?? throw new HostError("no part " + spec);
+        }
+        PartModule Module(string part, string module) =>
+            Part(part).Modules.FirstOrDefault(m => m.moduleName == module) ?? throw new HostError("no module " + module + " on " + part);
+
+        void SetField(PartModule m, string field, string value)
+        {
+            var f = m.Fields[field] ?? throw new HostError("no field " + field);
+            if (!f.SetValue(value, m)) throw new HostError("bad value for " + field + ": " + value);
+        }
+
+        void Click(string label)
+        {
+            GuiScreen.Press(label);
+            Frames(1);
+            if (GuiScreen.PressMatched) return;
+            GuiScreen.CancelPress();
+            if (UnityEngine.UI.Button.Click(label)) { Frames(1); return; }
+            throw new HostError("nothing to click: " + label);
+        }
+
+        void Screen()
+        {
+            GuiScreen.BeginPass();
+            Engine.Gui();
+            GuiScreen.EndPass();
+            foreach (var l in GuiScreen.Lines) Say(l);
+        }
+
+        void Print(string what, string arg)
+        {
+            switch (what)
+            {
+                case "vessel": PrintVessel(arg == "" ? FlightGlobals.ActiveVessel : Vessel(arg)); break;
+                case "vessels":
+                    foreach (var v in FlightGlobals.Vessels)
+                        Say($"{v.vesselName}: {v.vesselType} {v.situation} at {v.mainBody?.bodyName}, {(v.loaded ? "loaded" : "unloaded")}, crew {string.Join(", ", v.GetVesselCrew().Select(c => c.name))}");
+                    break;
+                case "roster":
+                    foreach (var k in HighLogic.CurrentGame.CrewRoster.Kerbals())
+                        Say($"{k.name}: {k.trait} level {k.experienceLevel}, {k.type}, {k.rosterStatus}");
+                    break;
+                case "funds": Say("funds: " + (Funding.Instance == null ? "none" : Funding.Instance.Funds.ToString("F2", Inv))); break;
+                case "ut": Say("UT: " + Planetarium.GetUniversalTime().ToString("F2", Inv)); break;
+                default: Fail("unknown print: " + what); break;
+            }
+        }
+
+        void PrintVessel(Vessel v)
+        {
+            if (v == null) throw new HostError("no vessel");
+            Say($"{v.vesselName} ({v.situation} at {v.mainBody?.bodyName}, alt {v.altitude:F0} m)");
+            if (!v.loaded)
+            {
+                foreach (var p in v.protoVessel.protoPartSnapshots)
+                    Say($"  {p.partName} [{p.persistentId}] crew: {string.Join(", ", p.protoModuleCrew.Select(c => c.name))}; " +
+                        string.Join(", ", p.resources.Select(r => $"{r.resourceName} {r.amount:F2}/{r.maxAmount:F2}")));
+                return;
+            }
+            foreach (var p in v.parts)
+            {
+                Say($"  {p.partInfo?.name} [{p.persistentId}] crew: {string.Join(", ", p.protoModuleCrew.Select(c => c.name))}; " +
+                    string.Join(", ", p.Resources.Select(r => $"{r.resourceName} {r.amount:F2}/{r.maxAmount:F2}")));
+                foreach (var m in p.Modules)
+                {
+                    var fields = m.Fields.Where(f => f.guiActive).Select(f => $"{GuiScreen.Strip(f.guiName)}: {GuiScreen.Strip(f.ToText())}");
+                    var events = m.Events.Where(e => e.active && e.guiActive).Select(e => $"[{e.name}: {GuiScreen.Strip(e.guiName)}]");
+                    var all = fields.Concat(events).ToList();
+                    if (all.Count > 0) Say($"    {m.moduleName}: {string.Join("; ", all)}");
+                }
+            }
+        }
+    }
+}
