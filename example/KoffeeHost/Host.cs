@@ -18,6 +18,9 @@ namespace KoffeeHost
         readonly List<string> mods;
         readonly string root, saves;
         public int Failures { get; private set; }
+        readonly List<Action> frameWatchers = new List<Action>();
+        readonly HashSet<PopupDialog> dialogsShown = new HashSet<PopupDialog>();
+        int messagesShown;
         static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
         public Host(TextWriter output, IEnumerable<string> mods, string saves)
@@ -43,6 +46,12 @@ namespace KoffeeHost
         {
             Debug.Written += e => Say((e.Type == LogType.Log ? "[log] " : e.Type == LogType.Warning ? "[warning] " : "[error] ") + e.Text);
             Engine.MessageFailed += (e, mb, message) => Fail("exception in " + mb.GetType().Name + "." + message + ": " + e);
+            frameWatchers.Add(() =>
+            {
+                for (; messagesShown < ScreenMessages.Posted.Count; messagesShown++) Say("[message] " + GuiScreen.Strip(ScreenMessages.Posted[messagesShown].message));
+                foreach (var d in PopupDialog.Open.Where(d => dialogsShown.Add(d)))
+                    Say("[dialog] " + GuiScreen.Strip(d.dialogToDisplay.title) + ": " + GuiScreen.Strip(d.dialogToDisplay.message) + " " + string.Join(" ", d.dialogToDisplay.Options.Select(o => "[" + GuiScreen.Strip(o.OptionText) + "]")));
+            });
             GamePersistence.RootPath = saves;
             string bin = AppContext.BaseDirectory;
             AssemblyLoader.Add(typeof(Part).Assembly);
@@ -84,6 +93,7 @@ namespace KoffeeHost
             GuiScreen.BeginPass();
             Engine.Gui();
             GuiScreen.EndPass();
+            foreach (var w in frameWatchers) w();
         }
         void Frames(int n) { for (int i = 0; i < n; i++) Frame(Time.fixedDeltaTime); }
         void Run(double seconds, int warp)
@@ -128,6 +138,12 @@ namespace KoffeeHost
                     case "click": Click(string.Join(" ", words.Skip(1))); break;
                     case "type": GuiScreen.Type(string.Join(" ", words.Skip(1))); break;
                     case "recover": Vessel(string.Join(" ", words.Skip(1))).Recover(); Frames(1); break;
+                    case "stage": (FlightGlobals.ActiveVessel ?? throw new HostError("no vessel")).Launch(); Frames(1); break;
+                    case "build": foreach (var name in words.Skip(1)) if (EditorLogic.fetch?.AddPart(name) == null) throw new HostError("cannot add " + name); Frames(1); break;
+                    case "seat": if (!EditorLogic.fetch.AssignCrew(Kerbal(words[1]), Part(words[2]))) throw new HostError("cannot seat " + words[1]); break;
+                    case "launch": EditorLogic.fetch.LaunchVessel(); Frames(1); break;
+                    case "tooltip": Say(KSP.UI.TooltipTypes.TooltipController_CrewAC.Show(Kerbal(words[1])) ?? "(no tooltip)"); break;
+                    case "settings": Settings(words); break;
                     case "print": Print(words[1], string.Join(" ", words.Skip(2))); break;
                     default: Fail("unknown command: " + verb); break;
                 }
@@ -169,13 +185,7 @@ namespace KoffeeHost
 
         void Save(string path)
         {
-            var game = HighLogic.CurrentGame ?? throw new HostError("no game");
-            game.Updated();
-            var root = new ConfigNode("GAME");
-            game.Save(root);
-            var file = new ConfigNode();
-            file.AddNode(root);
-            File.WriteAllText(path, file.ToString());
+            GamePersistence.SaveTo(HighLogic.CurrentGame ?? throw new HostError("no game"), path);
             Say("[host] saved " + path);
         }
 
@@ -209,13 +219,15 @@ namespace KoffeeHost
             if (!f.SetValue(value, m)) throw new HostError("bad value for " + field + ": " + value);
         }
 
+        /// <summary>Clicks what shows this label: a dialog option, a GUI button or toggle, a UI button, a toolbar button.</summary>
         void Click(string label)
         {
+            if (PopupDialog.Choose(label)) { Frames(1); return; }
             GuiScreen.Press(label);
             Frames(1);
             if (GuiScreen.PressMatched) return;
             GuiScreen.CancelPress();
-            if (UnityEngine.UI.Button.Click(label)) { Frames(1); return; }
+            if (UnityEngine.UI.Button.Click(label) || KSP.UI.Screens.ApplicationLauncher.Click(label)) { Frames(1); return; }
             throw new HostError("nothing to click: " + label);
         }
 
@@ -224,7 +236,26 @@ namespace KoffeeHost
             GuiScreen.BeginPass();
             Engine.Gui();
             GuiScreen.EndPass();
-            foreach (var l in GuiScreen.Lines) Say(l);
+            foreach (var l in GuiScreen.Lines.Concat(PopupDialog.Lines()).Concat(KSP.UI.Screens.ApplicationLauncher.Lines().Select(l => "toolbar " + l))) Say(l);
+        }
+
+        ProtoCrewMember Kerbal(string name) => HighLogic.CurrentGame?.CrewRoster[name.Replace('_', ' ')] ?? throw new HostError("no kerbal " + name);
+
+        /// <summary>The difficulty settings menu: open, set NODE.MEMBER VALUE, accept, cancel.</summary>
+        void Settings(string[] words)
+        {
+            var menu = DifficultyOptionsMenu.Instance;
+            switch (words[1])
+            {
+                case "open": menu = DifficultyOptionsMenu.OpenForCurrentGame(); foreach (var l in menu.Lines()) Say("  " + l); break;
+                case "set":
+                    var dot = words[2].IndexOf('.');
+                    if (menu == null || !menu.Set(words[2].Substring(0, dot), words[2].Substring(dot + 1), words[3])) throw new HostError("cannot set " + words[2]);
+                    break;
+                case "accept": case "cancel": (menu ?? throw new HostError("no settings menu")).Dismiss(words[1] == "accept"); break;
+                default: throw new HostError("settings open|set|accept|cancel");
+            }
+            Frames(1);
         }
 
         void Print(string what, string arg)
@@ -241,6 +272,9 @@ namespace KoffeeHost
                         Say($"{k.name}: {k.trait} level {k.experienceLevel}, {k.type}, {k.rosterStatus}");
                     break;
                 case "funds": Say("funds: " + (Funding.Instance == null ? "none" : Funding.Instance.Funds.ToString("F2", Inv))); break;
+                case "reputation": Say("reputation: " + (Reputation.Instance == null ? "none" : Reputation.Instance.reputation.ToString("F2", Inv))); break;
+                case "inbox": foreach (var l in KSP.UI.Screens.MessageSystem.Lines()) Say(l); break;
+                case "messages": foreach (var l in ScreenMessages.Lines()) Say(l); break;
                 case "ut": Say("UT: " + Planetarium.GetUniversalTime().ToString("F2", Inv)); break;
                 default: Fail("unknown print: " + what); break;
             }

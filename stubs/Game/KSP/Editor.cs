@@ -82,7 +82,7 @@ public static class ShipConstruction
 {
     public static ConfigNode ShipConfig;
     public static VesselCrewManifest ShipManifest;
-    public static Callback<ConfigNode, VesselCrewManifest> LaunchHandler;
+    public static Callback<ConfigNode, VesselCrewManifest> LaunchHandler = FlightDriver.StartWithNewLaunch;
     internal static void Launch(ConfigNode craft, VesselCrewManifest manifest)
     {
         if (LaunchHandler == null) { Debug.LogError("[ShipConstruction] No launch handler: the ship stays where it is."); return; }

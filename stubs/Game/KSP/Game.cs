@@ -318,18 +318,23 @@ public static class GamePersistence
     public static string SaveGame(Game game, string saveFileName, string saveFolder, SaveMode saveMode)
     {
         if (game == null) return "";
-        game.Updated();
-        var root = new ConfigNode("GAME");
-        game.Save(root);
-        GameEvents.onGameStateSave.Fire(root);
         string folder = FolderOf(saveFolder);
         Directory.CreateDirectory(folder);
         string file = Path.Combine(folder, saveFileName + ".sfs");
         if (saveMode == SaveMode.ABORT && File.Exists(file)) return "";
+        SaveTo(game, file);
+        return saveFileName;
+    }
+    /// <summary>Writes the game, after taking in the live state, to the file as a GAME node.</summary>
+    public static void SaveTo(Game game, string file)
+    {
+        game.Updated();
+        var root = new ConfigNode("GAME");
+        game.Save(root);
+        GameEvents.onGameStateSave.Fire(root);
         var wrapper = new ConfigNode();
         wrapper.AddNode(root);
         File.WriteAllText(file, wrapper.ToString());
-        return saveFileName;
     }
     public static ConfigNode LoadSFSFile(string filename, string saveFolder)
     {
@@ -358,6 +363,40 @@ public static class FlightDriver
         HighLogic.CurrentGame = game;
         game.flightState.activeVesselIdx = vesselIdx;
         HighLogic.LoadScene(GameScenes.FLIGHT);
+    }
+    /// <summary>Rolls a ship out to the launch pad of the home body: a new vessel from the craft, its crew seated as the
+    /// manifest says, then a flight focused on it.</summary>
+    public static void StartWithNewLaunch(ConfigNode craft, VesselCrewManifest manifest)
+    {
+        var game = HighLogic.CurrentGame;
+        var home = FlightGlobals.GetHomeBody();
+        var node = new ConfigNode("VESSEL");
+        node.AddValue("pid", Guid.NewGuid().ToString("N"));
+        node.AddValue("persistentId", Part.NewPersistentId());
+        node.AddValue("name", craft.GetValue("ship") ?? "Untitled Space Craft");
+        node.AddValue("type", "Ship"); node.AddValue("sit", "PRELAUNCH"); node.AddValue("landed", "True");
+        node.AddValue("lat", "-0.0972"); node.AddValue("lon", "-74.5577"); node.AddValue("alt", "70");
+        node.AddValue("lct", Planetarium.GetUniversalTime().ToString("R", CultureInfo.InvariantCulture));
+        var orbit = node.AddNode("ORBIT");
+        orbit.AddValue("REF", home?.flightGlobalsIndex ?? 0);
+        foreach (var p in craft.GetNodes("PART"))
+        {
+            var part = node.AddNode("PART");
+            var name = p.GetValue("name") ?? (p.GetValue("part") ?? "").Split('_')[0];
+            part.AddValue("name", name);
+            part.AddValue("uid", Part.NewFlightId());
+            uint.TryParse((p.GetValue("part") ?? "").Split('_').Last(), out uint craftId);
+            part.AddValue("mid", craftId);
+            part.AddValue("persistentId", p.GetValue("persistentId") ?? Part.NewPersistentId().ToString());
+            part.AddValue("parent", p.GetValue("parent") ?? "-1");
+            foreach (var c in manifest?.PartManifests.FirstOrDefault(m => m.PartID == craftId)?.GetPartCrew() ?? Array.Empty<ProtoCrewMember>())
+                if (c != null) { part.AddValue("crew", c.name); c.rosterStatus = ProtoCrewMember.RosterStatus.Assigned; }
+            foreach (var m in p.GetNodes("MODULE")) part.AddNode(m.CreateCopy());
+            foreach (var r in p.GetNodes("RESOURCE")) part.AddNode(r.CreateCopy());
+        }
+        var pv = new ProtoVessel(node, game);
+        game.flightState.protoVessels.Add(pv);
+        StartAndFocusVessel(game, game.flightState.protoVessels.Count - 1);
     }
     public static void StartAndFocusVessel(string save, int vesselIdx) => StartAndFocusVessel(GamePersistence.LoadGame(save, HighLogic.SaveFolder, true, false), vesselIdx);
 }

@@ -131,6 +131,14 @@ public class Vessel : MonoBehaviour
         FlightGlobals.RemoveVessel(this);
         Destroy(gameObject);
     }
+    /// <summary>The first stage fires on the launch pad: the vessel leaves PRELAUNCH and onLaunch fires.</summary>
+    public void Launch()
+    {
+        if (situation != Situations.PRELAUNCH) return;
+        situation = Situations.LANDED;
+        launchTime = Planetarium.GetUniversalTime();
+        GameEvents.onLaunch.Fire(new EventReport(FlightEvents.LAUNCH, rootPart, vesselName));
+    }
     internal void RemovePart(Part p)
     {
         parts.Remove(p);
