@@ -630,8 +630,17 @@ public class Funding : ScenarioModule
     public static Funding Instance { get; private set; }
     double funds;
     public double Funds => funds;
-    public override void OnAwake() => Instance = this;
-    protected void OnDestroy() { if (Instance == this) Instance = null; }
+    public override void OnAwake() { Instance = this; GameEvents.onVesselRecoveryProcessing.Add(OnRecovery); }
+    protected void OnDestroy() { if (Instance == this) Instance = null; GameEvents.onVesselRecoveryProcessing.Remove(OnRecovery); }
+    /// <summary>A recovered vessel's parts are paid back at their cost times the recovery factor.</summary>
+    void OnRecovery(ProtoVessel pv, KSP.UI.Screens.MissionRecoveryDialog dialog, float factor)
+    {
+        double value = pv.protoPartSnapshots.Sum(p => (double)(p.partInfo?.cost ?? 0)) * factor;
+        if (value > 0) AddFunds(value, TransactionReasons.VesselRecovery);
+        if (dialog == null) return;
+        dialog.fundsEarned = value;
+        dialog.totalFunds = funds;
+    }
     public override void OnLoad(ConfigNode node) =>
         funds = double.TryParse(node.GetValue("funds"), NumberStyles.Float, CultureInfo.InvariantCulture, out double f) ? f : HighLogic.CurrentGame?.Parameters.Career.StartingFunds ?? 0;
     public override void OnSave(ConfigNode node) => node.SetValue("funds", funds.ToString("R", CultureInfo.InvariantCulture), true);

@@ -118,17 +118,22 @@ namespace UnityEngine
             foreach (var child in go.transform.children.ToArray()) Collect(child.gameObject, includeInactive, found);
         }
 
+        static void CopyFields(object from, object to, Type stop)
+        {
+            for (var t = from.GetType(); t != null && t != stop; t = t.BaseType)
+                foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                    if (!f.IsInitOnly) f.SetValue(to, f.GetValue(from));
+        }
+
         // Copies the object tree with fresh components whose public and private fields are copied.
         internal GameObject Clone(Transform parent)
         {
-            var copy = new GameObject(name);
+            var copy = new GameObject(name, transform is RectTransform ? new[] { typeof(RectTransform) } : Type.EmptyTypes);
             copy.active = active;
+            CopyFields(transform, copy.transform, typeof(Transform));
             foreach (var c in components.Where(c => !(c is Transform) && !c.destroyed))
             {
-                var d = copy.AddComponent(c.GetType());
-                for (var t = c.GetType(); t != null && t != typeof(Component); t = t.BaseType)
-                    foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                        if (f.Name != "<gameObject>k__BackingField") f.SetValue(d, f.GetValue(c));
+                CopyFields(c, copy.AddComponent(c.GetType()), typeof(Component));
             }
             foreach (var child in transform.children.ToArray()) child.gameObject.Clone(copy.transform);
             if (parent != null) copy.transform.SetParent(parent, false);

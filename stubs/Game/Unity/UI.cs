@@ -98,7 +98,7 @@ namespace UnityEngine.UI
         public class ButtonClickedEvent : Events.UnityEvent { }
         public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
         /// <summary>The text the player reads on the button: its label children, joined.</summary>
-        public string Text => string.Join(" ", GetComponentsInChildren<TMPro.TextMeshProUGUI>(true).Select(t => t.text).Where(t => !string.IsNullOrEmpty(t)));
+        public string Text => string.Join(" ", GetComponentsInChildren<TMPro.TextMeshProUGUI>(false).Where(t => t.enabled).Select(t => t.text).Where(t => !string.IsNullOrEmpty(t)));
         /// <summary>Clicks the first interactable, visible button whose text is this label; false when none.</summary>
         public static bool Click(string label)
         {
