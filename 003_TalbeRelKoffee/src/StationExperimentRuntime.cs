@@ -217,8 +217,8 @@ namespace TalbeRel.Koffee
 			var state = module.State;
 			if (state.Status == ExperimentContainerStatus.Available)
 			{
-				var environment = StationExperimentEnvironment.Evaluate(definition,state,vessel,situation,module.part,equipment);
-				if (environment != StationExperimentPauseReason.None) return environment;
+				var environmentReason = StationExperimentEnvironment.Evaluate(definition,state,vessel,situation,module.part,equipment);
+				if (environmentReason != StationExperimentPauseReason.None) return environmentReason;
 			}
 			if (state.Status == ExperimentContainerStatus.Running && module.manuallyPaused && !state.WorkComplete())
 				return StationExperimentPauseReason.ManuallyPaused;

@@ -121,16 +121,15 @@ public class Orbit
     }
 }
 
-public class MapAttribute
-{
-    public string name = "", displayname = "", localizationTag = "";
-    public float value;
-    public Color mapColor;
-}
-
 /// <summary>A body's biomes, as bands of latitude: each BIOME node names its minLatitude and maxLatitude.</summary>
 public class CBAttributeMapSO
 {
+    public class MapAttribute
+    {
+        public string name = "", displayname = "", localizationTag = "";
+        public float value;
+        public Color mapColor;
+    }
     public MapAttribute[] Attributes = Array.Empty<MapAttribute>();
     internal readonly List<(MapAttribute biome, double minLat, double maxLat)> bands = new List<(MapAttribute, double, double)>();
     public MapAttribute GetAtt(double latRad, double lonRad)
@@ -291,10 +290,10 @@ public static partial class FlightGlobals
                 pqs.radius = b.Radius;
                 b.pqsController = pqs;
             }
-            var biomes = new List<MapAttribute>();
+            var biomes = new List<CBAttributeMapSO.MapAttribute>();
             foreach (var bn in n.GetNodes("BIOME"))
             {
-                var a = new MapAttribute { name = bn.GetValue("name"), displayname = bn.GetValue("displayName") ?? bn.GetValue("name"), localizationTag = bn.GetValue("displayName") ?? bn.GetValue("name") };
+                var a = new CBAttributeMapSO.MapAttribute { name = bn.GetValue("name"), displayname = bn.GetValue("displayName") ?? bn.GetValue("name"), localizationTag = bn.GetValue("displayName") ?? bn.GetValue("name") };
                 double min = double.Parse(bn.GetValue("minLatitude") ?? "-90", c), max = double.Parse(bn.GetValue("maxLatitude") ?? "90", c);
                 biomes.Add(a);
                 b.BiomeMap.bands.Add((a, min, max));

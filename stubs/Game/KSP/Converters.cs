@@ -256,7 +256,21 @@ public class ModuleScienceConverter : BaseConverter
     {
         if (Lab == null) { status = "No lab"; return null; }
         if (GetScientists() <= 0) { status = "No scientists"; return null; }
+        if (!(Lab.dataStored > 0)) { status = "No data"; return null; }
+        if (Lab.storedScience >= scienceCap) { status = "Science full"; return null; }
         return base.PrepareRecipe(deltaTime);
+    }
+    /// <summary>Data used: the work times the processing rate, the scientists and the stored data, over 10^researchTime;
+    /// science made: scienceMultiplier per unit of data, up to scienceCap.</summary>
+    protected override void PostProcess(ConverterResults result, double deltaTime)
+    {
+        if (Lab == null || !(result.TimeFactor > 0)) return;
+        double data = Math.Min(Lab.dataStored, Lab.dataStorage);
+        double used = Math.Min(Lab.dataStored, result.TimeFactor * dataProcessingMultiplier * GetScientists() * data / Math.Pow(10, researchTime));
+        double made = Math.Min(scienceMultiplier * used, Math.Max(0, scienceCap - Lab.storedScience));
+        if (scienceMultiplier > 0) used = made / scienceMultiplier;
+        Lab.dataStored -= (float)used;
+        Lab.storedScience += (float)made;
     }
 }
 

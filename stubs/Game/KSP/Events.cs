@@ -117,8 +117,7 @@ public static class GameEvents
     public static readonly EventData<Part> onPartActionUICreate = new EventData<Part>("onPartActionUICreate");
     public static readonly EventData<FromToAction<Part, Part>> onPartCouple = new EventData<FromToAction<Part, Part>>("onPartCouple");
     public static readonly EventData<Part, PartVariant> onVariantApplied = new EventData<Part, PartVariant>("onVariantApplied");
-    public static readonly EventData<Part> onModuleInventoryChanged = new EventData<Part>("onModuleInventoryChanged");
-    public static readonly EventData<ModuleInventoryPart> onModuleInventoryChangedInventory = new EventData<ModuleInventoryPart>("onModuleInventoryChangedInventory");
+    public static readonly EventData<ModuleInventoryPart> onModuleInventoryChanged = new EventData<ModuleInventoryPart>("onModuleInventoryChanged");
 
     public static readonly EventData<FromToAction<Part, Part>> onCrewOnEva = new EventData<FromToAction<Part, Part>>("onCrewOnEva");
     public static readonly EventData<FromToAction<Part, Part>> onCrewBoardVessel = new EventData<FromToAction<Part, Part>>("onCrewBoardVessel");

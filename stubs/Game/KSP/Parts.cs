@@ -420,7 +420,8 @@ public class Part : MonoBehaviour
     public double temperature = 290, skinTemperature = 290, maxTemp = 2000, skinMaxTemp = 2400, thermalMass = 1000, heatConductivity = 0.12;
     public double thermalConductionFlux, thermalConvectionFlux, thermalRadiationFlux, thermalInternalFlux;
     public float explosionPotential = 0.5f;
-    public float mass, resourcePriorityOffset;
+    public float mass;
+    public int resourcePriorityOffset;
     public bool explodeOverheat;
     public bool ShieldedFromAirstream;
     public PartThermalData ptd = new PartThermalData();
@@ -453,7 +454,7 @@ public class Part : MonoBehaviour
     public List<T> FindModulesImplementing<T>() where T : class => Modules.OfType<T>().ToList();
     public AttachNode FindAttachNode(string nodeId) => attachNodes.FirstOrDefault(n => n.id == nodeId);
 
-    public int GetResourcePriority() => (int)resourcePriorityOffset;
+    public int GetResourcePriority() => resourcePriorityOffset;
 
     /// <summary>Whether this part may draw the resource from the source under the flow mode: itself always, the rest of
     /// its vessel unless the flow is NO_FLOW.</summary>
@@ -517,6 +518,7 @@ public class Part : MonoBehaviour
         if (crew == null || protoModuleCrew.Contains(crew) || protoModuleCrew.Count >= CrewCapacity) return;
         protoModuleCrew.Add(crew);
         crew.seatIdx = protoModuleCrew.Count - 1;
+        crew.KerbalInventoryModule = ModuleInventoryPart.ForKerbal(crew, this);
         crew.rosterStatus = ProtoCrewMember.RosterStatus.Assigned;
         vessel?.CrewListChanged();
     }

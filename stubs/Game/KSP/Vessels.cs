@@ -171,25 +171,9 @@ public class Vessel : MonoBehaviour
         }
         else situation = Splashed ? Situations.SPLASHED : situation == Situations.PRELAUNCH ? Situations.PRELAUNCH : Situations.LANDED;
         staticPressurekPa = mainBody.GetPressure(altitude);
-        var star = FlightGlobals.Bodies.FirstOrDefault(b => b.isStar);
-        if (star != null && star != mainBody)
-        {
-            var toStar = star.AbsolutePositionAt(ut) - abs;
-            directSunlight = !FlightGlobals.Bodies.Any(b => b != star && Occludes(b, abs, toStar, ut));
-            double d = toStar.magnitude;
-            solarFlux = directSunlight ? star.solarLuminosity / (4 * Math.PI * d * d) : 0;
-        }
-        else { directSunlight = star != null; solarFlux = 0; }
         var world = abs - FlightGlobals.Origin;
         transform.position = (Vector3)world;
         transform.rotation = attitude;
-    }
-    static bool Occludes(CelestialBody b, Vector3d from, Vector3d ray, double ut)
-    {
-        var c = b.AbsolutePositionAt(ut) - from;
-        double len = ray.magnitude, t = Vector3d.Dot(c, ray) / len;
-        if (t <= 0 || t >= len) return false;
-        return (c - ray / len * t).magnitude < b.Radius;
     }
 
     // ---- loading and unloading ----
@@ -300,7 +284,7 @@ public class ProtoPartSnapshot
     public Part partRef;
     public uint flightID, persistentId, craftID;
     public int parentIndex = -1;
-    public float resourcePriorityOffset;
+    public int resourcePriorityOffset;
     public PartStates state = PartStates.IDLE;
     public ProtoVessel pVesselRef;
     public List<ProtoPartModuleSnapshot> modules = new List<ProtoPartModuleSnapshot>();
@@ -317,7 +301,7 @@ public class ProtoPartSnapshot
         uint.TryParse(n.GetValue("persistentId"), out persistentId);
         uint.TryParse(n.GetValue("mid"), out craftID);
         if (int.TryParse(n.GetValue("parent"), out int parent)) parentIndex = parent;
-        float.TryParse(n.GetValue("resPri"), NumberStyles.Float, CultureInfo.InvariantCulture, out resourcePriorityOffset);
+        int.TryParse(n.GetValue("resPri"), out resourcePriorityOffset);
         if (Enum.TryParse(n.GetValue("state"), out PartStates s)) state = s;
         foreach (var name in n.GetValues("crew"))
         {
@@ -358,7 +342,7 @@ public class ProtoPartSnapshot
         part.transform.SetParent(vessel.transform, false);
         part.flightID = flightID; part.persistentId = persistentId; part.craftID = craftID; part.resourcePriorityOffset = resourcePriorityOffset;
         part.State = state == PartStates.DEAD ? PartStates.DEAD : PartStates.ACTIVE;
-        foreach (var c in protoModuleCrew) { part.protoModuleCrew.Add(c); c.seatIdx = part.protoModuleCrew.Count - 1; }
+        foreach (var c in protoModuleCrew) { part.protoModuleCrew.Add(c); c.seatIdx = part.protoModuleCrew.Count - 1; c.KerbalInventoryModule = ModuleInventoryPart.ForKerbal(c, part); }
         foreach (var r in resources)
         {
             var live = part.Resources.Get(r.resourceName);
@@ -648,6 +632,7 @@ public static class PartFactory
         part.thermalMass = Math.Max(1, part.mass * 1000 * 0.8);
         foreach (var n in config.GetNodes("NODE")) part.attachNodes.Add(new AttachNode { id = n.GetValue("name") ?? "", owner = part, nodeType = Enum.TryParse(n.GetValue("type"), out AttachNode.NodeType t) ? t : AttachNode.NodeType.Stack });
         StandInModel.Build(part, config);
+        part.airlock = part.FindModelTransform("airlock");
         foreach (var n in config.GetNodes("RESOURCE"))
         {
             var r = new PartResource { part = part };
