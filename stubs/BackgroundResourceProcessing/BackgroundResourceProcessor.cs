@@ -71,8 +71,13 @@ namespace BackgroundResourceProcessing
         public double NextChangepoint { get; private set; } = double.PositiveInfinity;
 
         public VesselState GetVesselState(double time) => new VesselState { CurrentTime = time };
-        /// <summary>The rates are out of date: they are recomputed on the next update.</summary>
-        public void MarkDirty() => dirty = true;
+        /// <summary>The rates are out of date: they are recomputed on the next update (the state is stored at once, so
+        /// a scene switch before then keeps what was changed).</summary>
+        public void MarkDirty()
+        {
+            dirty = true;
+            if (recorded && !running) Store();
+        }
         /// <summary>The next recompute that asks for another one at the same instant is expected and not an error.</summary>
         public void SuppressNoProgressError() => suppressNoProgress = true;
 

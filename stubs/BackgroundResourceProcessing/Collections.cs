@@ -6,7 +6,6 @@ namespace BackgroundResourceProcessing.Collections
     {
         readonly bool[] bits;
         public BitSet(int count) { bits = new bool[count]; }
-        public int Count => bits.Length;
         public bool this[int index]
         {
             get => index >= 0 && index < bits.Length && bits[index];

@@ -15,7 +15,7 @@ namespace BackgroundResourceProcessing
             [MethodImpl(MethodImplOptions.NoInlining)] public void Error(string message) { Debug.LogError(message); }
         }
 
-        public static readonly UnityLogSink Sink = new UnityLogSink();
+        static readonly UnityLogSink Sink = new UnityLogSink();
         public static void Log(string message) => Sink.Log("[BackgroundResourceProcessing] " + message);
         public static void Warn(string message) => Sink.Warn("[BackgroundResourceProcessing] " + message);
         public static void Error(string message) => Sink.Error("[BackgroundResourceProcessing] " + message);
