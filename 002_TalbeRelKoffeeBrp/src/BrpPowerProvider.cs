@@ -8,6 +8,7 @@ using UnityEngine;
 
 namespace TalbeRel.Koffee.Brp
 {
+    using ResourceConverter = BackgroundResourceProcessing.Core.ResourceConverter;
     internal static class BrpNativeIdentity
     {
         private static readonly HashSet<string> warnings = new HashSet<string>(StringComparer.Ordinal);

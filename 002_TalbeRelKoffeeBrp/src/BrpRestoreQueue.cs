@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic; using System.Diagnostics; using System.Linq;
 using BackgroundResourceProcessing; using BackgroundResourceProcessing.Core;
 using UnityEngine;
+using Debug = UnityEngine.Debug;
 namespace TalbeRel.Koffee.Brp;
 // A defensive copy is the correctness boundary; this queue never applies newer intent to older state.
 sealed class BrpRestoreQueue

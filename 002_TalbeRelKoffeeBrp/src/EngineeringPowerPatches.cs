@@ -11,6 +11,7 @@ using UnityEngine;
 
 namespace TalbeRel.Koffee.Brp
 {
+    using ResourceConverter = BackgroundResourceProcessing.Core.ResourceConverter;
     internal static class EngineeringPowerPatches
     {
         static readonly Dictionary<ConverterBehaviour, DiagnosticRecipe> diagnosticRecipes =
@@ -200,7 +201,7 @@ namespace TalbeRel.Koffee.Brp
                 // Returns false when no science snapshot names an engineer at this time.
                 var pauseReason = default(StationExperimentPauseReason);
                 var science = ExperimentManagerService.SelectSnapshots(
-                    vessel.protoVessel.protoPartSnapshots, ut, ref pauseReason, false);
+                    vessel.protoVessel.protoPartSnapshots, ut, out pauseReason, false);
                 name = science?.EngineerName ?? "";
                 return !string.IsNullOrEmpty(name);
             }

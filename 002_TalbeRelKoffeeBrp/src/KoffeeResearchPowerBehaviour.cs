@@ -10,6 +10,7 @@ using UnityEngine;
 
 namespace TalbeRel.Koffee.Brp
 {
+    using ResourceConverter = BackgroundResourceProcessing.Core.ResourceConverter;
     /// <summary>
     /// Background converter that charges electricity for powered station research while the vessel
     /// is unloaded and publishes the progress at each changepoint; any exception sets failed, after

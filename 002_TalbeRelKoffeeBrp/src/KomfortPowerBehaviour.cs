@@ -8,6 +8,7 @@ using UnityEngine;
 
 namespace TalbeRel.Koffee.Brp
 {
+    using ResourceConverter = BackgroundResourceProcessing.Core.ResourceConverter;
     /// <summary>
     /// Background converter for comfort upkeep power; it charges electricity for the summed demand
     /// and publishes comfort progress at each changepoint.

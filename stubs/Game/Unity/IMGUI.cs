@@ -57,7 +57,7 @@ namespace UnityEngine
             return t;
         }
         // Rich-text tags are left out so a label reads as the player sees it.
-        internal static string Strip(string text)
+        public static string Strip(string text)
         {
             if (text == null) return "";
             var sb = new StringBuilder();
