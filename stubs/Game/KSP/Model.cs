@@ -13,12 +13,28 @@ public static class StandInModel
         var root = new GameObject("model");
         root.transform.SetParent(part.transform, false);
         part.modelRoot = root.transform;
-        var model = partConfig.GetNode("STANDIN_MODEL");
+        Populate(root.transform, partConfig.GetNode("STANDIN_MODEL"));
+    }
+
+    /// <summary>The part's interior, from the top-level INTERNAL node that its INTERNAL node names.</summary>
+    public static void BuildInternal(Part part, ConfigNode partConfig)
+    {
+        string name = partConfig.GetNode("INTERNAL")?.GetValue("name");
+        var config = GameDatabase.Instance.GetConfigNodes("INTERNAL").FirstOrDefault(n => n.GetValue("name") == name);
+        if (config == null) return;
+        var go = new GameObject(name);
+        go.transform.SetParent(part.transform, false);
+        part.internalModel = go.AddComponent<InternalModel>();
+        Populate(go.transform, config.GetNode("STANDIN_MODEL"));
+    }
+
+    static void Populate(Transform root, ConfigNode model)
+    {
         if (model == null) return;
         foreach (var n in model.GetNodes("TRANSFORM"))
         {
             string parentName = n.GetValue("parent");
-            var parent = string.IsNullOrEmpty(parentName) ? root.transform : part.FindModelTransform(parentName) ?? root.transform;
+            var parent = string.IsNullOrEmpty(parentName) ? root : root.FindDeep(parentName) ?? root;
             var go = new GameObject(n.GetValue("name") ?? "");
             go.transform.SetParent(parent, false);
             if (n.HasValue("position")) go.transform.localPosition = Vector(n.GetValue("position"));

@@ -633,6 +633,7 @@ public static class PartFactory
         foreach (var n in config.GetNodes("NODE")) part.attachNodes.Add(new AttachNode { id = n.GetValue("name") ?? "", owner = part, nodeType = Enum.TryParse(n.GetValue("type"), out AttachNode.NodeType t) ? t : AttachNode.NodeType.Stack });
         StandInModel.Build(part, config);
         part.airlock = part.FindModelTransform("airlock");
+        if (!prefab) StandInModel.BuildInternal(part, config);
         foreach (var n in config.GetNodes("RESOURCE"))
         {
             var r = new PartResource { part = part };
