@@ -71,7 +71,7 @@ namespace KoffeeHost
             folders.AddRange(mods.Select(m => Path.Combine(root, "stubs", m, "GameData")));
             GameLoader.Load(folders.Where(Directory.Exists).ToArray());
             HighLogic.LoadScene(GameScenes.MAINMENU);
-            Frames(1);
+            Settle();
         }
 
         static IEnumerable<string> References(string path)
@@ -96,6 +96,8 @@ namespace KoffeeHost
             foreach (var w in frameWatchers) w();
         }
         void Frames(int n) { for (int i = 0; i < n; i++) Frame(Time.fixedDeltaTime); }
+        // A frame in which no game time passes: behaviours start and react, as after a click or a scene load.
+        void Settle() => Frame(0);
         void Run(double seconds, int warp)
         {
             TimeWarp.SetRate(warp, true, false);
@@ -127,21 +129,21 @@ namespace KoffeeHost
                     case "quit": return false;
                     case "load": Load(words[1]); break;
                     case "save": Save(words[1]); break;
-                    case "scene": HighLogic.LoadScene((GameScenes)Enum.Parse(typeof(GameScenes), words[1], true)); Frames(1); break;
+                    case "scene": HighLogic.LoadScene((GameScenes)Enum.Parse(typeof(GameScenes), words[1], true)); Settle(); break;
                     case "focus": Focus(string.Join(" ", words.Skip(1))); break;
                     case "run": Run(double.Parse(words[1], Inv), words.Length > 2 ? int.Parse(words[2]) : 0); break;
                     case "frames": Frames(int.Parse(words[1])); break;
                     case "screen": Screen(); break;
-                    case "event": Module(words[1], words[2]).Events[words[3]].Invoke(); Frames(1); break;
-                    case "action": Module(words[1], words[2]).Actions[words[3]].Invoke(new KSPActionParam(KSPActionGroup.None, KSPActionType.Toggle)); Frames(1); break;
-                    case "field": SetField(Module(words[1], words[2]), words[3], string.Join(" ", words.Skip(4))); Frames(1); break;
+                    case "event": Module(words[1], words[2]).Events[words[3]].Invoke(); Settle(); break;
+                    case "action": Module(words[1], words[2]).Actions[words[3]].Invoke(new KSPActionParam(KSPActionGroup.None, KSPActionType.Toggle)); Settle(); break;
+                    case "field": SetField(Module(words[1], words[2]), words[3], string.Join(" ", words.Skip(4))); Settle(); break;
                     case "click": Click(string.Join(" ", words.Skip(1))); break;
                     case "type": GuiScreen.Type(string.Join(" ", words.Skip(1))); break;
-                    case "recover": Vessel(string.Join(" ", words.Skip(1))).Recover(); Frames(1); break;
-                    case "stage": (FlightGlobals.ActiveVessel ?? throw new HostError("no vessel")).Launch(); Frames(1); break;
-                    case "build": foreach (var name in words.Skip(1)) if (EditorLogic.fetch?.AddPart(name) == null) throw new HostError("cannot add " + name); Frames(1); break;
+                    case "recover": Vessel(string.Join(" ", words.Skip(1))).Recover(); Settle(); break;
+                    case "stage": (FlightGlobals.ActiveVessel ?? throw new HostError("no vessel")).Launch(); Settle(); break;
+                    case "build": foreach (var name in words.Skip(1)) if (EditorLogic.fetch?.AddPart(name) == null) throw new HostError("cannot add " + name); Settle(); break;
                     case "seat": if (!EditorLogic.fetch.AssignCrew(Kerbal(words[1]), Part(words[2]))) throw new HostError("cannot seat " + words[1]); break;
-                    case "launch": EditorLogic.fetch.LaunchVessel(); Frames(1); break;
+                    case "launch": EditorLogic.fetch.LaunchVessel(); Settle(); break;
                     case "tooltip": Say(KSP.UI.TooltipTypes.TooltipController_CrewAC.Show(Kerbal(words[1])) ?? "(no tooltip)"); break;
                     case "settings": Settings(words); break;
                     case "print": Print(words[1], string.Join(" ", words.Skip(2))); break;
@@ -180,7 +182,7 @@ namespace KoffeeHost
             var game = GamePersistence.LoadGameCfg(node, Path.GetFileNameWithoutExtension(path), true, false);
             HighLogic.CurrentGame = game;
             HighLogic.LoadScene(game.startScene == GameScenes.FLIGHT && game.flightState.activeVesselIdx < 0 ? GameScenes.SPACECENTER : game.startScene);
-            Frames(1);
+            Settle();
         }
 
         void Save(string path)
@@ -197,7 +199,7 @@ namespace KoffeeHost
             var v = Vessel(name);
             if (HighLogic.LoadedSceneIsFlight) FlightGlobals.SetActiveVessel(v);
             else FlightDriver.StartAndFocusVessel(HighLogic.CurrentGame, HighLogic.CurrentGame.flightState.protoVessels.IndexOf(v.protoVessel));
-            Frames(1);
+            Settle();
         }
 
         /// <summary>A part of the active vessel (or of the ship in the editor) by name, name#N or persistentId.</summary>
@@ -222,12 +224,12 @@ namespace KoffeeHost
         /// <summary>Clicks what shows this label: a dialog option, a GUI button or toggle, a UI button, a toolbar button.</summary>
         void Click(string label)
         {
-            if (PopupDialog.Choose(label)) { Frames(1); return; }
+            if (PopupDialog.Choose(label)) { Settle(); return; }
             GuiScreen.Press(label);
-            Frames(1);
+            Settle();
             if (GuiScreen.PressMatched) return;
             GuiScreen.CancelPress();
-            if (UnityEngine.UI.Button.Click(label) || KSP.UI.Screens.ApplicationLauncher.Click(label)) { Frames(1); return; }
+            if (UnityEngine.UI.Button.Click(label) || KSP.UI.Screens.ApplicationLauncher.Click(label)) { Settle(); return; }
             throw new HostError("nothing to click: " + label);
         }
 
@@ -255,7 +257,7 @@ namespace KoffeeHost
                 case "accept": case "cancel": (menu ?? throw new HostError("no settings menu")).Dismiss(words[1] == "accept"); break;
                 default: throw new HostError("settings open|set|accept|cancel");
             }
-            Frames(1);
+            Settle();
         }
 
         void Print(string what, string arg)

@@ -349,7 +349,7 @@ public static class GamePersistence
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static Game LoadGameCfg(ConfigNode node, string gameName, bool nullIfIncompatible, bool suppressIncompatibleMessage)
     {
-        var game = new Game(node) { Title = gameName };
+        var game = new Game(node);
         GameEvents.onGameStateLoad.Fire(node);
         return game;
     }
@@ -529,10 +529,14 @@ public class GameParameters
     {
         Difficulty.Save(node.AddNode("DIFFICULTY"));
         Career.Save(node.AddNode("CAREER"));
-        // Custom nodes never touched in this session keep their saved form.
-        foreach (var saved in customSaved.GetNodes().Where(n => n.name != "DIFFICULTY" && n.name != "CAREER" && !custom.Keys.Any(t => t.Name == n.name)))
-            node.AddNode(saved.CreateCopy());
-        foreach (var p in custom) p.Value.Save(node.AddNode(p.Key.Name));
+        // Custom nodes never touched in this session keep their saved form; all go in name order.
+        var names = customSaved.GetNodes().Select(n => n.name).Where(n => n != "DIFFICULTY" && n != "CAREER").Concat(custom.Keys.Select(t => t.Name)).Distinct().OrderBy(n => n, StringComparer.Ordinal);
+        foreach (var name in names)
+        {
+            var touched = custom.FirstOrDefault(p => p.Key.Name == name).Value;
+            if (touched != null) touched.Save(node.AddNode(name));
+            else node.AddNode(customSaved.GetNode(name).CreateCopy());
+        }
     }
 }
 

@@ -311,6 +311,19 @@ public class ProtoPartSnapshot
         }
         foreach (var m in n.GetNodes("MODULE")) modules.Add(new ProtoPartModuleSnapshot(m));
         foreach (var r in n.GetNodes("RESOURCE")) resources.Add(new ProtoPartResourceSnapshot(r));
+        // A part saved without modules or resources (a new craft, a hand-made save) has those of its part type.
+        var prefab = partInfo?.partPrefab;
+        if (prefab == null) return;
+        if (modules.Count == 0)
+            foreach (var m in prefab.Modules)
+            {
+                ProtoPartModuleSnapshot saved;
+                try { saved = new ProtoPartModuleSnapshot(m); }
+                catch (Exception) { saved = new ProtoPartModuleSnapshot(partInfo.partConfig.GetNodes("MODULE").First(c => c.GetValue("name") == m.moduleName).CreateCopy()); }
+                saved.moduleRef = null;
+                modules.Add(saved);
+            }
+        if (resources.Count == 0) resources.AddRange(prefab.Resources.Select(r => new ProtoPartResourceSnapshot(r)));
     }
     public ProtoPartSnapshot(Part p, ProtoVessel vessel)
     {
