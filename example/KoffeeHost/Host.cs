@@ -278,6 +278,11 @@ namespace KoffeeHost
                 case "inbox": foreach (var l in KSP.UI.Screens.MessageSystem.Lines()) Say(l); break;
                 case "messages": foreach (var l in ScreenMessages.Lines()) Say(l); break;
                 case "ut": Say("UT: " + Planetarium.GetUniversalTime().ToString("F2", Inv)); break;
+                case "scene":
+                    Say("scene: " + HighLogic.LoadedScene);
+                    Say("scenarios: " + string.Join(", ", UnityEngine.Object.FindObjectsOfType<ScenarioModule>().Select(m => m.GetType().Name)));
+                    Say("addons: " + string.Join(", ", UnityEngine.Object.FindObjectsOfType<MonoBehaviour>().Where(b => b.GetType().GetCustomAttribute<KSPAddon>() != null).Select(b => b.GetType().Name)));
+                    break;
                 default: Fail("unknown print: " + what); break;
             }
         }
