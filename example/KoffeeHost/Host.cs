@@ -139,6 +139,8 @@ namespace KoffeeHost
                     case "field": SetField(Module(words[1], words[2]), words[3], string.Join(" ", words.Skip(4))); Settle(); break;
                     case "click": Click(string.Join(" ", words.Skip(1))); break;
                     case "type": GuiScreen.Type(string.Join(" ", words.Skip(1))); break;
+                    case "eva": Eva(Kerbal(words[1])); break;
+                    case "board": Board(Kerbal(words[1]), words[2]); break;
                     case "recover": Vessel(string.Join(" ", words.Skip(1))).Recover(); Settle(); break;
                     case "stage": (FlightGlobals.ActiveVessel ?? throw new HostError("no vessel")).Launch(); Settle(); break;
                     case "build": foreach (var name in words.Skip(1)) if (EditorLogic.fetch?.AddPart(name) == null) throw new HostError("cannot add " + name); Settle(); break;
@@ -203,9 +205,9 @@ namespace KoffeeHost
         }
 
         /// <summary>A part of the active vessel (or of the ship in the editor) by name, name#N or persistentId.</summary>
-        Part Part(string spec)
+        Part Part(string spec, List<Part> parts = null)
         {
-            var parts = HighLogic.LoadedSceneIsEditor ? EditorLogic.fetch.ship.parts : FlightGlobals.ActiveVessel?.parts ?? new List<Part>();
+            parts ??= HighLogic.LoadedSceneIsEditor ? EditorLogic.fetch.ship.parts : FlightGlobals.ActiveVessel?.parts ?? new List<Part>();
             int index = 1, hash = spec.LastIndexOf('#');
             string name = spec;
             if (hash > 0) { index = int.Parse(spec.Substring(hash + 1)); name = spec.Substring(0, hash); }
@@ -239,6 +241,22 @@ namespace KoffeeHost
             Engine.Gui();
             GuiScreen.EndPass();
             foreach (var l in GuiScreen.Lines.Concat(PopupDialog.Lines()).Concat(KSP.UI.Screens.ApplicationLauncher.Lines().Select(l => "toolbar " + l))) Say(l);
+        }
+
+        /// <summary>The kerbal leaves their part of the active vessel through its hatch.</summary>
+        void Eva(ProtoCrewMember k)
+        {
+            var from = FlightGlobals.ActiveVessel?.parts.FirstOrDefault(p => p.protoModuleCrew.Contains(k)) ?? throw new HostError(k.name + " is not aboard the active vessel");
+            if (FlightEVA.fetch.spawnEVA(k, from, from.airlock, true) == null) throw new HostError(k.name + " cannot go on EVA from " + from.partInfo?.name);
+            Settle();
+        }
+
+        /// <summary>The kerbal on EVA boards a part (name, name#N or persistentId) of another loaded vessel.</summary>
+        void Board(ProtoCrewMember k, string part)
+        {
+            var eva = FlightGlobals.Vessels.FirstOrDefault(v => v.isEVA && v.GetVesselCrew().Contains(k))?.evaController ?? throw new HostError(k.name + " is not on EVA");
+            if (!eva.BoardPart(Part(part, FlightGlobals.VesselsLoaded.Where(v => !v.isEVA).SelectMany(v => v.parts).ToList()))) throw new HostError(k.name + " cannot board " + part);
+            Settle();
         }
 
         ProtoCrewMember Kerbal(string name) => HighLogic.CurrentGame?.CrewRoster[name.Replace('_', ' ')] ?? throw new HostError("no kerbal " + name);
