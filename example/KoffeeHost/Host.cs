@@ -144,6 +144,10 @@ namespace KoffeeHost
                     case "build": foreach (var name in words.Skip(1)) if (EditorLogic.fetch?.AddPart(name) == null) throw new HostError("cannot add " + name); Settle(); break;
                     case "seat": if (!EditorLogic.fetch.AssignCrew(Kerbal(words[1]), Part(words[2]))) throw new HostError("cannot seat " + words[1]); break;
                     case "launch": EditorLogic.fetch.LaunchVessel(); Settle(); break;
+                    case "launchsite": LaunchSite(Resolve(words[1]), words.Skip(2)); break;
+                    case "symmetry": EditorLogic.fetch.symmetryCount = int.Parse(words[1]); break;
+                    case "craft": Craft(words[1], Resolve(words[2])); break;
+                    case "research": Say("research " + words[1] + ": " + (ResearchAndDevelopment.Instance ?? throw new HostError("no R&D")).ResearchTech(words[1])); Settle(); break;
                     case "tooltip": Say(KSP.UI.TooltipTypes.TooltipController_CrewAC.Show(Kerbal(words[1])) ?? "(no tooltip)"); break;
                     case "settings": Settings(words); break;
                     case "print": Print(words[1], string.Join(" ", words.Skip(2))); break;
@@ -241,6 +245,24 @@ namespace KoffeeHost
             foreach (var l in GuiScreen.Lines.Concat(PopupDialog.Lines()).Concat(KSP.UI.Screens.ApplicationLauncher.Lines().Select(l => "toolbar " + l))) Say(l);
         }
 
+        /// <summary>Launches a saved craft from the launch site, the kerbals named taking its open seats in turn.</summary>
+        void LaunchSite(string file, IEnumerable<string> kerbals)
+        {
+            var manifest = VesselCrewManifest.FromConfigNode(ConfigNode.Load(file) ?? throw new HostError("no craft " + file));
+            foreach (var k in kerbals) if (!manifest.PartManifests.Any(p => p.AddCrewToOpenSeat(Kerbal(k)))) throw new HostError("cannot seat " + k);
+            new LaunchSiteFacility().Launch(file, manifest);
+            Settle();
+        }
+
+        /// <summary>The editor's craft: save FILE, load FILE.</summary>
+        void Craft(string what, string file)
+        {
+            var editor = EditorLogic.fetch ?? throw new HostError("not in the editor");
+            if (what == "save") { editor.ship.SaveShip().Save(file); Say("[host] saved craft " + file); }
+            else if (what != "load" || !editor.LoadShip(ConfigNode.Load(file) ?? throw new HostError("no craft " + file))) throw new HostError("cannot " + what + " craft " + file);
+            Settle();
+        }
+
         ProtoCrewMember Kerbal(string name) => HighLogic.CurrentGame?.CrewRoster[name.Replace('_', ' ')] ?? throw new HostError("no kerbal " + name);
 
         /// <summary>The difficulty settings menu: open, set NODE.MEMBER VALUE, accept, cancel.</summary>
@@ -265,6 +287,7 @@ namespace KoffeeHost
             switch (what)
             {
                 case "vessel": PrintVessel(arg == "" ? FlightGlobals.ActiveVessel : Vessel(arg)); break;
+                case "craft": PrintCraft(EditorLogic.fetch?.ship ?? throw new HostError("not in the editor")); break;
                 case "vessels":
                     foreach (var v in FlightGlobals.Vessels)
                         Say($"{v.vesselName}: {v.vesselType} {v.situation} at {v.mainBody?.bodyName}, {(v.loaded ? "loaded" : "unloaded")}, crew {string.Join(", ", v.GetVesselCrew().Select(c => c.name))}");
@@ -284,6 +307,19 @@ namespace KoffeeHost
                     Say("addons: " + string.Join(", ", UnityEngine.Object.FindObjectsOfType<MonoBehaviour>().Where(b => b.GetType().GetCustomAttribute<KSPAddon>() != null).Select(b => b.GetType().Name)));
                     break;
                 default: Fail("unknown print: " + what); break;
+            }
+        }
+
+        void PrintCraft(ShipConstruct ship)
+        {
+            float cost = ship.GetShipCosts(out float dry, out float fuel);
+            Say($"{ship.shipName}: {ship.parts.Count} parts, cost {cost.ToString("F0", Inv)} (dry {dry.ToString("F0", Inv)}, fuel {fuel.ToString("F0", Inv)}), mass {ship.GetTotalMass().ToString("0.###", Inv)} t");
+            foreach (var p in ship.parts)
+            {
+                var fields = p.Modules.SelectMany(m => m.Fields.Where(f => f.guiActiveEditor).Select(f => $"{GuiScreen.Strip(f.guiName)}: {GuiScreen.Strip(f.ToText())}"));
+                var textures = p.FindModelComponents<Renderer>().SelectMany(r => r.sharedMaterials).Select(m => m?.mainTexture?.name).Where(n => !string.IsNullOrEmpty(n));
+                Say($"  {p.partInfo?.name} [{p.persistentId}] {p.partInfo?.title}" + (p.symmetryCounterparts.Count > 0 ? $" (symmetry {p.symmetryCounterparts.Count + 1})" : "") + "; " +
+                    string.Join("; ", fields.Concat(textures.Select(n => "texture " + n.Substring(n.LastIndexOf('/') + 1)))));
             }
         }
 

@@ -7,7 +7,8 @@ using System.Runtime.CompilerServices;
 using UnityEngine;
 
 /// <summary>The ship being built: its parts and name. SaveShip writes it in the craft format: `ship = NAME` and a PART
-/// node per part (name, `part = name_id`, persistentId, parent index, MODULE and RESOURCE nodes).</summary>
+/// node per part (name, `part = name_id`, persistentId, parent index, `sym` index of each symmetry counterpart, MODULE
+/// and RESOURCE nodes).</summary>
 public class ShipConstruct
 {
     public string shipName = "Untitled Space Craft";
@@ -24,11 +25,31 @@ public class ShipConstruct
             n.AddValue("part", (p.partInfo?.name ?? p.partName) + "_" + p.craftID);
             n.AddValue("persistentId", p.persistentId);
             n.AddValue("parent", p.parent == null ? -1 : parts.IndexOf(p.parent));
+            foreach (var s in p.symmetryCounterparts) n.AddValue("sym", parts.IndexOf(s));
             foreach (var m in p.Modules) m.Save(n.AddNode("MODULE"));
             foreach (var r in p.Resources) r.Save(n.AddNode("RESOURCE"));
         }
         return root;
     }
+
+    /// <summary>The ship's cost: each part's catalogue cost (full tanks included) plus what its modules add
+    /// (IPartCostModifier); the resources on board are the fuel cost, the rest is the dry cost.</summary>
+    public float GetShipCosts(out float dryCost, out float fuelCost)
+    {
+        dryCost = fuelCost = 0;
+        foreach (var p in parts)
+        {
+            float cost = p.partInfo?.cost ?? 0;
+            dryCost += cost - (float)p.Resources.Sum(r => r.maxAmount * (r.info?.unitCost ?? 0))
+                + p.Modules.OfType<IPartCostModifier>().Sum(m => m.GetModuleCost(cost, ModifierStagingSituation.CURRENT));
+            fuelCost += (float)p.Resources.Sum(r => r.amount * (r.info?.unitCost ?? 0));
+        }
+        return dryCost + fuelCost;
+    }
+    /// <summary>The ship's mass in tonnes: each part's own mass plus what its modules add (IPartMassModifier) and its
+    /// resources.</summary>
+    public float GetTotalMass() => parts.Sum(p => p.mass + p.Modules.OfType<IPartMassModifier>().Sum(m => m.GetModuleMass(p.mass, ModifierStagingSituation.CURRENT))
+        + (float)p.Resources.Sum(r => r.amount * (r.info?.density ?? 0)));
 }
 
 /// <summary>The seats of one crewed part, by the part's craft id; an empty seat is null.</summary>
@@ -95,6 +116,8 @@ public class EditorLogic : MonoBehaviour
 {
     public static EditorLogic fetch { get; private set; }
     public ShipConstruct ship = new ShipConstruct();
+    /// <summary>How many copies of a part are placed at once (symmetry mode; 1 places a single part).</summary>
+    public int symmetryCount = 1;
     readonly List<ConfigNode> backups = new List<ConfigNode>();
     public IReadOnlyList<ConfigNode> Backups => backups;
 
@@ -109,23 +132,64 @@ public class EditorLogic : MonoBehaviour
     /// <summary>Takes an undo state of the ship.</summary>
     public void SetBackup() => backups.Add(ship.SaveShip());
 
-    /// <summary>Adds a part of the type to the ship, attached to the root part; its modules start in the editor and
-    /// onEditorShipModified fires. Null when no part has that name.</summary>
+    /// <summary>Adds a part of the type to the ship, attached to the root part, with symmetryCount - 1 counterparts
+    /// beside it; their modules start in the editor and onEditorShipModified fires. Null when no part has that name.</summary>
     public Part AddPart(string partName)
     {
         var info = PartLoader.getPartInfoByName(partName);
         if (info == null) return null;
+        var root = ship.parts.FirstOrDefault();
+        var placed = Enumerable.Range(0, root == null ? 1 : Math.Max(1, symmetryCount)).Select(_ => Place(info, root)).ToList();
+        foreach (var p in placed) p.symmetryCounterparts.AddRange(placed.Where(o => o != p));
+        StartParts(placed);
+        return placed[0];
+    }
+    Part Place(AvailablePart info, Part parent)
+    {
         var part = PartFactory.Create(info);
         part.craftID = part.flightID;
         part.transform.SetParent(transform, false);
-        part.parent = ship.parts.FirstOrDefault();
+        part.parent = parent;
         part.parent?.children.Add(part);
         ship.parts.Add(part);
         if (part.CrewCapacity > 0) ShipConstruction.ShipManifest.PartManifests.Add(new PartCrewManifest(part.craftID, part.CrewCapacity));
-        foreach (var m in part.Modules.ToArray()) m.OnStart(PartModule.StartState.Editor);
-        foreach (var m in part.Modules.ToArray()) m.OnStartFinished(PartModule.StartState.Editor);
-        GameEvents.onEditorShipModified.Fire(ship);
         return part;
+    }
+    void StartParts(List<Part> parts)
+    {
+        foreach (var m in parts.SelectMany(p => p.Modules).ToArray()) m.OnStart(PartModule.StartState.Editor);
+        foreach (var m in parts.SelectMany(p => p.Modules).ToArray()) m.OnStartFinished(PartModule.StartState.Editor);
+        GameEvents.onEditorShipModified.Fire(ship);
+    }
+
+    /// <summary>Replaces the ship with a saved craft (SaveShip's format): its parts with their parents, symmetry,
+    /// module values and resources, an empty crew manifest. A craft naming a part type that is not installed is not
+    /// loaded (false).</summary>
+    public bool LoadShip(ConfigNode craft)
+    {
+        var nodes = craft?.GetNodes("PART") ?? Array.Empty<ConfigNode>();
+        var infos = nodes.Select(n => PartLoader.getPartInfoByName(n.GetValue("name") ?? KSPUtil.GetPartName(n.GetValue("part")))).ToArray();
+        if (nodes.Length == 0 || infos.Contains(null)) { Debug.LogError("[EditorLogic] The craft has missing parts and cannot be loaded."); return false; }
+        foreach (var p in ship.parts) Destroy(p.gameObject);
+        ship = new ShipConstruct { shipName = craft.GetValue("ship") ?? "Untitled Space Craft" };
+        ShipConstruction.ShipManifest = new VesselCrewManifest();
+        var parts = infos.Select(info => Place(info, null)).ToList();
+        for (int i = 0; i < nodes.Length; i++)
+        {
+            var part = parts[i];
+            if (int.TryParse(nodes[i].GetValue("parent"), out int parent) && parent >= 0 && parent < parts.Count && parent != i) { part.parent = parts[parent]; part.parent.children.Add(part); }
+            foreach (var s in nodes[i].GetValues("sym")) if (int.TryParse(s, out int sym) && sym >= 0 && sym < parts.Count && sym != i) part.symmetryCounterparts.Add(parts[sym]);
+            var saved = nodes[i].GetNodes("MODULE");
+            for (int m = 0; m < saved.Length; m++)
+            {
+                string name = saved[m].GetValue("name");
+                var module = m < part.Modules.Count && part.Modules[m].moduleName == name ? part.Modules[m] : part.Modules[name];
+                module?.Load(saved[m]);
+            }
+            foreach (var r in nodes[i].GetNodes("RESOURCE")) part.Resources.Get(r.GetValue("name"))?.Load(r);
+        }
+        StartParts(parts);
+        return true;
     }
 
     /// <summary>Seats an available kerbal in an open seat of the part (leaving any other seat of this ship);

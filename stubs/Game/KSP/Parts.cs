@@ -607,7 +607,12 @@ public class PartVariant
 public static class KSPUtil
 {
     public static string GetPartName(AvailablePart part) => part?.name ?? "";
-    public static string GetPartName(string name) => (name ?? "").Replace('.', '_').Replace(' ', '_');
+    /// <summary>The part name in a craft's `part = name_id` value.</summary>
+    public static string GetPartName(string name)
+    {
+        int cut = (name ?? "").LastIndexOf('_');
+        return cut > 0 && uint.TryParse(name.Substring(cut + 1), out _) ? name.Substring(0, cut) : name ?? "";
+    }
     public static string PrintTimeCompact(double seconds, bool explicitPositive) => TimeSpan.FromSeconds(Math.Max(0, seconds)).ToString();
     public static string SanitizeFilename(string name) => string.Concat((name ?? "").Where(c => !System.IO.Path.GetInvalidFileNameChars().Contains(c)));
 }
