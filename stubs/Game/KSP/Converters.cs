@@ -151,8 +151,8 @@ public class BaseConverter : PartModule
     [KSPField(isPersistant = true)] public bool IsActivated;
     [KSPField(isPersistant = true)] protected double lastUpdateTime;
     [KSPField(guiActive = true, guiName = "Status")] public string status = "Inactive";
-    IEnumerable<ResourceRatio> inputList = new List<ResourceRatio>();
-    IEnumerable<ResourceRatio> outputList = new List<ResourceRatio>();
+    public IEnumerable<ResourceRatio> inputList = new List<ResourceRatio>();
+    public IEnumerable<ResourceRatio> outputList = new List<ResourceRatio>();
     IEnumerable<ResourceRatio> reqList = new List<ResourceRatio>();
     double fillAmount = 1, takeAmount = 1;
     readonly ResourceConverter converter = new ResourceConverter();
@@ -239,6 +239,8 @@ public class ModuleScienceConverter : BaseConverter
     [KSPField] public float researchTime;
     [KSPField] public float scienceMultiplier = 1;
     [KSPField] public int scienceCap;
+    /// <summary>Electric charge per second that the lab declares it draws while researching.</summary>
+    [KSPField] public float powerRequirement;
     public ModuleScienceLab Lab;
 
     public override void OnStart(StartState state)
