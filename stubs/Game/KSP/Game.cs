@@ -244,6 +244,8 @@ public static class HighLogic
     public static GUISkin Skin { get; } = new GUISkin { name = "KSP window skin" };
     public static UISkinDef UISkin { get; } = new UISkinDef { name = "MainMenuSkin" };
     static GameObject sceneRoot;
+    // The game whose vessels and scenarios the loaded scene holds: a game loaded in its place does not take them in.
+    static Game sceneGame;
     static readonly HashSet<Type> onceStarted = new HashSet<Type>();
 
     /// <summary>Loads a scene as the game does: the old scene's objects go, the game's scenario modules for the new scene
@@ -252,7 +254,7 @@ public static class HighLogic
     {
         GameEvents.onGameSceneLoadRequested.Fire(scene);
         var game = CurrentGame;
-        if (game != null && LoadedSceneIsGame) game.Updated();
+        if (game != null && game == sceneGame && LoadedSceneIsGame) game.Updated();
         foreach (var v in FlightGlobals.Vessels.ToArray()) { if (v.loaded) v.Unload(); }
         foreach (var v in FlightGlobals.Vessels.ToArray()) UnityEngine.Object.Destroy(v.gameObject);
         FlightGlobals.Vessels.Clear();
@@ -262,6 +264,7 @@ public static class HighLogic
         PopupDialog.ClearAll();
         Engine.UnloadScene();
         LoadedScene = scene;
+        sceneGame = game;
         sceneRoot = new GameObject("_Scene " + scene);
         if (game != null && scene != GameScenes.MAINMENU)
         {
