@@ -139,6 +139,8 @@ namespace KoffeeHost
                     case "field": SetField(Module(words[1], words[2]), words[3], string.Join(" ", words.Skip(4))); Settle(); break;
                     case "click": Click(string.Join(" ", words.Skip(1))); break;
                     case "type": GuiScreen.Type(string.Join(" ", words.Skip(1))); break;
+                    case "target": FlightGlobals.fetch.VesselTarget = (ITargetable)FlightGlobals.GetBodyByName(words[1]) ?? Vessel(string.Join(" ", words.Skip(1))); Settle(); break;
+                    case "point": Point(words[1], words[2]); break;
                     case "recover": Vessel(string.Join(" ", words.Skip(1))).Recover(); Settle(); break;
                     case "stage": (FlightGlobals.ActiveVessel ?? throw new HostError("no vessel")).Launch(); Settle(); break;
                     case "build": foreach (var name in words.Skip(1)) if (EditorLogic.fetch?.AddPart(name) == null) throw new HostError("cannot add " + name); Settle(); break;
@@ -214,6 +216,16 @@ namespace KoffeeHost
         }
         PartModule Module(string part, string module) =>
             Part(part).Modules.FirstOrDefault(m => m.moduleName == module) ?? throw new HostError("no module " + module + " on " + part);
+
+        /// <summary>Turns the active vessel so the named transform of its parts faces the body.</summary>
+        void Point(string body, string transform)
+        {
+            var v = FlightGlobals.ActiveVessel ?? throw new HostError("no vessel");
+            var target = FlightGlobals.GetBodyByName(body) ?? throw new HostError("no body " + body);
+            var reference = v.parts.Select(p => p.FindModelTransform(transform)).FirstOrDefault(t => t != null) ?? throw new HostError("no transform " + transform);
+            v.PointAt(reference, target.position);
+            Settle();
+        }
 
         void SetField(PartModule m, string field, string value)
         {

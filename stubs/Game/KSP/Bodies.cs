@@ -152,7 +152,7 @@ public class PQS : MonoBehaviour
     }
 }
 
-public class CelestialBody : MonoBehaviour
+public class CelestialBody : MonoBehaviour, ITargetable
 {
     public string bodyName = "", bodyDisplayName = "", bodyDescription = "";
     public int flightGlobalsIndex;
@@ -170,6 +170,7 @@ public class CelestialBody : MonoBehaviour
     public string displayName => bodyDisplayName;
     public string GetDisplayName() => bodyDisplayName;
     public string GetName() => bodyName;
+    public Vessel GetVessel() => null;
 
     /// <summary>Position in the fixed frame with the star at the origin, at UT.</summary>
     public Vector3d AbsolutePositionAt(double UT) =>

@@ -199,7 +199,8 @@ public class Game
         flightState.universalTime = Planetarium.GetUniversalTime();
         foreach (var v in FlightGlobals.Vessels.Where(v => v.loaded)) v.BackupVessel();
         var active = FlightGlobals.ActiveVessel;
-        flightState.activeVesselIdx = active == null ? -1 : flightState.protoVessels.IndexOf(active.protoVessel);
+        // Only a flight has an active vessel; elsewhere the one chosen to fly next is kept.
+        if (scene == GameScenes.FLIGHT) flightState.activeVesselIdx = active == null ? -1 : flightState.protoVessels.IndexOf(active.protoVessel);
         foreach (var s in scenarios) s.Store();
     }
 

@@ -53,7 +53,7 @@ public class CommNetVessel : VesselModule
 }
 }
 
-public class Vessel : MonoBehaviour
+public class Vessel : MonoBehaviour, ITargetable
 {
     public enum Situations { LANDED = 1, SPLASHED = 2, PRELAUNCH = 4, FLYING = 8, SUB_ORBITAL = 16, ORBITING = 32, ESCAPING = 64, DOCKED = 128 }
     public Guid id = Guid.NewGuid();
@@ -79,6 +79,7 @@ public class Vessel : MonoBehaviour
     public bool isActiveVessel => FlightGlobals.ActiveVessel == this;
     public string GetDisplayName() => vesselName;
     public string GetName() => vesselName;
+    public Vessel GetVessel() => this;
 
     public List<ProtoCrewMember> GetVesselCrew() => loaded
         ? parts.Where(p => p.State != PartStates.DEAD).SelectMany(p => p.protoModuleCrew).ToList()
@@ -173,6 +174,16 @@ public class Vessel : MonoBehaviour
         staticPressurekPa = mainBody.GetPressure(altitude);
         var world = abs - FlightGlobals.Origin;
         transform.position = (Vector3)world;
+        transform.rotation = attitude;
+    }
+
+    /// <summary>Turns the vessel (as its reaction wheels would) so the reference transform's forward axis faces the
+    /// world point, keeping the transform's up axis as near as it can; the parts turn with it.</summary>
+    public void PointAt(Transform reference, Vector3d worldPoint)
+    {
+        var inVessel = Quaternion.Inverse(transform.rotation) * reference.rotation;
+        var direction = worldPoint - (Vector3d)reference.position;
+        attitude = Quaternion.LookRotation((Vector3)direction.normalized, reference.up) * Quaternion.Inverse(inVessel);
         transform.rotation = attitude;
     }
 
