@@ -1,0 +1,321 @@
+using System;
+using System.IO;
+using System.Linq;
+using TalbeRel.Koffee;
+using Xunit;
+
+namespace Koffee.Tests
+{
+    /// <summary>The telescope: viewer, single-body capture, planet and moon capture, the result's subject.</summary>
+    public class TelescopeTests
+    {
+        // Sky Eye orbits Kerbin 39 400 km up; at UT 1000 the Mun hides behind Kerbin, at UT 5000 it is 2 degrees beside it.
+        const string Start = @"load tests/Koffee.Tests/Data/Telescope/telescope.sfs
+focus Sky Eye
+event KoffeeExperimentManager ModuleKoffeeExperimentManager AssignEngineer
+";
+        const string BobOnImaging = @"field KoffeeTelescopeImagingDevice ModuleKoffeeExperiment scientistCandidate 210002:Bob Kerman
+event KoffeeTelescopeImagingDevice ModuleKoffeeExperiment AssignScientist
+";
+        const string CaptureMun = @"run 4000 4
+event KoffeeTelescopeImagingDevice ModuleKoffeeExperiment OpenTelescopeObservation
+target Mun
+point Mun TelescopeCameraTransform
+frames 2
+screen
+click #LOC_Koffee_STS25_Viewer_ZoomIn
+click #LOC_Koffee_STS25_Viewer_ZoomIn
+frames 2
+click #Koffee_Telescope_Capture
+frames 2
+screen
+";
+
+        /// <summary>The outputs of every run of the command, in order.</summary>
+        static string[] Each(KoffeeHostRun.Result run, string command) =>
+            run.Output.Split("\n> " + command + "\n").Skip(1).Select(s => s.Split("\n> ")[0]).ToArray();
+
+        static void Clean(KoffeeHostRun.Result run)
+        {
+            Assert.Equal(0, run.Code);
+            Assert.DoesNotContain("[error]", run.Output);
+        }
+
+        [Fact]
+        public void ViewerShowsTargetStatesZoomsAndCyclesExperiments()
+        {
+            var run = KoffeeHostRun.Run(Start + @"event KoffeeTelescope ModuleKoffeeTelescope OpenViewer
+" + BobOnImaging + @"field KoffeeTelescopeImagingDevice#2 ModuleKoffeeExperiment scientistCandidate 210002:Ada Kerman
+event KoffeeTelescopeImagingDevice#2 ModuleKoffeeExperiment AssignScientist
+event KoffeeTelescope ModuleKoffeeTelescope OpenViewer
+target Relay
+frames 2
+screen
+target Mun
+point Mun TelescopeCameraTransform
+frames 2
+screen
+target Kerbin
+point Duna TelescopeCameraTransform
+frames 2
+screen
+point Kerbin TelescopeCameraTransform
+click #LOC_Koffee_STS25_Viewer_ZoomIn
+click #LOC_Koffee_STS25_Viewer_ZoomIn
+click #LOC_Koffee_STS25_Viewer_ZoomOut
+frames 2
+screen
+click #Koffee_Telescope_NextExperiment
+frames 2
+screen
+click #LOC_Koffee_STS25_Viewer_Close
+frames 2
+screen
+");
+            Clean(run);
+            Assert.Contains("[message] #Koffee_Telescope_Requirements", Each(run, "event KoffeeTelescope ModuleKoffeeTelescope OpenViewer")[0]);
+            var screens = Each(run, "screen");
+            Assert.Contains("#LOC_Koffee_STS25_Viewer_UnsupportedTarget", screens[0]);
+            Assert.Contains("Telescope Imaging Device / ED-01 [110003]", screens[0]);
+            Assert.Contains("#LOC_Koffee_STS25_Viewer_Occluded", screens[1]);
+            Assert.Contains("#Koffee_Telescope_Reason_Occluded", screens[1]);
+            // Pointed at Duna, Kerbin is 127.7 degrees off the axis: straight behind, 52.3 degrees up.
+            Assert.Matches(@"#LOC_Koffee_STS25_Viewer_OutsideAngles\(-?180\.0, 52\.3\)", screens[2]);
+            Assert.Contains("[(#Koffee_Telescope_Capture)]", screens[2]);
+            Assert.Contains("#LOC_Koffee_STS25_Viewer_Ready", screens[3]);
+            Assert.Contains("#LOC_Koffee_STS25_Viewer_Fov(30.000, 2.2)", screens[3]);
+            Assert.Contains("[#Koffee_Telescope_Capture]", screens[3]);
+            Assert.Contains("Telescope Imaging Device / ED-01 [110004]", screens[4]);
+            Assert.DoesNotContain("#LOC_Koffee_STS25_Viewer_Title", screens[5]);
+        }
+
+        [Fact]
+        public void SingleBodyCaptureIsRecordedSavedRequiredToStartAndDiscarded()
+        {
+            var run = KoffeeHostRun.Run(Start + BobOnImaging + @"event KoffeeTelescopeImagingDevice ModuleKoffeeExperiment StartExperiment
+" + CaptureMun + @"save $TMP/captured.sfs
+load $TMP/captured.sfs
+focus Sky Eye
+print vessel
+event KoffeeTelescopeImagingDevice ModuleKoffeeExperiment DiscardTelescopeObservation
+print vessel
+");
+            Clean(run);
+            Assert.Contains("[message] #Koffee_Telescope_CaptureRequired", run.After("event KoffeeTelescopeImagingDevice ModuleKoffeeExperiment StartExperiment"));
+            var screens = Each(run, "screen");
+            Assert.Contains("#Koffee_Telescope_Reason_DiskTooSmall", screens[0]);
+            Assert.Contains("#Koffee_Telescope_Saved(Mun, 5000.", screens[1]);
+            var capture = ConfigNode.Load(Path.Combine(run.Dir, "captured.sfs")).GetNode("GAME").GetNode("FLIGHTSTATE").GetNodes("VESSEL")[0]
+                .GetNodes("PART").Single(p => p.GetValue("persistentId") == "210003").GetNode("MODULE").GetNode(TelescopeCaptureCodec.NodeName);
+            Assert.Equal(new[] { "Mun", "Kerbin", "InSpaceHigh", "210002", "15" },
+                new[] { "target", "observerBody", "observerSituation", "instrumentId", "fov" }.Select(capture.GetValue));
+            string Device(string vessel) => vessel.Split('\n').SkipWhile(l => !l.Contains("[210003]")).ElementAt(1);
+            var printed = Each(run, "print vessel");
+            Assert.Contains("[DiscardTelescopeObservation:", Device(printed[0]));
+            Assert.Contains("[StartExperiment:", Device(printed[0]));
+            Assert.DoesNotContain("[DiscardTelescopeObservation:", Device(printed[1]));
+            Assert.DoesNotContain("[StartExperiment:", Device(printed[1]));
+        }
+
+        [Fact]
+        public void PairCaptureNeedsBothDisksApartAndLargeEnough()
+        {
+            var run = KoffeeHostRun.Run(Start + @"field KoffeePlanetMoonDevice ModuleKoffeeExperiment scientistCandidate 210002:Bob Kerman
+event KoffeePlanetMoonDevice ModuleKoffeeExperiment AssignScientist
+event KoffeePlanetMoonDevice ModuleKoffeeExperiment OpenTelescopeObservation
+target Kerbin
+point Kerbin TelescopeCameraTransform
+frames 2
+click Mun
+frames 2
+screen
+run 4000 4
+event KoffeePlanetMoonDevice ModuleKoffeeExperiment OpenTelescopeObservation
+point Kerbin TelescopeCameraTransform
+frames 2
+click Mun
+frames 2
+screen
+click #LOC_Koffee_STS25_Viewer_ZoomIn
+click #LOC_Koffee_STS25_Viewer_ZoomIn
+click #LOC_Koffee_STS25_Viewer_ZoomIn
+frames 2
+screen
+click #Koffee_Pair_Capture
+frames 2
+screen
+save $TMP/pair.sfs
+");
+            Clean(run);
+            var screens = Each(run, "screen");
+            Assert.Contains("[> Mun]\n  #Koffee_Pair_Reason_Overlap", screens[0]);
+            Assert.Contains("[> Mun]\n  #Koffee_Pair_Reason_Small", screens[1]);
+            Assert.Contains("[#Koffee_Pair_Capture]", screens[2]);
+            Assert.Contains("#Koffee_Pair_Reason_Saved", screens[3]);
+            var capture = ConfigNode.Load(Path.Combine(run.Dir, "pair.sfs")).GetNode("GAME").GetNode("FLIGHTSTATE").GetNodes("VESSEL")[0]
+                .GetNodes("PART").Single(p => p.GetValue("persistentId") == "210005").GetNode("MODULE").GetNode(TelescopeCaptureCodec.NodeName);
+            Assert.Equal("3", capture.GetValue("version"));
+            Assert.Equal("Mun", capture.GetValue("target"));
+            Assert.Equal("Kerbin", capture.GetNode(TelescopePairEvidence.Node).GetValue("planet"));
+        }
+
+        [Fact]
+        public void TelescopeResultNamesTheTargetInSpaceHigh()
+        {
+            var run = KoffeeHostRun.Run(Start + BobOnImaging + CaptureMun + @"click #LOC_Koffee_STS25_Viewer_Close
+event KoffeeTelescopeImagingDevice ModuleKoffeeExperiment StartExperiment
+run 600 3
+run 80000 5
+save $TMP/done.sfs
+");
+            Clean(run);
+            string save = File.ReadAllText(Path.Combine(run.Dir, "done.sfs"));
+            Assert.Contains("subjectID = koffeeTelescopeImaging@MunInSpaceHigh", save);
+            Assert.Contains("title = Telescope Imaging in space high over Mun", save);
+            Assert.Contains(", Kerbin, InSpaceHigh, 210002)", save);
+        }
+
+        // ---- the rules the captures rest on ----
+
+        static readonly Guid Ship = Guid.NewGuid();
+
+        /// <summary>Kerbin-sized planet 10 000 km straight ahead; a moon the given degrees off the axis.</summary>
+        static TelescopePairSample Frame(double moonDegrees, double moonRadius = 2e5, double fov = 30, double ut = 100)
+        {
+            double a = moonDegrees * Math.PI / 180;
+            return new TelescopePairSample(ut, 0, 0, 1e7, 2e7 * Math.Sin(a), 0, 2e7 * Math.Cos(a), 6e5, moonRadius, fov);
+        }
+
+        static TelescopeCapture Single(double ut, double x = 0) =>
+            new TelescopeCapture("Mun", "Kerbin", "InSpaceHigh", Ship, 210002, ut, x, 0, 5e7, 2e5, 15, 0.5, 0.2, 8);
+
+        static TelescopeCapture Paired(double ut)
+        {
+            var s = Frame(10, ut: ut);
+            return new TelescopeCapture("Mun", "Kerbin", "InSpaceHigh", Ship, 210002, ut, s.MX, s.MY, s.MZ, s.MoonRadius, s.Fov,
+                0.5, 0.2, 8, null, new TelescopePairEvidence("Kerbin", s));
+        }
+
+        [Fact]
+        public void OpticsRefuseACaptureForTheFirstLimitItBreaks()
+        {
+            Assert.Equal("Geometry", TelescopeOptics.CaptureFailure(10, 1, 0, 6, 0.2, 8));
+            Assert.Equal("DiskTooLarge", TelescopeOptics.CaptureFailure(10, 5, 0, 0.5, 0.2, 8));
+            Assert.Equal("DiskTooSmall", TelescopeOptics.CaptureFailure(60, 0.2, 0, 0.5, 0.2, 8));
+            // The tolerance is the least of the maximum, the field fraction and the disk's margin to the edge.
+            Assert.Equal("", TelescopeOptics.CaptureFailure(10, 2, 2, 5, 0.2, 8));
+            Assert.Equal("Pointing", TelescopeOptics.CaptureFailure(10, 2, 2.01, 5, 0.2, 8));
+            Assert.Equal("Pointing", TelescopeOptics.CaptureFailure(10, 4.5, 0.6, 5, 0.2, 8));
+            Assert.Equal(60f, TelescopeOptics.ClampFieldOfView(float.NaN));
+            Assert.Equal(0.02f, TelescopeOptics.ClampFieldOfView(0.001f));
+        }
+
+        [Fact]
+        public void OnlyBodiesBetweenTheOpticsAndTheTargetOcclude()
+        {
+            // The view's test: a sphere on the line of sight short of the target's surface.
+            Assert.True(TelescopeOptics.Occludes(0, 0, 1, 990, 0, 0, 500, 10));
+            Assert.False(TelescopeOptics.Occludes(0, 0, 1, 990, 0, 0, 2000, 10));
+            Assert.False(TelescopeOptics.Occludes(0, 0, 1, 990, 0, 0, -500, 10));
+            Assert.False(TelescopeOptics.Occludes(0, 0, 1, 990, 50, 0, 500, 10));
+            // The capture's test: disks that overlap, with the obstacle nearer than the target's far side.
+            Assert.True(TelescopeOptics.DiskOccluded(0, 0, 1000, 10, 10, 0, 500, 15));
+            Assert.False(TelescopeOptics.DiskOccluded(0, 0, 1000, 10, 100, 0, 500, 15));
+            Assert.False(TelescopeOptics.DiskOccluded(0, 0, 1000, 10, 0, 0, 3000, 500));
+            Assert.True(TelescopeOptics.DiskOccluded(0, 0, 1000, 10, 0, 0, 5, 15));
+        }
+
+        [Fact]
+        public void PairFramesFailOnFieldOverlapSizeAndSeparation()
+        {
+            Assert.Equal("", Frame(10).Failure(32, 24, 4));
+            Assert.Equal("Field", Frame(20).Failure(32, 24, 4));
+            Assert.Equal("Overlap", Frame(3).Failure(32, 24, 4));
+            Assert.Equal("Small", Frame(10, moonRadius: 1e3).Failure(32, 24, 4));
+            Assert.Equal("Far", Frame(10).Failure(2, 24, 4));
+            Assert.Equal("Geometry", Frame(10).Failure(0.5, 24, 4));
+            Assert.Throws<ArgumentException>(() => Frame(10, fov: 61));
+            Assert.Throws<ArgumentException>(() => new TelescopePairEvidence("Kerbin", Frame(3)));
+        }
+
+        [Fact]
+        public void CaptureKeepsItsSituationGeometryAndPairEndpoint()
+        {
+            Assert.Throws<ArgumentException>(() => new TelescopeCapture("Mun", "Kerbin", "FlyingHigh", Ship, 210002, 100, 0, 0, 5e7, 2e5, 15, 0.5, 0.2, 8));
+            // One degree off the axis is beyond the half-degree tolerance.
+            Assert.Throws<ArgumentException>(() => Single(100, x: 5e7 * Math.Tan(Math.PI / 180)));
+            var s = Frame(10);
+            Assert.Throws<ArgumentException>(() => new TelescopeCapture("Kerbin", "Kerbin", "InSpaceHigh", Ship, 210002, 100, s.MX, s.MY, s.MZ,
+                s.MoonRadius, s.Fov, 0.5, 0.2, 8, null, new TelescopePairEvidence("Kerbin", s)));
+            Assert.Throws<ArgumentException>(() => new TelescopeCapture("Mun", "Kerbin", "InSpaceHigh", Ship, 210002, 101, s.MX, s.MY, s.MZ,
+                s.MoonRadius, s.Fov, 0.5, 0.2, 8, null, new TelescopePairEvidence("Kerbin", s)));
+        }
+
+        [Fact]
+        public void CapturesRoundTripAndBadArchivesAreRejectedWhole()
+        {
+            ConfigNode Written(params TelescopeCapture[] captures)
+            {
+                var node = new ConfigNode("MODULE");
+                TelescopeCaptureCodec.Write(node, captures);
+                return ConfigNode.Parse(node.ToString());
+            }
+            var single = Single(100, x: 1234.5);
+            Assert.True(TelescopeCaptureCodec.Read(Written(single, Single(200)), out var read));
+            Assert.Equal(2, read.Length);
+            Assert.Equal((single.ObservationId, single.X, single.Z, single.UT), (read[0].ObservationId, read[0].X, read[0].Z, read[0].UT));
+            var pair = Paired(100);
+            Assert.True(TelescopeCaptureCodec.Read(Written(pair), out read));
+            Assert.Equal(("Kerbin", pair.Pair.Sample.Separation), (read[0].CompanionPlanet, read[0].Pair.Sample.Separation));
+
+            void Rejected(ConfigNode node)
+            {
+                Assert.False(TelescopeCaptureCodec.Read(node, out var none));
+                Assert.Empty(none);
+            }
+            Rejected(Written(Single(200), Single(100)));
+            Rejected(Written(Single(100), Single(100)));
+            Rejected(Written(Single(100), Paired(200)));
+            var frame = Written(Single(100));
+            frame.GetNode(TelescopeCaptureCodec.NodeName).SetValue("frame", "World");
+            Rejected(frame);
+            var version = Written(Paired(100));
+            version.GetNode(TelescopeCaptureCodec.NodeName).SetValue("version", "1");
+            Rejected(version);
+        }
+
+        [Fact]
+        public void ContainerTakesAFirstCaptureOnlyBeforeItsRunAndDiscardsOnlyThen()
+        {
+            var state = ExperimentContainerState.CreateAvailable("koffeeTelescopeImaging", Guid.NewGuid()).Assign("Bob Kerman", "Bob Kerman", 210002);
+            var captured = state.RecordTelescopeCapture(Single(100));
+            Assert.Equal(state.Revision + 1, captured.Revision);
+            Assert.Throws<InvalidOperationException>(() => captured.RecordTelescopeCapture(Single(50)));
+            Assert.Throws<InvalidOperationException>(() => captured.RecordTelescopeCapture(Single(100)));
+            Assert.Throws<InvalidOperationException>(() => captured.RecordTelescopeCapture(Paired(200)));
+            var discarded = captured.DiscardTelescopeCapture();
+            Assert.Null(discarded.TelescopeCapture);
+            Assert.Equal("Bob Kerman", discarded.AssignedKerbalName);
+            Running(captured).RecordTelescopeCapture(Single(400));
+            Assert.Throws<InvalidOperationException>(() => Running(state).RecordTelescopeCapture(Single(400)));
+            Assert.Throws<InvalidOperationException>(() => Running(captured).DiscardTelescopeCapture());
+            Assert.Equal(captured.TelescopeCapture.ObservationId, Running(captured).TelescopeCapture.ObservationId);
+
+            static ExperimentContainerState Running(ExperimentContainerState s) =>
+                s.Start(Guid.NewGuid(), 300, "Kerbin", "InSpaceHigh", 0, ScienceCategory.Astronomy, 18, 4, 2);
+        }
+
+        [Fact]
+        public void AFailingListenerDoesNotKeepTheOthersFromHearingACapture()
+        {
+            int heard = 0;
+            Action<Guid, string, TelescopeCapture> failing = (id, experiment, capture) => throw new InvalidOperationException();
+            Action<Guid, string, TelescopeCapture> counting = (id, experiment, capture) => heard++;
+            TelescopeObservationEvents.Captured += failing;
+            TelescopeObservationEvents.Captured += counting;
+            try { TelescopeObservationEvents.Publish(Guid.NewGuid(), "koffeeTelescopeImaging", Single(100)); }
+            finally { TelescopeObservationEvents.Captured -= failing; TelescopeObservationEvents.Captured -= counting; }
+            Assert.Equal(1, heard);
+        }
+    }
+}
