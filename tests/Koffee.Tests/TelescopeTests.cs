@@ -164,7 +164,6 @@ save $TMP/pair.sfs
         {
             var run = KoffeeHostRun.Run(Start + BobOnImaging + CaptureMun + @"click #LOC_Koffee_STS25_Viewer_Close
 event KoffeeTelescopeImagingDevice ModuleKoffeeExperiment StartExperiment
-run 600 3
 run 80000 5
 save $TMP/done.sfs
 ");
