@@ -142,6 +142,8 @@ namespace KoffeeHost
                     case "recover": Vessel(string.Join(" ", words.Skip(1))).Recover(); Settle(); break;
                     case "stage": (FlightGlobals.ActiveVessel ?? throw new HostError("no vessel")).Launch(); Settle(); break;
                     case "build": foreach (var name in words.Skip(1)) if (EditorLogic.fetch?.AddPart(name) == null) throw new HostError("cannot add " + name); Settle(); break;
+                    case "eva": Eva(Kerbal(words[1])); break;
+                    case "board": Board(Kerbal(words[1]), words[2]); break;
                     case "seat": if (!EditorLogic.fetch.AssignCrew(Kerbal(words[1]), Part(words[2]))) throw new HostError("cannot seat " + words[1]); break;
                     case "launch": EditorLogic.fetch.LaunchVessel(); Settle(); break;
                     case "tooltip": Say(KSP.UI.TooltipTypes.TooltipController_CrewAC.Show(Kerbal(words[1])) ?? "(no tooltip)"); break;
@@ -205,7 +207,9 @@ namespace KoffeeHost
         /// <summary>A part of the active vessel (or of the ship in the editor) by name, name#N or persistentId.</summary>
         Part Part(string spec)
         {
-            var parts = HighLogic.LoadedSceneIsEditor ? EditorLogic.fetch.ship.parts : FlightGlobals.ActiveVessel?.parts ?? new List<Part>();
+            // In flight the active vessel's parts come first, then those of the other loaded vessels (within reach of a kerbal on EVA).
+            var parts = HighLogic.LoadedSceneIsEditor ? EditorLogic.fetch.ship.parts : (FlightGlobals.ActiveVessel?.parts ?? new List<Part>())
+                .Concat(FlightGlobals.Vessels.Where(v => v.loaded && v != FlightGlobals.ActiveVessel).SelectMany(v => v.parts)).ToList();
             int index = 1, hash = spec.LastIndexOf('#');
             string name = spec;
             if (hash > 0) { index = int.Parse(spec.Substring(hash + 1)); name = spec.Substring(0, hash); }
@@ -214,6 +218,22 @@ namespace KoffeeHost
         }
         PartModule Module(string part, string module) =>
             Part(part).Modules.FirstOrDefault(m => m.moduleName == module) ?? throw new HostError("no module " + module + " on " + part);
+
+        /// <summary>The kerbal leaves the active vessel through the hatch of their part.</summary>
+        void Eva(ProtoCrewMember kerbal)
+        {
+            var part = FlightGlobals.ActiveVessel?.parts.FirstOrDefault(p => p.protoModuleCrew.Contains(kerbal)) ?? throw new HostError(kerbal.name + " is not aboard");
+            if (FlightEVA.fetch.spawnEVA(kerbal, part, part.airlock, true) == null) throw new HostError("cannot go on EVA from " + part.partInfo?.name);
+            Settle();
+        }
+
+        /// <summary>The kerbal on EVA boards the part.</summary>
+        void Board(ProtoCrewMember kerbal, string part)
+        {
+            var eva = FlightGlobals.Vessels.FirstOrDefault(v => v.loaded && v.isEVA && v.GetVesselCrew().Contains(kerbal))?.evaController ?? throw new HostError(kerbal.name + " is not on EVA");
+            if (!eva.BoardPart(Part(part))) throw new HostError("cannot board " + part);
+            Settle();
+        }
 
         void SetField(PartModule m, string field, string value)
         {
@@ -277,6 +297,7 @@ namespace KoffeeHost
                 case "reputation": Say("reputation: " + (Reputation.Instance == null ? "none" : Reputation.Instance.reputation.ToString("F2", Inv))); break;
                 case "inbox": foreach (var l in KSP.UI.Screens.MessageSystem.Lines()) Say(l); break;
                 case "messages": foreach (var l in ScreenMessages.Lines()) Say(l); break;
+                case "part": PrintPart(Part(arg)); break;
                 case "ut": Say("UT: " + Planetarium.GetUniversalTime().ToString("F2", Inv)); break;
                 case "scene":
                     Say("scene: " + HighLogic.LoadedScene);
@@ -285,6 +306,18 @@ namespace KoffeeHost
                     break;
                 default: Fail("unknown print: " + what); break;
             }
+        }
+
+        /// <summary>What a player sees of a part from outside: its temperature and its lit lamps.</summary>
+        void PrintPart(Part p)
+        {
+            Say($"{p.partInfo?.name} [{p.persistentId}] {(p.State == PartStates.DEAD ? "destroyed" : "")} temperature {p.temperature:F1} K of {p.maxTemp:F0} K");
+            foreach (var r in p.GetComponentsInChildren<Renderer>(true))
+                foreach (var m in r.sharedMaterials.Where(m => m != null && m.HasProperty("_EmissiveColor")))
+                {
+                    var c = m.GetColor("_EmissiveColor");
+                    Say($"  lamp {r.name}: " + (c.r + c.g + c.b > 0 ? $"lit {c.r:F2},{c.g:F2},{c.b:F2}" : "dark"));
+                }
         }
 
         void PrintVessel(Vessel v)

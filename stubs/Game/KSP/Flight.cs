@@ -1,5 +1,5 @@
 // Stand-in for the game: the flight integrator (a loaded vessel's environment each physics step: sunlight, solar flux,
-// atmosphere) and scaled-space faders (a body's scaled renderer and its fade property).
+// atmosphere, part heat) and scaled-space faders (a body's scaled renderer and its fade property).
 using System;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -21,6 +21,20 @@ public class FlightIntegrator : VesselModule
         CalculateSunBodyFlux();
         if (currentMainBody != null && currentMainBody.atmosphere && vessel.altitude < currentMainBody.atmosphereDepth) CalculateConstantsAtmosphere();
         else CalculateConstantsVacuum();
+        UpdateThermal();
+        vessel.lastUT = Planetarium.GetUniversalTime();
+    }
+
+    /// <summary>Each part's heat flux of the step (kW) warms it by flux × step / thermal mass (kJ/K); the flux is used up.</summary>
+    void UpdateThermal()
+    {
+        double step = TimeWarp.fixedDeltaTime;
+        foreach (var p in vessel.parts.Where(p => p != null && p.State != PartStates.DEAD))
+        {
+            double flux = p.thermalInternalFlux + p.thermalConductionFlux + p.thermalConvectionFlux + p.thermalRadiationFlux;
+            if (p.thermalMass > 0) p.temperature = Math.Max(0, p.temperature + flux * step / p.thermalMass);
+            p.thermalInternalFlux = 0;
+        }
     }
 
     /// <summary>Direct sunlight when no body stands between the vessel and the star; flux falls with the square of the distance.</summary>

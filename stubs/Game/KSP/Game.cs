@@ -198,8 +198,9 @@ public class Game
         if (this != HighLogic.CurrentGame) return;
         flightState.universalTime = Planetarium.GetUniversalTime();
         foreach (var v in FlightGlobals.Vessels.Where(v => v.loaded)) v.BackupVessel();
+        // Only a flight has an active vessel; elsewhere the one last flown (or just chosen to fly) stays recorded.
         var active = FlightGlobals.ActiveVessel;
-        flightState.activeVesselIdx = active == null ? -1 : flightState.protoVessels.IndexOf(active.protoVessel);
+        if (scene == GameScenes.FLIGHT) flightState.activeVesselIdx = active == null ? -1 : flightState.protoVessels.IndexOf(active.protoVessel);
         foreach (var s in scenarios) s.Store();
     }
 
@@ -744,6 +745,16 @@ public class FlightCamera : MonoBehaviour
             cam.transform.SetParent(go.transform, false);
             if (name == "Camera 00") { cam.tag = "MainCamera"; fetch.mainCamera = cam; }
         }
+    }
+    /// <summary>How far the camera stays behind the active vessel.</summary>
+    public float Distance = 10f;
+    /// <summary>The camera follows the active vessel: Distance metres behind its root part (along the world's -z), looking at it.</summary>
+    protected void LateUpdate()
+    {
+        var v = FlightGlobals.ActiveVessel;
+        if (v == null || !v.loaded) return;
+        transform.position = (v.rootPart != null ? v.rootPart.transform.position : v.transform.position) - Vector3.forward * Distance;
+        transform.rotation = Quaternion.identity;
     }
     protected void OnDestroy() { if (fetch == this) fetch = null; }
 }
