@@ -238,6 +238,7 @@ public class TimeWarp : MonoBehaviour
             if (index > 0 && WarpMode == Modes.HIGH) { if (!v.packed) v.GoOnRails(); }
             else if (v.packed) v.GoOffRails();
         GameEvents.onTimeWarpRateChanged.Fire();
+        if (postScreenMessage) ScreenMessages.PostScreenMessage("Time warp " + CurrentRate.ToString(System.Globalization.CultureInfo.InvariantCulture) + "x", 2f, ScreenMessageStyle.UPPER_CENTER);
     }
     public void CancelAutoWarp() { }
 }

@@ -612,6 +612,40 @@ public static class KSPUtil
     public static string SanitizeFilename(string name) => string.Concat((name ?? "").Where(c => !System.IO.Path.GetInvalidFileNameChars().Contains(c)));
 }
 
+/// <summary>A curve through keys (time, value) read from a node's "key = time value" lines: straight between keys, level
+/// beyond the first and last.</summary>
+public class FloatCurve
+{
+    readonly List<KeyValuePair<float, float>> keys = new List<KeyValuePair<float, float>>();
+    public void Add(float time, float value)
+    {
+        keys.Add(new KeyValuePair<float, float>(time, value));
+        keys.Sort((a, b) => a.Key.CompareTo(b.Key));
+    }
+    public void Load(ConfigNode node)
+    {
+        keys.Clear();
+        foreach (var key in node.GetValues("key"))
+        {
+            var v = key.Split(new[] { ' ', '\t', ',' }, StringSplitOptions.RemoveEmptyEntries);
+            if (v.Length >= 2 && float.TryParse(v[0], NumberStyles.Float, CultureInfo.InvariantCulture, out float t)
+                && float.TryParse(v[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float value)) Add(t, value);
+        }
+    }
+    public float Evaluate(float time)
+    {
+        if (keys.Count == 0) return 0;
+        if (time <= keys[0].Key) return keys[0].Value;
+        for (int i = 1; i < keys.Count; i++)
+            if (time <= keys[i].Key)
+            {
+                var a = keys[i - 1]; var b = keys[i];
+                return b.Key == a.Key ? b.Value : a.Value + (b.Value - a.Value) * (time - a.Key) / (b.Key - a.Key);
+            }
+        return keys[keys.Count - 1].Value;
+    }
+}
+
 public struct ResourceRatio
 {
     public string ResourceName;
