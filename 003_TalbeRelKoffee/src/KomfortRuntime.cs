@@ -676,6 +676,16 @@ namespace TalbeRel.Koffee
                     previous.Connection.OnNetworkUpdate += previous.Network;
                 }
             }
+            // An unloaded vessel's maintenance states live in its snapshot, where the low-autonomy
+            // notice also writes, so the steps below start from the states just read there.
+            if (!vessel.loaded)
+            {
+                foreach (KomfortMaintenance.Unit unit in previous.Sample.Maintenance)
+                {
+                    unit.State = observed.Maintenance.FirstOrDefault(u => u.PartId == unit.PartId
+                        && u.Index == unit.Index)?.State ?? unit.State;
+                }
+            }
 
             // The previous observation time is kept so history trimming below never discards
             // ranges that start before this update's starting point.
