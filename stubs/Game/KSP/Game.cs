@@ -245,6 +245,7 @@ public static class HighLogic
     public static GUISkin Skin { get; } = new GUISkin { name = "KSP window skin" };
     public static UISkinDef UISkin { get; } = new UISkinDef { name = "MainMenuSkin" };
     static GameObject sceneRoot;
+    static Game sceneGame;
     static readonly HashSet<Type> onceStarted = new HashSet<Type>();
 
     /// <summary>Loads a scene as the game does: the old scene's objects go, the game's scenario modules for the new scene
@@ -253,7 +254,9 @@ public static class HighLogic
     {
         GameEvents.onGameSceneLoadRequested.Fire(scene);
         var game = CurrentGame;
-        if (game != null && LoadedSceneIsGame) game.Updated();
+        // The live vessels and scenarios belong to the game the scene was loaded for, not to one just loaded from a file.
+        if (game != null && LoadedSceneIsGame && game == sceneGame) game.Updated();
+        sceneGame = game;
         foreach (var v in FlightGlobals.Vessels.ToArray()) { if (v.loaded) v.Unload(); }
         foreach (var v in FlightGlobals.Vessels.ToArray()) UnityEngine.Object.Destroy(v.gameObject);
         FlightGlobals.Vessels.Clear();
