@@ -311,7 +311,7 @@ namespace KoffeeHost
         /// <summary>What a player sees of a part from outside: its temperature and its lit lamps.</summary>
         void PrintPart(Part p)
         {
-            Say($"{p.partInfo?.name} [{p.persistentId}] {(p.State == PartStates.DEAD ? "destroyed" : "")} temperature {p.temperature:F1} K of {p.maxTemp:F0} K");
+            Say($"{p.partInfo?.name} [{p.persistentId}] temperature {p.temperature:F1} K of {p.maxTemp:F0} K");
             foreach (var r in p.GetComponentsInChildren<Renderer>(true))
                 foreach (var m in r.sharedMaterials.Where(m => m != null && m.HasProperty("_EmissiveColor")))
                 {
