@@ -213,7 +213,9 @@ namespace KoffeeHost
         /// <summary>A part of the active vessel (or of the ship in the editor) by name, name#N or persistentId.</summary>
         Part Part(string spec, List<Part> parts = null)
         {
-            parts ??= HighLogic.LoadedSceneIsEditor ? EditorLogic.fetch.ship.parts : FlightGlobals.ActiveVessel?.parts ?? new List<Part>();
+            // In flight the active vessel's parts come first, then those of the other loaded vessels (within reach of a kerbal on EVA).
+            parts ??= HighLogic.LoadedSceneIsEditor ? EditorLogic.fetch.ship.parts : (FlightGlobals.ActiveVessel?.parts ?? new List<Part>())
+                .Concat(FlightGlobals.Vessels.Where(v => v.loaded && v != FlightGlobals.ActiveVessel).SelectMany(v => v.parts)).ToList();
             int index = 1, hash = spec.LastIndexOf('#');
             string name = spec;
             if (hash > 0) { index = int.Parse(spec.Substring(hash + 1)); name = spec.Substring(0, hash); }
@@ -330,6 +332,7 @@ namespace KoffeeHost
                 case "reputation": Say("reputation: " + (Reputation.Instance == null ? "none" : Reputation.Instance.reputation.ToString("F2", Inv))); break;
                 case "inbox": foreach (var l in KSP.UI.Screens.MessageSystem.Lines()) Say(l); break;
                 case "messages": foreach (var l in ScreenMessages.Lines()) Say(l); break;
+                case "part": PrintPart(Part(arg)); break;
                 case "ut": Say("UT: " + Planetarium.GetUniversalTime().ToString("F2", Inv)); break;
                 case "scene":
                     Say("scene: " + HighLogic.LoadedScene);
@@ -351,6 +354,18 @@ namespace KoffeeHost
                 Say($"  {p.partInfo?.name} [{p.persistentId}] {p.partInfo?.title}" + (p.symmetryCounterparts.Count > 0 ? $" (symmetry {p.symmetryCounterparts.Count + 1})" : "") + "; " +
                     string.Join("; ", fields.Concat(textures.Select(n => "texture " + n.Substring(n.LastIndexOf('/') + 1)))));
             }
+        }
+
+        /// <summary>What a player sees of a part from outside: its temperature and its lit lamps.</summary>
+        void PrintPart(Part p)
+        {
+            Say($"{p.partInfo?.name} [{p.persistentId}] temperature {p.temperature:F1} K of {p.maxTemp:F0} K");
+            foreach (var r in p.GetComponentsInChildren<Renderer>(true))
+                foreach (var m in r.sharedMaterials.Where(m => m != null && m.HasProperty("_EmissiveColor")))
+                {
+                    var c = m.GetColor("_EmissiveColor");
+                    Say($"  lamp {r.name}: " + (c.r + c.g + c.b > 0 ? $"lit {c.r:F2},{c.g:F2},{c.b:F2}" : "dark"));
+                }
         }
 
         void PrintVessel(Vessel v)

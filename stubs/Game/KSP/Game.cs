@@ -749,6 +749,16 @@ public class FlightCamera : MonoBehaviour
             if (name == "Camera 00") { cam.tag = "MainCamera"; fetch.mainCamera = cam; }
         }
     }
+    /// <summary>How far the camera stays behind the active vessel.</summary>
+    public float Distance = 10f;
+    /// <summary>The camera follows the active vessel: Distance metres behind its root part (along the world's -z), looking at it.</summary>
+    protected void LateUpdate()
+    {
+        var v = FlightGlobals.ActiveVessel;
+        if (v == null || !v.loaded) return;
+        transform.position = (v.rootPart != null ? v.rootPart.transform.position : v.transform.position) - Vector3.forward * Distance;
+        transform.rotation = Quaternion.identity;
+    }
     protected void OnDestroy() { if (fetch == this) fetch = null; }
 }
 
