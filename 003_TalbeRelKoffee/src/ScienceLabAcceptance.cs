@@ -393,6 +393,7 @@ namespace TalbeRel.Koffee
             }
             if (opaque != null)
             {
+                node.ClearValues();
                 opaque.CopyTo(node);
                 return;
             }
