@@ -258,7 +258,8 @@ namespace KoffeeHost
             GuiScreen.BeginPass();
             Engine.Gui();
             GuiScreen.EndPass();
-            foreach (var l in GuiScreen.Lines.Concat(PopupDialog.Lines()).Concat(KSP.UI.Screens.ApplicationLauncher.Lines().Select(l => "toolbar " + l))) Say(l);
+            var dialogs = new[] { KSP.UI.Screens.Flight.Dialogs.ExperimentsResultDialog.Instance?.Lines(), PartItemTransfer.Instance?.Lines() };
+            foreach (var l in GuiScreen.Lines.Concat(PopupDialog.Lines()).Concat(dialogs.Where(d => d != null).SelectMany(d => d)).Concat(KSP.UI.Screens.ApplicationLauncher.Lines().Select(l => "toolbar " + l))) Say(l);
         }
 
         /// <summary>The kerbal leaves their part of the active vessel through its hatch.</summary>
@@ -329,6 +330,7 @@ namespace KoffeeHost
                         Say($"{k.name}: {k.trait} level {k.experienceLevel}, {k.type}, {k.rosterStatus}");
                     break;
                 case "funds": Say("funds: " + (Funding.Instance == null ? "none" : Funding.Instance.Funds.ToString("F2", Inv))); break;
+                case "science": Say("science: " + (ResearchAndDevelopment.Instance == null ? "none" : ResearchAndDevelopment.Instance.Science.ToString("F2", Inv))); break;
                 case "reputation": Say("reputation: " + (Reputation.Instance == null ? "none" : Reputation.Instance.reputation.ToString("F2", Inv))); break;
                 case "inbox": foreach (var l in KSP.UI.Screens.MessageSystem.Lines()) Say(l); break;
                 case "messages": foreach (var l in ScreenMessages.Lines()) Say(l); break;

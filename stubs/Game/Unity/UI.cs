@@ -99,11 +99,12 @@ namespace UnityEngine.UI
         public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
         /// <summary>The text the player reads on the button: its label children, joined.</summary>
         public string Text => string.Join(" ", GetComponentsInChildren<TMPro.TextMeshProUGUI>(false).Where(t => t.enabled).Select(t => t.text).Where(t => !string.IsNullOrEmpty(t)));
-        /// <summary>Clicks the first interactable, visible button whose text is this label; false when none.</summary>
+        /// <summary>Clicks the first interactable, visible button whose text is this label (its lines joined by " / ", as
+        /// the screen shows them); false when none.</summary>
         public static bool Click(string label)
         {
             var button = Object.FindObjectsOfType<Button>().FirstOrDefault(b => b.isActiveAndEnabled && b.interactable &&
-                string.Equals(GuiScreen.Strip(b.Text), label.Trim(), StringComparison.OrdinalIgnoreCase));
+                string.Equals(GuiScreen.Strip(b.Text).Replace("\n", " / "), label.Trim(), StringComparison.OrdinalIgnoreCase));
             if (button == null) return false;
             button.onClick.Invoke();
             return true;
