@@ -104,6 +104,8 @@ namespace KoffeeHost
             double end = Planetarium.GetUniversalTime() + seconds;
             while (Planetarium.GetUniversalTime() < end - 1e-9)
             {
+                // The game stopped the warp (a notice wants the player): the run ends there, as the player's warp does.
+                if (warp > 0 && TimeWarp.CurrentRateIndex == 0) { Say("[host] time warp stopped at UT " + Planetarium.GetUniversalTime().ToString("F0", Inv)); break; }
                 double left = end - Planetarium.GetUniversalTime();
                 float step = Time.fixedDeltaTime;
                 if (left < step * TimeWarp.CurrentRate) step = (float)(left / TimeWarp.CurrentRate);
@@ -239,6 +241,7 @@ namespace KoffeeHost
             Engine.Gui();
             GuiScreen.EndPass();
             foreach (var l in GuiScreen.Lines.Concat(PopupDialog.Lines()).Concat(KSP.UI.Screens.ApplicationLauncher.Lines().Select(l => "toolbar " + l))) Say(l);
+            foreach (var l in KSP.UI.Screens.MissionRecoveryDialog.Instance?.Lines() ?? Enumerable.Empty<string>()) Say("recovery " + l);
         }
 
         ProtoCrewMember Kerbal(string name) => HighLogic.CurrentGame?.CrewRoster[name.Replace('_', ' ')] ?? throw new HostError("no kerbal " + name);

@@ -198,8 +198,9 @@ public class Game
         if (this != HighLogic.CurrentGame) return;
         flightState.universalTime = Planetarium.GetUniversalTime();
         foreach (var v in FlightGlobals.Vessels.Where(v => v.loaded)) v.BackupVessel();
+        // Only a flight has an active vessel; elsewhere the index of the vessel to fly next is kept.
         var active = FlightGlobals.ActiveVessel;
-        flightState.activeVesselIdx = active == null ? -1 : flightState.protoVessels.IndexOf(active.protoVessel);
+        if (HighLogic.LoadedSceneIsFlight) flightState.activeVesselIdx = active == null ? -1 : flightState.protoVessels.IndexOf(active.protoVessel);
         foreach (var s in scenarios) s.Store();
     }
 
