@@ -245,6 +245,7 @@ public static class HighLogic
     public static GUISkin Skin { get; } = new GUISkin { name = "KSP window skin" };
     public static UISkinDef UISkin { get; } = new UISkinDef { name = "MainMenuSkin" };
     static GameObject sceneRoot;
+    static Game sceneGame;
     static readonly HashSet<Type> onceStarted = new HashSet<Type>();
 
     /// <summary>Loads a scene as the game does: the old scene's objects go, the game's scenario modules for the new scene
@@ -253,7 +254,8 @@ public static class HighLogic
     {
         GameEvents.onGameSceneLoadRequested.Fire(scene);
         var game = CurrentGame;
-        if (game != null && LoadedSceneIsGame) game.Updated();
+        // Only the game that the scene was running takes in its live state; a game just loaded keeps what it loaded.
+        if (game != null && game == sceneGame && LoadedSceneIsGame) game.Updated();
         foreach (var v in FlightGlobals.Vessels.ToArray()) { if (v.loaded) v.Unload(); }
         foreach (var v in FlightGlobals.Vessels.ToArray()) UnityEngine.Object.Destroy(v.gameObject);
         FlightGlobals.Vessels.Clear();
@@ -263,6 +265,7 @@ public static class HighLogic
         PopupDialog.ClearAll();
         Engine.UnloadScene();
         LoadedScene = scene;
+        sceneGame = game;
         sceneRoot = new GameObject("_Scene " + scene);
         if (game != null && scene != GameScenes.MAINMENU)
         {
