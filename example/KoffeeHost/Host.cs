@@ -104,6 +104,8 @@ namespace KoffeeHost
             double end = Planetarium.GetUniversalTime() + seconds;
             while (Planetarium.GetUniversalTime() < end - 1e-9)
             {
+                // The game stopped the warp (a notice wants the player): the run ends there, as the player's warp does.
+                if (warp > 0 && TimeWarp.CurrentRateIndex == 0) { Say("[host] time warp stopped at UT " + Planetarium.GetUniversalTime().ToString("F0", Inv)); break; }
                 double left = end - Planetarium.GetUniversalTime();
                 float step = Time.fixedDeltaTime;
                 if (left < step * TimeWarp.CurrentRate) step = (float)(left / TimeWarp.CurrentRate);
@@ -260,6 +262,7 @@ namespace KoffeeHost
             GuiScreen.EndPass();
             var dialogs = new[] { KSP.UI.Screens.Flight.Dialogs.ExperimentsResultDialog.Instance?.Lines(), PartItemTransfer.Instance?.Lines() };
             foreach (var l in GuiScreen.Lines.Concat(PopupDialog.Lines()).Concat(dialogs.Where(d => d != null).SelectMany(d => d)).Concat(KSP.UI.Screens.ApplicationLauncher.Lines().Select(l => "toolbar " + l))) Say(l);
+            foreach (var l in KSP.UI.Screens.MissionRecoveryDialog.Instance?.Lines() ?? Enumerable.Empty<string>()) Say("recovery " + l);
         }
 
         /// <summary>The kerbal leaves their part of the active vessel through its hatch.</summary>
