@@ -298,14 +298,10 @@ public static class HighLogic
     // The active vessel loads, and with it every vessel within loading range on the same body.
     static void StartFlight(Game game)
     {
-        var vessels = FlightGlobals.Vessels;
         int index = game.flightState.activeVesselIdx;
         var active = index >= 0 && index < game.flightState.protoVessels.Count ? game.flightState.protoVessels[index].vesselRef : null;
         if (active == null) return;
         FlightGlobals.SetActiveVessel(active);
-        double ut = Planetarium.GetUniversalTime();
-        var here = active.AbsolutePosition(ut);
-        foreach (var v in vessels.Where(v => v != active && v.mainBody == active.mainBody && (v.AbsolutePosition(ut) - here).magnitude < 2500).ToArray()) v.Load();
         FlightGlobals.ready = true;
     }
 }

@@ -620,7 +620,15 @@ public static partial class FlightGlobals
     {
         if (v == null) return;
         ActiveVessel = v;
-        if (!v.loaded && HighLogic.LoadedSceneIsFlight) v.Load();
+        if (HighLogic.LoadedSceneIsFlight)
+        {
+            // Vessels load within 2.5 km of the active one on its body, and unload beyond.
+            double ut = Planetarium.GetUniversalTime();
+            var here = v.AbsolutePosition(ut);
+            bool near(Vessel o) => o == v || o.mainBody == v.mainBody && (o.AbsolutePosition(ut) - here).magnitude < 2500;
+            foreach (var o in Vessels.Where(o => o.loaded && !near(o)).ToArray()) o.Unload();
+            foreach (var o in Vessels.Where(o => !o.loaded && near(o)).OrderBy(o => o != v).ToArray()) o.Load();
+        }
         UpdatePositions();
         GameEvents.onVesselChange.Fire(v);
     }
