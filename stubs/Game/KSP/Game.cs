@@ -199,7 +199,7 @@ public class Game
         flightState.universalTime = Planetarium.GetUniversalTime();
         foreach (var v in FlightGlobals.Vessels.Where(v => v.loaded)) v.BackupVessel();
         var active = FlightGlobals.ActiveVessel;
-        flightState.activeVesselIdx = active == null ? -1 : flightState.protoVessels.IndexOf(active.protoVessel);
+        if (HighLogic.LoadedSceneIsFlight) flightState.activeVesselIdx = active == null ? -1 : flightState.protoVessels.IndexOf(active.protoVessel);
         foreach (var s in scenarios) s.Store();
     }
 
