@@ -143,7 +143,7 @@ namespace TalbeRel.Koffee
             }
             if (StationExperimentAnimationPreparation.Clip(definition) != "")
             {
-                if (state.Status != ExperimentContainerStatus.Running)
+                if (state.Status != ExperimentContainerStatus.Available)
                 {
                     error = KSP.Localization.Localizer.Format("#Koffee_Station_Error_ContainerUnavailable");
                     return false;

@@ -218,6 +218,9 @@ namespace KoffeeHost
         void SetField(PartModule m, string field, string value)
         {
             var f = m.Fields[field] ?? throw new HostError("no field " + field);
+            // A choice in the part menu offers only its listed options.
+            if (HighLogic.LoadedSceneIsFlight && f.uiControlFlight is UI_ChooseOption o && o.options != null && Array.IndexOf(o.options, value) < 0)
+                throw new HostError("not offered for " + field + ": " + value);
             if (!f.SetValue(value, m)) throw new HostError("bad value for " + field + ": " + value);
         }
 
