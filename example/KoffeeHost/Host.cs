@@ -242,6 +242,7 @@ namespace KoffeeHost
             Engine.Gui();
             GuiScreen.EndPass();
             foreach (var l in GuiScreen.Lines.Concat(PopupDialog.Lines()).Concat(KSP.UI.Screens.ApplicationLauncher.Lines().Select(l => "toolbar " + l))) Say(l);
+            foreach (var l in KSP.UI.Screens.Flight.Dialogs.ExperimentsResultDialog.Instance?.Lines() ?? Enumerable.Empty<string>()) Say("results " + l);
         }
 
         ProtoCrewMember Kerbal(string name) => HighLogic.CurrentGame?.CrewRoster[name.Replace('_', ' ')] ?? throw new HostError("no kerbal " + name);

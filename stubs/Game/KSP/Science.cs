@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Runtime.CompilerServices;
 using KSP.UI.Screens;
 using KSP.UI.Screens.SpaceCenter.MissionSummaryDialog;
@@ -89,7 +90,8 @@ public class ScienceData
     public ScienceData(ConfigNode n)
     {
         var c = CultureInfo.InvariantCulture;
-        subjectID = n.GetValue("subjectID") ?? ""; title = n.GetValue("title") ?? ""; extraResultString = n.GetValue("result") ?? "";
+        // The result's line breaks are written as \n, so a result of several lines stays on one line of the save.
+        subjectID = n.GetValue("subjectID") ?? ""; title = n.GetValue("title") ?? ""; extraResultString = Regex.Replace(n.GetValue("result") ?? "", @"\\(.)", m => m.Groups[1].Value == "n" ? "\n" : m.Groups[1].Value);
         float.TryParse(n.GetValue("data"), NumberStyles.Float, c, out dataAmount);
         if (float.TryParse(n.GetValue("scienceValueRatio"), NumberStyles.Float, c, out float ratio)) scienceValueRatio = ratio;
         float.TryParse(n.GetValue("xmit"), NumberStyles.Float, c, out baseTransmitValue);
@@ -104,7 +106,8 @@ public class ScienceData
         n.AddValue("data", dataAmount.ToString("R", c)); n.AddValue("subjectID", subjectID); n.AddValue("title", title);
         n.AddValue("scienceValueRatio", scienceValueRatio.ToString("R", c)); n.AddValue("xmit", baseTransmitValue.ToString("R", c));
         n.AddValue("xmitBonus", transmitBonus.ToString("R", c)); n.AddValue("labValue", labValue.ToString("R", c));
-        n.AddValue("triggered", triggered); n.AddValue("container", container); n.AddValue("result", extraResultString);
+        n.AddValue("triggered", triggered); n.AddValue("container", container);
+        n.AddValue("result", extraResultString.Replace("\\", "\\\\").Replace("\n", "\\n"));
     }
 }
 
