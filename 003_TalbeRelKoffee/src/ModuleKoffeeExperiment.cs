@@ -355,8 +355,6 @@ namespace TalbeRel.Koffee
                 {
                     RebaseCheckpoint(Planetarium.GetUniversalTime(),
                         StationExperimentRuntime.CurrentBody(vessel), StationExperimentRuntime.CurrentSituation(vessel));
-                    StationExperimentNotifications.Observe(state, vessel.vesselName,
-                        manuallyPaused ? StationExperimentPauseReason.ManuallyPaused : currentPauseReason);
                 }
             }
             var snapshot = StationExperimentRuntime.Capture(vessel, this, includeCandidates: true)
