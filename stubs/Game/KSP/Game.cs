@@ -199,7 +199,9 @@ public class Game
         flightState.universalTime = Planetarium.GetUniversalTime();
         foreach (var v in FlightGlobals.Vessels.Where(v => v.loaded)) v.BackupVessel();
         var active = FlightGlobals.ActiveVessel;
-        if (HighLogic.LoadedSceneIsFlight) flightState.activeVesselIdx = active == null ? -1 : flightState.protoVessels.IndexOf(active.protoVessel);
+        // A game loaded over a flight keeps its own active vessel; the one flown before belongs to the game left.
+        if (HighLogic.LoadedSceneIsFlight && (active == null || flightState.protoVessels.Contains(active.protoVessel)))
+            flightState.activeVesselIdx = active == null ? -1 : flightState.protoVessels.IndexOf(active.protoVessel);
         foreach (var s in scenarios) s.Store();
     }
 
