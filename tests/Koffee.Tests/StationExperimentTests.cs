@@ -73,5 +73,280 @@ namespace Koffee.Tests
             Assert.Contains("#Koffee_Experiment_Status: #Koffee_Experiment_Status_Running", menu);
             Assert.Contains("#Koffee_Environment_Surface: Kerbin / Grasslands", menu);
         }
+
+        [Fact]
+        public void RunIsPausedAndResumedByHandAndItsProgressWaits()
+        {
+            var run = KoffeeHostRun.Run(Station + "event KoffeeCrystalGrowth ModuleKoffeeExperiment StopExperiment\n"
+                + Assign("KoffeeCrystalGrowth", "400002:Bob Kerman") + Start("KoffeeCrystalGrowth")
+                + "run 30\nevent KoffeeCrystalGrowth ModuleKoffeeExperiment StopExperiment\nprint vessel\nrun 30\nprint vessels\nprint vessel\n"
+                + "event KoffeeCrystalGrowth ModuleKoffeeExperiment ResumeExperiment\nrun 30\nprint ut\nprint vessel\n");
+            // Pausing a container that is not running is refused.
+            Assert.Equal(new[] { "#Koffee_Station_Error_ContainerUnavailable" }, Messages(run));
+            var paused = Menu(run.Output.Split("> print vessel\n")[1], "KoffeeCrystalGrowth");
+            Assert.Contains("#Koffee_Experiment_Status: #Koffee_Experiment_Status_Paused", paused);
+            Assert.Contains("#Koffee_Manager_Pause: #Koffee_Station_Pause_ManuallyPaused", paused);
+            Assert.Contains("[ResumeExperiment: #Koffee_Station_Resume]", paused);
+            var later = Menu(run.Output.Split("> print vessel\n")[2], "KoffeeCrystalGrowth");
+            Assert.Equal(Progress(paused), Progress(later));
+            var resumed = Menu(run.After("print vessel"), "KoffeeCrystalGrowth");
+            Assert.Contains("#Koffee_Manager_Pause: #Koffee_Station_Pause_None", resumed);
+            Assert.InRange(Progress(resumed), 2 * Progress(paused) - 0.2, 2 * Progress(paused) + 0.2);
+        }
+
+        [Fact]
+        public void RunPausesByItselfWithItsReasonAndGoesOnWhenItHoldsAgain()
+        {
+            var run = KoffeeHostRun.Run(Load + "focus Survey Lab\nevent KoffeeExperimentManager ModuleKoffeeExperimentManager AssignEngineer\n"
+                + "event KoffeeCrystalGrowth ModuleKoffeeExperiment AssignScientist\n" + Start("KoffeeCrystalGrowth")
+                + "run 1800 4\nprint vessel\nrun 1200 4\nprint vessels\nprint vessel\nrun 8000 4\nprint ut\nprint vessel\nprint inbox\n"
+                + Load + "focus Kerbin Base\nevent KoffeeExperimentManager ModuleKoffeeExperimentManager AssignEngineer\n"
+                + "event KoffeePressureDevice ModuleKoffeeExperiment AssignScientist\n" + Start("KoffeePressureDevice")
+                + "run 30\nprint vessel Kerbin Base\nrun 60\nprint vessel\n");
+            string Pause(int i) => Regex.Match(Menu(run.Output.Split("> print vessel")[i], "KoffeeCrystalGrowth"), "#Koffee_Manager_Pause: ([^;]*)").Groups[1].Value;
+            // Above 250 km the run leaves the situation it started in; below it, it goes on; with its one cup
+            // drunk, the scientist needs Koffee.
+            Assert.Equal("#Koffee_Station_Pause_ExecutionContextChanged", Pause(1));
+            Assert.Equal("#Koffee_Station_Pause_None", Pause(3));
+            Assert.Equal("#Koffee_Station_Pause_ScientistNeedsKoffee", Pause(4));
+            // One notice for each pause, never two at once.
+            var notices = Regex.Matches(run.After("print inbox"), @"UT ([0-9]+)\] #Koffee_Station_Notice_Paused").Select(m => m.Groups[1].Value).ToArray();
+            Assert.Contains("11800", notices);
+            Assert.Equal(notices.Distinct(), notices);
+            // The base's charge runs out; the rtg keeps the run going slower.
+            var dark = Menu(run.Output.Split("> print vessel")[5], "KoffeePressureDevice");
+            var later = Menu(run.After("print vessel"), "KoffeePressureDevice");
+            Assert.Contains("#Koffee_Manager_Pause: #Koffee_Station_Pause_NoElectricity", dark);
+            Assert.True(Progress(later) > Progress(dark), later);
+        }
+
+        [Fact]
+        public void ResearchFinalizesIntoAResultThatIsReviewedKeptResetOrDelivered()
+        {
+            var run = KoffeeHostRun.Run(Station + Assign("KoffeeCrystalGrowth", "400002:Bob Kerman") + "print vessel\n"
+                + "settings open\nsettings set KoffeeGameParameters.ResearchSpeedMultiplier 2\nsettings accept\n"
+                + "save $TMP/speed.sfs\nload $TMP/speed.sfs\nfocus Koffee Station\nprint vessels\nprint vessel\n"
+                + Start("KoffeeCrystalGrowth") + Assign("KoffeeThermometryDevice", "400002:Ada Kerman") + Start("KoffeeThermometryDevice")
+                + "run 3000 4\nprint vessel\nevent KoffeeCrystalGrowth ModuleKoffeeExperiment ReviewExperiment\nscreen\nclick Transmit\n"
+                + "event KoffeeCrystalGrowth ModuleKoffeeExperiment ReviewExperiment\nclick Keep\nprint vessels\nprint vessel\n"
+                + "event KoffeeCrystalGrowth ModuleKoffeeExperiment ReviewExperiment\nclick Reset\nprint ut\nprint vessel\n"
+                + "event KoffeeExperimentManager ModuleKoffeeScienceStore ReviewReports\nprint messages\nscreen\n");
+            string Time(int i) => Regex.Match(Menu(run.Output.Split("> print vessel\n")[i], "KoffeeCrystalGrowth"), "#Koffee_Research_EffectiveTimeLabel: ([^;]*)").Groups[1].Value;
+            // Twice the research speed (in force from the next load) halves the time the run takes.
+            Assert.Equal(TimeSpan.Parse(Time(1)).TotalSeconds / 2, TimeSpan.Parse(Time(2)).TotalSeconds, 0);
+            var done = run.Output.Split("> print vessel\n")[3];
+            Assert.Contains("#Koffee_Experiment_Status: #Koffee_Experiment_Status_Finalized", Menu(done, "KoffeeCrystalGrowth"));
+            Assert.Contains("#Koffee_Manager_Progress: 100.0 %", Menu(done, "KoffeeCrystalGrowth"));
+            Assert.Contains("[ReviewExperiment: #Koffee_Station_ReviewExperiment]", Menu(done, "KoffeeCrystalGrowth"));
+            // The sample comes home; a report goes to the manager's store.
+            var dialog = run.Output.Split("> screen\n")[1];
+            Assert.Contains("results Crystal Growth in space near Kerbin", dialog);
+            Assert.Contains("results [Reset]  [Keep]  [Transmit]  (Send to Lab)", dialog);
+            Assert.Equal(new[] { "#Koffee_Reports_PhysicalRecovery" }, Messages(run));
+            Assert.Contains("#Koffee_Experiment_Status_Finalized", Menu(run.Output.Split("> print vessel\n")[4], "KoffeeCrystalGrowth"));
+            Assert.Contains("#Koffee_Experiment_Status: #Koffee_Experiment_Status_Available", Menu(run.After("print vessel"), "KoffeeCrystalGrowth"));
+            Assert.Contains("#Koffee_Experiment_Status: #Koffee_Experiment_Status_Spent", Menu(done, "KoffeeThermometryDevice"));
+            Assert.Contains("#Koffee_Manager_Pause: #Koffee_Station_Pause_ResultDelivered", Menu(done, "KoffeeThermometryDevice"));
+            Assert.Contains("Hull Thermometry in space near Kerbin", run.After("screen"));
+        }
+
+        [Fact]
+        public void ManagerTakesAnEngineerAndSwitchesOnAndOff()
+        {
+            var run = KoffeeHostRun.Run(Load + "focus Koffee Station\nprint vessel\n"
+                + "event KoffeeExperimentManager ModuleKoffeeExperimentManager AssignEngineer\nprint vessels\nprint vessel\n"
+                + Assign("KoffeeCrystalGrowth", "400002:Bob Kerman") + Start("KoffeeCrystalGrowth") + "run 10\nprint ut\nprint vessel\n"
+                + "event KoffeeExperimentManager ModuleKoffeeExperimentManager ToggleManager\nrun 10\nprint vessels\nprint vessel\n"
+                + "event KoffeeExperimentManager ModuleKoffeeExperimentManager ToggleManager\n"
+                + "event KoffeeExperimentManager ModuleKoffeeExperimentManager ReleaseEngineer\nrun 10\nprint vessel\n");
+            string Manager(int i) => Menu(run.Output.Split("> print vessel\n")[i], "KoffeeExperimentManager", "ModuleKoffeeExperimentManager");
+            string Pause(int i) => Regex.Match(Menu(run.Output.Split("> print vessel\n")[i], "KoffeeCrystalGrowth"), "#Koffee_Manager_Pause: ([^;]*)").Groups[1].Value;
+            Assert.Contains("#Koffee_Manager_Status: #Koffee_Station_Pause_NoEngineerAssigned; #Koffee_Manager_Engineer: #Koffee_Manager_None", Manager(1));
+            Assert.Contains("#Koffee_Engineering_Systems: #Koffee_Engineering_NoEngineer", Manager(1));
+            Assert.Contains("#Koffee_Manager_Status: #Koffee_Manager_Standby; #Koffee_Manager_Engineer: Bill Kerman", Manager(2));
+            // 100 cups in the tank, 20 in each lab and 10 in the cabin, all reachable from the manager.
+            Assert.Contains("#Koffee_Manager_Koffee: 150", Manager(2));
+            Assert.Matches(@"#Koffee_Engineering_Systems: #Koffee_Engineering_Effect\(Bill Kerman, #Koffee_Engineering_Systems, ", Manager(2));
+            Assert.Contains("#Koffee_Manager_Status: #Koffee_Manager_Online", Manager(3));
+            Assert.Matches(@"#Koffee_Manager_Kaffeinated: 02:59:[0-9]{2}", Manager(3));
+            Assert.Contains("#Koffee_Manager_Status: #Koffee_Health_ManagerOff", Manager(4));
+            Assert.Equal("#Koffee_Station_Pause_ManagerOff", Pause(4));
+            Assert.Equal("#Koffee_Station_Pause_NoEngineerAssigned", Pause(5));
+        }
+
+        [Fact]
+        public void SolarRunOpensTheLidThenStartsAndClosesItAfter()
+        {
+            var run = KoffeeHostRun.Run(Station + Assign("KoffeeRadiometryDevice", "400002:Bob Kerman") + Start("KoffeeRadiometryDevice")
+                + "print vessel\nsave $TMP/opening.sfs\nrun 1\nprint vessels\nprint vessel\n"
+                + "event SHOSolarRadiometerRSA ModuleAnimateGeneric Toggle\nsave $TMP/running.sfs\nrun 600 3\nrun 5\nprint ut\nprint vessel\nsave $TMP/done.sfs\n");
+            var opening = Menu(run.Output.Split("> print vessel\n")[1], "KoffeeRadiometryDevice");
+            Assert.Contains("#Koffee_Manager_Pause: #Koffee_Animation_Preparing", opening);
+            Assert.Contains("[CancelAnimationPreparation: #Koffee_Animation_Cancel]", opening);
+            Assert.Contains("#Koffee_Experiment_Status: #Koffee_Experiment_Status_Running", Menu(run.Output.Split("> print vessel\n")[2], "KoffeeRadiometryDevice"));
+            // The player cannot close the lid while the run needs it.
+            Assert.Equal("1", Animation(Path.Combine(run.Dir, "running.sfs"), "SHOSolarRadiometerRSA"));
+            Assert.Contains("#Koffee_Experiment_Status_Spent", Menu(run.After("print vessel"), "KoffeeRadiometryDevice"));
+            Assert.Equal("0", Animation(Path.Combine(run.Dir, "done.sfs"), "SHOSolarRadiometerRSA"));
+            Assert.DoesNotContain("[message]", run.Output);
+        }
+
+        [Fact]
+        public void ReadingsTakenAtStartAreShownInTheResultsAndSurviveASave()
+        {
+            var run = KoffeeHostRun.Run(Station + Assign("KoffeeThermometryDevice", "400002:Ada Kerman") + Start("KoffeeThermometryDevice")
+                + Assign("KoffeeRadiometryDevice", "400002:Bob Kerman") + Start("KoffeeRadiometryDevice") + "run 1\n"
+                + Assign("KoffeeRadiationPressureDevice", "400021:Lisa Kerman") + Start("KoffeeRadiationPressureDevice")
+                + "run 3000 4\n"
+                + Assign("KoffeeBiomeSurveyDevice", "400002:Ada Kerman") + Start("KoffeeBiomeSurveyDevice")
+                + Assign("KoffeeAltimetryDevice", "400002:Bob Kerman") + Start("KoffeeAltimetryDevice")
+                + Assign("KoffeeOrbitalBiomeDevice", "400021:Lisa Kerman") + Start("KoffeeOrbitalBiomeDevice")
+                + "run 3000 4\nsave $TMP/station.sfs\n"
+                + Load + "focus Kerbin Base\nevent KoffeeExperimentManager ModuleKoffeeExperimentManager AssignEngineer\n"
+                + "event KoffeePressureDevice ModuleKoffeeExperiment AssignScientist\n" + Start("KoffeePressureDevice")
+                + "run 6000 4\nsave $TMP/base.sfs\nload $TMP/base.sfs\nsave $TMP/again.sfs\n");
+            Assert.DoesNotContain("[message]", run.Output);
+            string Results(string file) => string.Join("\n", Regex.Matches(File.ReadAllText(Path.Combine(run.Dir, file)), @"result = (.*)").Select(m => m.Groups[1].Value));
+            var station = Results("station.sfs");
+            Assert.Contains("#Koffee_Reading_Temperature_Initial(", station);
+            Assert.Matches(@"#LOC_Koffee_SolarRadiometry_Result\(Kerbin\)\\n\\n#Koffee_Solar_Reading\(13[0-9]{2}\.[0-9]+, #Koffee_Environment_Situation_InSpaceLow, ", station);
+            // Flux over c on an absorbing plate, twice that on a mirror, in micropascals.
+            Assert.Matches(@"#LOC_Koffee_RadiationPressure_Result\(Kerbin\)\\n\\n#Koffee_RPA_Reading\(13[0-9]{2}\.[0-9]+, 4\.5[0-9]+, 9\.0[0-9]+, ", station);
+            Assert.Matches(@"#Koffee_Surface_Observation_[0-9]+\(", station);
+            Assert.Contains("#Koffee_Surface_Altimetry_Initial(", station);
+            Assert.Contains("#Koffee_OrbitalBiome_Initial(Grasslands, Kerbin)", station);
+            // 101.325 kPa at sea level, 80 m up with a scale height of 5600 m.
+            Assert.Contains("#Koffee_Reading_Pressure_Initial(99.88779)", Results("base.sfs"));
+            Assert.Equal(Results("base.sfs"), Results("again.sfs"));
+        }
+
+        [Fact]
+        public void InboxTellsOfPausesAndCompletionAcrossSaveAndLoad()
+        {
+            var run = KoffeeHostRun.Run(Station + Assign("KoffeeCrystalGrowth", "400002:Bob Kerman") + Start("KoffeeCrystalGrowth")
+                + "run 30\nevent KoffeeCrystalGrowth ModuleKoffeeExperiment StopExperiment\nrun 5\n"
+                + "event KoffeeCrystalGrowth ModuleKoffeeExperiment ResumeExperiment\nrun 3000 4\nsave $TMP/a.sfs\nload $TMP/a.sfs\nfocus Koffee Station\nrun 5\nprint inbox\n");
+            var inbox = run.After("print inbox").Split('\n', StringSplitOptions.RemoveEmptyEntries);
+            Assert.Equal(2, inbox.Length);
+            Assert.StartsWith("[YELLOW MESSAGE, UT 1030] #Koffee_Station_Notice_Paused: #Koffee_Station_Notice_Body(Crystal Growth, Koffee Station, #Koffee_Station_Pause_ManuallyPaused)", inbox[0]);
+            Assert.Matches(@"^\[GREEN ALERT, UT [0-9]+\] #Koffee_Station_Notice_Completed: #Koffee_Station_Notice_Body\(Crystal Growth, Koffee Station, #Koffee_Station_Notice_Result\)", inbox[1]);
+        }
+
+        [Fact]
+        public void ContainerStateSurvivesSaveAndLoadAndAMalformedRecordIsKeptAsItWas()
+        {
+            var run = KoffeeHostRun.Run(Station + Assign("KoffeeCrystalGrowth", "400002:Bob Kerman") + Start("KoffeeCrystalGrowth")
+                + "run 60\nevent KoffeeCrystalGrowth ModuleKoffeeExperiment StopExperiment\nprint vessel\nsave $TMP/a.sfs\n"
+                + "load $TMP/a.sfs\nfocus Koffee Station\nprint vessels\nprint vessel\n"
+                + "load tests/Koffee.Tests/Data/Station/incompatible.sfs\nfocus Old Probe\nprint vessel\nsave $TMP/b.sfs\n");
+            var before = Menu(run.Output.Split("> print vessel\n")[1], "KoffeeCrystalGrowth");
+            var after = Menu(run.Output.Split("> print vessel\n")[2], "KoffeeCrystalGrowth");
+            Assert.Contains("#Koffee_Experiment_Status_Paused", after);
+            Assert.Contains("#Koffee_Manager_Scientist: Bob Kerman", after);
+            Assert.Equal(Progress(before), Progress(after));
+            Assert.Contains("[error] [Koffee] Container state was preserved but disabled: ", run.Output);
+            Assert.Contains("#Koffee_Experiment_Status: #Koffee_Experiment_Status_Incompatible", Menu(run.After("print vessel"), "KoffeeCrystalGrowth"));
+            Assert.Contains("\t\t\t\t\tname = ModuleKoffeeExperiment\n\t\t\t\t\tschemaVersion = 9\n\t\t\t\t\tcontainerId = 0123456789abcdef0123456789abcdef\n"
+                + "\t\t\t\t\tstate = Running\n\t\t\t\t\tassignedKerbalName = Val Kerman\n\t\t\t\t}", File.ReadAllText(Path.Combine(run.Dir, "b.sfs")));
+        }
+
+        static ExperimentContainerState Running(double required = 10) =>
+            ExperimentContainerState.CreateAvailable("koffeeCrystalGrowth", Guid.NewGuid()).Assign("Bob Kerman", "Bob Kerman", 400002)
+                .Start(Guid.NewGuid(), 1000, "Kerbin", "InSpaceLow", 0, ScienceCategory.MaterialsChemistry, required, 7, 3);
+
+        [Fact]
+        public void ResearchIsCreditedAtSixPointsAnHourPerAffinityAndLevelOnlyOverVerifiedTime()
+        {
+            Assert.Equal(60, StationResearchMath.RatePerHour(7, 3));
+            Assert.Equal(70, StationResearchMath.Credit(100, 40, 60, 1800));
+            Assert.Equal(100, StationResearchMath.Credit(100, 40, 60, 7200));
+            Assert.Throws<ArgumentOutOfRangeException>(() => StationResearchMath.RatePerHour(0, 3));
+            Assert.Throws<ArgumentOutOfRangeException>(() => StationResearchMath.RatePerHour(7, 6));
+            var state = Running().CheckpointResearch(1600, 5, 600, true, "Kerbin", "InSpaceLow", 3);
+            Assert.Equal(5, state.AccumulatedResearchPoints);
+            // More points than 900 an hour, or more time than has passed, is refused.
+            Assert.Same(state, state.CheckpointResearch(1700, 30, 100, true, "Kerbin", "InSpaceLow", 3));
+            Assert.Same(state, state.CheckpointResearch(1700, 1, 200, true, "Kerbin", "InSpaceLow", 3));
+            // After a rebase the next span moves the checkpoint but earns nothing.
+            var rebased = state.RebaseCheckpoint(1700, "Kerbin", "InSpaceHigh").CheckpointResearch(1800, 5, 100, true, "Kerbin", "InSpaceLow", 3);
+            Assert.Equal(5, rebased.AccumulatedResearchPoints);
+            Assert.Equal(1800, rebased.LastCheckpointUT);
+            var done = rebased.CheckpointResearch(2400, 5, 600, true, "Kerbin", "InSpaceLow", 3);
+            Assert.True(done.WorkComplete());
+        }
+
+        [Fact]
+        public void ContainerLifecycleAllowsOnlyItsOwnSteps()
+        {
+            var available = ExperimentContainerState.CreateAvailable("koffeeCrystalGrowth", Guid.NewGuid());
+            Assert.Throws<InvalidOperationException>(() => available.Start(Guid.NewGuid(), 1000, "Kerbin", "InSpaceLow", 0, ScienceCategory.MaterialsChemistry, 10, 7, 3));
+            var assigned = available.Assign("Bob Kerman", "Bob Kerman", 400002);
+            Assert.Same(assigned, assigned.Assign("Bob Kerman", "Bob Kerman", 400002));
+            Assert.False(assigned.ClearAssignment().HasAssignment);
+            var running = Running();
+            Assert.Throws<InvalidOperationException>(() => running.Assign("Ada Kerman", "Ada Kerman", 400002));
+            Assert.Throws<InvalidOperationException>(() => running.ClearAssignment());
+            Assert.Throws<InvalidOperationException>(() => running.ResetResult());
+            var reset = running.CheckpointResearch(1600, 10, 600, true, "Kerbin", "InSpaceLow", 3)
+                .FinalizeRun("koffeeCrystalGrowth@KerbinInSpaceLow", "Kerbin", "InSpaceLow", "", "", 1600).ResetResult();
+            Assert.Equal(ExperimentContainerStatus.Available, reset.Status);
+            Assert.False(reset.HasAssignment);
+        }
+
+        [Fact]
+        public void ContainerRecordIsReadBackOrRefusedWithoutGuessing()
+        {
+            var state = Running().CheckpointResearch(1600, 5, 600, true, "Kerbin", "InSpaceLow", 3);
+            var node = new ConfigNode("MODULE");
+            ExperimentContainerStateCodec.Write(node, state);
+            Assert.Equal(ExperimentContainerReadResult.Valid, ExperimentContainerStateCodec.Read(node, "koffeeCrystalGrowth", out var read, out _));
+            Assert.Equal(state.ContainerId, read.ContainerId);
+            Assert.Equal(ExperimentContainerStatus.Running, read.Status);
+            Assert.Equal(5, read.AccumulatedResearchPoints);
+            Assert.Equal("Bob Kerman", read.AssignedKerbalName);
+            Assert.Equal(ExperimentContainerReadResult.Missing, ExperimentContainerStateCodec.Read(new ConfigNode("MODULE"), "koffeeCrystalGrowth", out _, out _));
+            // Another experiment's record, a record of another schema, or a key given twice is not read.
+            Assert.Equal(ExperimentContainerReadResult.Invalid, ExperimentContainerStateCodec.Read(node, "koffeeHullThermometry", out var none, out var error));
+            Assert.Null(none);
+            Assert.NotEqual("", error);
+            var other = node.CreateCopy();
+            other.SetValue("schemaVersion", "4");
+            Assert.Equal(ExperimentContainerReadResult.Invalid, ExperimentContainerStateCodec.Read(other, "koffeeCrystalGrowth", out _, out _));
+            var twice = node.CreateCopy();
+            twice.AddValue("containerId", state.ContainerId.ToString("N"));
+            Assert.Equal(ExperimentContainerReadResult.Invalid, ExperimentContainerStateCodec.Read(twice, "koffeeCrystalGrowth", out _, out _));
+        }
+
+        [Fact]
+        public void PauseReasonFollowsItsPriority()
+        {
+            StationExperimentPauseReason Reason(bool complete = false, bool present = true, bool kaffeinated = true, bool slot = true, bool body = true, bool situation = true) =>
+                StationExecutionRules.PrimaryReason(true, ExperimentContainerStatus.Running, complete, true, present, true, true, true, true, true, present,
+                    kaffeinated, slot, body, situation);
+            Assert.Equal(StationExperimentPauseReason.None, Reason());
+            Assert.Equal(StationExperimentPauseReason.WorkComplete, Reason(complete: true, present: false));
+            Assert.Equal(StationExperimentPauseReason.ScientistAbsent, Reason(present: false, kaffeinated: false));
+            Assert.Equal(StationExperimentPauseReason.ScientistNeedsKoffee, Reason(kaffeinated: false, slot: false, situation: false));
+            Assert.Equal(StationExperimentPauseReason.NoLaboratorySlot, Reason(slot: false, body: false));
+            Assert.Equal(StationExperimentPauseReason.WrongBody, Reason(body: false, situation: false));
+            Assert.Equal(StationExperimentPauseReason.WrongSituation, Reason(situation: false));
+            Assert.True(StationSituationRules.Allowed(49, "SrfLanded"));
+            Assert.False(StationSituationRules.Allowed(48, "SrfLanded"));
+            Assert.False(StationSituationRules.Allowed(63, "Orbiting"));
+        }
+
+        [Fact]
+        public void LabSlotGoesToTheFirstRunThatHoldsIt()
+        {
+            Guid a = Guid.NewGuid(), b = Guid.NewGuid(), c = Guid.NewGuid();
+            var labs = new[] { new StationSlotSource(400002, 2, new[] { StationLabCapability.StationBasic, StationLabCapability.MaPhyTec }) };
+            var slots = StationSlotAllocator.Allocate(new[] {
+                new StationSlotRequest(a, StationLabCapability.StationBasic, 400002, 0),
+                new StationSlotRequest(b, StationLabCapability.MaPhyTec, 400002, 0),
+                new StationSlotRequest(c, StationLabCapability.BiGEn, 400002, 1) }, labs);
+            Assert.Equal(0, slots[a].Slot);
+            Assert.False(slots.ContainsKey(b));
+            Assert.False(slots.ContainsKey(c));
+        }
     }
 }
