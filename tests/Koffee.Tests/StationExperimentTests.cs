@@ -99,7 +99,7 @@ namespace Koffee.Tests
         {
             var run = KoffeeHostRun.Run(Load + "focus Survey Lab\nevent KoffeeExperimentManager ModuleKoffeeExperimentManager AssignEngineer\n"
                 + "event KoffeeCrystalGrowth ModuleKoffeeExperiment AssignScientist\n" + Start("KoffeeCrystalGrowth")
-                + "run 1800 4\nprint vessel\nrun 1200 4\nprint vessels\nprint vessel\nrun 8000 4\nprint ut\nprint vessel\nprint inbox\n"
+                + "run 1800 4\nprint vessel\nrun 1200 4\nprint vessels\nprint vessel\nrun 9000 4\nprint ut\nprint vessel\nprint inbox\n"
                 + Load + "focus Kerbin Base\nevent KoffeeExperimentManager ModuleKoffeeExperimentManager AssignEngineer\n"
                 + "event KoffeePressureDevice ModuleKoffeeExperiment AssignScientist\n" + Start("KoffeePressureDevice")
                 + "run 30\nprint vessel Kerbin Base\nrun 60\nprint vessel\n");
