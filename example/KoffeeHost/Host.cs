@@ -108,6 +108,8 @@ namespace KoffeeHost
                 float step = Time.fixedDeltaTime;
                 if (left < step * TimeWarp.CurrentRate) step = (float)(left / TimeWarp.CurrentRate);
                 Frame(Math.Max(step, 1e-6f));
+                // The game stopped the warp (a notice): the player's run ends here, as they look at what stopped it.
+                if (warp > 0 && TimeWarp.CurrentRateIndex < warp) { Say("[host] time warp stopped at UT " + Planetarium.GetUniversalTime().ToString("F0", Inv)); return; }
             }
             TimeWarp.SetRate(0, true, false);
         }

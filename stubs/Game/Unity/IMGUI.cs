@@ -200,7 +200,9 @@ namespace UnityEngine
         public static void DrawTexture(Rect rect, Texture image, ScaleMode scaleMode) { }
         public static void DrawTexture(Rect rect, Texture image, ScaleMode scaleMode, bool alphaBlend) { }
         public static void DrawTexture(Rect rect, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect) { }
-        public static void DrawTextureWithTexCoords(Rect rect, Texture image, Rect texCoords) { }
+        // A bar drawn as the left part of a texture shows on the text screen as the texture's name and the part shown.
+        public static void DrawTextureWithTexCoords(Rect rect, Texture image, Rect texCoords) =>
+            GuiScreen.Add("[" + (image?.name ?? "").Substring((image?.name ?? "").LastIndexOf('/') + 1) + " " + (texCoords.width * 100).ToString("0.#", System.Globalization.CultureInfo.InvariantCulture) + " %]");
         public static Vector2 BeginScrollView(Rect position, Vector2 scroll, Rect view) => scroll;
         public static Vector2 BeginScrollView(Rect position, Vector2 scroll, Rect view, bool alwaysHorizontal, bool alwaysVertical) => scroll;
         public static void EndScrollView() { }
