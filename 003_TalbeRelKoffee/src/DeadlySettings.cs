@@ -102,7 +102,6 @@ namespace TalbeRel.Koffee
 
         public override void OnSave(ConfigNode node)
         {
-            foreach (var value in opaque) node.AddNode(value.CreateCopy());
             foreach (var entry in history)
             {
                 var child = node.AddNode("DEADLY_INTERVAL");
@@ -110,6 +109,7 @@ namespace TalbeRel.Koffee
                 child.AddValue("enabled", entry.Value.Enabled.ToString());
                 child.AddValue("seconds", entry.Value.AutonomySeconds.ToString("R", CultureInfo.InvariantCulture));
             }
+            foreach (var value in opaque) node.AddNode(value.CreateCopy());
         }
 
         public override void OnLoad(ConfigNode node)
