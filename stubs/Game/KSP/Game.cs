@@ -264,6 +264,7 @@ public static class HighLogic
         InputLockManager.ClearControlLocks();
         PopupDialog.ClearAll();
         Engine.UnloadScene();
+        Time.Load(2f);
         LoadedScene = scene;
         sceneGame = game;
         sceneRoot = new GameObject("_Scene " + scene);

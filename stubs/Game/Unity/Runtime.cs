@@ -36,8 +36,11 @@ namespace UnityEngine
         public static float unscaledTime => time;
         public static float timeScale { get; set; } = 1;
         public static int frameCount { get; private set; }
-        // Real time is the host's frames: each frame stands for its delta of a player's time.
-        public static float realtimeSinceStartup => time;
+        // Real time is the host's frames: each frame stands for its delta of a player's time; a scene load's loading
+        // screen adds its own real time, in which no frame runs.
+        public static float realtimeSinceStartup => time + loading;
+        static float loading;
+        internal static void Load(float seconds) => loading += seconds;
         internal static void Advance(float dt) { deltaTime = dt; time += dt; frameCount++; }
     }
 
