@@ -15,7 +15,7 @@ namespace KoffeeHost
     public sealed class Host
     {
         readonly TextWriter output;
-        readonly List<string> mods;
+        readonly List<string> mods, gameData;
         readonly string root, saves;
         public int Failures { get; private set; }
         readonly List<Action> frameWatchers = new List<Action>();
@@ -23,10 +23,11 @@ namespace KoffeeHost
         int messagesShown;
         static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
-        public Host(TextWriter output, IEnumerable<string> mods, string saves)
+        public Host(TextWriter output, IEnumerable<string> mods, string saves, IEnumerable<string> gameData = null)
         {
             this.output = output;
             this.mods = mods.ToList();
+            this.gameData = (gameData ?? Enumerable.Empty<string>()).ToList();
             this.saves = saves;
             root = FindRoot();
         }
@@ -69,6 +70,9 @@ namespace KoffeeHost
             }
             var folders = new List<string> { Path.Combine(root, "stubs", "Game", "GameData"), Path.Combine(root, "GameData") };
             folders.AddRange(mods.Select(m => Path.Combine(root, "stubs", m, "GameData")));
+            // Extra GameData folders, as a player installs other data (a contract pack).
+            foreach (var d in gameData.Select(d => Directory.Exists(d) ? d : Path.Combine(root, d)))
+                if (Directory.Exists(d)) folders.Add(d); else Fail("no GameData folder " + d);
             GameLoader.Load(folders.Where(Directory.Exists).ToArray());
             HighLogic.LoadScene(GameScenes.MAINMENU);
             Settle();
@@ -154,6 +158,8 @@ namespace KoffeeHost
                     case "research": Say("research " + words[1] + ": " + (ResearchAndDevelopment.Instance ?? throw new HostError("no R&D")).ResearchTech(words[1])); Settle(); break;
                     case "tooltip": Say(KSP.UI.TooltipTypes.TooltipController_CrewAC.Show(Kerbal(words[1])) ?? "(no tooltip)"); break;
                     case "settings": Settings(words); break;
+                    case "contracts": Contracts(null); break;
+                    case "accept": Contracts(words[1]); break;
                     case "print": Print(words[1], string.Join(" ", words.Skip(2))); break;
                     default: Fail("unknown command: " + verb); break;
                 }
@@ -296,6 +302,19 @@ namespace KoffeeHost
         }
 
         ProtoCrewMember Kerbal(string name) => HighLogic.CurrentGame?.CrewRoster[name.Replace('_', ' ')] ?? throw new HostError("no kerbal " + name);
+
+        /// <summary>Mission control (with the contracts mod): at the space centre the offers are refreshed, or the named
+        /// one accepted; then the game's contracts are listed with their goals.</summary>
+        void Contracts(string accept)
+        {
+            if (!mods.Contains("ContractConfigurator")) throw new HostError("the contracts mod is not installed");
+            bool missionControl = HighLogic.LoadedScene == GameScenes.SPACECENTER;
+            if (accept != null && !missionControl) throw new HostError("contracts are accepted at the space centre");
+            if (accept != null && ContractConfigurator.ContractType.Accept(accept) == null) throw new HostError("no offered contract " + accept);
+            if (accept == null && missionControl) ContractConfigurator.ContractType.GenerateOffers();
+            Settle();
+            foreach (var l in ContractConfigurator.ContractType.Lines()) Say(l);
+        }
 
         /// <summary>The difficulty settings menu: open, set NODE.MEMBER VALUE, accept, cancel.</summary>
         void Settings(string[] words)
