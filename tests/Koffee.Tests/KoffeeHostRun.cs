@@ -31,7 +31,10 @@ namespace Koffee.Tests
         }
 
         /// <summary>The host's output for the script (one command a line); the mods named are installed.</summary>
-        internal static Result Run(string script, params string[] mods)
+        internal static Result Run(string script, params string[] mods) => RunWith(script, new string[0], mods);
+
+        /// <summary>The same, with more host arguments (e.g. --gamedata DIR).</summary>
+        internal static Result RunWith(string script, string[] args, params string[] mods)
         {
             string dir = TempDir(), file = Path.Combine(dir, "commands.txt");
             File.WriteAllText(file, script.Replace("$TMP", dir));
@@ -40,6 +43,7 @@ namespace Koffee.Tests
             info.ArgumentList.Add("--saves");
             info.ArgumentList.Add(dir);
             foreach (var mod in mods) { info.ArgumentList.Add("--mod"); info.ArgumentList.Add(mod); }
+            foreach (var arg in args) info.ArgumentList.Add(arg);
             info.ArgumentList.Add(file);
             using var process = Process.Start(info);
             var error = process.StandardError.ReadToEndAsync();
