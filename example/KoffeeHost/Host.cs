@@ -108,14 +108,12 @@ namespace KoffeeHost
             double end = Planetarium.GetUniversalTime() + seconds;
             while (Planetarium.GetUniversalTime() < end - 1e-9)
             {
-                // The game stopped the warp (a notice wants the player): the run ends there, as the player's warp does.
-                if (warp > 0 && TimeWarp.CurrentRateIndex == 0) { Say("[host] time warp stopped at UT " + Planetarium.GetUniversalTime().ToString("F0", Inv)); break; }
                 double left = end - Planetarium.GetUniversalTime();
                 float step = Time.fixedDeltaTime;
                 if (left < step * TimeWarp.CurrentRate) step = (float)(left / TimeWarp.CurrentRate);
                 Frame(Math.Max(step, 1e-6f));
                 // The game stopped the warp (a notice): the player's run ends here, as they look at what stopped it.
-                if (warp > 0 && TimeWarp.CurrentRateIndex < warp) { Say("[host] time warp stopped at UT " + Planetarium.GetUniversalTime().ToString("F0", Inv)); return; }
+                if (warp > 0 && TimeWarp.CurrentRateIndex < warp) { Say("[host] time warp stopped at UT " + Planetarium.GetUniversalTime().ToString("F0", Inv)); break; }
             }
             TimeWarp.SetRate(0, true, false);
         }
