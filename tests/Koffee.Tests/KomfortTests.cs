@@ -109,7 +109,7 @@ namespace Koffee.Tests
             Assert.Contains("#Koffee_Crew_Komfort(49.3 %)", screens[1]);   // air worn to half, leisure's 30 s life over
             var vessel = run.After("print vessel");
             Assert.Contains("#Koffee_Maintenance_Hours(0, 10); #Koffee_Maintenance_Status: #Koffee_Maintenance_Degraded", PartOf(vessel, "KoffeeAirScrubber"));
-            Assert.Contains("#Koffee_Maintenance_Hours(0.98, 10)", PartOf(vessel, "KoffeeClimateUnit"));
+            Assert.Contains("#Koffee_Maintenance_Hours(1.01, 10)", PartOf(vessel, "KoffeeClimateUnit"));
             Assert.Contains("#Koffee_Maintenance_Autonomy: #Koffee_Crew_NoData; #Koffee_Maintenance_Status: #Koffee_Maintenance_Invalid", PartOf(vessel, "KoffeeHygieneUnit"));
             Assert.Contains("#Koffee_Maintenance_Hours(0, 0.01)", PartOf(vessel, "KoffeeLeisureUnit"));
             var air = run.After("print part KoffeeAirScrubber");

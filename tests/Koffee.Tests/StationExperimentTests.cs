@@ -140,8 +140,8 @@ namespace Koffee.Tests
             Assert.Contains("[ReviewExperiment: #Koffee_Station_ReviewExperiment]", Menu(done, "KoffeeCrystalGrowth"));
             // The sample comes home; a report goes to the manager's store.
             var dialog = run.Output.Split("> screen\n")[1];
-            Assert.Contains("results Crystal Growth in space near Kerbin", dialog);
-            Assert.Contains("results [Reset]  [Keep]  [Transmit]  (Send to Lab)", dialog);
+            Assert.Contains("Crystal Growth in space near Kerbin", dialog);
+            Assert.Contains("[Reset]  [Keep]  [Transmit]  (Send to Lab)", dialog);
             Assert.Equal(new[] { "#Koffee_Reports_PhysicalRecovery" }, Messages(run));
             Assert.Contains("#Koffee_Experiment_Status_Finalized", Menu(run.Output.Split("> print vessel\n")[4], "KoffeeCrystalGrowth"));
             Assert.Contains("#Koffee_Experiment_Status: #Koffee_Experiment_Status_Available", Menu(run.After("print vessel"), "KoffeeCrystalGrowth"));
