@@ -155,6 +155,7 @@ namespace KoffeeHost
                     case "tooltip": Say(KSP.UI.TooltipTypes.TooltipController_CrewAC.Show(Kerbal(words[1])) ?? "(no tooltip)"); break;
                     case "settings": Settings(words); break;
                     case "print": Print(words[1], string.Join(" ", words.Skip(2))); break;
+                    case "pointer": Pointer(float.Parse(words[1], Inv), float.Parse(words[2], Inv)); break;
                     default: Fail("unknown command: " + verb); break;
                 }
             }
@@ -261,6 +262,13 @@ namespace KoffeeHost
             foreach (var l in GuiScreen.Lines.Concat(PopupDialog.Lines()).Concat(KSP.UI.Screens.ApplicationLauncher.Lines().Select(l => "toolbar " + l))) Say(l);
         }
 
+        /// <summary>The player moves the pointer to screen pixel X, Y (from the bottom left, as the engine counts).</summary>
+        void Pointer(float x, float y)
+        {
+            Input.mousePosition = new Vector3(x, y, 0);
+            Settle();
+        }
+
         /// <summary>The kerbal leaves their part of the active vessel through its hatch.</summary>
         void Eva(ProtoCrewMember k)
         {
@@ -334,6 +342,7 @@ namespace KoffeeHost
                 case "messages": foreach (var l in ScreenMessages.Lines()) Say(l); break;
                 case "part": PrintPart(Part(arg)); break;
                 case "ut": Say("UT: " + Planetarium.GetUniversalTime().ToString("F2", Inv)); break;
+                case "locks": foreach (var l in InputLockManager.lockStack) Say($"lock {l.Key}: {l.Value}"); break;
                 case "scene":
                     Say("scene: " + HighLogic.LoadedScene);
                     Say("scenarios: " + string.Join(", ", UnityEngine.Object.FindObjectsOfType<ScenarioModule>().Select(m => m.GetType().Name)));

@@ -86,6 +86,7 @@ public class FlightEVA
         partNode.AddValue("persistentId", Part.NewPersistentId());
         partNode.AddValue("parent", -1);
         partNode.AddValue("crew", pCrew.name);
+        node.AddNode("DISCOVERY").AddValue("state", -1);
         var proto = new ProtoVessel(node, HighLogic.CurrentGame) { rotation = from.attitude };
         if (from.orbit != null) proto.orbitSnapShot = new OrbitSnapshot(from.orbit);
         var eva = proto.CreateVessel();

@@ -383,6 +383,8 @@ public static class FlightDriver
         node.AddValue("lct", Planetarium.GetUniversalTime().ToString("R", CultureInfo.InvariantCulture));
         var orbit = node.AddNode("ORBIT");
         orbit.AddValue("REF", home?.flightGlobalsIndex ?? 0);
+        // A ship the player launches is their own: discovery state -1.
+        node.AddNode("DISCOVERY").AddValue("state", -1);
         foreach (var p in craft.GetNodes("PART"))
         {
             var part = node.AddNode("PART");

@@ -14,13 +14,21 @@ namespace UnityEngine
         static List<string> row;
         static int depth;
         static string pendingPress, pendingText;
+        static int pendingSkip;
         public static bool PressMatched { get; private set; }
         public static IReadOnlyList<string> Lines => lines;
 
         public static void BeginPass() { lines.Clear(); row = null; depth = 0; PressMatched = false; }
         public static void EndPass() { FlushRow(); }
-        /// <summary>Asks for a press of the control with this label on the next pass.</summary>
-        public static void Press(string label) { pendingPress = label; PressMatched = false; }
+        /// <summary>Asks for a press of the control with this label on the next pass; LABEL#N presses the Nth of that label.</summary>
+        public static void Press(string label)
+        {
+            int hash = label.LastIndexOf('#');
+            int n = 0;
+            bool nth = hash > 0 && int.TryParse(label.Substring(hash + 1), out n) && n > 0;
+            pendingSkip = nth ? n - 1 : 0;
+            pendingPress = nth ? label.Substring(0, hash) : label; PressMatched = false;
+        }
         public static bool PressPending => pendingPress != null;
         public static void CancelPress() => pendingPress = null;
         /// <summary>Gives the next text field this text.</summary>
@@ -44,9 +52,10 @@ namespace UnityEngine
 
         internal static bool Pressed(string label)
         {
-            if (pendingPress == null || !GUI.enabled) return false;
+            if (pendingPress == null) return false;
             var clean = Strip(label);
             if (!string.Equals(clean, pendingPress.Trim(), StringComparison.OrdinalIgnoreCase)) return false;
+            if (pendingSkip-- > 0 || !GUI.enabled) return false;
             pendingPress = null; PressMatched = true;
             return true;
         }
