@@ -15,6 +15,7 @@ namespace UnityEngine
         static int depth;
         static string pendingPress, pendingText;
         static int pendingSkip;
+        static bool pendingNth;
         public static bool PressMatched { get; private set; }
         public static IReadOnlyList<string> Lines => lines;
 
@@ -26,7 +27,7 @@ namespace UnityEngine
             int hash = label.LastIndexOf('#');
             int n = 0;
             bool nth = hash > 0 && int.TryParse(label.Substring(hash + 1), out n) && n > 0;
-            pendingSkip = nth ? n - 1 : 0;
+            pendingSkip = nth ? n - 1 : 0; pendingNth = nth;
             pendingPress = nth ? label.Substring(0, hash) : label; PressMatched = false;
         }
         public static bool PressPending => pendingPress != null;
@@ -55,7 +56,9 @@ namespace UnityEngine
             if (pendingPress == null) return false;
             var clean = Strip(label);
             if (!string.Equals(clean, pendingPress.Trim(), StringComparison.OrdinalIgnoreCase)) return false;
-            if (pendingSkip-- > 0 || !GUI.enabled) return false;
+            if (pendingSkip-- > 0) return false;
+            // A greyed-out control takes no press; the Nth of a label is that one, not the next one that answers.
+            if (!GUI.enabled) { if (pendingNth) pendingPress = null; return false; }
             pendingPress = null; PressMatched = true;
             return true;
         }
