@@ -163,6 +163,7 @@ namespace KoffeeHost
                     case "contracts": Contracts(null); break;
                     case "accept": Contracts(words[1]); break;
                     case "print": Print(words[1], string.Join(" ", words.Skip(2))); break;
+                    case "pointer": Pointer(float.Parse(words[1], Inv), float.Parse(words[2], Inv)); break;
                     default: Fail("unknown command: " + verb); break;
                 }
             }
@@ -274,6 +275,13 @@ namespace KoffeeHost
             foreach (var l in KSP.UI.Screens.MissionRecoveryDialog.Instance?.Lines() ?? Enumerable.Empty<string>()) Say("recovery " + l);
         }
 
+        /// <summary>The player moves the pointer to screen pixel X, Y (from the bottom left, as the engine counts).</summary>
+        void Pointer(float x, float y)
+        {
+            Input.mousePosition = new Vector3(x, y, 0);
+            Settle();
+        }
+
         /// <summary>The kerbal leaves their part of the active vessel through its hatch.</summary>
         void Eva(ProtoCrewMember k)
         {
@@ -361,6 +369,7 @@ namespace KoffeeHost
                 case "messages": foreach (var l in ScreenMessages.Lines()) Say(l); break;
                 case "part": PrintPart(Part(arg)); break;
                 case "ut": Say("UT: " + Planetarium.GetUniversalTime().ToString("F2", Inv)); break;
+                case "locks": foreach (var l in InputLockManager.lockStack) Say($"lock {l.Key}: {l.Value}"); break;
                 case "scene":
                     Say("scene: " + HighLogic.LoadedScene);
                     Say("scenarios: " + string.Join(", ", UnityEngine.Object.FindObjectsOfType<ScenarioModule>().Select(m => m.GetType().Name)));
