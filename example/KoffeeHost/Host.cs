@@ -333,6 +333,7 @@ namespace KoffeeHost
                 case "inbox": foreach (var l in KSP.UI.Screens.MessageSystem.Lines()) Say(l); break;
                 case "messages": foreach (var l in ScreenMessages.Lines()) Say(l); break;
                 case "part": PrintPart(Part(arg)); break;
+                case "info": PrintInfo(PartLoader.getPartInfoByName(arg) ?? throw new HostError("no part type " + arg)); break;
                 case "ut": Say("UT: " + Planetarium.GetUniversalTime().ToString("F2", Inv)); break;
                 case "scene":
                     Say("scene: " + HighLogic.LoadedScene);
@@ -356,7 +357,8 @@ namespace KoffeeHost
             }
         }
 
-        /// <summary>What a player sees of a part from outside: its temperature and its lit lamps.</summary>
+        /// <summary>What a player sees of a part from outside: its temperature, its lamps and lights, the textures and hidden
+        /// pieces of its model, its docking ports and attach nodes.</summary>
         void PrintPart(Part p)
         {
             Say($"{p.partInfo?.name} [{p.persistentId}] temperature {p.temperature:F1} K of {p.maxTemp:F0} K");
@@ -366,6 +368,26 @@ namespace KoffeeHost
                     var c = m.GetColor("_EmissiveColor");
                     Say($"  lamp {r.name}: " + (c.r + c.g + c.b > 0 ? $"lit {c.r:F2},{c.g:F2},{c.b:F2}" : "dark"));
                 }
+            foreach (var l in p.GetComponentsInChildren<Light>(true))
+                Say($"  light {l.name}: " + (l.isActiveAndEnabled ? $"on {l.intensity:F2} {l.color.r:F2},{l.color.g:F2},{l.color.b:F2}" : "off"));
+            foreach (var r in p.GetComponentsInChildren<Renderer>(true))
+                foreach (var n in r.sharedMaterials.Select(m => m?.mainTexture?.name).Where(n => !string.IsNullOrEmpty(n)))
+                    Say($"  texture {r.name}: {n.Substring(n.LastIndexOf('/') + 1)}");
+            foreach (var t in p.GetComponentsInChildren<Transform>(true).Where(t => t != p.transform && !t.gameObject.activeSelf)) Say($"  hidden {t.name}");
+            foreach (var d in p.Modules.OfType<ModuleDockingNode>())
+                Say($"  docking port {d.nodeTransformName}: " + (d.nodeTypes.Count > 0 ? "docks " + string.Join(", ", d.nodeTypes) : "docks nothing"));
+            foreach (var n in p.attachNodes) Say($"  node {n.id}: {n.nodeType}, radius {n.radius.ToString("0.####", Inv)}");
+        }
+
+        /// <summary>The part type's info, as the editor's parts list shows it: each module's own lines.</summary>
+        void PrintInfo(AvailablePart info)
+        {
+            Say($"{info.name}: {info.title}");
+            foreach (var m in info.partPrefab?.Modules ?? new PartModuleList())
+            {
+                string text = m.GetInfo();
+                if (!string.IsNullOrEmpty(text)) Say($"  {m.GetModuleDisplayName()}: {GuiScreen.Strip(text).Replace("\n", "; ")}");
+            }
         }
 
         void PrintVessel(Vessel v)

@@ -1,4 +1,4 @@
-// Stand-in for the game: stock part modules (inventories and cargo parts, animations, docking ports, lights) and the
+// Stand-in for the game: stock part modules (inventories and cargo parts, animations, docking ports, lights, variants) and the
 // interfaces through which modules change a part's cost, mass or animated state.
 using System;
 using System.Collections.Generic;
@@ -236,12 +236,20 @@ public class ModuleDockingNode : PartModule
     }
 }
 
-/// <summary>Lights of the part's model named lightName, on while isOn.</summary>
+/// <summary>Lights of the part's model named lightName, on while isOn, in the colour lightR, lightG, lightB. The player
+/// switches them from the part menu or the Light action group; with useResources they draw resourceAmount electric charge
+/// a second in flight and stay dark without it.</summary>
 public class ModuleLight : PartModule
 {
     [KSPField] public string lightName = "";
     [KSPField(isPersistant = true)] public bool isOn;
+    [KSPField(isPersistant = true, guiActive = true, guiActiveEditor = true, guiName = "Light R")] public float lightR = 1;
+    [KSPField(isPersistant = true, guiActive = true, guiActiveEditor = true, guiName = "Light G")] public float lightG = 1;
+    [KSPField(isPersistant = true, guiActive = true, guiActiveEditor = true, guiName = "Light B")] public float lightB = 1;
+    [KSPField] public bool useResources;
+    [KSPField] public float resourceAmount = 0.04f;
     readonly List<Light> lights = new List<Light>();
+    bool powered = true;
 
     public override void OnStart(StartState state)
     {
@@ -250,6 +258,72 @@ public class ModuleLight : PartModule
         lights.AddRange(part.FindModelComponents<Light>().Where(l => l.name == lightName));
         Apply();
     }
+    [KSPEvent(guiActive = true, guiActiveEditor = true, guiName = "Lights On")]
+    public void LightsOn() { isOn = true; Apply(); }
+    [KSPEvent(guiActive = true, guiActiveEditor = true, guiName = "Lights Off")]
+    public void LightsOff() { isOn = false; Apply(); }
+    [KSPAction("Toggle Lights", actionGroup = KSPActionGroup.Light)]
+    public void ToggleLightAction(KSPActionParam param) { if (isOn) LightsOff(); else LightsOn(); }
+    public void FixedUpdate()
+    {
+        if (!HighLogic.LoadedSceneIsFlight || !isOn || !useResources || part == null) { powered = true; return; }
+        double need = resourceAmount * TimeWarp.fixedDeltaTime;
+        powered = need <= 0 || part.RequestResource("ElectricCharge", need) >= need * 0.999;
+    }
     public void Update() => Apply();
-    void Apply() { foreach (var l in lights) if (l != null) l.enabled = isOn; }
+    void Apply()
+    {
+        Events["LightsOn"].active = !isOn;
+        Events["LightsOff"].active = isOn;
+        foreach (var l in lights)
+            if (l != null) { l.enabled = isOn && powered; l.color = new Color(lightR, lightG, lightB); }
+    }
+}
+
+/// <summary>The part's variants, from its VARIANT nodes: a variant shows or hides model transforms by name (the values of
+/// its GAMEOBJECTS node). The player picks one in the editor (moduleVariantName, kept in the craft and the save; symmetry
+/// counterparts follow); applying it fires onVariantApplied. A name that is no variant of the part is refused.</summary>
+public class ModulePartVariants : PartModule
+{
+    [KSPField] public string baseVariant = "";
+    [KSPField(isPersistant = true, guiActiveEditor = true, guiName = "Variant")] public string moduleVariantName = "";
+    public readonly List<PartVariant> variants = new List<PartVariant>();
+    string applied;
+
+    public override void OnLoad(ConfigNode node)
+    {
+        base.OnLoad(node);
+        if (!node.HasNode("VARIANT")) return;
+        variants.Clear();
+        foreach (var n in node.GetNodes("VARIANT"))
+        {
+            var v = new PartVariant(n.GetValue("name") ?? "", n.GetValue("displayName") ?? n.GetValue("name") ?? "");
+            foreach (var o in n.GetNode("GAMEOBJECTS")?.values ?? new ConfigNode.ValueList())
+                if (bool.TryParse(o.value, out bool shown)) v.InfoGameObjects[o.name] = shown;
+            variants.Add(v);
+        }
+    }
+    public override void OnStart(StartState state)
+    {
+        base.OnStart(state);
+        if (variants.All(v => v.Name != moduleVariantName)) moduleVariantName = variants.Any(v => v.Name == baseVariant) ? baseVariant : variants.FirstOrDefault()?.Name ?? "";
+        Apply();
+    }
+    public void Update() { if (applied != null && moduleVariantName != applied) Apply(); }
+    void Apply()
+    {
+        var variant = variants.FirstOrDefault(v => v.Name == moduleVariantName);
+        if (variant == null)
+        {
+            if (applied != null) Debug.LogWarning("[ModulePartVariants] " + part.partInfo?.name + " has no variant " + moduleVariantName);
+            moduleVariantName = applied ?? "";
+            return;
+        }
+        applied = variant.Name;
+        foreach (var o in variant.InfoGameObjects)
+            foreach (var t in part.FindModelTransforms(o.Key)) t.gameObject.SetActive(o.Value);
+        foreach (var c in part.symmetryCounterparts)
+            if (c.Modules.GetModule<ModulePartVariants>() is ModulePartVariants m) m.moduleVariantName = applied;
+        GameEvents.onVariantApplied.Fire(part, variant);
+    }
 }
