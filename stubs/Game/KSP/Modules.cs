@@ -309,21 +309,25 @@ public class ModulePartVariants : PartModule
         if (variants.All(v => v.Name != moduleVariantName)) moduleVariantName = variants.Any(v => v.Name == baseVariant) ? baseVariant : variants.FirstOrDefault()?.Name ?? "";
         Apply();
     }
-    public void Update() { if (applied != null && moduleVariantName != applied) Apply(); }
-    void Apply()
+    public void Update()
+    {
+        if (applied == null || moduleVariantName == applied || !Apply()) return;
+        foreach (var c in part.symmetryCounterparts)
+            if (c.Modules.GetModule<ModulePartVariants>() is ModulePartVariants m) { m.moduleVariantName = applied; m.Apply(); }
+    }
+    bool Apply()
     {
         var variant = variants.FirstOrDefault(v => v.Name == moduleVariantName);
         if (variant == null)
         {
             if (applied != null) Debug.LogWarning("[ModulePartVariants] " + part.partInfo?.name + " has no variant " + moduleVariantName);
             moduleVariantName = applied ?? "";
-            return;
+            return false;
         }
         applied = variant.Name;
         foreach (var o in variant.InfoGameObjects)
             foreach (var t in part.FindModelTransforms(o.Key)) t.gameObject.SetActive(o.Value);
-        foreach (var c in part.symmetryCounterparts)
-            if (c.Modules.GetModule<ModulePartVariants>() is ModulePartVariants m) m.moduleVariantName = applied;
         GameEvents.onVariantApplied.Fire(part, variant);
+        return true;
     }
 }
