@@ -1,5 +1,5 @@
-// Stand-in for the game: stock part modules (inventories and cargo parts, animations, docking ports, lights, variants) and the
-// interfaces through which modules change a part's cost, mass or animated state.
+// Stand-in for the game: stock part modules (inventories and cargo parts, animations, docking ports, lights, variants)
+// and the interfaces through which modules change a part's cost, mass or animated state.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
