@@ -86,9 +86,9 @@ namespace Koffee.Tests
             var screens = Each(run, "screen");
             // Available, the ships by name with their comfort, then a kerbal assigned to no ship and a missing one.
             Assert.Contains("[▶ #Koffee_Crew_Group_Available (3)]\n  #Koffee_Crew_NotApplicable\n" +
-                "  [▶ Salvage Hulk (1)]  [#Koffee_Crew_GoToVessel]\n  #Koffee_Crew_Komfort(16.7 %)\n" +
-                "  [▶ Status Lander (1)]  [#Koffee_Crew_GoToVessel]\n  #Koffee_Crew_Komfort(16.7 %)\n" +
-                "  [▼ Status Station (4)]  [#Koffee_Crew_GoToVessel]\n  #Koffee_Crew_Komfort(50.8 %)\n  [▶ Ada Kerman]", screens[0]);
+                "  [▶ Salvage Hulk (1)]  [#Koffee_Crew_GoToVessel]\n  #Koffee_Crew_Komfort(16.7 %)  [komfort_bar 16.7 %]\n" +
+                "  [▶ Status Lander (1)]  [#Koffee_Crew_GoToVessel]\n  #Koffee_Crew_Komfort(16.7 %)  [komfort_bar 16.7 %]\n" +
+                "  [▼ Status Station (4)]  [#Koffee_Crew_GoToVessel]\n  #Koffee_Crew_Komfort(50.8 %)  [komfort_bar 50.8 %]\n  [▶ Ada Kerman]", screens[0]);
             Assert.Contains("[▼ Bob Kerman]\n  #Koffee_Crew_ProfessionLevel(Scientist, 2)\n  #Koffee_Crew_Row(Bob Kerman, Scientist, 2)\n" +
                 "  #Koffee_Crew_OtherState(Assigned)\n  #Koffee_Research_Specialties(", screens[0]);
             Assert.Contains("#Koffee_Research_Category_Physics: ", screens[0]);
