@@ -149,6 +149,7 @@ namespace KoffeeHost
                     case "board": Board(Kerbal(words[1]), words[2]); break;
                     case "target": FlightGlobals.fetch.VesselTarget = (ITargetable)FlightGlobals.GetBodyByName(words[1]) ?? Vessel(string.Join(" ", words.Skip(1))); Settle(); break;
                     case "point": Point(words[1], words[2]); break;
+                    case "hire": if ((HighLogic.CurrentGame?.CrewRoster.Hire(words[1].Replace('_', ' '), words[2])) == null) throw new HostError("cannot hire " + words[1]); Settle(); break;
                     case "recover": Vessel(string.Join(" ", words.Skip(1))).Recover(); Settle(); break;
                     case "stage": (FlightGlobals.ActiveVessel ?? throw new HostError("no vessel")).Launch(); Settle(); break;
                     case "build": foreach (var name in words.Skip(1)) if (EditorLogic.fetch?.AddPart(name) == null) throw new HostError("cannot add " + name); Settle(); break;

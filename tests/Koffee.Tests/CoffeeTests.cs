@@ -101,6 +101,27 @@ save $TMP/b.sfs
         }
 
         [Fact]
+        public void HiredScientistGetsAProfileAndALevelGainedOnRecoveryIsRecorded()
+        {
+            var run = KoffeeHostRun.Run($@"load {Save}
+hire Newt_Kerman Scientist
+hire Newt_Kerman Scientist
+tooltip Newt_Kerman
+focus ""Koffee Probe""
+run 10
+recover Koffee Probe
+save $TMP/back.sfs
+");
+            Assert.Contains("[fail] cannot hire Newt_Kerman", run.Output);
+            Assert.Contains("#Koffee_Research_TooltipPrimary(", run.After("tooltip Newt_Kerman"));
+            string history = Scenario(Path.Combine(run.Dir, "back.sfs"), "KerbalSpecialtyScenario");
+            // Lisa came home a level up: the change is recorded as seen at the recovery, with no uncertain gap.
+            int lisa = history.IndexOf("kerbalName = Lisa Kerman", StringComparison.Ordinal);
+            Assert.True(lisa > 0);
+            Assert.Contains("level = 2\n\t\t\t\tknownThroughUT = 1010", history.Substring(lisa).Replace("\r", ""));
+        }
+
+        [Fact]
         public void CrewTooltipShowsScientistSpecialtiesAndEngineerProfile()
         {
             var run = KoffeeHostRun.Run($@"load {Save}

@@ -23,6 +23,27 @@ namespace Koffee.Tests
             .Sum(m => double.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture));
 
         [Fact]
+        public void LabLockedBehindAPartUpgradeOffersItsCapabilityOnlyOnceTheUpgradeIsResearched()
+        {
+            var run = KoffeeHostRun.RunWith(@"load tests/Koffee.Tests/Data/Selector/career.sfs
+scene EDITOR
+build KoffeeUpgradeLab
+print craft
+research basicScience
+research spaceExploration
+build KoffeeUpgradeLab
+print craft
+", new[] { "--gamedata", "tests/Koffee.Tests/Data/Science/UpgradeLab" });
+            Assert.Equal(0, run.Code);
+            var before = run.Output.Split("> print craft\n")[1];
+            Assert.Contains("#LOC_Koffee_StockLabUpgrade_Required(#LOC_Koffee_StockLabUpgrade_Title)", before);
+            // Only the part built after the research takes the upgrade; the first one stays locked.
+            var after = run.After("print craft");
+            Assert.Contains("#Koffee_Lab_OfferedCapabilities(", after);
+            Assert.Contains("#LOC_Koffee_StockLabUpgrade_Required(#LOC_Koffee_StockLabUpgrade_Title)", after);
+        }
+
+        [Fact]
         public void ReportStoresAreRenamedReviewedTransmittedAndMovedBetweenStores()
         {
             var run = Run(Deploy("mk1pod") + "click Keep\n" + Deploy("sensorThermometer") + "click Keep\n" + @"event KoffeeExperimentManager ModuleScienceContainer CollectAllEvent

@@ -269,6 +269,19 @@ public class PartModule : MonoBehaviour
         var ev = node.GetNode("EVENTS");
         if (ev != null) foreach (var n in ev.nodes) if (Events[n.name] != null && bool.TryParse(n.GetValue("active"), out bool a)) Events[n.name].active = a;
         OnLoad(node);
+        // Part upgrades of the config: on a part made in a game (the prefab keeps its base values), each UPGRADE whose
+        // upgrade is unlocked and enabled is applied in turn as CURRENTUPGRADE.
+        if (HighLogic.CurrentGame == null || !gameObject.activeInHierarchy) return;
+        foreach (var u in node.GetNode("UPGRADES")?.GetNodes("UPGRADE") ?? Array.Empty<ConfigNode>())
+        {
+            string upgrade = u.GetValue("name__");
+            if (!PartUpgradeManager.Handler.IsUnlocked(upgrade) || !PartUpgradeManager.Handler.IsEnabled(upgrade)) continue;
+            var current = u.CreateCopy();
+            current.name = "CURRENTUPGRADE";
+            current.RemoveValues("name__");
+            Fields.Load(current);
+            OnLoad(current);
+        }
     }
     /// <summary>Writes the module's name, state and persistent KSPFields into the node, then calls OnSave.</summary>
     public void Save(ConfigNode node)

@@ -126,6 +126,9 @@ public class Vessel : MonoBehaviour, ITargetable
         var pv = loaded ? BackupVessel() : protoVessel;
         GameEvents.onVesselRecovered.Fire(pv, false);
         foreach (var c in pv.GetVesselCrew()) if (c.rosterStatus != ProtoCrewMember.RosterStatus.Dead) { c.rosterStatus = ProtoCrewMember.RosterStatus.Available; c.seat = null; c.seatIdx = -1; }
+        // Crew home from a flight (not from the launch pad) have gained experience: a level, up to the fifth.
+        if (pv.situation != Situations.PRELAUNCH)
+            foreach (var c in pv.GetVesselCrew()) if (c.rosterStatus != ProtoCrewMember.RosterStatus.Dead && c.type == ProtoCrewMember.KerbalType.Crew && c.experienceLevel < 5) c.LevelUp();
         foreach (var p in parts.ToArray()) Destroy(p.gameObject);
         parts.Clear();
         loaded = false;
@@ -579,6 +582,14 @@ public class KerbalRoster
         crew.Add(member);
         GameEvents.onKerbalAdded.Fire(member);
         GameEvents.onKerbalAddComplete.Fire(member);
+    }
+    /// <summary>Hires a kerbal of the trait at the astronaut complex: a new crew member, available.</summary>
+    public ProtoCrewMember Hire(string name, string trait)
+    {
+        if (string.IsNullOrEmpty(name) || Exists(name)) return null;
+        var member = new ProtoCrewMember(ProtoCrewMember.KerbalType.Crew, name) { trait = trait, rosterStatus = ProtoCrewMember.RosterStatus.Available };
+        AddCrewMember(member);
+        return member;
     }
     public void Remove(ProtoCrewMember member)
     {
