@@ -65,6 +65,19 @@ namespace Koffee.Tests
                 int i = Array.FindLastIndex(lines, l => l == "> " + command);
                 return i < 0 ? "" : string.Join("\n", lines.Skip(i + 1).TakeWhile(l => !l.StartsWith("> ")));
             }
+            /// <summary>The outputs of every run of the command, in order.</summary>
+            internal string[] Each(string command)
+            {
+                var lines = Lines;
+                return Enumerable.Range(0, lines.Length).Where(i => lines[i] == "> " + command)
+                    .Select(i => string.Join("\n", lines.Skip(i + 1).TakeWhile(l => !l.StartsWith("> ")))).ToArray();
+            }
+            /// <summary>The run did every command and logged no error.</summary>
+            internal void AssertClean()
+            {
+                Xunit.Assert.Equal(0, Code);
+                Xunit.Assert.DoesNotContain("[error]", Output);
+            }
             public override string ToString() => Output;
         }
     }

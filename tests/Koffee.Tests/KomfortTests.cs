@@ -20,16 +20,6 @@ namespace Koffee.Tests
         const string EmergencyOn = "settings open\nsettings set DeadlyGameParameters.DeadlyEnabled True\nsettings accept\n" + App +
             "click ▶ #Koffee_Komfort_VesselServices\nclick ▶ #Koffee_Health_Service\nclick #Koffee_Komfort_ServiceOn\n";
 
-        /// <summary>The outputs of every run of the command, in order.</summary>
-        static string[] Each(KoffeeHostRun.Result run, string command)
-        {
-            var blocks = new List<string>();
-            var lines = run.Lines;
-            for (int i = 0; i < lines.Length; i++)
-                if (lines[i] == "> " + command)
-                    blocks.Add(string.Join("\n", lines.Skip(i + 1).TakeWhile(l => !l.StartsWith("> "))));
-            return blocks.ToArray();
-        }
         static double Number(string text, string pattern) =>
             double.Parse(Regex.Match(text, pattern).Groups[1].Value, CultureInfo.InvariantCulture);
         static string Line(string text, string start) => text.Split('\n').FirstOrDefault(l => l.TrimStart().StartsWith(start)) ?? "";
@@ -40,12 +30,6 @@ namespace Koffee.Tests
             int i = Array.FindIndex(lines, l => l.StartsWith("  " + part + " "));
             return i < 0 ? "" : string.Join("\n", lines.Skip(i).TakeWhile((l, n) => n == 0 || l.StartsWith("    ")));
         }
-        static void Clean(KoffeeHostRun.Result run)
-        {
-            Assert.DoesNotContain("[error]", run.Output);
-            Assert.DoesNotContain("[fail]", run.Output);
-            Assert.Equal(0, run.Code);
-        }
 
         // ---- the jobs, run from the start ----
 
@@ -55,8 +39,8 @@ namespace Koffee.Tests
             var run = KoffeeHostRun.Run("load " + Data + "komfort.sfs\n" + App + "screen\nfocus Komfort Station\n" + App + "run 5\nscreen\n" +
                 "settings open\nsettings set KomfortGameParameters.SeatsPerKerbal 9\nsettings accept\nrun 1\nscreen\n" +
                 "settings open\nsettings set KomfortGameParameters.SeatsPerKerbal 2\nsettings accept\nrun 1\nscreen\n");
-            Clean(run);
-            var screens = Each(run, "screen");
+            run.AssertClean();
+            var screens = run.Each("screen");
             // At the space centre: the outpost (1 crew, 2 seats, climate and air, no antenna) and the station (5 crew, 7 seats,
             // four services for 4, an antenna home) from their saves.
             Assert.Contains("[▶ Komfort Outpost (1)]  [#Koffee_Crew_GoToVessel]\n  #Koffee_Crew_Komfort(53.3 %)", screens[0]);
@@ -74,8 +58,8 @@ namespace Koffee.Tests
                 "event KoffeeEmergencySupport ModuleKomfortService ToggleService\nrun 10\nprint part KoffeeAirScrubber\nprint vessel\nscreen\n" +
                 "scene EDITOR\nbuild KoffeeHabitat KoffeeClimateUnit KoffeeAirScrubber longAntenna\nseat Tim_Kerman KoffeeHabitat\n" + App +
                 "click #Koffee_Research_VesselTab\nevent KoffeeClimateUnit ModuleKomfortService ToggleService\nframes 30\nscreen\n");
-            Clean(run);
-            var vessels = Each(run, "print vessel");
+            run.AssertClean();
+            var vessels = run.Each("print vessel");
             const string charge = @"KoffeeExperimentManager \[500001\] crew: Bill Kerman; ElectricCharge ([0-9.]+)/";
             double first = 200 - Number(vessels[0], charge), second = Number(vessels[0], charge) - Number(vessels[1], charge);
             Assert.InRange(first, 1.35, 1.45);      // climate, air, hygiene and leisure: 0.14 EC/s
@@ -90,7 +74,7 @@ namespace Koffee.Tests
             Assert.Contains("[ToggleService: #Koffee_Komfort_ServiceOn]", PartOf(vessels[1], "KoffeeAirScrubber"));
             Assert.Contains("[ToggleService: #Koffee_Komfort_ServiceOn]", PartOf(vessels[1], "KoffeeLeisureUnit"));
             Assert.Contains("ModuleGenerator: Status: Off", PartOf(vessels[1], "KoffeeEmergencySupport"));   // never toggled by hand
-            var screens = Each(run, "screen");
+            var screens = run.Each("screen");
             Assert.Contains("#Koffee_Crew_Komfort(49.3 %)", screens[0]);
             Assert.Contains("#Koffee_EditorKomfort_Value(70 %)", screens[1]);   // 1 crew, 4 seats, air and the antenna's home link
             Assert.Contains("#Koffee_EditorKomfort_Crew(1)", screens[1]);
@@ -100,8 +84,8 @@ namespace Koffee.Tests
         public void ServicesWearOutWarnOnceStopWarpAndFixedLifeExpires()
         {
             var run = KoffeeHostRun.Run(Repairs + App + "run 1\nscreen\nrun 250 3\nscreen\nprint vessel\nprint part KoffeeAirScrubber\nsave $TMP/worn.sfs\n");
-            Clean(run);
-            var screens = Each(run, "screen");
+            run.AssertClean();
+            var screens = run.Each("screen");
             Assert.Contains("#Koffee_Crew_Komfort(61.3 %)", screens[0]);   // the unreadable hygiene record counts at half capacity
             var warp = run.After("run 250 3");
             Assert.Contains("[message] Time warp 1x", warp);
@@ -127,9 +111,9 @@ namespace Koffee.Tests
                 "board Bill_Kerman KoffeeExperimentManager\neva Dan_Kerman\nevent KoffeeAirScrubber ModuleKomfortService StartMaintenance\nrun 25\n" +
                 "event KoffeeClimateUnit ModuleKomfortService StartMaintenance\nrun 3\nevent KoffeeClimateUnit ModuleKomfortService CancelMaintenance\n" +
                 "event KoffeeClimateUnit ModuleKomfortService StartMaintenance\nrun 1\nprint vessels\nprint vessel Komfort Station\n");
-            Clean(run);
-            var vessels = Each(run, "print vessel Komfort Station");
-            var starts = Each(run, "event KoffeeAirScrubber ModuleKomfortService StartMaintenance");
+            run.AssertClean();
+            var vessels = run.Each("print vessel Komfort Station");
+            var starts = run.Each("event KoffeeAirScrubber ModuleKomfortService StartMaintenance");
             Assert.DoesNotContain("Consumed", starts[0]);   // a pilot cannot repair
             Assert.Contains("[log] [Koffee] Consumed 1 whole cup(s) for Bill Kerman", starts[1]);
             Assert.Contains("[log] [Koffee] Consumed 1 whole cup(s) for Dan Kerman", starts[2]);   // resuming takes a cup, not a kit
@@ -150,7 +134,7 @@ namespace Koffee.Tests
         public void DepartTakesTheBestEngineerOutWithUpToFourKitsOrNobodyWithoutKits()
         {
             var run = KoffeeHostRun.Run(Repairs + App + "click #Koffee_Crew_Tab\nclick #Koffee_EvaMaintenance_Depart\nprint vessels\nsave $TMP/out.sfs\n");
-            Clean(run);
+            run.AssertClean();
             Assert.Contains("Bill Kerman: EVA ORBITING at Kerbin, loaded, crew Bill Kerman", run.After("print vessels"));
             string save = File.ReadAllText(Path.Combine(run.Dir, "out.sfs"));
             string eva = save.Substring(save.IndexOf("type = EVA", StringComparison.Ordinal));
@@ -159,7 +143,7 @@ namespace Koffee.Tests
             Assert.DoesNotContain("evaRepairKit", cabin.Substring(0, cabin.IndexOf("\n\t\t\tPART\n", StringComparison.Ordinal)));
 
             var none = KoffeeHostRun.Run(Station + App + "click #Koffee_Crew_Tab\nclick #Koffee_EvaMaintenance_Depart\nprint vessels\n");
-            Clean(none);
+            none.AssertClean();
             Assert.Contains("[dialog] #Koffee_EvaMaintenance_Title: #Koffee_EvaMaintenance_NeedsKits", none.Output);
             Assert.DoesNotContain("EVA", none.After("print vessels"));
         }
@@ -170,7 +154,7 @@ namespace Koffee.Tests
             var run = KoffeeHostRun.Run(Station + EmergencyOn + "event KoffeeClimateUnit ModuleKomfortService ToggleService\nrun 5\nscreen\n" +
                 "print vessel\nprint part KoffeeEmergencySupport\nfocus Komfort Outpost\nsettings open\n" +
                 "settings set DeadlyGameParameters.DeadlyEnabled False\nsettings accept\nsave $TMP/after.sfs\n");
-            Clean(run);
+            run.AssertClean();
             var screen = run.After("screen");
             Assert.Contains("#Koffee_Crew_Komfort(10 %)", screen);
             Assert.Contains("#Koffee_Komfort_ServiceClimate — #Koffee_Komfort_EnabledCount(0, 1)", screen);   // not back on by hand
@@ -192,8 +176,8 @@ namespace Koffee.Tests
         {
             var run = KoffeeHostRun.Run(Heat + "print vessel\nprint part KoffeeEmergencyReactor#2\n" + EmergencyOn + "run 10\nprint vessel\n" +
                 "click #Koffee_Komfort_ServiceOff\nrun 2\nprint vessel\n", "SystemHeat");
-            Clean(run);
-            var vessels = Each(run, "print vessel");
+            run.AssertClean();
+            var vessels = run.Each("print vessel");
             var reactor = PartOf(vessels[0], "KoffeeEmergencyReactor");
             Assert.Contains("#Koffee_Emergency_Fuel: #Koffee_Emergency_Units(10.000, 10.000); #Koffee_Emergency_Years: #Koffee_Emergency_YearsValue(2.2); #Koffee_Emergency_Waste: #Koffee_Emergency_Units(0.000, 10.000)", reactor);
             Assert.Contains("Reactor: False", reactor);
@@ -213,8 +197,8 @@ namespace Koffee.Tests
         {
             var run = KoffeeHostRun.Run(Heat + "event KoffeeClimateUnit ModuleKomfortService ToggleService\nrun 20\nprint vessel\n" +
                 "event KoffeeClimateUnit ModuleKomfortService ToggleService\nrun 2\nprint vessel\nrun 20\nprint vessels\nprint vessel\n", "SystemHeat");
-            Clean(run);
-            var vessels = Each(run, "print vessel");
+            run.AssertClean();
+            var vessels = run.Each("print vessel");
             Assert.Contains("ModuleSystemHeat: Loop: 0; Loop temperature: 1199.6; Heat flux: 0", PartOf(vessels[0], "KoffeeClimateUnit"));   // off: no heat
             Assert.Contains("Heat flux: 1", PartOf(vessels[1], "KoffeeClimateUnit"));   // 2 crew at 0.5 kW
             Assert.Contains("[log] [Koffee][ClimateHeat] backend=SystemHeat event=overheat part=500202", run.After("run 20"));
@@ -294,7 +278,7 @@ namespace Koffee.Tests
         public void LowAutonomyWarningOfAnUnloadedVesselComesOnceAtTheSpaceCentre()
         {
             var run = KoffeeHostRun.Run("load " + Data + "repair.sfs\nrun 250 3\nrun 200 3\nsave $TMP/ksc.sfs\n");
-            Clean(run);
+            run.AssertClean();
             Assert.Single(Regex.Matches(run.Output, Regex.Escape("[dialog] #Koffee_EvaMaintenance_LowTitle")));
             Assert.Contains("[message] Time warp 1x", run.After("run 250 3"));
             Assert.Matches(@"remainingHours = 0\.9[^}]*lowAutonomyWarned = True", File.ReadAllText(Path.Combine(run.Dir, "ksc.sfs")));

@@ -15,21 +15,6 @@ namespace Koffee.Tests
         const string Data = "tests/Koffee.Tests/Data/Visuals/";
         const string Visuals = "load " + Data + "visuals.sfs\nfocus Port Station\n";
 
-        /// <summary>The outputs of every run of the command, in order.</summary>
-        static string[] Each(KoffeeHostRun.Result run, string command)
-        {
-            var blocks = new List<string>();
-            var lines = run.Lines;
-            for (int i = 0; i < lines.Length; i++)
-                if (lines[i] == "> " + command)
-                    blocks.Add(string.Join("\n", lines.Skip(i + 1).TakeWhile(l => !l.StartsWith("> "))));
-            return blocks.ToArray();
-        }
-        static void Clean(KoffeeHostRun.Result run)
-        {
-            Assert.Equal(0, run.Code);
-            Assert.DoesNotContain("[error]", run.Output);
-        }
 
         // ---- the jobs, run as a player runs them ----
 
@@ -50,7 +35,7 @@ field KoffeeExperimentPort ModulePartVariants moduleVariantName Connectors
 launch
 print part KoffeeExperimentPort#2
 ");
-            Clean(run);
+            run.AssertClean();
             var parts = run.Output.Split("\n> print part ").Skip(1).ToArray();
             Assert.Contains("hidden NodeCover\n  docking port dockingNode: docks koffeeExperiment62\n  node top: Stack, radius 0.4\n  node bottom: Stack, radius 0.4", parts[0]);
             // Covered on one port covers its twin too: no connectors, no docking, both nodes hidden.
@@ -146,7 +131,7 @@ run 40
         public void CuesPlayForCoffeeExperimentsEmergencyAndMaintenanceWithTheCueModAndNothingHappensWithoutIt()
         {
             var run = KoffeeHostRun.Run(Cues, "Lonapse");
-            Clean(run);
+            run.AssertClean();
             // Lisa drinks the pod's last cup; leaving the pod withdraws its cue.
             Assert.Contains("[log] [Lonapse] playing koffee.coffee_empty\n[message] Lisa Kerman: That was the last cup of Koffee aboard.", run.After("event mk1pod ModuleScienceExperiment DeployExperiment"));
             Assert.Contains("[log] [Lonapse] cancelled koffee.coffee_empty", run.After("focus Cue Station"));
@@ -162,7 +147,7 @@ run 40
             Assert.Contains("[message] Bill Kerman: Maintenance done, the service is good for a while.", run.After("run 40"));
 
             var without = KoffeeHostRun.Run(Cues);
-            Clean(without);
+            without.AssertClean();
             Assert.Contains("Consumed 1 whole cup(s) for Lisa Kerman", without.Output);
             Assert.DoesNotContain("Lonapse", without.Output);
             Assert.DoesNotContain("[message]", without.Output);
@@ -200,12 +185,12 @@ screen
         public void TelescopeKeepsTheTargetsAndCompanionsTexturesLoadedWhileImagingWithTheTextureMod()
         {
             var run = KoffeeHostRun.Run(Sky, "ParallaxContinued");
-            Clean(run);
+            run.AssertClean();
             string imaging = run.Output.Substring(0, run.Output.IndexOf("> click #LOC_Koffee_STS25_Viewer_Close", StringComparison.Ordinal));
             Assert.Contains("[log] [Parallax] Kerbin: loaded 2 of 2 textures", imaging);
             Assert.Contains("[log] [Parallax] Mun: loaded 2 of 2 textures", imaging);
             Assert.DoesNotContain("unloaded", imaging);   // far away, yet kept while the telescope images them
-            Assert.Contains("#Koffee_Pair_Reason_Saved", Each(run, "screen")[0]);
+            Assert.Contains("#Koffee_Pair_Reason_Saved", run.Each("screen")[0]);
             int closed = run.Output.IndexOf("> click #LOC_Koffee_STS25_Viewer_Close", StringComparison.Ordinal);
             string after = run.Output.Substring(closed, run.Output.IndexOf("> event KoffeeTelescopeImagingDevice", closed, StringComparison.Ordinal) - closed);
             Assert.Contains("[log] [Parallax] Kerbin: unloaded its textures", after);
@@ -213,11 +198,11 @@ screen
             Assert.True(int.Parse(Regex.Match(after, @"Parallax lease released: visibilitySkips=(\d+) loadRequests=2").Groups[1].Value) > 0, after);
             // Duna has no textures of the mod: the telescope images it all the same.
             Assert.DoesNotContain("target=Duna Loaded", run.Output);
-            Assert.Contains("Duna\n  #LOC_Koffee_STS25_Viewer_Ready", Each(run, "screen")[1]);
+            Assert.Contains("Duna\n  #LOC_Koffee_STS25_Viewer_Ready", run.Each("screen")[1]);
 
             var without = KoffeeHostRun.Run(Sky);
-            Clean(without);
-            Assert.Contains("#Koffee_Pair_Reason_Saved", Each(without, "screen")[0]);
+            without.AssertClean();
+            Assert.Contains("#Koffee_Pair_Reason_Saved", without.Each("screen")[0]);
             Assert.DoesNotContain("Parallax", without.Output);
         }
 

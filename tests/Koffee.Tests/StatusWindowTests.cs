@@ -17,22 +17,6 @@ namespace Koffee.Tests
         const string Station = Status + "focus Status Station\n";
         const string DeadlyOn = "settings open\nsettings set DeadlyGameParameters.DeadlyEnabled True\nsettings accept\n";
 
-        /// <summary>The outputs of every run of the command, in order.</summary>
-        static string[] Each(KoffeeHostRun.Result run, string command)
-        {
-            var blocks = new List<string>();
-            var lines = run.Lines;
-            for (int i = 0; i < lines.Length; i++)
-                if (lines[i] == "> " + command)
-                    blocks.Add(string.Join("\n", lines.Skip(i + 1).TakeWhile(l => !l.StartsWith("> "))));
-            return blocks.ToArray();
-        }
-        static void Clean(KoffeeHostRun.Result run)
-        {
-            Assert.DoesNotContain("[error]", run.Output);
-            Assert.DoesNotContain("[fail]", run.Output);
-            Assert.Equal(0, run.Code);
-        }
 
         // ---- the jobs, run from the start ----
 
@@ -45,8 +29,8 @@ namespace Koffee.Tests
                 "click #Koffee_Flight_Summary\nclick ▶ #Koffee_Flight_Forecast\nclick ▶ #Koffee_Flight_Personnel\nclick ▶ #Koffee_Komfort_VesselServices\n" +
                 "click #Koffee_Komfort_ServiceOff#2\nscreen\nprint vessel\nclick #Koffee_Reports_Title\nscreen\nclick #Koffee_Reports_Work\n" +
                 "click #Koffee_Crew_Tab\nscreen\nclick #Koffee_EvaMaintenance_Depart\nprint vessels\n");
-            Clean(run);
-            var screens = Each(run, "screen");
+            run.AssertClean();
+            var screens = run.Each("screen");
             // Summary: 130 cups aboard, the container set up but not started, one attention line for it.
             Assert.Contains("Status Station — #Koffee_Flight_SurvivalReserve(", screens[0]);
             Assert.Contains("#Koffee_UI_Aboard(130)\n  #Koffee_Flight_Counts(0, 0, 0)\n  #Koffee_Flight_OtherCounts(1, 0)", screens[0]);
@@ -82,8 +66,8 @@ namespace Koffee.Tests
             var run = KoffeeHostRun.Run(Status + App + "click ▶ Status Station (4)\nclick ▶ Bob Kerman\nclick ▶ #Koffee_Crew_Group_Unknown (1)\n" +
                 "click ▶ #Koffee_Crew_Group_Other (1)\nscreen\nclick #Koffee_Crew_GoToVessel\nframes 1\nscreen\n" +
                 "click #Koffee_Crew_GoToVessel#2\nframes 1\nprint scene\nprint vessel\n");
-            Clean(run);
-            var screens = Each(run, "screen");
+            run.AssertClean();
+            var screens = run.Each("screen");
             // Available, the ships by name with their comfort, then a kerbal assigned to no ship and a missing one.
             Assert.Contains("[▶ #Koffee_Crew_Group_Available (3)]\n  #Koffee_Crew_NotApplicable\n" +
                 "  [▶ Salvage Hulk (1)]  [#Koffee_Crew_GoToVessel]\n  #Koffee_Crew_Komfort(16.7 %)  [komfort_bar 16.7 %]\n" +
@@ -111,8 +95,8 @@ namespace Koffee.Tests
             var run = KoffeeHostRun.Run(Status + "scene EDITOR\n" + App + "click #Koffee_Research_VesselTab\nscreen\n" +
                 "build KoffeeCabin KoffeeClimateUnit KoffeeAirScrubber\nseat Dan_Kerman KoffeeCabin\nseat Lisa_Kerman KoffeeCabin\nframes 1\nscreen\n" +
                 "build longAntenna\nscreen\nclick #Koffee_EditorCrew_Tab\nscreen\nclick Lisa Kerman — Scientist — #Koffee_EditorCrew_Assigned\nscreen\n");
-            Clean(run);
-            var screens = Each(run, "screen");
+            run.AssertClean();
+            var screens = run.Each("screen");
             Assert.Contains("#Koffee_EditorKomfort_NoShip", screens[0]);
             // Two seated of three seats, climate and air; no antenna under CommNet, then one.
             Assert.Matches(@"#Koffee_EditorKomfort_Value\([0-9.]+ %\)\n  #Koffee_EditorKomfort_Crew\(2\)\n  #Koffee_EditorKomfort_AssumptionNoAntenna", screens[1]);
@@ -133,15 +117,15 @@ namespace Koffee.Tests
             const string over = "pointer 1500 950\nprint locks\n";
             var run = KoffeeHostRun.Run(Status + App + over + "pointer 1500 100\nprint locks\n" + over + "click 1\nprint locks\n" +
                 "scene EDITOR\n" + App + over + "scene FLIGHT\n" + App + over + "scene TRACKSTATION\nscreen\nprint locks\nscene SPACECENTER\nscreen\n");
-            Clean(run);
-            var locks = Each(run, "print locks");
+            run.AssertClean();
+            var locks = run.Each("print locks");
             Assert.Equal("lock TalbeRel.Koffee.StatusWindow: KEYBOARD, MAIN_MENU, KSC_UI", locks[0]);
             Assert.Equal("", locks[1]);     // the pointer left the window
             Assert.Equal("", locks[3]);     // the window was closed under the pointer
             Assert.Equal("lock TalbeRel.Koffee.StatusWindow: KEYBOARD, MAIN_MENU, EDITOR_UI", locks[4]);
             Assert.Equal("lock TalbeRel.Koffee.StatusWindow: KEYBOARD, MAIN_MENU", locks[5]);
             Assert.Equal("", locks[6]);
-            var screens = Each(run, "screen");
+            var screens = run.Each("screen");
             Assert.Equal("", screens[0]);   // no button at the tracking station
             Assert.Equal("toolbar 1. [off] TalbeRel/Koffee/Icons/KoffeeApp", screens[1].Trim());
         }
@@ -154,7 +138,7 @@ namespace Koffee.Tests
             const string go = "click #Koffee_Crew_GoToVessel\nframes 1\nprint scene\nscreen\n";
             // A probe of a part no longer installed blocks every flight, not only its own.
             var fleet = KoffeeHostRun.Run("load " + Data + "fleet.sfs\n" + App + go);
-            Clean(fleet);
+            fleet.AssertClean();
             Assert.Contains("scene: SPACECENTER", fleet.After("print scene"));
             Assert.Contains("#Koffee_Crew_FlightInvalidFleet\n", fleet.After("screen"));
             // A file where the saves folder should be: the save fails, nothing starts, the button answers again.
@@ -171,8 +155,8 @@ namespace Koffee.Tests
         {
             const string open = "click ▶ #Koffee_Komfort_VesselServices\nclick ▶ #Koffee_Health_Service\n";
             var run = KoffeeHostRun.Run(Station + App + open + "screen\n" + DeadlyOn + "screen\nclick #Koffee_Komfort_ServiceOn#5\nrun 1\nscreen\nprint vessel\n");
-            Clean(run);
-            var screens = Each(run, "screen");
+            run.AssertClean();
+            var screens = run.Each("screen");
             Assert.Contains("#Koffee_Health_SupportHelp\n  [(#Koffee_Komfort_ServiceOn)]", screens[0]);
             Assert.Contains("#Koffee_Health_SupportHelp\n  [#Koffee_Komfort_ServiceOn]", screens[1]);
             Assert.Contains("#Koffee_Health_SupportHelp\n  [#Koffee_Komfort_ServiceOff]", screens[2]);

@@ -31,15 +31,7 @@ frames 2
 screen
 ";
 
-        /// <summary>The outputs of every run of the command, in order.</summary>
-        static string[] Each(KoffeeHostRun.Result run, string command) =>
-            run.Output.Split("\n> " + command + "\n").Skip(1).Select(s => s.Split("\n> ")[0]).ToArray();
 
-        static void Clean(KoffeeHostRun.Result run)
-        {
-            Assert.Equal(0, run.Code);
-            Assert.DoesNotContain("[error]", run.Output);
-        }
 
         [Fact]
         public void ViewerShowsTargetStatesZoomsAndCyclesExperiments()
@@ -72,9 +64,9 @@ click #LOC_Koffee_STS25_Viewer_Close
 frames 2
 screen
 ");
-            Clean(run);
-            Assert.Contains("[message] #Koffee_Telescope_Requirements", Each(run, "event KoffeeTelescope ModuleKoffeeTelescope OpenViewer")[0]);
-            var screens = Each(run, "screen");
+            run.AssertClean();
+            Assert.Contains("[message] #Koffee_Telescope_Requirements", run.Each("event KoffeeTelescope ModuleKoffeeTelescope OpenViewer")[0]);
+            var screens = run.Each("screen");
             Assert.Contains("#LOC_Koffee_STS25_Viewer_UnsupportedTarget", screens[0]);
             Assert.Contains("Telescope Imaging Device / ED-01 [110003]", screens[0]);
             Assert.Contains("#LOC_Koffee_STS25_Viewer_Occluded", screens[1]);
@@ -100,9 +92,9 @@ print vessel
 event KoffeeTelescopeImagingDevice ModuleKoffeeExperiment DiscardTelescopeObservation
 print vessel
 ");
-            Clean(run);
+            run.AssertClean();
             Assert.Contains("[message] #Koffee_Telescope_CaptureRequired", run.After("event KoffeeTelescopeImagingDevice ModuleKoffeeExperiment StartExperiment"));
-            var screens = Each(run, "screen");
+            var screens = run.Each("screen");
             Assert.Contains("#Koffee_Telescope_Reason_DiskTooSmall", screens[0]);
             Assert.Contains("#Koffee_Telescope_Saved(Mun, 5000.", screens[1]);
             var capture = ConfigNode.Load(Path.Combine(run.Dir, "captured.sfs")).GetNode("GAME").GetNode("FLIGHTSTATE").GetNodes("VESSEL")[0]
@@ -110,7 +102,7 @@ print vessel
             Assert.Equal(new[] { "Mun", "Kerbin", "InSpaceHigh", "210002", "15" },
                 new[] { "target", "observerBody", "observerSituation", "instrumentId", "fov" }.Select(capture.GetValue));
             string Device(string vessel) => vessel.Split('\n').SkipWhile(l => !l.Contains("[210003]")).ElementAt(1);
-            var printed = Each(run, "print vessel");
+            var printed = run.Each("print vessel");
             Assert.Contains("[DiscardTelescopeObservation:", Device(printed[0]));
             Assert.Contains("[StartExperiment:", Device(printed[0]));
             Assert.DoesNotContain("[DiscardTelescopeObservation:", Device(printed[1]));
@@ -146,8 +138,8 @@ frames 2
 screen
 save $TMP/pair.sfs
 ");
-            Clean(run);
-            var screens = Each(run, "screen");
+            run.AssertClean();
+            var screens = run.Each("screen");
             Assert.Contains("[> Mun]\n  #Koffee_Pair_Reason_Overlap", screens[0]);
             Assert.Contains("[> Mun]\n  #Koffee_Pair_Reason_Small", screens[1]);
             Assert.Contains("[#Koffee_Pair_Capture]", screens[2]);
@@ -167,7 +159,7 @@ event KoffeeTelescopeImagingDevice ModuleKoffeeExperiment StartExperiment
 run 80000 5
 save $TMP/done.sfs
 ");
-            Clean(run);
+            run.AssertClean();
             string save = File.ReadAllText(Path.Combine(run.Dir, "done.sfs"));
             Assert.Contains("subjectID = koffeeTelescopeImaging@MunInSpaceHigh", save);
             Assert.Contains("title = Telescope Imaging in space high over Mun", save);
