@@ -545,9 +545,10 @@ namespace TalbeRel.Koffee
                     publicationFailures++;
                     return;
                 }
-                // Exhausted means a verified powered interval earned no covered time without
-                // completing; a refund failure is then reported if the team can still be ensured.
-                var exhausted = authorize != null && !uncheckpointed
+                // Exhausted means a verified powered interval of some length (not a baseline tick at
+                // the checkpoint) earned no covered time without completing; a refund failure is then
+                // reported if the team can still be ensured.
+                var exhausted = authorize != null && !uncheckpointed && now > checkpoint
                     && credit.CoveredSeconds == 0d && !credit.Complete;
                 var refundMaintained = !exhausted || engineer.EnsureTeam(activations, now);
                 var published = checkpointed.WorkComplete()

@@ -48,7 +48,7 @@ namespace BackgroundResourceProcessing
     /// When the vessel unloads (Vessel.Unload calls OnUnloadVessel while the parts still exist, after the saved
     /// snapshot is taken), the processor records the vessel and fires onVesselRecord. A vessel that is unloaded and
     /// was never recorded (loaded from a save without this module's state) is recorded from its saved parts on first
-    /// use, without module converters. When the vessel loads (OnLoadVessel, before onVesselLoaded), the processor
+    /// use, its module converters read from each part type's modules with the part's saved values. When the vessel loads (OnLoadVessel, before onVesselLoaded), the processor
     /// catches up to now, writes the amounts into the live parts, fires onVesselRestore and forgets the record.
     /// Update advances the state when the next changepoint has come or something marked it dirty. The state is kept in
     /// the saved vessel's VESSELMODULES node after each change, so scene switches and saves carry it.
@@ -133,27 +133,29 @@ namespace BackgroundResourceProcessing
             foreach (var part in vessel.protoVessel.protoPartSnapshots)
                 foreach (var r in part.resources)
                     inventories.Add(new ResourceInventory { ResourceName = r.resourceName, FlightId = part.flightID, Amount = r.amount, OriginalAmount = r.amount, MaxAmount = r.maxAmount, Snapshot = r });
-            if (vessel.loaded)
-                foreach (var part in vessel.parts.Where(p => p != null && p.State != PartStates.DEAD))
-                    foreach (var module in part.Modules.ToArray())
-                    {
-                        ModuleBehaviour found;
-                        try { found = Generic.GetBehaviour(module); }
-                        catch (Exception e) { LogUtil.Error("Behaviour of " + module.moduleName + " on " + part.partInfo?.name + " failed: " + e); continue; }
-                        if (found?.Behaviour == null) continue;
-                        found.Behaviour.Vessel = vessel;
-                        if (string.IsNullOrEmpty(found.Behaviour.SourceModule)) found.Behaviour.SourceModule = module.moduleName;
-                        var converter = new ResourceConverter(found.Behaviour) { FlightId = part.flightID, ModuleId = module.PersistentId };
-                        converter.PullModules.AddRange(found.PullModules.Select(m => m.PersistentId));
-                        converter.PushModules.AddRange(found.PushModules.Select(m => m.PersistentId));
-                        converters.Add(converter);
-                        foreach (var inventory in found.Inventories)
-                        {
-                            if (inventories.Any(i => i.FlightId == inventory.FlightId && i.ModuleId == inventory.ModuleId && i.ResourceName == inventory.ResourceName)) continue;
-                            inventory.ModuleSnapshot = ModuleSnapshot(inventory);
-                            inventories.Add(inventory);
-                        }
-                    }
+            // The live parts' modules, or those of each saved part's type (read with the part's saved values).
+            var modules = vessel.loaded
+                ? vessel.parts.Where(p => p != null && p.State != PartStates.DEAD).SelectMany(p => p.Modules.Select(m => (saved: (ProtoPartSnapshot)null, module: m)))
+                : vessel.protoVessel.protoPartSnapshots.Where(p => p.partPrefab != null && p.state != PartStates.DEAD).SelectMany(p => p.partPrefab.Modules.Select(m => (saved: p, module: m)));
+            foreach (var (saved, module) in modules.ToArray())
+            {
+                ModuleBehaviour found;
+                try { found = saved == null ? Generic.GetBehaviour(module) : Generic.SavedBehaviour(saved, module); }
+                catch (Exception e) { LogUtil.Error("Behaviour of " + module.moduleName + " on " + module.part.partInfo?.name + " failed: " + e); continue; }
+                if (found?.Behaviour == null) continue;
+                found.Behaviour.Vessel = vessel;
+                if (string.IsNullOrEmpty(found.Behaviour.SourceModule)) found.Behaviour.SourceModule = module.moduleName;
+                var converter = new ResourceConverter(found.Behaviour) { FlightId = BackgroundGenericConverter.FlightId(saved, module), ModuleId = BackgroundGenericConverter.ModuleId(saved, module) };
+                converter.PullModules.AddRange(found.PullModules.Select(m => BackgroundGenericConverter.ModuleId(saved, m)));
+                converter.PushModules.AddRange(found.PushModules.Select(m => BackgroundGenericConverter.ModuleId(saved, m)));
+                converters.Add(converter);
+                foreach (var inventory in found.Inventories)
+                {
+                    if (inventories.Any(i => i.FlightId == inventory.FlightId && i.ModuleId == inventory.ModuleId && i.ResourceName == inventory.ResourceName)) continue;
+                    inventory.ModuleSnapshot = ModuleSnapshot(inventory);
+                    inventories.Add(inventory);
+                }
+            }
             Store();
             onVesselRecord.Fire(this);
             Store();

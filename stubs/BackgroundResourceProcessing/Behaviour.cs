@@ -143,7 +143,8 @@ namespace BackgroundResourceProcessing.Behaviour
     /// <summary>
     /// A recipe that works through a share of a resource held by one module: each second it processes Fraction of
     /// the amount of ResourceName that the module holds, taking that amount as an input and giving Outputs per unit
-    /// processed, plus the fixed Inputs. As the amount changes, the rates are recomputed after a tenth of it is used.
+    /// processed, plus the fixed Inputs while it processes anything. As the amount changes, the rates are recomputed
+    /// after a tenth of it is used.
     /// </summary>
     public class ResourceRelativeBehaviour : ConverterBehaviour
     {
@@ -159,11 +160,11 @@ namespace BackgroundResourceProcessing.Behaviour
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override ConverterResources GetResources(VesselState state)
         {
-            var result = new ConverterResources { Inputs = inputs.ToList() };
             var processor = Vessel?.FindVesselModuleImplementing<BackgroundResourceProcessor>();
             double held = processor == null ? 0 : processor.Inventories
                 .Where(i => i.ResourceName == ResourceName && i.FlightId == FlightId && i.ModuleId == ModuleId).Sum(i => i.Amount);
             double processed = Fraction > 0 && held > 0 ? Fraction * held : 0;
+            var result = new ConverterResources { Inputs = processed > 0 ? inputs.ToList() : new List<ResourceRatio>() };
             result.Inputs.Add(new ResourceRatio(ResourceName, processed, false, ResourceFlowMode.NO_FLOW));
             result.Outputs = outputs.Select(r => new ResourceRatio(r.ResourceName, r.Ratio * processed, r.DumpExcess, r.FlowMode)).ToList();
             result.NextChangepoint = processed > 0 ? state.CurrentTime + 0.1 / Fraction : double.PositiveInfinity;

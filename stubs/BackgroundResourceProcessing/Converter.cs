@@ -33,8 +33,9 @@ namespace BackgroundResourceProcessing.Converter
         ///   (name, rate) of its config; outputs spill when full.
         /// - ModuleScienceConverter (IsActivated) with a ModuleScienceLab on the part: the lab's data (dataStored of
         ///   dataStorage) becomes the inventory BRPScienceLabData and its science (storedScience of the converter's
-        ///   scienceCap) the inventory BRPScience. Each second it processes dataProcessingMultiplier / researchTime of
-        ///   the stored data into scienceMultiplier science per unit, drawing powerRequirement ElectricCharge.
+        ///   scienceCap) the inventory BRPScience. Each second it processes dataProcessingMultiplier times the
+        ///   scientists aboard (each 1 + scientistBonus per level) over 10^researchTime of the stored data into
+        ///   scienceMultiplier science per unit, drawing the INPUT_RESOURCE of its config (the converter's recipe).
         /// - any other BaseConverter (IsActivated): INPUT_RESOURCE/OUTPUT_RESOURCE (ResourceName, Ratio, DumpExcess,
         ///   FlowMode) of its config; a ModuleResourceHarvester also gives its ResourceName at Efficiency units a second.
         /// </summary>
@@ -46,6 +47,38 @@ namespace BackgroundResourceProcessing.Converter
             if (module is ModuleScienceConverter) return Laboratory(module);
             if (module is BaseConverter) return Converter(module);
             return null;
+        }
+
+        /// <summary>While a saved part of an unloaded vessel is read: its snapshot. The modules read are then those of
+        /// the part's type, and the snapshot's values (its module values, ids and crew) come before theirs.</summary>
+        static ProtoPartSnapshot saved;
+
+        /// <summary>The behaviour of a saved module of an unloaded vessel: that of the part type's module, read with the
+        /// part's saved values.</summary>
+        internal ModuleBehaviour SavedBehaviour(ProtoPartSnapshot part, PartModule typeModule)
+        {
+            var previous = saved;
+            saved = part;
+            try { return GetBehaviour(typeModule); }
+            finally { saved = previous; }
+        }
+
+        /// <summary>The saved values of a module of the part being read from its snapshot (the one of its class name at
+        /// its position among those), or null for a live module.</summary>
+        static ConfigNode SavedValues(PartModule module)
+        {
+            if (saved == null || module.part != saved.partPrefab) return null;
+            int index = module.part.Modules.Where(m => m.moduleName == module.moduleName).ToList().IndexOf(module);
+            return saved.modules.Where(m => m.moduleName == module.moduleName).ElementAtOrDefault(index)?.moduleValues;
+        }
+
+        internal static uint FlightId(ProtoPartSnapshot part, PartModule module) => part?.flightID ?? module.part.flightID;
+        internal static uint ModuleId(ProtoPartSnapshot part, PartModule module)
+        {
+            var previous = saved;
+            saved = part ?? saved;
+            try { return uint.TryParse(SavedValues(module)?.GetValue("persistentId"), out uint id) ? id : module.PersistentId; }
+            finally { saved = previous; }
         }
 
         static ModuleBehaviour Generator(PartModule module)
@@ -74,14 +107,14 @@ namespace BackgroundResourceProcessing.Converter
         {
             var lab = module.part?.Modules.FirstOrDefault(m => Is(m, "ModuleScienceLab"));
             if (lab == null || !Bool(module, "IsActivated")) return null;
-            double time = Double(module, "researchTime");
+            var crew = saved != null ? saved.protoModuleCrew : module.part.protoModuleCrew;
+            double scientists = crew.Where(c => c.HasEffect("ScienceSkill")).Sum(c => 1 + Double(module, "scientistBonus") * c.experienceLevel);
             var behaviour = new ResourceRelativeBehaviour
             {
-                ResourceName = "BRPScienceLabData", FlightId = module.part.flightID, ModuleId = lab.PersistentId,
-                Fraction = time > 0 ? Math.Max(0, Double(module, "dataProcessingMultiplier")) / time : 0
+                ResourceName = "BRPScienceLabData", FlightId = FlightId(saved, module), ModuleId = ModuleId(saved, lab),
+                Fraction = Math.Max(0, Double(module, "dataProcessingMultiplier")) * scientists / Math.Pow(10, Double(module, "researchTime"))
             };
-            double power = Double(module, "powerRequirement");
-            if (power > 0) behaviour.inputs.Add(new ResourceRatio("ElectricCharge", power, false, ResourceFlowMode.ALL_VESSEL));
+            behaviour.inputs.AddRange(Config(module)?.GetNodes("INPUT_RESOURCE").Select(Ratio) ?? Enumerable.Empty<ResourceRatio>());
             behaviour.outputs.Add(new ResourceRatio("BRPScience", Double(module, "scienceMultiplier"), false, ResourceFlowMode.NO_FLOW));
             var result = new ModuleBehaviour(behaviour);
             result.AddPullModule(lab);
@@ -96,7 +129,7 @@ namespace BackgroundResourceProcessing.Converter
             double amount = Double(owner, key);
             return new ResourceInventory
             {
-                ResourceName = resource, FlightId = owner.part.flightID, ModuleId = owner.PersistentId, Amount = amount,
+                ResourceName = resource, FlightId = FlightId(saved, owner), ModuleId = ModuleId(saved, owner), Amount = amount,
                 OriginalAmount = amount, MaxAmount = Math.Max(capacity, amount), ModuleName = owner.moduleName, ModuleKey = key
             };
         }
@@ -108,7 +141,7 @@ namespace BackgroundResourceProcessing.Converter
             return new ResourceRatio(n.GetValue("ResourceName"), Number(n.GetValue("Ratio")), dump, mode);
         }
 
-        // ---- reading a module: its member of that name, else the value in its config ----
+        // ---- reading a module: its saved value of that name (a saved part), else its member, else its config ----
 
         static bool Is(PartModule module, string typeName)
         {
@@ -138,6 +171,7 @@ namespace BackgroundResourceProcessing.Converter
 
         internal static string Value(PartModule module, string name)
         {
+            if (SavedValues(module)?.GetValue(name) is string text) return text;
             var member = Member(module.GetType(), name);
             object value = member is FieldInfo f ? f.GetValue(module) : member is PropertyInfo p && p.CanRead ? p.GetValue(module) : null;
             return value != null ? ConfigNode.Format(value) : Config(module)?.GetValue(name);
