@@ -545,10 +545,9 @@ namespace TalbeRel.Koffee
                     publicationFailures++;
                     return;
                 }
-                // Exhausted means a verified powered interval of some length (not a baseline tick at
-                // the checkpoint) earned no covered time without completing; a refund failure is then
-                // reported if the team can still be ensured.
-                var exhausted = authorize != null && !uncheckpointed && now > checkpoint
+                // Exhausted means a verified powered interval earned no covered time without
+                // completing; a refund failure is then reported if the team can still be ensured.
+                var exhausted = authorize != null && !uncheckpointed
                     && credit.CoveredSeconds == 0d && !credit.Complete;
                 var refundMaintained = !exhausted || engineer.EnsureTeam(activations, now);
                 var published = checkpointed.WorkComplete()
@@ -568,14 +567,17 @@ namespace TalbeRel.Koffee
                     ForgetWarning(state);
                 else
                     WarnKoffee(vessel, checkpointed);
-                StationExperimentNotifications.Observe(
-                    experiment.State,
-                    vessel.vesselName,
-                    exhausted ? refundMaintained
-                        ? StationExperimentPauseReason.TeamNeedsKoffee
-                        : StationExperimentPauseReason.TeamNeedsKoffee
-                        : hasCoveredProgress ? StationExperimentPauseReason.None
-                        : StationExperimentPauseReason.TeamNeedsKoffee);
+                // A powered tick at the checkpoint itself (the baseline published before planning)
+                // covers no time, so it reports no pause and no resumption.
+                if (authorize == null || now > checkpoint)
+                    StationExperimentNotifications.Observe(
+                        experiment.State,
+                        vessel.vesselName,
+                        exhausted ? refundMaintained
+                            ? StationExperimentPauseReason.TeamNeedsKoffee
+                            : StationExperimentPauseReason.TeamNeedsKoffee
+                            : hasCoveredProgress ? StationExperimentPauseReason.None
+                            : StationExperimentPauseReason.TeamNeedsKoffee);
             }
         }
 

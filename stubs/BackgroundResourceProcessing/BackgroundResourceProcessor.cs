@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Threading.Tasks;
 using BackgroundResourceProcessing.Behaviour;
 using BackgroundResourceProcessing.Collections;
 using BackgroundResourceProcessing.Converter;
@@ -41,7 +42,7 @@ namespace BackgroundResourceProcessing
     /// <summary>
     /// While its vessel is unloaded, holds the vessel's inventories (one per resource per part, plus those that stock
     /// modules keep) and converters (one per part module with a behaviour, plus those added by other code), and runs
-    /// them: at each changepoint every behaviour gives its recipe, the solver picks each converter's rate, and the
+    /// them: at each changepoint every behaviour gives its recipe, the solver (on a worker thread) picks each converter's rate, and the
     /// amounts move at those rates until the next changepoint, when a behaviour asks for one or an inventory empties
     /// or fills. The amounts are written back into the saved part resources at each step.
     ///
@@ -273,7 +274,8 @@ namespace BackgroundResourceProcessing
                 double next = resources?.NextChangepoint ?? double.PositiveInfinity;
                 converter.NextChangepoint = double.IsNaN(next) ? double.PositiveInfinity : next;
             }
-            double untilInventory = Solve();
+            // The solver works on the recorded data alone, on a worker thread; the processor waits for its answer.
+            double untilInventory = Task.Run(Solve).GetAwaiter().GetResult();
             var evt = new ConverterBehaviour.RateCalculatedEvent { CurrentTime = t };
             foreach (var converter in converters.ToArray())
             {
@@ -444,6 +446,11 @@ namespace BackgroundResourceProcessing
                 }
                 until = Math.Min(until, net < 0 ? held[p] / -net : space / net);
             }
+            if (Settings.DebugLogging)
+                LogUtil.Log("Vessel " + Vessel.vesselName + " at UT " + LastChangepoint.ToString("R", CultureInfo.InvariantCulture) + ": " +
+                            string.Join(", ", converters.Select(c => (c.Behaviour?.GetType().Name ?? "?") + (string.IsNullOrEmpty(c.Behaviour?.SourceModule) ? "" : " (" + c.Behaviour.SourceModule + ")") +
+                                " " + c.Rate.ToString("0.####", CultureInfo.InvariantCulture))) +
+                            "; an inventory empties or fills in " + until.ToString("0.###", CultureInfo.InvariantCulture) + " s.");
             return until;
         }
 
