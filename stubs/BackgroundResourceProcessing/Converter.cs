@@ -37,7 +37,8 @@ namespace BackgroundResourceProcessing.Converter
         ///   scientists aboard (each 1 + scientistBonus per level) over 10^researchTime of the stored data into
         ///   scienceMultiplier science per unit, drawing the INPUT_RESOURCE of its config (the converter's recipe).
         /// - any other BaseConverter (IsActivated): INPUT_RESOURCE/OUTPUT_RESOURCE (ResourceName, Ratio, DumpExcess,
-        ///   FlowMode) of its config; a ModuleResourceHarvester also gives its ResourceName at Efficiency units a second.
+        ///   FlowMode) of its config; a ModuleResourceHarvester whose recipe does not give its ResourceName gives it at
+        ///   Efficiency units a second.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public ModuleBehaviour GetBehaviour(PartModule module)
@@ -98,7 +99,7 @@ namespace BackgroundResourceProcessing.Converter
             if (config == null) return null;
             var inputs = config.GetNodes("INPUT_RESOURCE").Select(Ratio).ToList();
             var outputs = config.GetNodes("OUTPUT_RESOURCE").Select(Ratio).ToList();
-            if (Is(module, "ModuleResourceHarvester") && Value(module, "ResourceName") is string harvested && harvested != "")
+            if (Is(module, "ModuleResourceHarvester") && Value(module, "ResourceName") is string harvested && harvested != "" && !outputs.Any(r => r.ResourceName == harvested))
                 outputs.Add(new ResourceRatio(harvested, Double(module, "Efficiency"), false, ResourceFlowMode.NULL));
             return new ModuleBehaviour(new ConstantConverter(inputs, outputs));
         }
