@@ -58,8 +58,10 @@ namespace KoffeeHost
             AssemblyLoader.Add(typeof(Part).Assembly);
             // A plug-in or mod assembly loads when everything it references is installed: the game, the framework,
             // Harmony, and the mods named on the command line.
+            // A mod's integrations with other mods (NAME.Integration.OTHER) come with it and load as the rest do.
             var installed = new HashSet<string>(new[] { "Assembly-CSharp", "0Harmony", "Koffee" }.Concat(mods));
-            foreach (var name in mods.Concat(new[] { "Koffee", "Koffee.BRP", "Koffee.Contracts" }).Distinct())
+            var integrations = mods.SelectMany(m => Directory.GetFiles(bin, m + ".Integration.*.dll")).Select(Path.GetFileNameWithoutExtension);
+            foreach (var name in mods.Concat(integrations).Concat(new[] { "Koffee", "Koffee.BRP", "Koffee.Contracts" }).Distinct().ToList())
             {
                 string path = Path.Combine(bin, name + ".dll");
                 if (!File.Exists(path)) { if (mods.Contains(name)) Fail("mod not found: " + name); continue; }
@@ -84,7 +86,7 @@ namespace KoffeeHost
             var md = pe.GetMetadataReader();
             return md.AssemblyReferences.Select(h => md.GetString(md.GetAssemblyReference(h).Name)).ToList();
         }
-        static bool Framework(string name) => name == "netstandard" || name == "mscorlib" || name.StartsWith("System") || name.StartsWith("Microsoft.");
+        static bool Framework(string name) => name == "netstandard" || name == "mscorlib" || name == "System" || name.StartsWith("System.") || name.StartsWith("Microsoft.");
 
         public void Stop() { }
 

@@ -113,7 +113,7 @@ namespace BackgroundResourceProcessing.Behaviour
         internal List<ResourceRatio> outputs = new List<ResourceRatio>();
 
         public ConstantConverter() { }
-        internal ConstantConverter(IEnumerable<ResourceRatio> inputs, IEnumerable<ResourceRatio> outputs)
+        public ConstantConverter(IEnumerable<ResourceRatio> inputs, IEnumerable<ResourceRatio> outputs)
         {
             this.inputs = inputs.ToList();
             this.outputs = outputs.ToList();

@@ -23,6 +23,40 @@ namespace BackgroundResourceProcessing.Converter
         internal void AddPullModule(PartModule module) { if (module != null && !PullModules.Contains(module)) PullModules.Add(module); }
     }
 
+    /// <summary>
+    /// The adapter for the modules of another mod, which an integration with that mod gives: a class deriving from
+    /// BackgroundConverter&lt;T&gt; (with a constructor without parameters) in any loaded assembly, for modules of type T.
+    /// </summary>
+    public abstract class BackgroundConverter
+    {
+        static Dictionary<Type, BackgroundConverter> adapters;
+
+        internal abstract ModuleBehaviour Behaviour(PartModule module);
+
+        /// <summary>The adapter for the module's type (or the nearest base type that has one), or null.</summary>
+        internal static BackgroundConverter For(PartModule module)
+        {
+            adapters ??= AppDomain.CurrentDomain.GetAssemblies().SelectMany(a => { try { return a.GetTypes(); } catch (ReflectionTypeLoadException e) { return e.Types.Where(t => t != null); } })
+                .Where(t => !t.IsAbstract && t.BaseType is Type b && b.IsGenericType && b.GetGenericTypeDefinition() == typeof(BackgroundConverter<>) && t.GetConstructor(Type.EmptyTypes) != null)
+                .GroupBy(t => t.BaseType.GetGenericArguments()[0]).ToDictionary(g => g.Key, g => (BackgroundConverter)Activator.CreateInstance(g.First()));
+            for (var t = module.GetType(); t != null; t = t.BaseType)
+                if (adapters.TryGetValue(t, out var adapter)) return adapter;
+            return null;
+        }
+
+        /// <summary>The module's value of that name: for a saved part of an unloaded vessel its saved value first, then the
+        /// module's member, then its config.</summary>
+        public static string Value(PartModule module, string name) => BackgroundGenericConverter.Value(module, name);
+    }
+
+    /// <summary>An adapter for modules of type T.</summary>
+    public abstract class BackgroundConverter<T> : BackgroundConverter where T : PartModule
+    {
+        /// <summary>The module's behaviour while its vessel is unloaded, or null when it converts nothing.</summary>
+        public abstract ModuleBehaviour GetBehaviour(T module);
+        internal override ModuleBehaviour Behaviour(PartModule module) => GetBehaviour((T)module);
+    }
+
     /// <summary>The adapter for stock part modules; the processor keeps one.</summary>
     public class BackgroundGenericConverter
     {
@@ -36,6 +70,7 @@ namespace BackgroundResourceProcessing.Converter
         ///   scienceCap) the inventory BRPScience. Each second it processes dataProcessingMultiplier times the
         ///   scientists aboard (each 1 + scientistBonus per level) over 10^researchTime of the stored data into
         ///   scienceMultiplier science per unit, drawing the INPUT_RESOURCE of its config (the converter's recipe).
+        /// - any other module: the adapter an integration gives for its type (BackgroundConverter&lt;T&gt;), if any.
         /// - any other BaseConverter (IsActivated): INPUT_RESOURCE/OUTPUT_RESOURCE (ResourceName, Ratio, DumpExcess,
         ///   FlowMode) of its config; a ModuleResourceHarvester whose recipe does not give its ResourceName gives it at
         ///   Efficiency units a second.
@@ -47,7 +82,7 @@ namespace BackgroundResourceProcessing.Converter
             if (Is(module, "ModuleGenerator")) return Generator(module);
             if (module is ModuleScienceConverter) return Laboratory(module);
             if (module is BaseConverter) return Converter(module);
-            return null;
+            return BackgroundConverter.For(module)?.Behaviour(module);
         }
 
         /// <summary>While a saved part of an unloaded vessel is read: its snapshot. The modules read are then those of

@@ -129,22 +129,28 @@ save $TMP/dark.sfs
         }
 
         [Fact]
-        public void AnEmergencyPowersTheUnloadedHabFromItsSupportUnitUntilSurvivalModeEnds()
+        public void AnEmergencyPowersTheUnloadedHabFromItsSupportUnitAndReactorUntilSurvivalModeEnds()
         {
             string settings(bool on) => $"settings open\nsettings set DeadlyGameParameters.DeadlyEnabled {on}\nsettings accept\n";
             var run = KoffeeHostRun.Run("load " + Save + "\nfocus \"Emergency Hab\"\n" + settings(true) +
                 "click TalbeRel/Koffee/Icons/KoffeeApp\nclick ▶ #Koffee_Komfort_VesselServices\nclick ▶ #Koffee_Health_Service\n" +
-                "click #Koffee_Komfort_ServiceOn\nscene SPACECENTER\nsave $TMP/0.sfs\nrun 120 4\nsave $TMP/1.sfs\n" + settings(false) +
-                "run 120 4\nsave $TMP/2.sfs\n", Mod);
+                "click #Koffee_Komfort_ServiceOn\nscene SPACECENTER\nsave $TMP/0.sfs\nrun 60 4\nsave $TMP/1.sfs\n" + settings(false) +
+                "run 60 4\nsave $TMP/2.sfs\n", Mod, "SystemHeat");
             Assert.Equal(0, run.Code);
+            Assert.Contains("[host] loaded BackgroundResourceProcessing.Integration.SystemHeat", run.Output);
             var hab = new[] { "0.sfs", "1.sfs", "2.sfs" }.Select(f => Vessel(Game(run.Dir, f), "Emergency Hab")).ToArray();
-            // The unit's 0.5 EC/s, once (its own generator is left to the emergency), while its climate unit rests.
+            // The unit's 0.5 EC/s, once (its own generator is left to the emergency), and the reactor's 0.5 EC/s from its
+            // fuel, while the climate unit rests.
             Assert.Equal(120, Amount(hab[0], "ElectricCharge"), 3);
             Assert.Equal(180, Amount(hab[1], "ElectricCharge"), 1);
+            Assert.Equal(60 * 0.0000005, 10 - Amount(hab[1], "EnrichedUranium"), 9);
+            Assert.Equal(60 * 0.0000005, Amount(hab[1], "DepletedFuel"), 9);
             Assert.Equal("True", Modules(hab[1], "ModuleGenerator")[0].GetValue("generatorIsActive"));
-            // Survival mode off: the unit stops and the climate unit draws again.
-            Assert.InRange(Amount(hab[2], "ElectricCharge"), 173.9, 179.9);
+            // Survival mode off: both stop and the climate unit draws again.
+            Assert.InRange(Amount(hab[2], "ElectricCharge"), 176.9, 179.9);
+            Assert.Equal(Amount(hab[1], "DepletedFuel"), Amount(hab[2], "DepletedFuel"));
             Assert.Equal("False", Modules(hab[2], "ModuleGenerator")[0].GetValue("generatorIsActive"));
+            Assert.Equal("False", Modules(hab[2], "ModuleSystemHeatFissionReactor")[0].GetValue("Enabled"));
         }
 
         [Fact]
