@@ -567,14 +567,17 @@ namespace TalbeRel.Koffee
                     ForgetWarning(state);
                 else
                     WarnKoffee(vessel, checkpointed);
-                StationExperimentNotifications.Observe(
-                    experiment.State,
-                    vessel.vesselName,
-                    exhausted ? refundMaintained
-                        ? StationExperimentPauseReason.TeamNeedsKoffee
-                        : StationExperimentPauseReason.TeamNeedsKoffee
-                        : hasCoveredProgress ? StationExperimentPauseReason.None
-                        : StationExperimentPauseReason.TeamNeedsKoffee);
+                // A powered tick at the checkpoint itself (the baseline published before planning)
+                // covers no time, so it reports no pause and no resumption.
+                if (authorize == null || now > checkpoint)
+                    StationExperimentNotifications.Observe(
+                        experiment.State,
+                        vessel.vesselName,
+                        exhausted ? refundMaintained
+                            ? StationExperimentPauseReason.TeamNeedsKoffee
+                            : StationExperimentPauseReason.TeamNeedsKoffee
+                            : hasCoveredProgress ? StationExperimentPauseReason.None
+                            : StationExperimentPauseReason.TeamNeedsKoffee);
             }
         }
 

@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Threading.Tasks;
 using BackgroundResourceProcessing.Behaviour;
 using BackgroundResourceProcessing.Collections;
 using BackgroundResourceProcessing.Converter;
@@ -41,14 +42,14 @@ namespace BackgroundResourceProcessing
     /// <summary>
     /// While its vessel is unloaded, holds the vessel's inventories (one per resource per part, plus those that stock
     /// modules keep) and converters (one per part module with a behaviour, plus those added by other code), and runs
-    /// them: at each changepoint every behaviour gives its recipe, the solver picks each converter's rate, and the
+    /// them: at each changepoint every behaviour gives its recipe, the solver (on a worker thread) picks each converter's rate, and the
     /// amounts move at those rates until the next changepoint, when a behaviour asks for one or an inventory empties
     /// or fills. The amounts are written back into the saved part resources at each step.
     ///
     /// When the vessel unloads (Vessel.Unload calls OnUnloadVessel while the parts still exist, after the saved
     /// snapshot is taken), the processor records the vessel and fires onVesselRecord. A vessel that is unloaded and
     /// was never recorded (loaded from a save without this module's state) is recorded from its saved parts on first
-    /// use, without module converters. When the vessel loads (OnLoadVessel, before onVesselLoaded), the processor
+    /// use, its module converters read from each part type's modules with the part's saved values. When the vessel loads (OnLoadVessel, before onVesselLoaded), the processor
     /// catches up to now, writes the amounts into the live parts, fires onVesselRestore and forgets the record.
     /// Update advances the state when the next changepoint has come or something marked it dirty. The state is kept in
     /// the saved vessel's VESSELMODULES node after each change, so scene switches and saves carry it.
@@ -133,27 +134,29 @@ namespace BackgroundResourceProcessing
             foreach (var part in vessel.protoVessel.protoPartSnapshots)
                 foreach (var r in part.resources)
                     inventories.Add(new ResourceInventory { ResourceName = r.resourceName, FlightId = part.flightID, Amount = r.amount, OriginalAmount = r.amount, MaxAmount = r.maxAmount, Snapshot = r });
-            if (vessel.loaded)
-                foreach (var part in vessel.parts.Where(p => p != null && p.State != PartStates.DEAD))
-                    foreach (var module in part.Modules.ToArray())
-                    {
-                        ModuleBehaviour found;
-                        try { found = Generic.GetBehaviour(module); }
-                        catch (Exception e) { LogUtil.Error("Behaviour of " + module.moduleName + " on " + part.partInfo?.name + " failed: " + e); continue; }
-                        if (found?.Behaviour == null) continue;
-                        found.Behaviour.Vessel = vessel;
-                        if (string.IsNullOrEmpty(found.Behaviour.SourceModule)) found.Behaviour.SourceModule = module.moduleName;
-                        var converter = new ResourceConverter(found.Behaviour) { FlightId = part.flightID, ModuleId = module.PersistentId };
-                        converter.PullModules.AddRange(found.PullModules.Select(m => m.PersistentId));
-                        converter.PushModules.AddRange(found.PushModules.Select(m => m.PersistentId));
-                        converters.Add(converter);
-                        foreach (var inventory in found.Inventories)
-                        {
-                            if (inventories.Any(i => i.FlightId == inventory.FlightId && i.ModuleId == inventory.ModuleId && i.ResourceName == inventory.ResourceName)) continue;
-                            inventory.ModuleSnapshot = ModuleSnapshot(inventory);
-                            inventories.Add(inventory);
-                        }
-                    }
+            // The live parts' modules, or those of each saved part's type (read with the part's saved values).
+            var modules = vessel.loaded
+                ? vessel.parts.Where(p => p != null && p.State != PartStates.DEAD).SelectMany(p => p.Modules.Select(m => (saved: (ProtoPartSnapshot)null, module: m)))
+                : vessel.protoVessel.protoPartSnapshots.Where(p => p.partPrefab != null && p.state != PartStates.DEAD).SelectMany(p => p.partPrefab.Modules.Select(m => (saved: p, module: m)));
+            foreach (var (saved, module) in modules.ToArray())
+            {
+                ModuleBehaviour found;
+                try { found = saved == null ? Generic.GetBehaviour(module) : Generic.SavedBehaviour(saved, module); }
+                catch (Exception e) { LogUtil.Error("Behaviour of " + module.moduleName + " on " + module.part.partInfo?.name + " failed: " + e); continue; }
+                if (found?.Behaviour == null) continue;
+                found.Behaviour.Vessel = vessel;
+                if (string.IsNullOrEmpty(found.Behaviour.SourceModule)) found.Behaviour.SourceModule = module.moduleName;
+                var converter = new ResourceConverter(found.Behaviour) { FlightId = BackgroundGenericConverter.FlightId(saved, module), ModuleId = BackgroundGenericConverter.ModuleId(saved, module) };
+                converter.PullModules.AddRange(found.PullModules.Select(m => BackgroundGenericConverter.ModuleId(saved, m)));
+                converter.PushModules.AddRange(found.PushModules.Select(m => BackgroundGenericConverter.ModuleId(saved, m)));
+                converters.Add(converter);
+                foreach (var inventory in found.Inventories)
+                {
+                    if (inventories.Any(i => i.FlightId == inventory.FlightId && i.ModuleId == inventory.ModuleId && i.ResourceName == inventory.ResourceName)) continue;
+                    inventory.ModuleSnapshot = ModuleSnapshot(inventory);
+                    inventories.Add(inventory);
+                }
+            }
             Store();
             onVesselRecord.Fire(this);
             Store();
@@ -271,7 +274,8 @@ namespace BackgroundResourceProcessing
                 double next = resources?.NextChangepoint ?? double.PositiveInfinity;
                 converter.NextChangepoint = double.IsNaN(next) ? double.PositiveInfinity : next;
             }
-            double untilInventory = Solve();
+            // The solver works on the recorded data alone, on a worker thread; the processor waits for its answer.
+            double untilInventory = Task.Run(Solve).GetAwaiter().GetResult();
             var evt = new ConverterBehaviour.RateCalculatedEvent { CurrentTime = t };
             foreach (var converter in converters.ToArray())
             {
@@ -442,6 +446,11 @@ namespace BackgroundResourceProcessing
                 }
                 until = Math.Min(until, net < 0 ? held[p] / -net : space / net);
             }
+            if (Settings.DebugLogging)
+                LogUtil.Log("Vessel " + Vessel.vesselName + " at UT " + LastChangepoint.ToString("R", CultureInfo.InvariantCulture) + ": " +
+                            string.Join(", ", converters.Select(c => (c.Behaviour?.GetType().Name ?? "?") + (string.IsNullOrEmpty(c.Behaviour?.SourceModule) ? "" : " (" + c.Behaviour.SourceModule + ")") +
+                                " " + c.Rate.ToString("0.####", CultureInfo.InvariantCulture))) +
+                            "; an inventory empties or fills in " + until.ToString("0.###", CultureInfo.InvariantCulture) + " s.");
             return until;
         }
 
