@@ -546,7 +546,7 @@ namespace TalbeRel.Koffee
                     return;
                 }
                 // Exhausted means a verified powered interval earned no covered time without
-                // completing; a refund failure is then reported if the team can still be ensured.
+                // completing; it is reported as a lack of power if the team can still be ensured.
                 var exhausted = authorize != null && !uncheckpointed
                     && credit.CoveredSeconds == 0d && !credit.Complete;
                 var refundMaintained = !exhausted || engineer.EnsureTeam(activations, now);
@@ -574,7 +574,7 @@ namespace TalbeRel.Koffee
                         experiment.State,
                         vessel.vesselName,
                         exhausted ? refundMaintained
-                            ? StationExperimentPauseReason.TeamNeedsKoffee
+                            ? StationExperimentPauseReason.NoElectricity
                             : StationExperimentPauseReason.TeamNeedsKoffee
                             : hasCoveredProgress ? StationExperimentPauseReason.None
                             : StationExperimentPauseReason.TeamNeedsKoffee);

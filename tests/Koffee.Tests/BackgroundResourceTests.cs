@@ -104,6 +104,8 @@ save $TMP/dark.sfs
                 Assert.Equal(Points(before)[i], Points(none)[i]);
             }
             Assert.Equal(2, Regex.Matches(run.After("print inbox"), "#Koffee_Station_Notice_Paused").Count);
+            // Unpaid with the team's coffee in hand is a lack of power, not of coffee.
+            Assert.Equal(2, Regex.Matches(run.After("print inbox"), "#Koffee_Station_Pause_NoElectricity").Count);
         }
 
         [Fact]
