@@ -75,11 +75,11 @@ namespace DynamicBatteryStorage
         protected override double GetValueFlight() => ((BaseConverter)PM).IsActivated ? Charge((BaseConverter)PM) : 0;
     }
 
-    /// <summary>A science lab's draw while it researches: its power requirement plus any charge in its recipe.</summary>
+    /// <summary>A science lab's draw while it researches: the charge in its recipe.</summary>
     public class ModuleScienceConverterPowerHandler : ModuleDataHandler
     {
         public ModuleScienceConverterPowerHandler(HandlerModuleData data) : base(data) { }
-        double Nominal => Charge((ModuleScienceConverter)PM) - ((ModuleScienceConverter)PM).powerRequirement;
+        double Nominal => Charge((ModuleScienceConverter)PM);
         [MethodImpl(MethodImplOptions.NoInlining)]
         protected override double GetValueEditor() => Nominal;
         [MethodImpl(MethodImplOptions.NoInlining)]

@@ -240,7 +240,6 @@ public class ModuleScienceConverter : BaseConverter
     [KSPField] public float scienceMultiplier = 1;
     [KSPField] public int scienceCap;
     /// <summary>Electric charge per second that the lab declares it draws while researching.</summary>
-    [KSPField] public float powerRequirement;
     public ModuleScienceLab Lab;
 
     public override void OnStart(StartState state)
