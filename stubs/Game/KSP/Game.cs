@@ -242,7 +242,7 @@ public static class HighLogic
     public static bool LoadedSceneIsGame => LoadedScene == GameScenes.FLIGHT || LoadedScene == GameScenes.EDITOR || LoadedScene == GameScenes.SPACECENTER || LoadedScene == GameScenes.TRACKSTATION;
     public static bool LoadedSceneHasPlanetarium => LoadedScene == GameScenes.FLIGHT || LoadedScene == GameScenes.TRACKSTATION;
     public static string SaveFolder = "default";
-    public static GUISkin Skin { get; } = new GUISkin { name = "KSP window skin" };
+    public static GUISkin Skin { get; } = new GUISkin { name = "window skin" };
     public static UISkinDef UISkin { get; } = new UISkinDef { name = "MainMenuSkin" };
     static GameObject sceneRoot;
     // The game whose vessels and scenarios the loaded scene holds: a game loaded in its place does not take them in.
