@@ -106,24 +106,11 @@ namespace BackgroundResourceProcessing.Behaviour
         }
     }
 
-    /// <summary>A fixed recipe, as a running stock converter or generator has: the same inputs and outputs until the vessel loads.</summary>
-    public class ConstantConverter : ConverterBehaviour
+    /// <summary>A behaviour with a recipe of inputs and outputs, saved with it.</summary>
+    public abstract class RecipeBehaviour : ConverterBehaviour
     {
         internal List<ResourceRatio> inputs = new List<ResourceRatio>();
         internal List<ResourceRatio> outputs = new List<ResourceRatio>();
-
-        public ConstantConverter() { }
-        public ConstantConverter(IEnumerable<ResourceRatio> inputs, IEnumerable<ResourceRatio> outputs)
-        {
-            this.inputs = inputs.ToList();
-            this.outputs = outputs.ToList();
-        }
-
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public override ConverterResources GetResources(VesselState state)
-        {
-            return new ConverterResources { Inputs = inputs.ToList(), Outputs = outputs.ToList(), NextChangepoint = double.PositiveInfinity };
-        }
 
         protected override void OnSave(ConfigNode node)
         {
@@ -140,20 +127,37 @@ namespace BackgroundResourceProcessing.Behaviour
         }
     }
 
+    /// <summary>A fixed recipe, as a running stock converter or generator has: the same inputs and outputs until the vessel loads.</summary>
+    public class ConstantConverter : RecipeBehaviour
+    {
+
+        public ConstantConverter() { }
+        public ConstantConverter(IEnumerable<ResourceRatio> inputs, IEnumerable<ResourceRatio> outputs)
+        {
+            this.inputs = inputs.ToList();
+            this.outputs = outputs.ToList();
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override ConverterResources GetResources(VesselState state)
+        {
+            return new ConverterResources { Inputs = inputs.ToList(), Outputs = outputs.ToList(), NextChangepoint = double.PositiveInfinity };
+        }
+
+    }
+
     /// <summary>
     /// A recipe that works through a share of a resource held by one module: each second it processes Fraction of
     /// the amount of ResourceName that the module holds, taking that amount as an input and giving Outputs per unit
     /// processed, plus the fixed Inputs while it processes anything. As the amount changes, the rates are recomputed
     /// after a tenth of it is used.
     /// </summary>
-    public class ResourceRelativeBehaviour : ConverterBehaviour
+    public class ResourceRelativeBehaviour : RecipeBehaviour
     {
         [KSPField(isPersistant = true)] internal string ResourceName = "";
         [KSPField(isPersistant = true)] internal uint FlightId;
         [KSPField(isPersistant = true)] internal uint ModuleId;
         [KSPField(isPersistant = true)] internal double Fraction;
-        internal List<ResourceRatio> inputs = new List<ResourceRatio>();
-        internal List<ResourceRatio> outputs = new List<ResourceRatio>();
 
         public ResourceRelativeBehaviour() { }
 
@@ -177,18 +181,5 @@ namespace BackgroundResourceProcessing.Behaviour
             base.OnRatesComputed(processor, converter, evt);
         }
 
-        protected override void OnSave(ConfigNode node)
-        {
-            base.OnSave(node);
-            SaveRatios(node, "INPUT_RESOURCE", inputs);
-            SaveRatios(node, "OUTPUT_RESOURCE", outputs);
-        }
-
-        protected override void OnLoad(ConfigNode node)
-        {
-            base.OnLoad(node);
-            inputs = LoadRatios(node, "INPUT_RESOURCE");
-            outputs = LoadRatios(node, "OUTPUT_RESOURCE");
-        }
     }
 }
