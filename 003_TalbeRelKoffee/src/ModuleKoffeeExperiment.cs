@@ -468,7 +468,7 @@ namespace TalbeRel.Koffee
                 pauseDisplay = Localizer.Format("#Koffee_Animation_Preparing");
             }
             SetEvent("StartExperiment", !animationPreparation && personnelInstalled && state.HasAssignment
-                && solarReadiness == ""
+                && (solarReadiness == "" || solarReadiness == "LidClosed")
                 && (!telescopeObservation || state.TelescopeCapture != null)
                 && ExperimentManagerService.Select(vessel, Planetarium.GetUniversalTime(), false,
                     out _) != null);

@@ -42,7 +42,7 @@ namespace TalbeRel.Koffee
 
         internal static void Observe(ModuleScienceConverter converter)
         {
-            if (converter == null || !Enabled(converter))
+            if (converter == null || converter.vessel == null || !Enabled(converter))
                 return;
             // A new game instance invalidates all observations from the previous one.
             if (!ReferenceEquals(game, HighLogic.CurrentGame)) {

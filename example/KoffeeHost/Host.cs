@@ -142,7 +142,7 @@ namespace KoffeeHost
                     case "run": Run(double.Parse(words[1], Inv), words.Length > 2 ? int.Parse(words[2]) : 0); break;
                     case "frames": Frames(int.Parse(words[1])); break;
                     case "screen": Screen(); break;
-                    case "event": Module(words[1], words[2]).Events[words[3]].Invoke(); Settle(); break;
+                    case "event": Press(Module(words[1], words[2]), words[3]); break;
                     case "action": Module(words[1], words[2]).Actions[words[3]].Invoke(new KSPActionParam(KSPActionGroup.None, KSPActionType.Toggle)); Settle(); break;
                     case "field": SetField(Module(words[1], words[2]), words[3], string.Join(" ", words.Skip(4))); Settle(); break;
                     case "click": Click(string.Join(" ", words.Skip(1))); break;
@@ -236,6 +236,19 @@ namespace KoffeeHost
         }
         PartModule Module(string part, string module) =>
             Part(part).Modules.FirstOrDefault(m => m.moduleName == module) ?? throw new HostError("no module " + module + " on " + part);
+
+        /// <summary>Presses a part menu button that the player sees: an active event shown in this scene, or shown unfocused to
+        /// a kerbal on EVA.</summary>
+        void Press(PartModule m, string name)
+        {
+            var e = m.Events[name] ?? throw new HostError("no event " + name + " on " + m.moduleName);
+            var active = FlightGlobals.ActiveVessel;
+            bool shown = e.active && (HighLogic.LoadedSceneIsEditor ? e.guiActiveEditor
+                : e.guiActive && m.vessel == active || e.guiActiveUnfocused && active != null && active.isEVA && m.vessel != active);
+            if (!shown) throw new HostError("not shown: " + name + " of " + m.moduleName);
+            e.Invoke();
+            Settle();
+        }
 
         /// <summary>Turns the active vessel so the named transform of its parts faces the body.</summary>
         void Point(string body, string transform)

@@ -55,7 +55,7 @@ namespace Koffee.Tests
         {
             var run = KoffeeHostRun.Run(Station + App + "run 10\nprint vessel\nprint part KoffeeClimateUnit\n" +
                 "event KoffeeAirScrubber ModuleKomfortService ToggleService\naction KoffeeLeisureUnit ModuleKomfortService Toggle\n" +
-                "event KoffeeEmergencySupport ModuleKomfortService ToggleService\nrun 10\nprint part KoffeeAirScrubber\nprint vessel\nscreen\n" +
+                "run 10\nprint part KoffeeAirScrubber\nprint vessel\nscreen\n" +
                 "scene EDITOR\nbuild KoffeeHabitat KoffeeClimateUnit KoffeeAirScrubber longAntenna\nseat Tim_Kerman KoffeeHabitat\n" + App +
                 "click #Koffee_Research_VesselTab\nevent KoffeeClimateUnit ModuleKomfortService ToggleService\nframes 30\nscreen\n");
             run.AssertClean();
@@ -73,7 +73,8 @@ namespace Koffee.Tests
             Assert.Contains("lamp Indicator_Amber: dark", air);
             Assert.Contains("[ToggleService: #Koffee_Komfort_ServiceOn]", PartOf(vessels[1], "KoffeeAirScrubber"));
             Assert.Contains("[ToggleService: #Koffee_Komfort_ServiceOn]", PartOf(vessels[1], "KoffeeLeisureUnit"));
-            Assert.Contains("ModuleGenerator: Status: Off", PartOf(vessels[1], "KoffeeEmergencySupport"));   // never toggled by hand
+            Assert.Contains("ModuleGenerator: Status: Off", PartOf(vessels[1], "KoffeeEmergencySupport"));
+            Assert.DoesNotContain("[ToggleService", PartOf(vessels[1], "KoffeeEmergencySupport"));   // never toggled by hand
             var screens = run.Each("screen");
             Assert.Contains("#Koffee_Crew_Komfort(49.3 %)", screens[0]);
             Assert.Contains("#Koffee_EditorKomfort_Value(70 %)", screens[1]);   // 1 crew, 4 seats, air and the antenna's home link
@@ -118,7 +119,7 @@ namespace Koffee.Tests
             Assert.Contains("[log] [Koffee] Consumed 1 whole cup(s) for Bill Kerman", starts[1]);
             Assert.Contains("[log] [Koffee] Consumed 1 whole cup(s) for Dan Kerman", starts[2]);   // resuming takes a cup, not a kit
             var panel = run.After("screen");
-            Assert.Contains("#Koffee_EvaMaintenance_ProgressWorking\nKoffee Air Scrubber\n33 %", panel);
+            Assert.Contains("#Koffee_EvaMaintenance_ProgressWorking\nKoffee Air Scrubber\n[white]\n[white]\n33 %", panel);
             Assert.Contains("#Koffee_Maintenance_Paused — Bill Kerman — 33.3 %", PartOf(vessels[0], "KoffeeAirScrubber"));
             var air = PartOf(vessels[1], "KoffeeAirScrubber");
             var hours = Regex.Match(air, @"#Koffee_Maintenance_Hours\(([0-9.]+), ([0-9.]+)\); #Koffee_Maintenance_Status: #Koffee_Maintenance_Operational");

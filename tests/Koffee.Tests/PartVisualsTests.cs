@@ -198,7 +198,7 @@ screen
             Assert.True(int.Parse(Regex.Match(after, @"Parallax lease released: visibilitySkips=(\d+) loadRequests=2").Groups[1].Value) > 0, after);
             // Duna has no textures of the mod: the telescope images it all the same.
             Assert.DoesNotContain("target=Duna Loaded", run.Output);
-            Assert.Contains("Duna\n  #LOC_Koffee_STS25_Viewer_Ready", run.Each("screen")[1]);
+            Assert.Contains("Duna\n  [black]\n  [Koffee STS25 image]\n  [white]\n  [white]\n  #LOC_Koffee_STS25_Viewer_Ready", run.Each("screen")[1]);
 
             var without = KoffeeHostRun.Run(Sky);
             without.AssertClean();

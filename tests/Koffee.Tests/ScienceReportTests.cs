@@ -27,14 +27,15 @@ namespace Koffee.Tests
         {
             var run = KoffeeHostRun.RunWith(@"load tests/Koffee.Tests/Data/Selector/career.sfs
 scene EDITOR
-build KoffeeUpgradeLab
+build KoffeeUpgradeLab KoffeeLab
+frames 3
 print craft
 research basicScience
 research spaceExploration
 build KoffeeUpgradeLab
 print craft
 ", new[] { "--gamedata", "tests/Koffee.Tests/Data/Science/UpgradeLab" });
-            Assert.Equal(0, run.Code);
+            Assert.Equal(0, run.Code);   // a Koffee lab in the editor has no vessel and runs its frames without a failure
             var before = run.Output.Split("> print craft\n")[1];
             Assert.Contains("#LOC_Koffee_StockLabUpgrade_Required(#LOC_Koffee_StockLabUpgrade_Title)", before);
             // Only the part built after the research takes the upgrade; the first one stays locked.

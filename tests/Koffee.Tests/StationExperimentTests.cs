@@ -38,7 +38,7 @@ namespace Koffee.Tests
                 + "field KoffeeThermometryDevice ModuleKoffeeExperiment scientistCandidate 400002:Bob Kerman\n"
                 + Assign("KoffeeThermometryDevice", "400021:Lisa Kerman") + "print vessel\n"
                 + "event KoffeeCrystalGrowth ModuleKoffeeExperiment ReleaseScientist\nprint vessel\n"
-                + Start("KoffeeThermometryDevice") + "event KoffeeThermometryDevice ModuleKoffeeExperiment ReleaseScientist\n");
+                + Start("KoffeeThermometryDevice") + "print vessel\n");
             // A scientist busy with one container is not offered for another.
             Assert.Contains("[fail] not offered for scientistCandidate: 400002:Bob Kerman", run.Output);
             var assigned = run.Output.Split("> print vessel")[1];
@@ -48,15 +48,17 @@ namespace Koffee.Tests
             var cleared = run.Output.Split("> print vessel")[2];
             Assert.Contains("#Koffee_Manager_Scientist: #Koffee_Manager_None", Menu(cleared, "KoffeeCrystalGrowth"));
             Assert.Contains("#Koffee_Manager_Pause: #Koffee_Station_Pause_NoScientistAssigned", Menu(cleared, "KoffeeCrystalGrowth"));
-            // A started run keeps its scientist.
-            Assert.Equal(new[] { "#Koffee_Station_Error_ClearAfterStart" }, Messages(run));
+            // A started run keeps its scientist: Clear is no longer offered.
+            var started = Menu(run.After("print vessel"), "KoffeeThermometryDevice");
+            Assert.Contains("#Koffee_Experiment_Status_Running", started);
+            Assert.DoesNotContain("[ReleaseScientist", started);
         }
 
         [Fact]
         public void RefusedStartSaysWhyAndAReadyRunStarts()
         {
             var run = KoffeeHostRun.Run(Load + "focus Kerbin Base\n"
-                + "event KoffeePressureDevice ModuleKoffeeExperiment AssignScientist\n" + Start("KoffeePressureDevice")
+                + "event KoffeePressureDevice ModuleKoffeeExperiment AssignScientist\nprint vessel\n"
                 + "event KoffeePressureDevice ModuleKoffeeExperiment ReleaseScientist\n"
                 + "event KoffeeExperimentManager ModuleKoffeeExperimentManager AssignEngineer\n"
                 + "event KoffeeThermometryDevice ModuleKoffeeExperiment AssignScientist\n" + Start("KoffeeThermometryDevice")
@@ -64,12 +66,16 @@ namespace Koffee.Tests
                 + "event KoffeeCrystalGrowth ModuleKoffeeExperiment AssignScientist\n" + Start("KoffeeCrystalGrowth")
                 + "event KoffeeCrystalGrowth ModuleKoffeeExperiment ReleaseScientist\n"
                 + "event KoffeeExperimentManager ModuleKoffeeExperimentManager ToggleManager\n"
-                + "event KoffeePressureDevice ModuleKoffeeExperiment AssignScientist\n" + Start("KoffeePressureDevice")
+                + "event KoffeePressureDevice ModuleKoffeeExperiment AssignScientist\nprint vessel\n"
                 + "event KoffeeExperimentManager ModuleKoffeeExperimentManager ToggleManager\n" + Start("KoffeePressureDevice") + "print vessel\n");
-            // No engineer, no thermometer aboard, landed without the surface upgrade, the manager switched off.
-            Assert.Equal(new[] { "#Koffee_Station_Pause_NoEngineerAssigned", "#Koffee_Station_Pause_MissingEquipment(Koffee Hull Thermometer)",
-                "#Koffee_Station_Pause_WrongSituation", "#Koffee_Station_Pause_ManagerOff" }, Messages(run));
-            var menu = Menu(run.After("print vessel"), "KoffeePressureDevice");
+            // With no engineer or the manager switched off, Start is not offered; no thermometer aboard, landed
+            // without the surface upgrade.
+            var refused = run.Each("print vessel");
+            Assert.Contains("#Koffee_Manager_Status: #Koffee_Station_Pause_NoEngineerAssigned", Menu(refused[0], "KoffeeExperimentManager", "ModuleKoffeeExperimentManager"));
+            Assert.Contains("#Koffee_Manager_Status: #Koffee_Health_ManagerOff", Menu(refused[1], "KoffeeExperimentManager", "ModuleKoffeeExperimentManager"));
+            Assert.All(refused.Take(2), printed => Assert.DoesNotContain("[StartExperiment", Menu(printed, "KoffeePressureDevice")));
+            Assert.Equal(new[] { "#Koffee_Station_Pause_MissingEquipment(Koffee Hull Thermometer)", "#Koffee_Station_Pause_WrongSituation" }, Messages(run));
+            var menu = Menu(refused[2], "KoffeePressureDevice");
             Assert.Contains("#Koffee_Experiment_Status: #Koffee_Experiment_Status_Running", menu);
             Assert.Contains("#Koffee_Environment_Surface: Kerbin / Grasslands", menu);
         }
@@ -77,19 +83,20 @@ namespace Koffee.Tests
         [Fact]
         public void RunIsPausedAndResumedByHandAndItsProgressWaits()
         {
-            var run = KoffeeHostRun.Run(Station + "event KoffeeCrystalGrowth ModuleKoffeeExperiment StopExperiment\n"
+            var run = KoffeeHostRun.Run(Station + "print vessel\n"
                 + Assign("KoffeeCrystalGrowth", "400002:Bob Kerman") + Start("KoffeeCrystalGrowth")
                 + "run 30\nevent KoffeeCrystalGrowth ModuleKoffeeExperiment StopExperiment\nprint vessel\nrun 30\nprint vessels\nprint vessel\n"
                 + "event KoffeeCrystalGrowth ModuleKoffeeExperiment ResumeExperiment\nrun 30\nprint ut\nprint vessel\n");
-            // Pausing a container that is not running is refused.
-            Assert.Equal(new[] { "#Koffee_Station_Error_ContainerUnavailable" }, Messages(run));
-            var paused = Menu(run.Output.Split("> print vessel\n")[1], "KoffeeCrystalGrowth");
+            // A container that is not running offers no Stop.
+            var printed = run.Each("print vessel");
+            Assert.DoesNotContain("[StopExperiment", Menu(printed[0], "KoffeeCrystalGrowth"));
+            Assert.Empty(Messages(run));
+            var paused = Menu(printed[1], "KoffeeCrystalGrowth");
             Assert.Contains("#Koffee_Experiment_Status: #Koffee_Experiment_Status_Paused", paused);
             Assert.Contains("#Koffee_Manager_Pause: #Koffee_Station_Pause_ManuallyPaused", paused);
             Assert.Contains("[ResumeExperiment: #Koffee_Station_Resume]", paused);
-            var later = Menu(run.Output.Split("> print vessel\n")[2], "KoffeeCrystalGrowth");
-            Assert.Equal(Progress(paused), Progress(later));
-            var resumed = Menu(run.After("print vessel"), "KoffeeCrystalGrowth");
+            Assert.Equal(Progress(paused), Progress(Menu(printed[2], "KoffeeCrystalGrowth")));
+            var resumed = Menu(printed[3], "KoffeeCrystalGrowth");
             Assert.Contains("#Koffee_Manager_Pause: #Koffee_Station_Pause_None", resumed);
             Assert.InRange(Progress(resumed), 2 * Progress(paused) - 0.2, 2 * Progress(paused) + 0.2);
         }

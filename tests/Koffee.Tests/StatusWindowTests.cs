@@ -55,7 +55,7 @@ namespace Koffee.Tests
             Assert.Contains("Manager 1 · Status Station", screens[3]);
             Assert.Contains("Manager Lite 1 · Status Station", screens[3]);
             // Crew: only the best engineer can depart, and leaves with the cabin's kits.
-            Assert.Contains("[ ] Bill Kerman\n  #Koffee_Crew_ProfessionLevel(Engineer, 2)\n  [#Koffee_EvaMaintenance_Depart]", screens[4]);
+            Assert.Contains("[ ] Bill Kerman\n  #Koffee_Crew_ProfessionLevel(Engineer, 2)\n  [KoffeeStatus]\n  [#Koffee_EvaMaintenance_Depart]", screens[4]);
             Assert.Single(Regex.Matches(screens[4], "Depart"));
             Assert.Contains("Bill Kerman: EVA ORBITING at Kerbin, loaded, crew Bill Kerman", run.After("print vessels"));
         }
@@ -73,7 +73,8 @@ namespace Koffee.Tests
                 "  [▶ Salvage Hulk (1)]  [#Koffee_Crew_GoToVessel]\n  #Koffee_Crew_Komfort(16.7 %)  [komfort_bar 16.7 %]\n" +
                 "  [▶ Status Lander (1)]  [#Koffee_Crew_GoToVessel]\n  #Koffee_Crew_Komfort(16.7 %)  [komfort_bar 16.7 %]\n" +
                 "  [▼ Status Station (4)]  [#Koffee_Crew_GoToVessel]\n  #Koffee_Crew_Komfort(50.8 %)  [komfort_bar 50.8 %]\n  [▶ Ada Kerman]", screens[0]);
-            Assert.Contains("[▼ Bob Kerman]\n  #Koffee_Crew_ProfessionLevel(Scientist, 2)\n  #Koffee_Crew_Row(Bob Kerman, Scientist, 2)\n" +
+            // Kaffeinated Bob shows the coffee icon; Sam and Gus below show none.
+            Assert.Contains("[▼ Bob Kerman]\n  #Koffee_Crew_ProfessionLevel(Scientist, 2)\n  [KoffeeStatus]\n  #Koffee_Crew_Row(Bob Kerman, Scientist, 2)\n" +
                 "  #Koffee_Crew_OtherState(Assigned)\n  #Koffee_Research_Specialties(", screens[0]);
             Assert.Contains("#Koffee_Research_Category_Physics: ", screens[0]);
             Assert.Contains("[▼ #Koffee_Crew_Group_Unknown (1)]\n  [▶ Sam Kerman]\n  #Koffee_Crew_ProfessionLevel(Pilot, 1)\n  #Koffee_Crew_OtherState(Assigned)\n" +

@@ -36,7 +36,7 @@ screen
         [Fact]
         public void ViewerShowsTargetStatesZoomsAndCyclesExperiments()
         {
-            var run = KoffeeHostRun.Run(Start + @"event KoffeeTelescope ModuleKoffeeTelescope OpenViewer
+            var run = KoffeeHostRun.Run(Start + @"print vessel
 " + BobOnImaging + @"field KoffeeTelescopeImagingDevice#2 ModuleKoffeeExperiment scientistCandidate 210002:Ada Kerman
 event KoffeeTelescopeImagingDevice#2 ModuleKoffeeExperiment AssignScientist
 event KoffeeTelescope ModuleKoffeeTelescope OpenViewer
@@ -65,7 +65,7 @@ frames 2
 screen
 ");
             run.AssertClean();
-            Assert.Contains("[message] #Koffee_Telescope_Requirements", run.Each("event KoffeeTelescope ModuleKoffeeTelescope OpenViewer")[0]);
+            Assert.DoesNotContain("[OpenViewer:", run.After("print vessel"));   // nothing ready to image
             var screens = run.Each("screen");
             Assert.Contains("#LOC_Koffee_STS25_Viewer_UnsupportedTarget", screens[0]);
             Assert.Contains("Telescope Imaging Device / ED-01 [110003]", screens[0]);
@@ -84,7 +84,7 @@ screen
         [Fact]
         public void SingleBodyCaptureIsRecordedSavedRequiredToStartAndDiscarded()
         {
-            var run = KoffeeHostRun.Run(Start + BobOnImaging + @"event KoffeeTelescopeImagingDevice ModuleKoffeeExperiment StartExperiment
+            var run = KoffeeHostRun.Run(Start + BobOnImaging + @"print vessel
 " + CaptureMun + @"save $TMP/captured.sfs
 load $TMP/captured.sfs
 focus Sky Eye
@@ -93,7 +93,6 @@ event KoffeeTelescopeImagingDevice ModuleKoffeeExperiment DiscardTelescopeObserv
 print vessel
 ");
             run.AssertClean();
-            Assert.Contains("[message] #Koffee_Telescope_CaptureRequired", run.After("event KoffeeTelescopeImagingDevice ModuleKoffeeExperiment StartExperiment"));
             var screens = run.Each("screen");
             Assert.Contains("#Koffee_Telescope_Reason_DiskTooSmall", screens[0]);
             Assert.Contains("#Koffee_Telescope_Saved(Mun, 5000.", screens[1]);
@@ -103,10 +102,11 @@ print vessel
                 new[] { "target", "observerBody", "observerSituation", "instrumentId", "fov" }.Select(capture.GetValue));
             string Device(string vessel) => vessel.Split('\n').SkipWhile(l => !l.Contains("[210003]")).ElementAt(1);
             var printed = run.Each("print vessel");
-            Assert.Contains("[DiscardTelescopeObservation:", Device(printed[0]));
-            Assert.Contains("[StartExperiment:", Device(printed[0]));
-            Assert.DoesNotContain("[DiscardTelescopeObservation:", Device(printed[1]));
-            Assert.DoesNotContain("[StartExperiment:", Device(printed[1]));
+            Assert.DoesNotContain("[StartExperiment:", Device(printed[0]));   // no capture yet
+            Assert.Contains("[DiscardTelescopeObservation:", Device(printed[1]));
+            Assert.Contains("[StartExperiment:", Device(printed[1]));
+            Assert.DoesNotContain("[DiscardTelescopeObservation:", Device(printed[2]));
+            Assert.DoesNotContain("[StartExperiment:", Device(printed[2]));
         }
 
         [Fact]

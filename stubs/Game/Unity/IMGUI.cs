@@ -208,13 +208,15 @@ namespace UnityEngine
         public static bool Toggle(Rect rect, bool value, string text) => GUILayout.Toggle(value, text);
         public static bool Toggle(Rect rect, bool value, string text, GUIStyle style) => GUILayout.Toggle(value, text);
         public static string TextField(Rect rect, string text) => GUILayout.TextField(text);
-        public static void DrawTexture(Rect rect, Texture image) { }
-        public static void DrawTexture(Rect rect, Texture image, ScaleMode scaleMode) { }
-        public static void DrawTexture(Rect rect, Texture image, ScaleMode scaleMode, bool alphaBlend) { }
-        public static void DrawTexture(Rect rect, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect) { }
+        // A drawn texture (an icon) shows on the text screen as the texture's name.
+        public static void DrawTexture(Rect rect, Texture image) => GuiScreen.Add("[" + Name(image) + "]");
+        public static void DrawTexture(Rect rect, Texture image, ScaleMode scaleMode) => DrawTexture(rect, image);
+        public static void DrawTexture(Rect rect, Texture image, ScaleMode scaleMode, bool alphaBlend) => DrawTexture(rect, image);
+        public static void DrawTexture(Rect rect, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect) => DrawTexture(rect, image);
+        static string Name(Texture image) => (image?.name ?? "").Substring((image?.name ?? "").LastIndexOf('/') + 1);
         // A bar drawn as the left part of a texture shows on the text screen as the texture's name and the part shown.
         public static void DrawTextureWithTexCoords(Rect rect, Texture image, Rect texCoords) =>
-            GuiScreen.Add("[" + (image?.name ?? "").Substring((image?.name ?? "").LastIndexOf('/') + 1) + " " + (texCoords.width * 100).ToString("0.#", System.Globalization.CultureInfo.InvariantCulture) + " %]");
+            GuiScreen.Add("[" + Name(image) + " " + (texCoords.width * 100).ToString("0.#", System.Globalization.CultureInfo.InvariantCulture) + " %]");
         public static Vector2 BeginScrollView(Rect position, Vector2 scroll, Rect view) => scroll;
         public static Vector2 BeginScrollView(Rect position, Vector2 scroll, Rect view, bool alwaysHorizontal, bool alwaysVertical) => scroll;
         public static void EndScrollView() { }
