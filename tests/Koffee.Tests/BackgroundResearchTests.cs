@@ -93,7 +93,7 @@ save $TMP/4.sfs
             Assert.Equal("Finalized", bob.GetValue("state"));
             Assert.Equal("24", bob.GetValue("accumulatedResearchPoints"));
             Assert.Equal("koffeeCrystalGrowth@KerbinInSpaceLow", bob.GetNode("ScienceData").GetValue("subjectID"));
-            Assert.Contains("#Koffee_Station_Notice_Completed: #Koffee_Station_Notice_Body(Crystal Growth, Koffee Station, #Koffee_Station_Notice_Result)",
+            Assert.Contains("Station Experiment Completed: Crystal Growth on Koffee Station: The result is ready to review.",
                 run.After("print inbox"));
             // Ada's goes on past the end of her Kaffeinated window (UT 11800): a new cup is paid from the saved lab.
             Assert.Equal("Running", Container(saves[4], Ada).GetValue("state"));
@@ -124,21 +124,21 @@ print inbox
 save $TMP/paused-out.sfs
 ");
             Assert.Equal(0, run.Code);
-            string Pause(string reason) => "#Koffee_Station_Notice_Paused: #Koffee_Station_Notice_Body(Crystal Growth, Koffee Station, #Koffee_Station_Pause_" + reason + ")";
+            string Pause(string reason) => "Station Experiment Paused: Crystal Growth on Koffee Station: " + reason;
             // Bob finishes inside the window bought in flight; Ada's needs a new cup at UT 11800 that is not there.
             var noCoffee = Session(run, dry);
-            Assert.Contains("#Koffee_Station_Notice_Completed", noCoffee);
-            Assert.Contains(Pause("TeamNeedsKoffee"), noCoffee);
-            Assert.Contains("[message] #Koffee_Station_BackgroundKoffeeDepleted(Ada Kerman, Koffee Station)", noCoffee);
+            Assert.Contains("Station Experiment Completed", noCoffee);
+            Assert.Contains(Pause("Team needs Koffee"), noCoffee);
+            Assert.Contains("[message] Ada Kerman on Koffee Station is out of Koffee: station research is paused.", noCoffee);
             // Without its team neither run earns anything; each names its own reason.
             var noTeam = Session(run, team);
-            Assert.Contains(Pause("ManagerOff"), noTeam);
-            Assert.Contains(Pause("ScientistAbsent"), noTeam);
+            Assert.Contains(Pause("Experiment Manager is switched off"), noTeam);
+            Assert.Contains(Pause("Assigned scientist is not aboard"), noTeam);
             var before = Game(Path.Combine(dir, "team.sfs"));
             var after = Game(Path.Combine(run.Dir, "team-out.sfs"));
             foreach (uint part in new[] { Bob, Ada }) Assert.Equal(Points(Container(before, part)), Points(Container(after, part)));
             // A run paused by hand stops alone.
-            Assert.Contains(Pause("ManuallyPaused"), Session(run, paused));
+            Assert.Contains(Pause("Paused by the crew"), Session(run, paused));
             var byHand = Game(Path.Combine(run.Dir, "paused-out.sfs"));
             Assert.Equal(Points(Container(before, Bob)), Points(Container(byHand, Bob)));
             Assert.True(Points(Container(byHand, Ada)) > Points(Container(before, Ada)));
@@ -182,13 +182,13 @@ print vessel
             var away = Game(Path.Combine(run.Dir, "away.sfs"));
             var shown = run.After("print vessel").Split('\n');
             string Module(uint part) => shown[Array.FindIndex(shown, l => l.Contains("[" + part + "]")) + 1];
-            Assert.Contains("#Koffee_Experiment_Status_Finalized", Module(Bob));
-            Assert.Contains("#Koffee_Manager_Progress: 100.0 %", Module(Bob));
-            Assert.Contains("[ReviewExperiment: #Koffee_Station_ReviewExperiment]", Module(Bob));
+            Assert.Contains("Result ready", Module(Bob));
+            Assert.Contains("Progress: 100.0 %", Module(Bob));
+            Assert.Contains("[ReviewExperiment: Review Data]", Module(Bob));
             double points = Points(Container(away, Ada));
             Assert.True(points > 5, "Ada's run went on while away");
-            Assert.Contains("#Koffee_Experiment_Status_Running", Module(Ada));
-            Assert.Contains("#Koffee_Manager_Progress: " + (100d * points / 24).ToString("0.0", Inv) + " %", Module(Ada));
+            Assert.Contains("Running", Module(Ada));
+            Assert.Contains("Progress: " + (100d * points / 24).ToString("0.0", Inv) + " %", Module(Ada));
         }
 
         // ---- the rules the jobs rest on ----
@@ -248,7 +248,7 @@ print vessel
             Assert.Equal(Points(Container(before, Ada)), Points(Container(after, Ada)));
             Assert.True(Points(Container(after, Bob)) > Points(Container(before, Bob)));
             // Both runs name Bob: the one started later gets no slot and earns nothing.
-            Assert.Single(Regex.Matches(run.After("print inbox"), "#Koffee_Station_Pause_NoLaboratorySlot"));
+            Assert.Single(Regex.Matches(run.After("print inbox"), "No free laboratory slot"));
             var shared = Game(Path.Combine(run.Dir, "twice.sfs"));
             Assert.True(Points(Container(shared, Bob)) > Points(Container(before, Bob)));
             Assert.Equal(Points(Container(before, Ada)), Points(Container(shared, Ada)));

@@ -91,7 +91,7 @@ save $TMP/dark.sfs
             var none = Vessel(Game(run.Dir, "dark.sfs"), "Koffee Station");
             // Both runs go on, the station's charge pays for them, and a run that goes on brings no pause notice.
             Assert.True(Amount(powered, "ElectricCharge") < Amount(before, "ElectricCharge") - 400);
-            Assert.DoesNotContain("#Koffee_Station_Notice_Paused", Session(run, Path.Combine(dir, "started.sfs")));
+            Assert.DoesNotContain("Station Experiment Paused", Session(run, Path.Combine(dir, "started.sfs")));
             // On the rtg alone they are paid for part of the time and go on slower; the charge stays at 0.
             double paid = Rate(slow, "KoffeeResearchPowerBehaviour");
             Assert.InRange(paid, 0.3, 0.6);
@@ -103,9 +103,9 @@ save $TMP/dark.sfs
                 // Unpaid, nothing.
                 Assert.Equal(Points(before)[i], Points(none)[i]);
             }
-            Assert.Equal(2, Regex.Matches(run.After("print inbox"), "#Koffee_Station_Notice_Paused").Count);
+            Assert.Equal(2, Regex.Matches(run.After("print inbox"), "Station Experiment Paused").Count);
             // Unpaid with the team's coffee in hand is a lack of power, not of coffee.
-            Assert.Equal(2, Regex.Matches(run.After("print inbox"), "#Koffee_Station_Pause_NoElectricity").Count);
+            Assert.Equal(2, Regex.Matches(run.After("print inbox"), "No electricity").Count);
         }
 
         [Fact]
@@ -135,8 +135,8 @@ save $TMP/dark.sfs
         {
             string settings(bool on) => $"settings open\nsettings set DeadlyGameParameters.DeadlyEnabled {on}\nsettings accept\n";
             var run = KoffeeHostRun.Run("load " + Save + "\nfocus \"Emergency Hab\"\n" + settings(true) +
-                "click TalbeRel/Koffee/Icons/KoffeeApp\nclick ▶ #Koffee_Komfort_VesselServices\nclick ▶ #Koffee_Health_Service\n" +
-                "click #Koffee_Komfort_ServiceOn\nscene SPACECENTER\nsave $TMP/0.sfs\nrun 60 4\nsave $TMP/1.sfs\n" + settings(false) +
+                "click TalbeRel/Koffee/Icons/KoffeeApp\nclick ▶ Vessel Services\nclick ▶ Emergency Support\n" +
+                "click Turn On\nscene SPACECENTER\nsave $TMP/0.sfs\nrun 60 4\nsave $TMP/1.sfs\n" + settings(false) +
                 "run 60 4\nsave $TMP/2.sfs\n", Mod, "SystemHeat");
             Assert.Equal(0, run.Code);
             Assert.Contains("[host] loaded BackgroundResourceProcessing.Integration.SystemHeat", run.Output);

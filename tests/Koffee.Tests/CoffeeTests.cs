@@ -43,7 +43,7 @@ print vessel
             Assert.Contains("Koffee 10.00/10.00", probe);
             Assert.Contains("KoffeeTank [210003] crew: ; Koffee 0.50/100.00", probe);
             // Half a cup is no cup: Ada is refused and her tank keeps it.
-            Assert.Contains("[message] #Koffee_Experiment_NeedsKoffee(Ada Kerman)", run.After(Deploy("mk1pod")));
+            Assert.Contains("[message] Ada Kerman needs Koffee to run this experiment.", run.After(Deploy("mk1pod")));
             Assert.Contains("KoffeeTank [210102] crew: ; Koffee 0.50/100.00", run.After("print vessel"));
             Assert.DoesNotContain("for Ada Kerman", run.Output);
         }
@@ -113,7 +113,7 @@ recover Koffee Probe
 save $TMP/back.sfs
 ");
             Assert.Contains("[fail] cannot hire Newt_Kerman", run.Output);
-            Assert.Contains("#Koffee_Research_TooltipPrimary(", run.After("tooltip Newt_Kerman"));
+            Assert.Contains("Primary: ", run.After("tooltip Newt_Kerman"));
             string history = Scenario(Path.Combine(run.Dir, "back.sfs"), "KerbalSpecialtyScenario");
             // Lisa came home a level up: the change is recorded as seen at the recovery, with no uncertain gap.
             int lisa = history.IndexOf("kerbalName = Lisa Kerman", StringComparison.Ordinal);
@@ -130,12 +130,12 @@ tooltip Bill_Kerman
 tooltip Lisa_Kerman
 ");
             Assert.Equal(0, run.Code);
-            Assert.Equal("Bob Kerman\nScientist, level 2\nAssigned\n\n#Koffee_Research_TooltipPrimary(#Koffee_Research_Category_Geology, 9)\n" +
-                "#Koffee_Research_TooltipSecondary(#Koffee_Research_Category_Physics, 6)", run.After("tooltip Bob_Kerman"));
-            Assert.Equal("Bill Kerman\nEngineer, level 2\nAssigned\n\n#Koffee_Research_TooltipPrimary(#Koffee_Engineering_Maintenance, 9)\n" +
-                "#Koffee_Research_TooltipSecondary(#Koffee_Engineering_Systems, 6)", run.After("tooltip Bill_Kerman"));
+            Assert.Equal("Bob Kerman\nScientist, level 2\nAssigned\n\nPrimary: Geology (9/10)\n" +
+                "Secondary: Physics (6/10)", run.After("tooltip Bob_Kerman"));
+            Assert.Equal("Bill Kerman\nEngineer, level 2\nAssigned\n\nPrimary: Maintenance (9/10)\n" +
+                "Secondary: Systems (6/10)", run.After("tooltip Bill_Kerman"));
             // Lisa's conflicting profiles were refused: the tooltip says so instead of guessing.
-            Assert.EndsWith("\n\n#Koffee_Research_ProfileUnavailable", run.After("tooltip Lisa_Kerman").TrimEnd());
+            Assert.EndsWith("\n\nNo specialty profile", run.After("tooltip Lisa_Kerman").TrimEnd());
         }
 
         [Fact]
@@ -159,7 +159,7 @@ print vessels
             Assert.Equal(0, run.Code);
             Assert.Contains("partId = 110001", File.ReadAllText(Path.Combine(run.Dir, "eva.sfs")));
             // Ada left the dry pod: the probe's cups 70 m away are not hers.
-            Assert.Contains("[message] #Koffee_Experiment_NeedsKoffee(Ada Kerman)", run.Output);
+            Assert.Contains("[message] Ada Kerman needs Koffee to run this experiment.", run.Output);
             Assert.Contains("Consumed 1 whole cup(s) for Lisa Kerman; 1 whole cup(s) from 1 container(s): flightID=110003 take=1", run.After(Deploy("kerbalEVA")));
             Assert.Contains("KoffeeTank [210003] crew: ; Koffee 0.50/100.00", run.After("print vessel \"Koffee Probe\""));
             Assert.Contains("Koffee Probe: Ship ORBITING at Kerbin, loaded, crew Lisa Kerman, Bob Kerman, Bill Kerman", run.After("print vessels"));

@@ -38,8 +38,8 @@ namespace Koffee.Tests
             string before = run.Output.Split("> research start")[0], after = run.After("contracts");
             Assert.DoesNotContain("KoffeeStationTutorial", before);
             Assert.DoesNotContain("KoffeeStationCrew", before);
-            Assert.Contains("KoffeeStationTutorial [Offered] Fly a Koffee station (Kerbin)\n  requires: #Koffee_Contract_Hardware", after);
-            Assert.Contains("KoffeeStationCrew [Offered] Staff Koffee Station for life sciences\n  requires: #Koffee_Contract_Hardware", after);
+            Assert.Contains("KoffeeStationTutorial [Offered] Fly a Koffee station (Kerbin)\n  requires: Koffee experiment manager and compatible Koffee lab parts unlocked", after);
+            Assert.Contains("KoffeeStationCrew [Offered] Staff Koffee Station for life sciences\n  requires: Koffee experiment manager and compatible Koffee lab parts unlocked", after);
             // A mistyped capability is reported and its contract never offered.
             Assert.Contains("[error] [ContractConfigurator] KoffeeHardwareRequirement: capability: 'Bigen' is not valid", after);
             Assert.DoesNotContain("KoffeeMistypedHardware", after);
@@ -74,7 +74,7 @@ contracts
             Assert.Contains("An engineer assigned to a station manager: Complete", lists[2]);
             // Bill on EVA is no longer aboard; back aboard he is still assigned.
             Assert.Contains("An engineer assigned to a station manager: Incomplete", lists[3]);
-            Assert.Contains("#Koffee_Manager_Engineer: Bill Kerman", run.After("print vessel"));
+            Assert.Contains("Engineer: Bill Kerman", run.After("print vessel"));
             Assert.Contains("Keep the laboratory of Koffee Station: Complete\n  - An engineer assigned to a station manager: Incomplete", lists[4]);
             Assert.Contains("KoffeeStationCrew [Active]", lists[4]);
             // Mistakes: a mistyped capability is reported and not offered; a landed base has no station lab to anchor.

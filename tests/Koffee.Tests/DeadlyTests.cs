@@ -67,17 +67,17 @@ save $TMP/dead.sfs
         {
             var run = Airless.Value;
             string first = run.After("run 10");
-            Assert.Contains("[dialog] #Koffee_Deadly_Settings: #Koffee_Health_NoticeShortage(Airless Tin) [#autoLOC_190905]", first);
-            Assert.Contains("#Koffee_Health_NoticeShortage(Mun Lander)", first);
+            Assert.Contains("[dialog] Deadly Mode: Airless Tin is short of air: the cabin air reserve is draining. [#autoLOC_190905]", first);
+            Assert.Contains("Mun Lander is short of air: the cabin air reserve is draining.", first);
             Assert.DoesNotContain("NoticeShortage(Scrubbed Hab)", run.Output);
             Assert.DoesNotContain("NoticeShortage(Kerbin Camp)", run.Output);
             var warps = run.Output.Split("> run 100000 7").Skip(1).ToArray();
-            Assert.Contains("#Koffee_Health_NoticeCritical(Airless Tin, )", warps[0]);
+            Assert.Contains("Crew aboard Airless Tin are in critical condition.", warps[0]);
             Assert.Contains("[host] time warp stopped at UT 85010", warps[0]);
-            Assert.Contains("#Koffee_Health_NoticeFirstDeath(Airless Tin, Bill Kerman, Jebediah Kerman)", warps[1]);
+            Assert.Contains("Lost to lack of air aboard Airless Tin: Bill Kerman, Jebediah Kerman", warps[1]);
             Assert.Contains("[host] time warp stopped at UT 89010", warps[1]);
             // The lander's pilot reached critical and died within one background step: only the higher notice shows.
-            Assert.Contains("#Koffee_Health_NoticeFirstDeath(Mun Lander, Valentina Kerman)", warps[2]);
+            Assert.Contains("Lost to lack of air aboard Mun Lander: Valentina Kerman", warps[2]);
             Assert.DoesNotContain("NoticeCritical(Mun Lander", run.Output);
         }
 
@@ -91,7 +91,7 @@ run 600
 board Bill_Kerman crewCabin
 eva Bill_Kerman
 {Window}
-click #Koffee_Crew_Tab
+click Crew
 click Bill Kerman
 run 1
 screen
@@ -107,14 +107,14 @@ print roster
 ");
             Assert.Equal(0, run.Code);
             // Boarding dropped the first suit: the second EVA starts a fresh six-hour filter.
-            Assert.Matches(@"#Koffee_Health_EvaFilter\(05:59:5\d\)", run.After("screen"));
+            Assert.Matches(@"Suit air filter: 05:59:5\d left", run.After("screen"));
             var warps = run.Output.Split("> run 200000 7").Skip(1).ToArray();
             // Out at UT 1600: the filter lasts to 23200, the suit's air to 88000, health to 109600.
-            Assert.Contains("#Koffee_Health_NoticeShortage(Bill Kerman)", warps[0]);
+            Assert.Contains("Bill Kerman is short of air: the cabin air reserve is draining.", warps[0]);
             var suit = Record(Scenario(run.Dir, "suit.sfs"), "DEADLY_EVA", "crew", "Bill Kerman");
             Assert.Equal(("0", "True"), (suit.GetValue("filter"), suit.GetValue("episode")));
-            Assert.Contains(warps, w => w.Contains("#Koffee_Health_NoticeCritical(Bill Kerman, )"));
-            Assert.Contains(warps, w => w.Contains("#Koffee_Health_NoticeFirstDeath(Bill Kerman, Bill Kerman)") && w.Contains("time warp stopped at UT 109"));
+            Assert.Contains(warps, w => w.Contains("Crew aboard Bill Kerman are in critical condition."));
+            Assert.Contains(warps, w => w.Contains("Lost to lack of air aboard Bill Kerman: Bill Kerman") && w.Contains("time warp stopped at UT 109"));
             Assert.DoesNotContain("Bill Kerman: EVA", run.After("print vessels"));
             Assert.Contains("Bill Kerman: Engineer level 2, Crew, Dead", run.After("print roster"));
         }
@@ -170,7 +170,7 @@ save $TMP/ambiguous.sfs
             Assert.Equal(0, run.Code);
             // 100 s of air and 50 of health left: 140 s later she has 10, at 150 s she dies.
             Assert.Equal(10, Number(Record(Scenario(run.Dir, "good.sfs"), "DEADLY_HEALTH", "crew", "Valentina Kerman"), "hp"), 3);
-            Assert.Contains("#Koffee_Health_NoticeFirstDeath(Mun Lander, Valentina Kerman)", run.After("run 20"));
+            Assert.Contains("Lost to lack of air aboard Mun Lander: Valentina Kerman", run.After("run 20"));
             // A key given twice is not guessed at: the mode stops and the record is written back as it was.
             Assert.Contains("[error] [Koffee] Ambiguous Deadly save preserved; processing disabled.", run.After("load " + ambiguous));
             Assert.DoesNotContain("[dialog]", run.After("run 200"));
@@ -187,7 +187,7 @@ save $TMP/ambiguous.sfs
 focus ""Airless Tin""
 run 10
 {Window}
-click #Koffee_Crew_Tab
+click Crew
 click Bill Kerman
 run 30000 7
 run 1
@@ -207,19 +207,19 @@ screen
             Assert.Equal(0, run.Code);
             var screens = run.Output.Split("> screen").Skip(1).ToArray();
             // Half the reserve used (34790 of 64800 s left), health full.
-            Assert.Contains("#Koffee_Crew_AirQuality  [air_quality 53.7 %]", screens[0]);
+            Assert.Contains("Air quality  [air_quality 53.7 %]", screens[0]);
             Assert.Contains("[deadly_progress 100 %]", screens[0]);
-            Assert.Contains("#Koffee_Health_Stable", screens[0]);
+            Assert.Contains("Health: stable", screens[0]);
             // The reserve is out; 10202 of 21600 health points are gone.
-            Assert.Contains("#Koffee_Crew_AirQuality\n", screens[1]);
+            Assert.Contains("Air quality\n", screens[1]);
             Assert.Contains("[deadly_progress 52.7 %]", screens[1]);
-            Assert.Contains("#Koffee_Health_Worsening", screens[1]);
-            Assert.Contains("[▶ Airless Tin — #Koffee_Deadly_Warning (2)]", screens[2]);
-            Assert.Contains("[▶ Mun Lander — #Koffee_Deadly_Warning (1)]", screens[2]);
-            Assert.Contains("[▶ Scrubbed Hab (2)]  [#Koffee_Crew_GoToVessel]\n  #Koffee_Crew_Komfort(43.3 %)  [komfort_bar 43.3 %]\n  #Koffee_Crew_AirQuality  [air_quality 100 %]", screens[2]);
+            Assert.Contains("Health: worsening", screens[1]);
+            Assert.Contains("[▶ Airless Tin — Air shortage (2)]", screens[2]);
+            Assert.Contains("[▶ Mun Lander — Air shortage (1)]", screens[2]);
+            Assert.Contains("[▶ Scrubbed Hab (2)]  [Go to Vessel]\n  Komfort: 43.3 %  [komfort_bar 43.3 %]\n  Air quality  [air_quality 100 %]", screens[2]);
             // With the mode off, no warning and no air row.
-            Assert.DoesNotContain("#Koffee_Deadly_Warning", screens[3]);
-            Assert.DoesNotContain("#Koffee_Crew_AirQuality", screens[3]);
+            Assert.DoesNotContain("Air shortage", screens[3]);
+            Assert.DoesNotContain("Air quality", screens[3]);
         }
 
         [Fact]

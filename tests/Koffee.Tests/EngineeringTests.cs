@@ -15,7 +15,7 @@ namespace Koffee.Tests
         const string Data = "tests/Koffee.Tests/Data/Engineering/";
         const string Miner = "load " + Data + "miner.sfs\nscene FLIGHT\n" +
             "event RadialDrill ModuleResourceHarvester StartResourceConverter\nevent ISRU ModuleResourceConverter StartResourceConverter\n";
-        const string EngineeringWindow = "click TalbeRel/Koffee/Icons/KoffeeApp\nclick ▶ #Koffee_Engineering_Activities\nscreen\n";
+        const string EngineeringWindow = "click TalbeRel/Koffee/Icons/KoffeeApp\nclick ▶ Engineering\nscreen\n";
         const string Readout = "click toolbar_icon\nscreen\n";
 
         [Fact]
@@ -29,10 +29,10 @@ namespace Koffee.Tests
             Assert.Contains("batteryPack [400007] crew: ; ElectricCharge 98.90/100.00", run.After("print vessel"));
             Assert.Contains("KoffeeTank [400008] crew: ; Koffee 98.00/100.00", run.After("print vessel"));
             var window = run.After("screen");
-            Assert.Contains("#Koffee_Engineering_Effect(Bill Kerman, #Koffee_Engineering_Extraction, 9, 10, #Koffee_UI_Kaffeinated, 33.3)", window);
-            Assert.Contains("#Koffee_Engineering_Power(15, 13.5)", window);
-            Assert.Contains("#Koffee_Engineering_Effect(Dan Kerman, #Koffee_Engineering_Refining, 10, 11, #Koffee_UI_Kaffeinated, 33.3)", window);
-            Assert.Contains("#Koffee_Engineering_Power(30, 26.7)", window);
+            Assert.Contains("Bill Kerman — Extraction 9/10: saves 10 % power (Kaffeinated, Komfort 33.3 %)", window);
+            Assert.Contains("Power: 15 EC/s nominal, 13.5 EC/s actual", window);
+            Assert.Contains("Dan Kerman — Refining 10/10: saves 11 % power (Kaffeinated, Komfort 33.3 %)", window);
+            Assert.Contains("Power: 30 EC/s nominal, 26.7 EC/s actual", window);
             Assert.DoesNotContain("[EngineeringPower]", run.Output);
         }
 
@@ -47,7 +47,7 @@ namespace Koffee.Tests
             Assert.DoesNotContain("Dan Kerman", run.After("run 5"));
             // 300 EC less 5 s of 15 EC/s at 10 % off and 30 EC/s at stock draw.
             Assert.Contains("batteryPack [400007] crew: ; ElectricCharge 82.47/100.00", run.After("print vessel"));
-            Assert.Contains("#Koffee_Engineering_Power(15, 13.5)", run.After("screen"));
+            Assert.Contains("Power: 15 EC/s nominal, 13.5 EC/s actual", run.After("screen"));
             Assert.DoesNotContain("Convert-O-Tron 250", run.After("screen"));
         }
 
@@ -58,7 +58,7 @@ namespace Koffee.Tests
             var script = "load {0}\nscene FLIGHT\nevent RadialDrill ModuleResourceHarvester StartResourceConverter\nrun 3\nprint vessel\n";
             var run = KoffeeHostRun.Run(string.Format(script, Data + "cups.sfs"));
             Assert.Equal(0, run.Code);
-            Assert.Contains("#Koffee_Station_Pause_WrongBody", run.After("print vessel"));
+            Assert.Contains("Wrong celestial body", run.After("print vessel"));
             Assert.DoesNotContain("Consumed", run.Output);
             Assert.Contains("KoffeeTank [200005] crew: ; Koffee 1.00/100.00", run.After("print vessel"));
             // With a second cup aboard, the engineer buys one.

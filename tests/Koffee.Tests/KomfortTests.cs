@@ -18,7 +18,7 @@ namespace Koffee.Tests
         const string Repairs = "load " + Data + "repair.sfs\nfocus Komfort Station\n";
         const string Heat = "load " + Data + "heat.sfs\nfocus Heat Station\n";
         const string EmergencyOn = "settings open\nsettings set DeadlyGameParameters.DeadlyEnabled True\nsettings accept\n" + App +
-            "click ▶ #Koffee_Komfort_VesselServices\nclick ▶ #Koffee_Health_Service\nclick #Koffee_Komfort_ServiceOn\n";
+            "click ▶ Vessel Services\nclick ▶ Emergency Support\nclick Turn On\n";
 
         static double Number(string text, string pattern) =>
             double.Parse(Regex.Match(text, pattern).Groups[1].Value, CultureInfo.InvariantCulture);
@@ -43,11 +43,11 @@ namespace Koffee.Tests
             var screens = run.Each("screen");
             // At the space centre: the outpost (1 crew, 2 seats, climate and air, no antenna) and the station (5 crew, 7 seats,
             // four services for 4, an antenna home) from their saves.
-            Assert.Contains("[▶ Komfort Outpost (1)]  [#Koffee_Crew_GoToVessel]\n  #Koffee_Crew_Komfort(53.3 %)", screens[0]);
-            Assert.Contains("[▶ Komfort Station (5)]  [#Koffee_Crew_GoToVessel]\n  #Koffee_Crew_Komfort(65.3 %)", screens[0]);
-            Assert.Contains("#Koffee_Crew_Komfort(65.3 %)", screens[1]);
-            Assert.Contains("#Koffee_Crew_Komfort(65.3 %)", screens[2]);    // 9 seats a kerbal is not a choice: nothing changes
-            Assert.Contains("#Koffee_Crew_Komfort(77 %)", screens[3]);      // 2 seats a kerbal: 7 of 10 seats
+            Assert.Contains("[▶ Komfort Outpost (1)]  [Go to Vessel]\n  Komfort: 53.3 %", screens[0]);
+            Assert.Contains("[▶ Komfort Station (5)]  [Go to Vessel]\n  Komfort: 65.3 %", screens[0]);
+            Assert.Contains("Komfort: 65.3 %", screens[1]);
+            Assert.Contains("Komfort: 65.3 %", screens[2]);    // 9 seats a kerbal is not a choice: nothing changes
+            Assert.Contains("Komfort: 77 %", screens[3]);      // 2 seats a kerbal: 7 of 10 seats
         }
 
         [Fact]
@@ -57,7 +57,7 @@ namespace Koffee.Tests
                 "event KoffeeAirScrubber ModuleKomfortService ToggleService\naction KoffeeLeisureUnit ModuleKomfortService Toggle\n" +
                 "run 10\nprint part KoffeeAirScrubber\nprint vessel\nscreen\n" +
                 "scene EDITOR\nbuild KoffeeHabitat KoffeeClimateUnit KoffeeAirScrubber longAntenna\nseat Tim_Kerman KoffeeHabitat\n" + App +
-                "click #Koffee_Research_VesselTab\nevent KoffeeClimateUnit ModuleKomfortService ToggleService\nframes 30\nscreen\n");
+                "click Vessel\nevent KoffeeClimateUnit ModuleKomfortService ToggleService\nframes 30\nscreen\n");
             run.AssertClean();
             var vessels = run.Each("print vessel");
             const string charge = @"KoffeeExperimentManager \[500001\] crew: Bill Kerman; ElectricCharge ([0-9.]+)/";
@@ -71,14 +71,14 @@ namespace Koffee.Tests
             var air = run.After("print part KoffeeAirScrubber");
             Assert.Contains("lamp Indicator_Green: dark", air);
             Assert.Contains("lamp Indicator_Amber: dark", air);
-            Assert.Contains("[ToggleService: #Koffee_Komfort_ServiceOn]", PartOf(vessels[1], "KoffeeAirScrubber"));
-            Assert.Contains("[ToggleService: #Koffee_Komfort_ServiceOn]", PartOf(vessels[1], "KoffeeLeisureUnit"));
+            Assert.Contains("[ToggleService: Turn On]", PartOf(vessels[1], "KoffeeAirScrubber"));
+            Assert.Contains("[ToggleService: Turn On]", PartOf(vessels[1], "KoffeeLeisureUnit"));
             Assert.Contains("ModuleGenerator: Status: Off", PartOf(vessels[1], "KoffeeEmergencySupport"));
             Assert.DoesNotContain("[ToggleService", PartOf(vessels[1], "KoffeeEmergencySupport"));   // never toggled by hand
             var screens = run.Each("screen");
-            Assert.Contains("#Koffee_Crew_Komfort(49.3 %)", screens[0]);
-            Assert.Contains("#Koffee_EditorKomfort_Value(70 %)", screens[1]);   // 1 crew, 4 seats, air and the antenna's home link
-            Assert.Contains("#Koffee_EditorKomfort_Crew(1)", screens[1]);
+            Assert.Contains("Komfort: 49.3 %", screens[0]);
+            Assert.Contains("Komfort: 70 %", screens[1]);   // 1 crew, 4 seats, air and the antenna's home link
+            Assert.Contains("Crew: 1", screens[1]);
         }
 
         [Fact]
@@ -87,16 +87,16 @@ namespace Koffee.Tests
             var run = KoffeeHostRun.Run(Repairs + App + "run 1\nscreen\nrun 250 3\nscreen\nprint vessel\nprint part KoffeeAirScrubber\nsave $TMP/worn.sfs\n");
             run.AssertClean();
             var screens = run.Each("screen");
-            Assert.Contains("#Koffee_Crew_Komfort(61.3 %)", screens[0]);   // the unreadable hygiene record counts at half capacity
+            Assert.Contains("Komfort: 61.3 %", screens[0]);   // the unreadable hygiene record counts at half capacity
             var warp = run.After("run 250 3");
             Assert.Contains("[message] Time warp 1x", warp);
-            Assert.Single(Regex.Matches(warp, Regex.Escape("[dialog] #Koffee_EvaMaintenance_LowTitle: #Koffee_EvaMaintenance_LowBody(Komfort Station, Koffee Climate Unit, 1)")));
-            Assert.Contains("#Koffee_Crew_Komfort(49.3 %)", screens[1]);   // air worn to half, leisure's 30 s life over
+            Assert.Single(Regex.Matches(warp, Regex.Escape("[dialog] Service Autonomy Low: Koffee Climate Unit on Komfort Station has only 1 h of autonomy left. Send an engineer on EVA to maintain it.")));
+            Assert.Contains("Komfort: 49.3 %", screens[1]);   // air worn to half, leisure's 30 s life over
             var vessel = run.After("print vessel");
-            Assert.Contains("#Koffee_Maintenance_Hours(0, 10); #Koffee_Maintenance_Status: #Koffee_Maintenance_Degraded", PartOf(vessel, "KoffeeAirScrubber"));
-            Assert.Contains("#Koffee_Maintenance_Hours(1.01, 10)", PartOf(vessel, "KoffeeClimateUnit"));
-            Assert.Contains("#Koffee_Maintenance_Autonomy: #Koffee_Crew_NoData; #Koffee_Maintenance_Status: #Koffee_Maintenance_Invalid", PartOf(vessel, "KoffeeHygieneUnit"));
-            Assert.Contains("#Koffee_Maintenance_Hours(0, 0.01)", PartOf(vessel, "KoffeeLeisureUnit"));
+            Assert.Contains("0 / 10 h; Maintenance: Degraded, needs maintenance", PartOf(vessel, "KoffeeAirScrubber"));
+            Assert.Contains("1.01 / 10 h", PartOf(vessel, "KoffeeClimateUnit"));
+            Assert.Contains("Service Autonomy: No data; Maintenance: Maintenance data unreadable", PartOf(vessel, "KoffeeHygieneUnit"));
+            Assert.Contains("0 / 0.01 h", PartOf(vessel, "KoffeeLeisureUnit"));
             var air = run.After("print part KoffeeAirScrubber");
             Assert.Contains("lamp Indicator_Green: dark", air);
             Assert.Contains("lamp Indicator_Amber: lit", air);
@@ -119,22 +119,22 @@ namespace Koffee.Tests
             Assert.Contains("[log] [Koffee] Consumed 1 whole cup(s) for Bill Kerman", starts[1]);
             Assert.Contains("[log] [Koffee] Consumed 1 whole cup(s) for Dan Kerman", starts[2]);   // resuming takes a cup, not a kit
             var panel = run.After("screen");
-            Assert.Contains("#Koffee_EvaMaintenance_ProgressWorking\nKoffee Air Scrubber\n[white]\n[white]\n33 %", panel);
-            Assert.Contains("#Koffee_Maintenance_Paused — Bill Kerman — 33.3 %", PartOf(vessels[0], "KoffeeAirScrubber"));
+            Assert.Contains("Maintenance in progress\nKoffee Air Scrubber\n[white]\n[white]\n33 %", panel);
+            Assert.Contains("Repair paused — Bill Kerman — 33.3 %", PartOf(vessels[0], "KoffeeAirScrubber"));
             var air = PartOf(vessels[1], "KoffeeAirScrubber");
-            var hours = Regex.Match(air, @"#Koffee_Maintenance_Hours\(([0-9.]+), ([0-9.]+)\); #Koffee_Maintenance_Status: #Koffee_Maintenance_Operational");
+            var hours = Regex.Match(air, @"([0-9.]+) / ([0-9.]+) h; Maintenance: Operational");
             Assert.True(hours.Success, air);
             Assert.Equal(hours.Groups[1].Value, hours.Groups[2].Value);
             Assert.True(double.Parse(hours.Groups[1].Value, CultureInfo.InvariantCulture) > 1278, air);   // base hours and Bill's bonus
             // Dan's kit went on the climate unit; after the cancel the unit runs again and a new start needs a kit.
-            Assert.Contains("[ToggleService: #Koffee_Komfort_ServiceOff]", PartOf(vessels[1], "KoffeeClimateUnit"));
-            Assert.Contains("[dialog] #Koffee_EvaMaintenance_Title: #Koffee_EvaMaintenance_NeedsKits", run.Output);
+            Assert.Contains("[ToggleService: Turn Off]", PartOf(vessels[1], "KoffeeClimateUnit"));
+            Assert.Contains("[dialog] EVA Maintenance: An EVA repair kit is needed for maintenance.", run.Output);
         }
 
         [Fact]
         public void DepartTakesTheBestEngineerOutWithUpToFourKitsOrNobodyWithoutKits()
         {
-            var run = KoffeeHostRun.Run(Repairs + App + "click #Koffee_Crew_Tab\nclick #Koffee_EvaMaintenance_Depart\nprint vessels\nsave $TMP/out.sfs\n");
+            var run = KoffeeHostRun.Run(Repairs + App + "click Crew\nclick EVA for Repairs\nprint vessels\nsave $TMP/out.sfs\n");
             run.AssertClean();
             Assert.Contains("Bill Kerman: EVA ORBITING at Kerbin, loaded, crew Bill Kerman", run.After("print vessels"));
             string save = File.ReadAllText(Path.Combine(run.Dir, "out.sfs"));
@@ -143,9 +143,9 @@ namespace Koffee.Tests
             string cabin = save.Substring(save.IndexOf("persistentId = 500002", StringComparison.Ordinal));
             Assert.DoesNotContain("evaRepairKit", cabin.Substring(0, cabin.IndexOf("\n\t\t\tPART\n", StringComparison.Ordinal)));
 
-            var none = KoffeeHostRun.Run(Station + App + "click #Koffee_Crew_Tab\nclick #Koffee_EvaMaintenance_Depart\nprint vessels\n");
+            var none = KoffeeHostRun.Run(Station + App + "click Crew\nclick EVA for Repairs\nprint vessels\n");
             none.AssertClean();
-            Assert.Contains("[dialog] #Koffee_EvaMaintenance_Title: #Koffee_EvaMaintenance_NeedsKits", none.Output);
+            Assert.Contains("[dialog] EVA Maintenance: An EVA repair kit is needed for maintenance.", none.Output);
             Assert.DoesNotContain("EVA", none.After("print vessels"));
         }
 
@@ -157,11 +157,11 @@ namespace Koffee.Tests
                 "settings set DeadlyGameParameters.DeadlyEnabled False\nsettings accept\nsave $TMP/after.sfs\n");
             run.AssertClean();
             var screen = run.After("screen");
-            Assert.Contains("#Koffee_Crew_Komfort(10 %)", screen);
-            Assert.Contains("#Koffee_Komfort_ServiceClimate — #Koffee_Komfort_EnabledCount(0, 1)", screen);   // not back on by hand
+            Assert.Contains("Komfort: 10 %", screen);
+            Assert.Contains("Climate — 0 of 1 on", screen);   // not back on by hand
             var vessel = run.After("print vessel");
             Assert.Contains("ModuleGenerator: Status: Active", PartOf(vessel, "KoffeeEmergencySupport"));
-            Assert.Contains("[ToggleService: #Koffee_Komfort_ServiceOn]", PartOf(vessel, "KoffeeHygieneUnit"));
+            Assert.Contains("[ToggleService: Turn On]", PartOf(vessel, "KoffeeHygieneUnit"));
             Assert.Contains("lamp Indicator_Green: lit", run.After("print part KoffeeEmergencySupport"));
             // Switched off while the station was unloaded: its services come back in its saved state, the generator stops.
             string save = File.ReadAllText(Path.Combine(run.Dir, "after.sfs"));
@@ -176,11 +176,11 @@ namespace Koffee.Tests
         public void EmergencyReactorShowsFuelWasteAndYearsAndRunsOnlyInAnEmergency()
         {
             var run = KoffeeHostRun.Run(Heat + "print vessel\nprint part KoffeeEmergencyReactor#2\n" + EmergencyOn + "run 10\nprint vessel\n" +
-                "click #Koffee_Komfort_ServiceOff\nrun 2\nprint vessel\n", "SystemHeat");
+                "click Turn Off\nrun 2\nprint vessel\n", "SystemHeat");
             run.AssertClean();
             var vessels = run.Each("print vessel");
             var reactor = PartOf(vessels[0], "KoffeeEmergencyReactor");
-            Assert.Contains("#Koffee_Emergency_Fuel: #Koffee_Emergency_Units(10.000, 10.000); #Koffee_Emergency_Years: #Koffee_Emergency_YearsValue(2.2); #Koffee_Emergency_Waste: #Koffee_Emergency_Units(0.000, 10.000)", reactor);
+            Assert.Contains("Reactor Fuel: 10.000 / 10.000; Reactor Life: 2.2 years; Reactor Waste: 0.000 / 10.000", reactor);
             Assert.Contains("Reactor: False", reactor);
             Assert.DoesNotContain("[EnableReactor", reactor);   // its own controls are hidden
             Assert.Contains("lamp Indicator_Red: lit", run.After("print part KoffeeEmergencyReactor#2"));   // no fuel left
@@ -280,7 +280,7 @@ namespace Koffee.Tests
         {
             var run = KoffeeHostRun.Run("load " + Data + "repair.sfs\nrun 250 3\nrun 200 3\nsave $TMP/ksc.sfs\n");
             run.AssertClean();
-            Assert.Single(Regex.Matches(run.Output, Regex.Escape("[dialog] #Koffee_EvaMaintenance_LowTitle")));
+            Assert.Single(Regex.Matches(run.Output, Regex.Escape("[dialog] Service Autonomy Low")));
             Assert.Contains("[message] Time warp 1x", run.After("run 250 3"));
             Assert.Matches(@"remainingHours = 0\.9[^}]*lowAutonomyWarned = True", File.ReadAllText(Path.Combine(run.Dir, "ksc.sfs")));
         }

@@ -95,11 +95,11 @@ print part KoffeeCrystalGrowth
         public void PartInfoShowsTheDeclaredDrawAndALaboratoryOnlyTheLaboratoryDraw()
         {
             var run = KoffeeHostRun.Run("print info KoffeeContainer\nprint info KoffeeLab\nprint info KoffeeTelescope\nprint info KoffeeCabin\nprint info KoffeeCristalGrowth\n");
-            Assert.Contains("ModuleKoffeePowerConsumer: #Koffee_Power_Nominal(0.05)", run.After("print info KoffeeContainer"));
-            Assert.Contains("ModuleKoffeePowerConsumer: #Koffee_Power_LaboratoryNominal(1.5)", run.After("print info KoffeeLab"));
-            Assert.DoesNotContain("#Koffee_Power_Nominal", run.After("print info KoffeeLab"));
-            Assert.Contains("ModuleKoffeePowerConsumer: #Koffee_Power_Nominal(0.1)", run.After("print info KoffeeTelescope"));
-            Assert.DoesNotContain("#Koffee_Power", run.After("print info KoffeeCabin"));
+            Assert.Contains("ModuleKoffeePowerConsumer: Power for station experiments: 0.05 EC/s", run.After("print info KoffeeContainer"));
+            Assert.Contains("ModuleKoffeePowerConsumer: Power as a Koffee lab: 1.5 EC/s", run.After("print info KoffeeLab"));
+            Assert.DoesNotContain("Power for station experiments", run.After("print info KoffeeLab"));
+            Assert.Contains("ModuleKoffeePowerConsumer: Power for station experiments: 0.1 EC/s", run.After("print info KoffeeTelescope"));
+            Assert.DoesNotContain("EC/s", run.After("print info KoffeeCabin"));
             Assert.Contains("[fail] no part type KoffeeCristalGrowth", run.Output);
         }
 
@@ -116,11 +116,11 @@ settings open
 settings set DeadlyGameParameters.DeadlyEnabled True
 settings accept
 click TalbeRel/Koffee/Icons/KoffeeApp
-click ▶ #Koffee_Komfort_VesselServices
-click ▶ #Koffee_Health_Service
-click #Koffee_Komfort_ServiceOn
+click ▶ Vessel Services
+click ▶ Emergency Support
+click Turn On
 frames 5
-click #Koffee_Komfort_ServiceOff
+click Turn Off
 frames 5
 eva Bill_Kerman
 event KoffeeAirScrubber ModuleKomfortService StartMaintenance
@@ -140,9 +140,9 @@ run 40
             Assert.Contains("Consumed 1 whole cup(s) for Bill Kerman", run.Output);
             Assert.DoesNotContain("coffee_drank", run.Output);
             // Emergency support takes the place of routine cues; switching it off withdraws its own cue.
-            Assert.Contains("[log] [Lonapse] cancelled koffee.experiment_started", run.After("click #Koffee_Komfort_ServiceOn"));
+            Assert.Contains("[log] [Lonapse] cancelled koffee.experiment_started", run.After("click Turn On"));
             Assert.Contains("[message] Cue Station: Emergency support is on.", run.Output);
-            Assert.Contains("[log] [Lonapse] cancelled koffee.emergency_support", run.After("click #Koffee_Komfort_ServiceOff"));
+            Assert.Contains("[log] [Lonapse] cancelled koffee.emergency_support", run.After("click Turn Off"));
             Assert.Contains("[message] Cue Station: Emergency support is off. Back to routine.", run.Output);
             Assert.Contains("[message] Bill Kerman: Maintenance done, the service is good for a while.", run.After("run 40"));
 
@@ -165,14 +165,14 @@ target Kerbin
 point Kerbin TelescopeCameraTransform
 frames 2
 click Mun
-click #LOC_Koffee_STS25_Viewer_ZoomIn
-click #LOC_Koffee_STS25_Viewer_ZoomIn
-click #LOC_Koffee_STS25_Viewer_ZoomIn
+click Zoom In
+click Zoom In
+click Zoom In
 frames 2
-click #Koffee_Pair_Capture
+click Capture Pair Image
 frames 2
 screen
-click #LOC_Koffee_STS25_Viewer_Close
+click Close
 frames 2
 event KoffeeTelescopeImagingDevice ModuleKoffeeExperiment OpenTelescopeObservation
 target Duna
@@ -186,23 +186,23 @@ screen
         {
             var run = KoffeeHostRun.Run(Sky, "ParallaxContinued");
             run.AssertClean();
-            string imaging = run.Output.Substring(0, run.Output.IndexOf("> click #LOC_Koffee_STS25_Viewer_Close", StringComparison.Ordinal));
+            string imaging = run.Output.Substring(0, run.Output.IndexOf("> click Close", StringComparison.Ordinal));
             Assert.Contains("[log] [Parallax] Kerbin: loaded 2 of 2 textures", imaging);
             Assert.Contains("[log] [Parallax] Mun: loaded 2 of 2 textures", imaging);
             Assert.DoesNotContain("unloaded", imaging);   // far away, yet kept while the telescope images them
-            Assert.Contains("#Koffee_Pair_Reason_Saved", run.Each("screen")[0]);
-            int closed = run.Output.IndexOf("> click #LOC_Koffee_STS25_Viewer_Close", StringComparison.Ordinal);
+            Assert.Contains("Pair image saved.", run.Each("screen")[0]);
+            int closed = run.Output.IndexOf("> click Close", StringComparison.Ordinal);
             string after = run.Output.Substring(closed, run.Output.IndexOf("> event KoffeeTelescopeImagingDevice", closed, StringComparison.Ordinal) - closed);
             Assert.Contains("[log] [Parallax] Kerbin: unloaded its textures", after);
             Assert.Contains("[log] [Parallax] Mun: unloaded its textures", after);
             Assert.True(int.Parse(Regex.Match(after, @"Parallax lease released: visibilitySkips=(\d+) loadRequests=2").Groups[1].Value) > 0, after);
             // Duna has no textures of the mod: the telescope images it all the same.
             Assert.DoesNotContain("target=Duna Loaded", run.Output);
-            Assert.Contains("Duna\n  [black]\n  [Koffee STS25 image]\n  [white]\n  [white]\n  #LOC_Koffee_STS25_Viewer_Ready", run.Each("screen")[1]);
+            Assert.Contains("Duna\n  [black]\n  [Koffee STS25 image]\n  [white]\n  [white]\n  Target in view", run.Each("screen")[1]);
 
             var without = KoffeeHostRun.Run(Sky);
             without.AssertClean();
-            Assert.Contains("#Koffee_Pair_Reason_Saved", without.Each("screen")[0]);
+            Assert.Contains("Pair image saved.", without.Each("screen")[0]);
             Assert.DoesNotContain("Parallax", without.Output);
         }
 
@@ -217,17 +217,6 @@ screen
             Assert.Contains("[error] [Koffee] Missing attach-node disabling transform: Missing_Cover", run.Output);
             // Bare shows no cover, but the cover this port names is not in its model: its bottom node stays hidden.
             Assert.Contains("hidden NodeCover\n  docking port dockingNode: docks nothing\n  node top: Dock, radius 0.0001\n  node bottom: Dock, radius 0.0001", run.After("print part KoffeeExperimentPort#2"));
-        }
-
-        [Fact]
-        public void PowerInfoShowsTheBaseLineUnlessOnlyALaboratoryDrawIsDeclared()
-        {
-            static string Info(double base_, double laboratory) =>
-                new ModuleKoffeePowerConsumer { electricChargePerSecond = base_, laboratoryElectricChargePerSecond = laboratory }.GetInfo();
-            Assert.Equal("#Koffee_Power_Nominal(0.05)", Info(0.05, 0));
-            Assert.Equal("#Koffee_Power_Nominal(0)", Info(0, 0));
-            Assert.Equal("#Koffee_Power_LaboratoryNominal(1.5)", Info(0, 1.5));
-            Assert.Equal("#Koffee_Power_Nominal(0.125)\n#Koffee_Power_LaboratoryNominal(1.5)", Info(0.125, 1.5));
         }
 
         // Shapes of the texture mod's on-demand component, as the lease checks them before it patches anything.

@@ -45,11 +45,11 @@ screen
             Assert.Equal(0, run.Code);
             // 2 started days; Bob (level 2) at 10 + 3 x 2, Lisa (level 0) at 10: the rates of launch time, not the later 16.
             string dialog = run.Output.Split("> screen")[1];
-            Assert.Matches(@"recovery Bob Kerman .*\nrecovery #Koffee_Salary_RecoveryCrew\(2.00, 16.00, 32.00\)\n", dialog);
-            Assert.Matches(@"recovery Lisa Kerman .*\nrecovery #Koffee_Salary_RecoveryCrew\(2.00, 10.00, 20.00\)\n", dialog);
+            Assert.Matches(@"recovery Bob Kerman .*\nrecovery Salary: 2.00 days at 16.00 per day, 32.00 funds\n", dialog);
+            Assert.Matches(@"recovery Lisa Kerman .*\nrecovery Salary: 2.00 days at 10.00 per day, 20.00 funds\n", dialog);
             // The tourist has no row; the total closes the crew list; the funds row nets the parts' value.
-            Assert.Matches(@"recovery Zed Kerman .*\nrecovery #Koffee_Salary_RecoveryTotal\(-52.00\)\n", dialog);
-            Assert.Matches(@"#Koffee_Salary_RecoveryFunds\(4.000.00, -52.00, 3.948.00\)", dialog);
+            Assert.Matches(@"recovery Zed Kerman .*\nrecovery Crew salaries: -52.00\n", dialog);
+            Assert.Matches(@"Recovered 4.000.00, salaries -52.00, net 3.948.00", dialog);
             Assert.Contains("funds: 3978.00", run.After("print funds"));
             // A vessel recovered away from the home planet keeps its crew's pay running.
             string mun = run.Output.Split("> recover \"Mun Lander\"")[1];
@@ -64,9 +64,9 @@ screen
             var run = KoffeeHostRun.Run($"load {Career}\nrecover \"Kerbin Orbiter\"\nscreen\nprint funds\n");
             Assert.Equal(0, run.Code);
             string dialog = run.After("screen");
-            Assert.Contains("#Koffee_Salary_RecoveryCrew(3.00, 12.00, 36.00) / #Koffee_Salary_RecoveryActual(30.00)", dialog);
-            Assert.Contains("#Koffee_Salary_RecoveryCrew(3.00, 8.00, 24.00) / #Koffee_Salary_RecoveryActual(0.00)", dialog);
-            Assert.Contains("#Koffee_Salary_RecoveryTotal(-30.00)", dialog);
+            Assert.Contains("Salary: 3.00 days at 12.00 per day, 36.00 funds / Actually charged: 30.00", dialog);
+            Assert.Contains("Salary: 3.00 days at 8.00 per day, 24.00 funds / Actually charged: 0.00", dialog);
+            Assert.Contains("Crew salaries: -30.00", dialog);
             Assert.Contains("funds: 0.00", run.After("print funds"));
         }
 
@@ -88,7 +88,7 @@ save $TMP/a.sfs
 ");
             Assert.Equal(0, run.Code);
             // Warned critical only some 23 h after acceptance: the hours before it ran under the old rules.
-            Assert.Contains("#Koffee_Health_NoticeCritical(Mun Lander", run.Output);
+            Assert.Contains("Crew aboard Mun Lander are in critical condition.", run.Output);
             Assert.True(Ut(run.After("print ut")) > 50000 + 20 * 3600);
             Assert.Contains("reputation: 100.00", run.Output.Split("> print reputation")[1]);
             // Three salaried crew die (the tourist is left out): 5 % each, and no pay.
@@ -111,11 +111,11 @@ save $TMP/a.sfs
 ");
             Assert.Equal(0, run.Code);
             // From orbit: stock science only.
-            Assert.DoesNotContain("#Koffee_Recovery_Bonus", run.Output.Split("> recover \"Sample Return\"")[0]);
+            Assert.DoesNotContain("Koffee bonus: <<1>>", run.Output.Split("> recover \"Sample Return\"")[0]);
             // Landed on Kerbin: 25 % of each container's stock science (6 and 3), one row each, counted in the total.
             string dialog = run.After("screen");
-            Assert.Contains("recovery #Koffee_Recovery_Bonus(Crystal Growth)  data 0, science 1.5", dialog);
-            Assert.Contains("recovery #Koffee_Recovery_Bonus(Crystal Growth)  data 0, science 0.8", dialog);
+            Assert.Contains("recovery Koffee bonus: Crystal Growth  data 0, science 1.5", dialog);
+            Assert.Contains("recovery Koffee bonus: Crystal Growth  data 0, science 0.8", dialog);
             Assert.Contains("Science earned: 11.3  Total science: 33.3", dialog);
             string save = File.ReadAllText(Path.Combine(run.Dir, "a.sfs"));
             Assert.Contains("key = 5b0a9c8d7e6f40312a4b5c6d7e8f9012:6c1b0a9d8e7f41233b5c6d7e8f901234", save);
@@ -152,10 +152,10 @@ build KoffeeCrystalGrowth
 launch
 save $TMP/b.sfs
 ");
-            string komfort(int i) => Regex.Match(run.Output.Split("> screen")[i], @"#Koffee_Crew_Komfort\(.*\)").Value;
+            string komfort(int i) => Regex.Match(run.Output.Split("> screen")[i], @"Komfort: .*").Value;
             // Komfort: fewer seats a kerbal raise it within a second of acceptance; off, it shows disabled.
             Assert.NotEqual(komfort(1), komfort(2));
-            Assert.Equal("#Koffee_Crew_Komfort(#Koffee_Crew_Disabled)", komfort(3));
+            Assert.Equal("Komfort: Disabled", komfort(3));
             // A page switched off takes no more changes to its members.
             Assert.Contains("[fail] cannot set KomfortGameParameters.SeatsPerKerbal", run.Output);
             Assert.Equal(1, run.Code);
@@ -184,7 +184,7 @@ save $TMP/b.sfs
                 "\tSCENARIO\n\t{\n\t\tname = StationRecoveryScenario\n\t\tscene = 7, 5, 8\n\t\tRECOVERY_BONUS\n\t\t{\n\t\t\tschema = 2\n\t\t\tkey = x\n\t\t}\n\t}\n\tFLIGHTSTATE\n"));
             var run = KoffeeHostRun.Run($"load {career}\nrecover \"Sample Return\"\nload {broken}\nrecover \"Sample Return\"\nsave $TMP/a.sfs\n");
             Assert.Equal(0, run.Code);
-            Assert.DoesNotContain("#Koffee_Recovery_Bonus", run.Output);
+            Assert.DoesNotContain("Koffee bonus: <<1>>", run.Output);
             Assert.Contains("[error] [Koffee] Recovery receipt preserved; bonus payments disabled for this save.", run.Output);
             Assert.Contains("RECOVERY_BONUS\n\t\t{\n\t\t\tschema = 2\n\t\t\tkey = x\n", File.ReadAllText(Path.Combine(run.Dir, "a.sfs")));
         }

@@ -13,7 +13,7 @@ namespace Koffee.Tests
     public class ScienceReportTests
     {
         const string Station = "load tests/Koffee.Tests/Data/Science/science.sfs\nfocus Science Station\n";
-        const string Ready = "#Koffee_Reports_SaveToManager / #Koffee_Reports_DialogReady(";
+        const string Ready = "Save to Manager / Saves to ";
 
         static KoffeeHostRun.Result Run(string script) => KoffeeHostRun.Run(Station + script);
         /// <summary>The commands that run an experiment and show its results page.</summary>
@@ -37,11 +37,11 @@ print craft
 ", new[] { "--gamedata", "tests/Koffee.Tests/Data/Science/UpgradeLab" });
             Assert.Equal(0, run.Code);   // a Koffee lab in the editor has no vessel and runs its frames without a failure
             var before = run.Output.Split("> print craft\n")[1];
-            Assert.Contains("#LOC_Koffee_StockLabUpgrade_Required(#LOC_Koffee_StockLabUpgrade_Title)", before);
+            Assert.Contains("Needs the Koffee Lab Operations upgrade to run station experiments.", before);
             // Only the part built after the research takes the upgrade; the first one stays locked.
             var after = run.After("print craft");
-            Assert.Contains("#Koffee_Lab_OfferedCapabilities(", after);
-            Assert.Contains("#LOC_Koffee_StockLabUpgrade_Required(#LOC_Koffee_StockLabUpgrade_Title)", after);
+            Assert.Contains("Lab capabilities: ", after);
+            Assert.Contains("Needs the Koffee Lab Operations upgrade to run station experiments.", after);
         }
 
         [Fact]
@@ -50,31 +50,31 @@ print craft
             var run = Run(Deploy("mk1pod") + "click Keep\n" + Deploy("sensorThermometer") + "click Keep\n" + @"event KoffeeExperimentManager ModuleScienceContainer CollectAllEvent
 event KoffeeCabin ModuleKoffeeScienceStore RenameStore
 type  Cabin Store 
-click #Koffee_Reports_SaveName
-click #Koffee_Reports_Transfer
+click Save Name
+click Transfer
 click → Cabin Store · Science Station [bbbbbb]
 event KoffeeExperimentManager ModuleKoffeeScienceStore TransferAll
 click Experiment Storage Unit
 event KoffeeExperimentManager ModuleKoffeeScienceStore TransferAll
 click Koffee Crew Cabin
 print vessel
-click #Koffee_Reports_Transmit
+click Transmit
 print science
-click #Koffee_Reports_Review
+click Review
 screen
 ");
             Assert.True(run.Code == 0, run.Output);
-            Assert.Contains("#Koffee_Reports_Moved(2, 0)", run.After("event KoffeeExperimentManager ModuleScienceContainer CollectAllEvent"));
-            Assert.Contains("#Koffee_Reports_Moved(1, 0)", run.After("click → Cabin Store · Science Station [bbbbbb]"));
+            Assert.Contains("2 report(s) moved, 0 not moved.", run.After("event KoffeeExperimentManager ModuleScienceContainer CollectAllEvent"));
+            Assert.Contains("1 report(s) moved, 0 not moved.", run.After("click → Cabin Store · Science Station [bbbbbb]"));
             // The part picker offers every part with a container; one without a report store is refused.
-            Assert.Contains("#Koffee_Reports_InvalidReceiver", run.After("click Experiment Storage Unit"));
-            Assert.Contains("#Koffee_Reports_Moved(1, 0)", run.After("click Koffee Crew Cabin"));
+            Assert.Contains("Choose a different Manager on the same vessel.", run.After("click Experiment Storage Unit"));
+            Assert.Contains("1 report(s) moved, 0 not moved.", run.After("click Koffee Crew Cabin"));
             // Three moves at 20 ElectricCharge each, out of 1950 on the station.
             Assert.Equal(1890, Charge(run.After("print vessel")), 2);
             Assert.Contains("science: 5.00", run.After("print science"));
             string screen = run.After("screen");
-            Assert.Contains("Manager 1 · Science Station [aaaaaa]\n  [#Koffee_Reports_Rename]  [#Koffee_Reports_ReceiveHere]  [#Koffee_Reports_TransferAll]\n  Cabin Store · Science Station [bbbbbb]", screen);
-            Assert.Contains("Cabin Store · Science Station [bbbbbb]\n  [#Koffee_Reports_Rename]  [#Koffee_Reports_ReceiveHere]  [#Koffee_Reports_TransferAll]\n  Temperature Scan in space near Kerbin", screen);
+            Assert.Contains("Manager 1 · Science Station [aaaaaa]\n  [Rename]  [Receive Reports Here]  [Transfer All]\n  Cabin Store · Science Station [bbbbbb]", screen);
+            Assert.Contains("Cabin Store · Science Station [bbbbbb]\n  [Rename]  [Receive Reports Here]  [Transfer All]\n  Temperature Scan in space near Kerbin", screen);
             Assert.DoesNotContain("Crew Report", screen);
             Assert.Contains("Experiment results (1/1)\nTemperature Scan in space near Kerbin", screen);
         }
@@ -93,14 +93,14 @@ print vessel
 ");
             Assert.True(run.Code == 0, run.Output);
             // Two reports moved; the Goo sample is left in its canister.
-            Assert.Contains("#Koffee_Reports_Moved(2, 1)", run.After("event KoffeeExperimentManager ModuleScienceContainer CollectAllEvent"));
+            Assert.Contains("2 report(s) moved, 1 not moved.", run.After("event KoffeeExperimentManager ModuleScienceContainer CollectAllEvent"));
             var printed = run.Output.Split("> print vessel\n");
             string station = printed[1];
             Assert.Equal(1930, Charge(station), 2);
             Assert.Contains("GooExperiment [300205] crew: ; \n    ModuleScienceExperiment: [ReviewDataEvent: Review Data]", station);
-            Assert.Contains("Manager 1 · Science Station [aaaaaa]\n  [#Koffee_Reports_Rename]  [#Koffee_Reports_ReceiveHere]  [#Koffee_Reports_TransferAll]\n  Crew Report in space near Kerbin\n  [#Koffee_Reports_Review]  [#Koffee_Reports_Transmit]  [#Koffee_Reports_Lab]  [#Koffee_Reports_Transfer]\n  Temperature Scan in space near Kerbin", run.After("screen"));
+            Assert.Contains("Manager 1 · Science Station [aaaaaa]\n  [Rename]  [Receive Reports Here]  [Transfer All]\n  Crew Report in space near Kerbin\n  [Review]  [Transmit]  [Lab]  [Transfer]\n  Temperature Scan in space near Kerbin", run.After("screen"));
             // The lander has 10 ElectricCharge: nothing moves and nothing is spent.
-            Assert.Contains("#Koffee_Reports_NoEC", run.After("event KoffeeCabin ModuleScienceContainer CollectAllEvent"));
+            Assert.Contains("Not enough electric charge.", run.After("event KoffeeCabin ModuleScienceContainer CollectAllEvent"));
             string lander = printed[2];
             Assert.Equal(10, Charge(lander), 2);
             Assert.Contains("sensorThermometer [303201] crew: ; \n    ModuleScienceExperiment: [ReviewDataEvent: Review Data]", lander);
@@ -110,19 +110,19 @@ print vessel
         public void SaveToManagerMovesTheResultIntoThePreferredStore()
         {
             var run = Run(Deploy("mk1pod") + "screen\nevent KoffeeCabin ModuleKoffeeScienceStore ReceiveHere\nframes 15\nscreen\nclick " + Ready
-                + "Manager Lite 1 · Science Station [bbbbbb])\nprint vessel\nevent KoffeeCabin ModuleKoffeeScienceStore ReviewReports\nscreen\n"
+                + "Manager Lite 1 · Science Station [bbbbbb]\nprint vessel\nevent KoffeeCabin ModuleKoffeeScienceStore ReviewReports\nscreen\n"
                 + Deploy("GooExperiment") + "screen\n");
             Assert.True(run.Code == 0, run.Output);
             var screens = run.Output.Split("> screen\n").Skip(1).ToArray();
             // The earliest store receives until another is marked "receive here".
-            Assert.Contains("[" + Ready + "Manager 1 · Science Station [aaaaaa])]", screens[0]);
-            Assert.Contains("[" + Ready + "Manager Lite 1 · Science Station [bbbbbb])]", screens[1]);
-            Assert.Contains("#Koffee_Reports_Moved(1, 0)", run.After("click " + Ready + "Manager Lite 1 · Science Station [bbbbbb])"));
+            Assert.Contains("[" + Ready + "Manager 1 · Science Station [aaaaaa]]", screens[0]);
+            Assert.Contains("[" + Ready + "Manager Lite 1 · Science Station [bbbbbb]]", screens[1]);
+            Assert.Contains("1 report(s) moved, 0 not moved.", run.After("click " + Ready + "Manager Lite 1 · Science Station [bbbbbb]"));
             Assert.Equal(1930, Charge(run.After("print vessel")), 2);
             Assert.DoesNotContain("Experiment results", screens[2]);
-            Assert.Contains("Manager Lite 1 · Science Station [bbbbbb]\n  [#Koffee_Reports_Rename]  [#Koffee_Reports_ReceiveHere]  [#Koffee_Reports_TransferAll]\n  Crew Report in space near Kerbin", screens[2]);
+            Assert.Contains("Manager Lite 1 · Science Station [bbbbbb]\n  [Rename]  [Receive Reports Here]  [Transfer All]\n  Crew Report in space near Kerbin", screens[2]);
             // A sample can't go to a store: the row stays, disabled, with the reason.
-            Assert.Contains("(#Koffee_Reports_SaveToManager / #Koffee_Reports_ManagerExcluded)", screens[3]);
+            Assert.Contains("(Save to Manager / This report cannot be kept in a Manager.)", screens[3]);
         }
 
         [Fact]
@@ -148,11 +148,11 @@ print science
         [Fact]
         public void ALabTakesEachSubjectOnceAtThePluginsValueAndTheLedgerIsSaved()
         {
-            var run = Run(Deploy("mk1pod") + "screen\nclick Send to Lab\n" + Deploy("sensorThermometer") + "click " + Ready + @"Manager 1 · Science Station [aaaaaa])
+            var run = Run(Deploy("mk1pod") + "screen\nclick Send to Lab\n" + Deploy("sensorThermometer") + "click " + Ready + @"Manager 1 · Science Station [aaaaaa]
 event KoffeeExperimentManager ModuleKoffeeScienceStore ReviewReports
-click #Koffee_Reports_Lab
+click Lab
 screen
-click Mobile Processing Lab MPL-LG-2 [300211] · 10 #Koffee_Reports_LabData
+click Mobile Processing Lab MPL-LG-2 [300211] · 10 data
 print vessel
 save $TMP/ledger.sfs
 load $TMP/ledger.sfs
@@ -160,10 +160,10 @@ load $TMP/ledger.sfs
             Assert.True(run.Code == 0, run.Output);
             var screens = run.Output.Split("> screen\n").Skip(1).ToArray();
             Assert.Contains("Lab: 6 data\n[Reset]  [Keep]  [Transmit]  [Send to Lab]", screens[0]);
-            Assert.Contains("#Koffee_Reports_LabAccepted(6)", run.After("click Send to Lab"));
+            Assert.Contains("The lab accepted the report: 6 data.", run.After("click Send to Lab"));
             // Both labs would take the temperature scan; the player picks the stock one.
-            Assert.Contains("Temperature Scan in space near Kerbin\n  [#Koffee_Reports_Review]  [#Koffee_Reports_Transmit]  [#Koffee_Reports_Lab]  [#Koffee_Reports_Transfer]\n  [Koffee Station Laboratory [300203] · 10 #Koffee_Reports_LabData]\n  [Mobile Processing Lab MPL-LG-2 [300211] · 10 #Koffee_Reports_LabData]", screens[1]);
-            Assert.Contains("#Koffee_Reports_LabAccepted(10)", run.After("click Mobile Processing Lab MPL-LG-2 [300211] · 10 #Koffee_Reports_LabData"));
+            Assert.Contains("Temperature Scan in space near Kerbin\n  [Review]  [Transmit]  [Lab]  [Transfer]\n  [Koffee Station Laboratory [300203] · 10 data]\n  [Mobile Processing Lab MPL-LG-2 [300211] · 10 data]", screens[1]);
+            Assert.Contains("The lab accepted the report: 10 data.", run.After("click Mobile Processing Lab MPL-LG-2 [300211] · 10 data"));
             // A move into the store and two lab acceptances at 20 ElectricCharge each.
             Assert.Equal(1890, Charge(run.After("print vessel")), 2);
             string saved = File.ReadAllText(Path.Combine(run.Dir, "ledger.sfs"));
@@ -212,7 +212,7 @@ event sensorThermometer ModuleScienceExperiment DeployExperiment
 ");
             Assert.True(run.Code == 0, run.Output);
             // A pilot on EVA takes no sample; a scientist pays one cup for the first and then works on it.
-            Assert.Contains("#Koffee_Experiment_NoScientist", run.Output.Split("> board Jebediah_Kerman")[0]);
+            Assert.Contains("No scientist aboard to run this experiment.", run.Output.Split("> board Jebediah_Kerman")[0]);
             Assert.Contains("Consumed 1 whole cup(s) for Lisa Kerman", run.After("event PotatoRoid ModuleAsteroid TakeSampleEVAEvent"));
             Assert.Contains("Lisa Kerman already Kaffeinated", run.After("event PotatoComet ModuleComet TakeSampleEVAEvent"));
             Assert.Contains("Experiment results (2/2)\nComet Sample in space near Kerbin's Snowball", run.After("screen"));
@@ -221,10 +221,10 @@ event sensorThermometer ModuleScienceExperiment DeployExperiment
             var printed = run.Output.Split("> print vessel\n");
             Assert.Contains("KoffeeCabin [300202] crew: ; ElectricCharge 100.00/100.00, Koffee 9.00/10.00", printed[1]);
             string probe = run.Output.Split("> focus Mun Probe")[1].Split("> focus Mun Lander")[0];
-            Assert.Contains("[message] #Koffee_Experiment_NeedsKoffee(Gene Kerman)", probe);
+            Assert.Contains("[message] Gene Kerman needs Koffee to run this experiment.", probe);
             Assert.Contains("mk1pod [304200] crew: Gene Kerman; ElectricCharge 50.00/50.00\n    ModuleScienceExperiment: [DeployExperiment: Deploy]\n", probe);
-            Assert.Contains("[message] #Koffee_Experiment_NoScientist", run.After("event mk1pod ModuleScienceExperiment DeployExperiment"));
-            Assert.Contains("[message] #Koffee_Station_Pause_ManagerOff", run.After("event sensorThermometer ModuleScienceExperiment DeployExperiment"));
+            Assert.Contains("[message] No scientist aboard to run this experiment.", run.After("event mk1pod ModuleScienceExperiment DeployExperiment"));
+            Assert.Contains("[message] Experiment Manager is switched off", run.After("event sensorThermometer ModuleScienceExperiment DeployExperiment"));
         }
 
         [Fact]
@@ -236,8 +236,8 @@ print vessel
 " + Deploy("sensorThermometer") + "click Send to Lab\n" + Deploy("mk1pod") + @"click Keep
 event KoffeeExperimentManager ModuleScienceContainer CollectAllEvent
 event KoffeeExperimentManager ModuleKoffeeScienceStore ReviewReports
-click #Koffee_Reports_Lab
-click Mobile Processing Lab MPL-LG-2 [300211] · 6 #Koffee_Reports_LabData
+click Lab
+click Mobile Processing Lab MPL-LG-2 [300211] · 6 data
 frames 3
 print vessel
 run 10
@@ -248,12 +248,12 @@ save $TMP/lab.sfs
 ");
             Assert.True(run.Code == 0, run.Output);
             string idle = run.Output.Split("> print vessel\n")[1];
-            Assert.Contains("ModuleKoffeeLab: #Koffee_Lab_Status: #Koffee_Lab_NoData; #Koffee_Lab_Autonomy: #Koffee_Lab_Time_Hours(390, 00)", idle);
-            int data = Array.FindIndex(run.Lines, l => l.Contains("#Koffee_Reports_LabAccepted(10)"));
+            Assert.Contains("ModuleKoffeeLab: Koffee Status: No data; Koffee Autonomy: 390 h", idle);
+            int data = Array.FindIndex(run.Lines, l => l.Contains("The lab accepted the report: 10 data."));
             Assert.DoesNotContain(run.Lines.Take(data), l => l.Contains("for Bob Kerman"));
             Assert.Contains(run.Lines.Skip(data), l => l.Contains("Consumed 1 whole cup(s) for Bob Kerman"));
             var printed = run.Output.Split("> print vessel\n");
-            Assert.Contains("ModuleKoffeeLab: #Koffee_Lab_Status: #Koffee_Lab_Researching; #Koffee_Lab_Autonomy: #Koffee_Lab_Time_Both(386, 59)", printed[3]);
+            Assert.Contains("ModuleKoffeeLab: Koffee Status: Researching; Koffee Autonomy: 386 h 59 min", printed[3]);
             // Ten seconds of research draw the lab's 1.5 ElectricCharge a second through station power.
             Assert.Equal(15, Charge(printed[2]) - Charge(printed[3]), 1);
             var labs = ConfigNode.Parse(File.ReadAllText(Path.Combine(run.Dir, "lab.sfs"))).GetNode("GAME").GetNode("FLIGHTSTATE").GetNodes("VESSEL")

@@ -12,7 +12,7 @@ namespace Koffee.Tests
         const string Data = "tests/Koffee.Tests/Data/Selector/";
         const string Career = "load " + Data + "career.sfs\n";
         const string Configure = " ModuleKoffeeExperimentSelector ConfigureExperiment\n";
-        const string Apply = "click #Koffee_Selector_Apply\n";
+        const string Apply = "click Apply\n";
 
         /// <summary>The output of the nth (from 1) run of the command.</summary>
         static string Nth(KoffeeHostRun.Result run, string command, int n) =>
@@ -31,13 +31,13 @@ namespace Koffee.Tests
             Assert.Contains("4 parts, cost 1800 (dry 1800, fuel 0), mass 0.93 t", Nth(run, "print craft", 1));
             // An unconfigured device opens on the first category that has device experiments.
             string window = run.After("screen");
-            Assert.Contains("[x] #Koffee_Research_Category_Biology", window);
-            Assert.Contains("[ ] #Koffee_Research_Category_Geology", window);
-            Assert.DoesNotContain("#Koffee_Research_Category_MaterialsChemistry", window);
+            Assert.Contains("[x] Biology", window);
+            Assert.Contains("[ ] Geology", window);
+            Assert.DoesNotContain("Materials and Chemistry", window);
             string chosen = Craft(Nth(run, "print craft", 2));
             Assert.Contains("4 parts, cost 2400 (dry 2400, fuel 0), mass 0.94 t", chosen);
-            Assert.Contains("KoffeeContainer Crystal Growth Container; #Koffee_Selector_Selection: Crystal Growth Container; texture Experiment_Container_Yellow_Base_color; texture Label_Materials", chosen);
-            Assert.Equal(2, Regex.Matches(chosen, @"KoffeeDevice Biome Survey Device \(symmetry 2\); #Koffee_Selector_Selection: Biome Survey Device; texture Label_Biology").Count);
+            Assert.Contains("KoffeeContainer Crystal Growth Container; Experiment: Crystal Growth Container; texture Experiment_Container_Yellow_Base_color; texture Label_Materials", chosen);
+            Assert.Equal(2, Regex.Matches(chosen, @"KoffeeDevice Biome Survey Device \(symmetry 2\); Experiment: Biome Survey Device; texture Label_Biology").Count);
             Assert.Equal(chosen, Craft(Nth(run, "print craft", 3)));
         }
 
@@ -45,23 +45,23 @@ namespace Koffee.Tests
         public void LockedExperimentShowsItsTechAndIsAppliedOnlyOnceResearched()
         {
             var run = KoffeeHostRun.Run(Career + "scene EDITOR\nbuild mk1pod KoffeeDevice KoffeeContainer\n" +
-                "event KoffeeDevice" + Configure + "click #Koffee_Research_Category_Geology\nclick Laser Altimetry Device (#Koffee_Selector_Locked)\nscreen\n" + Apply +
-                "event KoffeeContainer" + Configure + "click Crystal Growth Container\nscreen\nclick #Koffee_Selector_Close\n" +
+                "event KoffeeDevice" + Configure + "click Geology\nclick Laser Altimetry Device (locked)\nscreen\n" + Apply +
+                "event KoffeeContainer" + Configure + "click Crystal Growth Container\nscreen\nclick Close\n" +
                 "research basicScience\nresearch spaceExploration\n" +
-                "event KoffeeDevice" + Configure + "click #Koffee_Research_Category_Geology\nclick Laser Altimetry Device\n" + Apply +
+                "event KoffeeDevice" + Configure + "click Geology\nclick Laser Altimetry Device\n" + Apply +
                 "event KoffeeContainer" + Configure + "click Crystal Growth Container\nscreen\nprint craft\n");
             string locked = Nth(run, "screen", 1), container = Nth(run, "screen", 2);
-            Assert.Contains("#Koffee_Selector_Technology: Space Exploration", locked);
-            Assert.Contains("#Koffee_Selector_UnlockRequired", locked);
-            Assert.Contains("[(#Koffee_Selector_Apply)]", locked);
-            Assert.Equal("[fail] nothing to click: #Koffee_Selector_Apply", Nth(run, Apply.Trim(), 1));
+            Assert.Contains("Technology: Space Exploration", locked);
+            Assert.Contains("Research the required technology to select this experiment.", locked);
+            Assert.Contains("[(Apply)]", locked);
+            Assert.Equal("[fail] nothing to click: Apply", Nth(run, Apply.Trim(), 1));
             Assert.Equal(1, run.Code);
             // Landed runs wait for the surface upgrade of Basic Science.
-            Assert.Contains("#Koffee_Selector_SurfaceCapability: #Koffee_Selector_SurfaceLocked (Basic Science)", container);
-            Assert.Contains("#Koffee_Station_ValidSituations(#Koffee_Environment_Situation_InSpaceLow, #Koffee_Environment_Situation_InSpaceHigh)", container);
-            Assert.Contains("#Koffee_Selector_SurfaceCapability: #Koffee_Selector_SurfaceAvailable (Basic Science)", Nth(run, "screen", 3));
+            Assert.Contains("Surface use: Locked (Basic Science)", container);
+            Assert.Contains("Valid situations: In space low, In space high", container);
+            Assert.Contains("Surface use: Available (Basic Science)", Nth(run, "screen", 3));
             Assert.Contains("KoffeeDevice", run.After("print craft"));
-            Assert.Contains("Laser Altimetry Device; #Koffee_Selector_Selection: Laser Altimetry Device; texture Label_Geology", run.After("print craft"));
+            Assert.Contains("Laser Altimetry Device; Experiment: Laser Altimetry Device; texture Label_Geology", run.After("print craft"));
         }
 
         [Fact]
@@ -71,12 +71,12 @@ namespace Koffee.Tests
             // Lisa carries a device set to an unknown experiment.
             var run = KoffeeHostRun.Run("load " + Data + "sandbox.sfs\nscene EDITOR\nbuild mk1pod KoffeeContainer KoffeeDevice\n" +
                 "event KoffeeContainer" + Configure + "click Crystal Growth Container\n" + Apply +
-                "event KoffeeDevice" + Configure + "click #Koffee_Research_Category_Geology\nclick Laser Altimetry Device\n" + Apply +
+                "event KoffeeDevice" + Configure + "click Geology\nclick Laser Altimetry Device\n" + Apply +
                 "craft save $TMP/s.craft\n" + Career + "scene EDITOR\ncraft load $TMP/s.craft\nseat Lisa_Kerman mk1pod\nlaunch\nclick #autoLOC_253243\nprint scene\n" +
                 "research basicScience\nresearch spaceExploration\ncraft load $TMP/s.craft\nseat Dan_Kerman mk1pod\nlaunch\nprint vessels\n");
             Assert.Equal(0, run.Code);
-            Assert.Equal("[dialog] #Koffee_Selector_LaunchTitle: #Koffee_Selector_LaunchSurfaceLocked(Crystal Growth Container)\n" +
-                "#Koffee_Selector_LaunchLocked(Laser Altimetry Device)\n#Koffee_Selector_LaunchInvalid(Koffee Experiment Device ED-01) [#autoLOC_253243]",
+            Assert.Equal("[dialog] Station Experiment Selection: Crystal Growth Container is set for surface use, but its surface capability is not unlocked yet.\n" +
+                "Laser Altimetry Device has not been unlocked yet.\nKoffee Experiment Device ED-01 has an invalid experiment selection. [#autoLOC_253243]",
                 Nth(run, "launch", 1));
             Assert.Contains("scene: EDITOR", run.After("print scene"));
             Assert.Contains("Untitled Space Craft: Ship PRELAUNCH at Kerbin, loaded, crew Dan Kerman", run.After("print vessels"));
@@ -89,9 +89,9 @@ namespace Koffee.Tests
             Assert.Equal(0, run.Code);
             // The stored device is found from its `part` value and names two experiments; the container names a device
             // experiment; the unconfigured device passes.
-            Assert.Equal(new[] { "=== #Koffee_Selector_LaunchTitle ===", "  #Koffee_Selector_LaunchInvalid(Koffee Experiment Device ED-01)",
-                "  #Koffee_Selector_LaunchInvalid(Koffee Experiment Container 62)" },
-                run.After("screen").Split('\n').Where(l => l.Contains("#Koffee_Selector_Launch")).ToArray());
+            Assert.Equal(new[] { "=== Station Experiment Selection ===", "  Koffee Experiment Device ED-01 has an invalid experiment selection.",
+                "  Koffee Experiment Container 62 has an invalid experiment selection." },
+                run.After("screen").Split('\n').Where(l => l.Contains("Station Experiment Selection") || l.Contains(" experiment selection")).ToArray());
         }
 
         [Fact]

@@ -6,9 +6,9 @@ namespace Koffee.Tests
     public class StartTests
     {
         [Fact]
-        public void MainMenuLoadsEveryConfigAndInstallsEveryPatchFamily()
+        public void ExampleLoadsEveryConfigInstallsEveryPatchFamilyAndShowsTextNotTags()
         {
-            var run = KoffeeHostRun.Run("print ut\n");
+            var run = KoffeeHostRun.Run(File.ReadAllText(Path.Combine(KoffeeHostRun.Root, "example", "KoffeeHost", "example.txt")));
             Assert.Equal(0, run.Code);
             foreach (var family in new[] { "SalaryRecovery", "GameParameters", "Deadly", "BrpLogging", "DynamicBatteryStorage", "SystemHeat",
                 "Science", "SolarAcquisition", "Lab", "Engineering", "ScientistTooltip", "StationRecovery", "ExperimentSelection" })
@@ -19,6 +19,9 @@ namespace Koffee.Tests
             Assert.Contains("Background electricity: stock.", run.Output);
             Assert.DoesNotContain("[error]", run.Output);
             Assert.DoesNotContain("[fail]", run.Output);
+            // Part menus, the status window's pages, the roster and the settings read as text.
+            Assert.Contains("Status: No engineer assigned", run.Output);
+            Assert.DoesNotMatch("#(LOC_)?Koffee_", run.Output);
         }
 
         [Fact]

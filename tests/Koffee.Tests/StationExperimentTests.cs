@@ -27,7 +27,7 @@ namespace Koffee.Tests
             return lines.Skip(i + 1).TakeWhile(l => l.StartsWith("    ")).FirstOrDefault(l => l.StartsWith("    " + module + ":")) ?? "";
         }
         static string[] Messages(KoffeeHostRun.Result run) => run.Lines.Where(l => l.StartsWith("[message] ")).Select(l => l.Substring(10)).ToArray();
-        static double Progress(string menu) => double.Parse(Regex.Match(menu, @"#Koffee_Manager_Progress: ([0-9.]+) %").Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture);
+        static double Progress(string menu) => double.Parse(Regex.Match(menu, @"Progress: ([0-9.]+) %").Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture);
         static string Animation(string save, string part) =>
             Regex.Match(File.ReadAllText(save), "name = " + part + @"\n(?:.*\n)*?\s*name = ModuleAnimateGeneric\n(?:.*\n)*?\s*animTime = (\S+)").Groups[1].Value;
 
@@ -42,15 +42,15 @@ namespace Koffee.Tests
             // A scientist busy with one container is not offered for another.
             Assert.Contains("[fail] not offered for scientistCandidate: 400002:Bob Kerman", run.Output);
             var assigned = run.Output.Split("> print vessel")[1];
-            Assert.Contains("#Koffee_Manager_Scientist: Bob Kerman", Menu(assigned, "KoffeeCrystalGrowth"));
-            Assert.Contains("#Koffee_Manager_Scientist: Lisa Kerman", Menu(assigned, "KoffeeThermometryDevice"));
-            Assert.Contains("[ReleaseScientist: #Koffee_Station_Clear]", Menu(assigned, "KoffeeCrystalGrowth"));
+            Assert.Contains("Scientist: Bob Kerman", Menu(assigned, "KoffeeCrystalGrowth"));
+            Assert.Contains("Scientist: Lisa Kerman", Menu(assigned, "KoffeeThermometryDevice"));
+            Assert.Contains("[ReleaseScientist: Clear Scientist]", Menu(assigned, "KoffeeCrystalGrowth"));
             var cleared = run.Output.Split("> print vessel")[2];
-            Assert.Contains("#Koffee_Manager_Scientist: #Koffee_Manager_None", Menu(cleared, "KoffeeCrystalGrowth"));
-            Assert.Contains("#Koffee_Manager_Pause: #Koffee_Station_Pause_NoScientistAssigned", Menu(cleared, "KoffeeCrystalGrowth"));
+            Assert.Contains("Scientist: None", Menu(cleared, "KoffeeCrystalGrowth"));
+            Assert.Contains("Pause reason: No scientist assigned", Menu(cleared, "KoffeeCrystalGrowth"));
             // A started run keeps its scientist: Clear is no longer offered.
             var started = Menu(run.After("print vessel"), "KoffeeThermometryDevice");
-            Assert.Contains("#Koffee_Experiment_Status_Running", started);
+            Assert.Contains("Running", started);
             Assert.DoesNotContain("[ReleaseScientist", started);
         }
 
@@ -71,13 +71,13 @@ namespace Koffee.Tests
             // With no engineer or the manager switched off, Start is not offered; no thermometer aboard, landed
             // without the surface upgrade.
             var refused = run.Each("print vessel");
-            Assert.Contains("#Koffee_Manager_Status: #Koffee_Station_Pause_NoEngineerAssigned", Menu(refused[0], "KoffeeExperimentManager", "ModuleKoffeeExperimentManager"));
-            Assert.Contains("#Koffee_Manager_Status: #Koffee_Health_ManagerOff", Menu(refused[1], "KoffeeExperimentManager", "ModuleKoffeeExperimentManager"));
+            Assert.Contains("Status: No engineer assigned", Menu(refused[0], "KoffeeExperimentManager", "ModuleKoffeeExperimentManager"));
+            Assert.Contains("Status: Manager off", Menu(refused[1], "KoffeeExperimentManager", "ModuleKoffeeExperimentManager"));
             Assert.All(refused.Take(2), printed => Assert.DoesNotContain("[StartExperiment", Menu(printed, "KoffeePressureDevice")));
-            Assert.Equal(new[] { "#Koffee_Station_Pause_MissingEquipment(Koffee Hull Thermometer)", "#Koffee_Station_Pause_WrongSituation" }, Messages(run));
+            Assert.Equal(new[] { "Missing equipment: Koffee Hull Thermometer", "Wrong situation" }, Messages(run));
             var menu = Menu(refused[2], "KoffeePressureDevice");
-            Assert.Contains("#Koffee_Experiment_Status: #Koffee_Experiment_Status_Running", menu);
-            Assert.Contains("#Koffee_Environment_Surface: Kerbin / Grasslands", menu);
+            Assert.Contains("Status: Running", menu);
+            Assert.Contains("Bound surface site: Kerbin / Grasslands", menu);
         }
 
         [Fact]
@@ -92,12 +92,12 @@ namespace Koffee.Tests
             Assert.DoesNotContain("[StopExperiment", Menu(printed[0], "KoffeeCrystalGrowth"));
             Assert.Empty(Messages(run));
             var paused = Menu(printed[1], "KoffeeCrystalGrowth");
-            Assert.Contains("#Koffee_Experiment_Status: #Koffee_Experiment_Status_Paused", paused);
-            Assert.Contains("#Koffee_Manager_Pause: #Koffee_Station_Pause_ManuallyPaused", paused);
-            Assert.Contains("[ResumeExperiment: #Koffee_Station_Resume]", paused);
+            Assert.Contains("Status: Paused", paused);
+            Assert.Contains("Pause reason: Paused by the crew", paused);
+            Assert.Contains("[ResumeExperiment: Resume Experiment]", paused);
             Assert.Equal(Progress(paused), Progress(Menu(printed[2], "KoffeeCrystalGrowth")));
             var resumed = Menu(printed[3], "KoffeeCrystalGrowth");
-            Assert.Contains("#Koffee_Manager_Pause: #Koffee_Station_Pause_None", resumed);
+            Assert.Contains("Pause reason: None", resumed);
             Assert.InRange(Progress(resumed), 2 * Progress(paused) - 0.2, 2 * Progress(paused) + 0.2);
         }
 
@@ -110,20 +110,20 @@ namespace Koffee.Tests
                 + Load + "focus Kerbin Base\nevent KoffeeExperimentManager ModuleKoffeeExperimentManager AssignEngineer\n"
                 + "event KoffeePressureDevice ModuleKoffeeExperiment AssignScientist\n" + Start("KoffeePressureDevice")
                 + "run 30\nprint vessel Kerbin Base\nrun 60\nprint vessel\n");
-            string Pause(int i) => Regex.Match(Menu(run.Output.Split("> print vessel")[i], "KoffeeCrystalGrowth"), "#Koffee_Manager_Pause: ([^;]*)").Groups[1].Value;
+            string Pause(int i) => Regex.Match(Menu(run.Output.Split("> print vessel")[i], "KoffeeCrystalGrowth"), "Pause reason: ([^;]*)").Groups[1].Value;
             // Above 250 km the run leaves the situation it started in; below it, it goes on; with its one cup
             // drunk, the scientist needs Koffee.
-            Assert.Equal("#Koffee_Station_Pause_ExecutionContextChanged", Pause(1));
-            Assert.Equal("#Koffee_Station_Pause_None", Pause(3));
-            Assert.Equal("#Koffee_Station_Pause_ScientistNeedsKoffee", Pause(4));
+            Assert.Equal("Body or situation changed since the start", Pause(1));
+            Assert.Equal("None", Pause(3));
+            Assert.Equal("Scientist needs Koffee", Pause(4));
             // One notice for each pause, never two at once.
-            var notices = Regex.Matches(run.After("print inbox"), @"UT ([0-9]+)\] #Koffee_Station_Notice_Paused").Select(m => m.Groups[1].Value).ToArray();
+            var notices = Regex.Matches(run.After("print inbox"), @"UT ([0-9]+)\] Station Experiment Paused").Select(m => m.Groups[1].Value).ToArray();
             Assert.Contains("11800", notices);
             Assert.Equal(notices.Distinct(), notices);
             // The base's charge runs out; the rtg keeps the run going slower.
             var dark = Menu(run.Output.Split("> print vessel")[5], "KoffeePressureDevice");
             var later = Menu(run.After("print vessel"), "KoffeePressureDevice");
-            Assert.Contains("#Koffee_Manager_Pause: #Koffee_Station_Pause_NoElectricity", dark);
+            Assert.Contains("Pause reason: No electricity", dark);
             Assert.True(Progress(later) > Progress(dark), later);
         }
 
@@ -138,22 +138,22 @@ namespace Koffee.Tests
                 + "event KoffeeCrystalGrowth ModuleKoffeeExperiment ReviewExperiment\nclick Keep\nprint vessels\nprint vessel\n"
                 + "event KoffeeCrystalGrowth ModuleKoffeeExperiment ReviewExperiment\nclick Reset\nprint ut\nprint vessel\n"
                 + "event KoffeeExperimentManager ModuleKoffeeScienceStore ReviewReports\nprint messages\nscreen\n");
-            string Time(int i) => Regex.Match(Menu(run.Output.Split("> print vessel\n")[i], "KoffeeCrystalGrowth"), "#Koffee_Research_EffectiveTimeLabel: ([^;]*)").Groups[1].Value;
+            string Time(int i) => Regex.Match(Menu(run.Output.Split("> print vessel\n")[i], "KoffeeCrystalGrowth"), "Estimated time: ([^;]*)").Groups[1].Value;
             // Twice the research speed (in force from the next load) halves the time the run takes.
             Assert.Equal(TimeSpan.Parse(Time(1)).TotalSeconds / 2, TimeSpan.Parse(Time(2)).TotalSeconds, 0);
             var done = run.Output.Split("> print vessel\n")[3];
-            Assert.Contains("#Koffee_Experiment_Status: #Koffee_Experiment_Status_Finalized", Menu(done, "KoffeeCrystalGrowth"));
-            Assert.Contains("#Koffee_Manager_Progress: 100.0 %", Menu(done, "KoffeeCrystalGrowth"));
-            Assert.Contains("[ReviewExperiment: #Koffee_Station_ReviewExperiment]", Menu(done, "KoffeeCrystalGrowth"));
+            Assert.Contains("Status: Result ready", Menu(done, "KoffeeCrystalGrowth"));
+            Assert.Contains("Progress: 100.0 %", Menu(done, "KoffeeCrystalGrowth"));
+            Assert.Contains("[ReviewExperiment: Review Data]", Menu(done, "KoffeeCrystalGrowth"));
             // The sample comes home; a report goes to the manager's store.
             var dialog = run.Output.Split("> screen\n")[1];
             Assert.Contains("Crystal Growth in space near Kerbin", dialog);
             Assert.Contains("[Reset]  [Keep]  [Transmit]  (Send to Lab)", dialog);
-            Assert.Equal(new[] { "#Koffee_Reports_PhysicalRecovery" }, Messages(run));
-            Assert.Contains("#Koffee_Experiment_Status_Finalized", Menu(run.Output.Split("> print vessel\n")[4], "KoffeeCrystalGrowth"));
-            Assert.Contains("#Koffee_Experiment_Status: #Koffee_Experiment_Status_Available", Menu(run.After("print vessel"), "KoffeeCrystalGrowth"));
-            Assert.Contains("#Koffee_Experiment_Status: #Koffee_Experiment_Status_Spent", Menu(done, "KoffeeThermometryDevice"));
-            Assert.Contains("#Koffee_Manager_Pause: #Koffee_Station_Pause_ResultDelivered", Menu(done, "KoffeeThermometryDevice"));
+            Assert.Equal(new[] { "This result must be recovered physically." }, Messages(run));
+            Assert.Contains("Result ready", Menu(run.Output.Split("> print vessel\n")[4], "KoffeeCrystalGrowth"));
+            Assert.Contains("Status: Available", Menu(run.After("print vessel"), "KoffeeCrystalGrowth"));
+            Assert.Contains("Status: Result delivered", Menu(done, "KoffeeThermometryDevice"));
+            Assert.Contains("Pause reason: Result delivered", Menu(done, "KoffeeThermometryDevice"));
             Assert.Contains("Hull Thermometry in space near Kerbin", run.After("screen"));
         }
 
@@ -167,18 +167,18 @@ namespace Koffee.Tests
                 + "event KoffeeExperimentManager ModuleKoffeeExperimentManager ToggleManager\n"
                 + "event KoffeeExperimentManager ModuleKoffeeExperimentManager ReleaseEngineer\nrun 10\nprint vessel\n");
             string Manager(int i) => Menu(run.Output.Split("> print vessel\n")[i], "KoffeeExperimentManager", "ModuleKoffeeExperimentManager");
-            string Pause(int i) => Regex.Match(Menu(run.Output.Split("> print vessel\n")[i], "KoffeeCrystalGrowth"), "#Koffee_Manager_Pause: ([^;]*)").Groups[1].Value;
-            Assert.Contains("#Koffee_Manager_Status: #Koffee_Station_Pause_NoEngineerAssigned; #Koffee_Manager_Engineer: #Koffee_Manager_None", Manager(1));
-            Assert.Contains("#Koffee_Engineering_Systems: #Koffee_Engineering_NoEngineer", Manager(1));
-            Assert.Contains("#Koffee_Manager_Status: #Koffee_Manager_Standby; #Koffee_Manager_Engineer: Bill Kerman", Manager(2));
+            string Pause(int i) => Regex.Match(Menu(run.Output.Split("> print vessel\n")[i], "KoffeeCrystalGrowth"), "Pause reason: ([^;]*)").Groups[1].Value;
+            Assert.Contains("Status: No engineer assigned; Engineer: None", Manager(1));
+            Assert.Contains("Systems: No engineer", Manager(1));
+            Assert.Contains("Status: Standby; Engineer: Bill Kerman", Manager(2));
             // 100 cups in the tank, 20 in each lab and 10 in the cabin, all reachable from the manager.
-            Assert.Contains("#Koffee_Manager_Koffee: 150", Manager(2));
-            Assert.Matches(@"#Koffee_Engineering_Systems: #Koffee_Engineering_Effect\(Bill Kerman, #Koffee_Engineering_Systems, ", Manager(2));
-            Assert.Contains("#Koffee_Manager_Status: #Koffee_Manager_Online", Manager(3));
-            Assert.Matches(@"#Koffee_Manager_Kaffeinated: 02:59:[0-9]{2}", Manager(3));
-            Assert.Contains("#Koffee_Manager_Status: #Koffee_Health_ManagerOff", Manager(4));
-            Assert.Equal("#Koffee_Station_Pause_ManagerOff", Pause(4));
-            Assert.Equal("#Koffee_Station_Pause_NoEngineerAssigned", Pause(5));
+            Assert.Contains("Koffee available: 150", Manager(2));
+            Assert.Contains("Systems: Bill Kerman — Systems ", Manager(2));
+            Assert.Contains("Status: Online", Manager(3));
+            Assert.Matches(@"Kaffeinated: 02:59:[0-9]{2}", Manager(3));
+            Assert.Contains("Status: Manager off", Manager(4));
+            Assert.Equal("Experiment Manager is switched off", Pause(4));
+            Assert.Equal("No engineer assigned", Pause(5));
         }
 
         [Fact]
@@ -188,12 +188,12 @@ namespace Koffee.Tests
                 + "print vessel\nsave $TMP/opening.sfs\nrun 1\nprint vessels\nprint vessel\n"
                 + "event SHOSolarRadiometerRSA ModuleAnimateGeneric Toggle\nsave $TMP/running.sfs\nrun 600 3\nrun 5\nprint ut\nprint vessel\nsave $TMP/done.sfs\n");
             var opening = Menu(run.Output.Split("> print vessel\n")[1], "KoffeeRadiometryDevice");
-            Assert.Contains("#Koffee_Manager_Pause: #Koffee_Animation_Preparing", opening);
-            Assert.Contains("[CancelAnimationPreparation: #Koffee_Animation_Cancel]", opening);
-            Assert.Contains("#Koffee_Experiment_Status: #Koffee_Experiment_Status_Running", Menu(run.Output.Split("> print vessel\n")[2], "KoffeeRadiometryDevice"));
+            Assert.Contains("Pause reason: Opening the instrument lid...", opening);
+            Assert.Contains("[CancelAnimationPreparation: Cancel Start]", opening);
+            Assert.Contains("Status: Running", Menu(run.Output.Split("> print vessel\n")[2], "KoffeeRadiometryDevice"));
             // The player cannot close the lid while the run needs it.
             Assert.Equal("1", Animation(Path.Combine(run.Dir, "running.sfs"), "SHOSolarRadiometerRSA"));
-            Assert.Contains("#Koffee_Experiment_Status_Spent", Menu(run.After("print vessel"), "KoffeeRadiometryDevice"));
+            Assert.Contains("Result delivered", Menu(run.After("print vessel"), "KoffeeRadiometryDevice"));
             Assert.Equal("0", Animation(Path.Combine(run.Dir, "done.sfs"), "SHOSolarRadiometerRSA"));
             Assert.DoesNotContain("[message]", run.Output);
         }
@@ -215,15 +215,15 @@ namespace Koffee.Tests
             Assert.DoesNotContain("[message]", run.Output);
             string Results(string file) => string.Join("\n", Regex.Matches(File.ReadAllText(Path.Combine(run.Dir, file)), @"result = (.*)").Select(m => m.Groups[1].Value));
             var station = Results("station.sfs");
-            Assert.Contains("#Koffee_Reading_Temperature_Initial(", station);
-            Assert.Matches(@"#LOC_Koffee_SolarRadiometry_Result\(Kerbin\)\\n\\n#Koffee_Solar_Reading\(13[0-9]{2}\.[0-9]+, #Koffee_Environment_Situation_InSpaceLow, ", station);
+            Assert.Contains("Hull temperature at start: ", station);
+            Assert.Matches(@"Solar radiometry near Kerbin: .*\\n\\nSolar flux 13[0-9]{2}\.[0-9]+ W/m2 \(In space low\), at UT ", station);
             // Flux over c on an absorbing plate, twice that on a mirror, in micropascals.
-            Assert.Matches(@"#LOC_Koffee_RadiationPressure_Result\(Kerbin\)\\n\\n#Koffee_RPA_Reading\(13[0-9]{2}\.[0-9]+, 4\.5[0-9]+, 9\.0[0-9]+, ", station);
-            Assert.Matches(@"#Koffee_Surface_Observation_[0-9]+\(", station);
-            Assert.Contains("#Koffee_Surface_Altimetry_Initial(", station);
-            Assert.Contains("#Koffee_OrbitalBiome_Initial(Grasslands, Kerbin)", station);
+            Assert.Matches(@"Radiation pressure near Kerbin: .*\\n\\nSolar flux 13[0-9]{2}\.[0-9]+ W/m2; pressure 4\.5[0-9]+ micropascals if absorbed, 9\.0[0-9]+ micropascals if reflected", station);
+            Assert.Contains("The surface imager picked out ", station);
+            Assert.Contains("Initial terrain sample on ", station);
+            Assert.Contains("At the start of the run the station was over Grasslands on Kerbin.", station);
             // 101.325 kPa at sea level, 80 m up with a scale height of 5600 m.
-            Assert.Contains("#Koffee_Reading_Pressure_Initial(99.88779)", Results("base.sfs"));
+            Assert.Contains("Static pressure at start: 99.88779 kPa", Results("base.sfs"));
             Assert.Equal(Results("base.sfs"), Results("again.sfs"));
         }
 
@@ -235,8 +235,8 @@ namespace Koffee.Tests
                 + "event KoffeeCrystalGrowth ModuleKoffeeExperiment ResumeExperiment\nrun 3000 4\nsave $TMP/a.sfs\nload $TMP/a.sfs\nfocus Koffee Station\nrun 5\nprint inbox\n");
             var inbox = run.After("print inbox").Split('\n', StringSplitOptions.RemoveEmptyEntries);
             Assert.Equal(2, inbox.Length);
-            Assert.StartsWith("[YELLOW MESSAGE, UT 1030] #Koffee_Station_Notice_Paused: #Koffee_Station_Notice_Body(Crystal Growth, Koffee Station, #Koffee_Station_Pause_ManuallyPaused)", inbox[0]);
-            Assert.Matches(@"^\[GREEN ALERT, UT [0-9]+\] #Koffee_Station_Notice_Completed: #Koffee_Station_Notice_Body\(Crystal Growth, Koffee Station, #Koffee_Station_Notice_Result\)", inbox[1]);
+            Assert.StartsWith("[YELLOW MESSAGE, UT 1030] Station Experiment Paused: Crystal Growth on Koffee Station: Paused by the crew", inbox[0]);
+            Assert.Matches(@"^\[GREEN ALERT, UT [0-9]+\] Station Experiment Completed: Crystal Growth on Koffee Station: The result is ready to review\.", inbox[1]);
         }
 
         [Fact]
@@ -248,11 +248,11 @@ namespace Koffee.Tests
                 + "load tests/Koffee.Tests/Data/Station/incompatible.sfs\nfocus Old Probe\nprint vessel\nsave $TMP/b.sfs\n");
             var before = Menu(run.Output.Split("> print vessel\n")[1], "KoffeeCrystalGrowth");
             var after = Menu(run.Output.Split("> print vessel\n")[2], "KoffeeCrystalGrowth");
-            Assert.Contains("#Koffee_Experiment_Status_Paused", after);
-            Assert.Contains("#Koffee_Manager_Scientist: Bob Kerman", after);
+            Assert.Contains("Paused", after);
+            Assert.Contains("Scientist: Bob Kerman", after);
             Assert.Equal(Progress(before), Progress(after));
             Assert.Contains("[error] [Koffee] Container state was preserved but disabled: ", run.Output);
-            Assert.Contains("#Koffee_Experiment_Status: #Koffee_Experiment_Status_Incompatible", Menu(run.After("print vessel"), "KoffeeCrystalGrowth"));
+            Assert.Contains("Status: Incompatible state", Menu(run.After("print vessel"), "KoffeeCrystalGrowth"));
             Assert.Contains("\t\t\t\t\tname = ModuleKoffeeExperiment\n\t\t\t\t\tschemaVersion = 9\n\t\t\t\t\tcontainerId = 0123456789abcdef0123456789abcdef\n"
                 + "\t\t\t\t\tstate = Running\n\t\t\t\t\tassignedKerbalName = Val Kerman\n\t\t\t\t}", File.ReadAllText(Path.Combine(run.Dir, "b.sfs")));
         }

@@ -23,65 +23,65 @@ namespace Koffee.Tests
         [Fact]
         public void FlightWindowSummarisesTheStationJumpsToAttentionSwitchesServicesAndDeparts()
         {
-            var run = KoffeeHostRun.Run(Station + App + "screen\nclick Crystal Growth — #Koffee_Station_Pause_NoScientistAssigned\nscreen\n" +
+            var run = KoffeeHostRun.Run(Station + App + "screen\nclick Crystal Growth — No scientist assigned\nscreen\n" +
                 "event KoffeeExperimentManager ModuleKoffeeExperimentManager AssignEngineer\nevent KoffeeLab ModuleScienceConverter StartResourceConverter\n" +
                 "event KoffeeCrystalGrowth ModuleKoffeeExperiment AssignScientist\nevent KoffeeCrystalGrowth ModuleKoffeeExperiment StartExperiment\nrun 60\n" +
-                "click #Koffee_Flight_Summary\nclick ▶ #Koffee_Flight_Forecast\nclick ▶ #Koffee_Flight_Personnel\nclick ▶ #Koffee_Komfort_VesselServices\n" +
-                "click #Koffee_Komfort_ServiceOff#2\nscreen\nprint vessel\nclick #Koffee_Reports_Title\nscreen\nclick #Koffee_Reports_Work\n" +
-                "click #Koffee_Crew_Tab\nscreen\nclick #Koffee_EvaMaintenance_Depart\nprint vessels\n");
+                "click Summary\nclick ▶ Koffee Forecast\nclick ▶ Personnel\nclick ▶ Vessel Services\n" +
+                "click Turn Off#2\nscreen\nprint vessel\nclick Reports\nscreen\nclick Work\n" +
+                "click Crew\nscreen\nclick EVA for Repairs\nprint vessels\n");
             run.AssertClean();
             var screens = run.Each("screen");
             // Summary: 130 cups aboard, the container set up but not started, one attention line for it.
-            Assert.Contains("Status Station — #Koffee_Flight_SurvivalReserve(", screens[0]);
-            Assert.Contains("#Koffee_UI_Aboard(130)\n  #Koffee_Flight_Counts(0, 0, 0)\n  #Koffee_Flight_OtherCounts(1, 0)", screens[0]);
+            Assert.Contains("Status Station — Survival reserve: ", screens[0]);
+            Assert.Contains("Koffee aboard: 130\n  Experiments: 0 running, 0 stopped, 0 completed\n  1 ready to start, 0 in an unknown state", screens[0]);
             // The attention line jumps to the experiment, opened.
-            Assert.Contains("[x] #Koffee_Flight_Experiments", screens[1]);
-            Assert.Contains("[▼ Crystal Growth — #Koffee_Flight_State_Ready]", screens[1]);
-            Assert.Contains("#Koffee_Station_ValidSituations(#Koffee_Environment_Situation_InSpaceLow", screens[1]);
+            Assert.Contains("[x] Experiments", screens[1]);
+            Assert.Contains("[▼ Crystal Growth — Ready to start]", screens[1]);
+            Assert.Contains("Valid situations: In space low", screens[1]);
             // Running: counts, the supply forecast from the kaffeinated scientist and engineer, crew coffee time, labs and slots.
-            Assert.Contains("#Koffee_Flight_Counts(1, 0, 0)", screens[2]);
-            Assert.Contains("#Koffee_Research_TotalSupply(", screens[2]);
-            Assert.Contains("#Koffee_Research_EngineerSupply(Bill Kerman, ", screens[2]);
-            Assert.Contains("Bill Kerman — Engineer — #Koffee_UI_Kaffeinated — #Koffee_Lab_Time_Both(2, 59)", screens[2]);
-            Assert.Contains("Jebediah Kerman — Pilot — #Koffee_UI_NotKaffeinated", screens[2]);
-            Assert.Contains("#Koffee_Flight_ManagerEngineer(Bill Kerman)", screens[2]);
-            Assert.Contains("Koffee Station Laboratory — #Koffee_Station_Slots(2)", screens[2]);
+            Assert.Contains("Experiments: 1 running, 0 stopped, 0 completed", screens[2]);
+            Assert.Contains("Koffee needed to finish: ", screens[2]);
+            Assert.Contains("Engineer Bill Kerman: ", screens[2]);
+            Assert.Contains("Bill Kerman — Engineer — Kaffeinated — 2 h 59 min", screens[2]);
+            Assert.Contains("Jebediah Kerman — Pilot — Not Kaffeinated", screens[2]);
+            Assert.Contains("Managing engineer: Bill Kerman", screens[2]);
+            Assert.Contains("Koffee Station Laboratory — Slots: 2", screens[2]);
             // The second "off" is the air service's: air goes off, climate stays on.
-            Assert.Contains("#Koffee_Komfort_ServiceClimate — #Koffee_Komfort_EnabledCount(1, 1)", screens[2]);
-            Assert.Contains("#Koffee_Komfort_ServiceAir — #Koffee_Komfort_EnabledCount(0, 1)", screens[2]);
-            Assert.Contains("[ ] ▶ #Koffee_Health_Service", screens[2]);
-            Assert.Matches(@"KoffeeAirScrubber \[\d+\] crew: ; \n    ModuleKomfortService: .*\[ToggleService: #Koffee_Komfort_ServiceOn\]", run.After("print vessel"));
+            Assert.Contains("Climate — 1 of 1 on", screens[2]);
+            Assert.Contains("Air — 0 of 1 on", screens[2]);
+            Assert.Contains("[ ] ▶ Emergency Support", screens[2]);
+            Assert.Matches(@"KoffeeAirScrubber \[\d+\] crew: ; \n    ModuleKomfortService: .*\[ToggleService: Turn On\]", run.After("print vessel"));
             // Reports: the station's two stores.
             Assert.Contains("Manager 1 · Status Station", screens[3]);
             Assert.Contains("Manager Lite 1 · Status Station", screens[3]);
             // Crew: only the best engineer can depart, and leaves with the cabin's kits.
-            Assert.Contains("[ ] Bill Kerman\n  #Koffee_Crew_ProfessionLevel(Engineer, 2)\n  [KoffeeStatus]\n  [#Koffee_EvaMaintenance_Depart]", screens[4]);
-            Assert.Single(Regex.Matches(screens[4], "Depart"));
+            Assert.Contains("[ ] Bill Kerman\n  Engineer, level 2\n  [KoffeeStatus]\n  [EVA for Repairs]", screens[4]);
+            Assert.Single(Regex.Matches(screens[4], "EVA for Repairs"));
             Assert.Contains("Bill Kerman: EVA ORBITING at Kerbin, loaded, crew Bill Kerman", run.After("print vessels"));
         }
 
         [Fact]
         public void RosterGroupsTheCrewAndGoToVesselSavesAndFliesOrSaysWhyNot()
         {
-            var run = KoffeeHostRun.Run(Status + App + "click ▶ Status Station (4)\nclick ▶ Bob Kerman\nclick ▶ #Koffee_Crew_Group_Unknown (1)\n" +
-                "click ▶ #Koffee_Crew_Group_Other (1)\nscreen\nclick #Koffee_Crew_GoToVessel\nframes 1\nscreen\n" +
-                "click #Koffee_Crew_GoToVessel#2\nframes 1\nprint scene\nprint vessel\n");
+            var run = KoffeeHostRun.Run(Status + App + "click ▶ Status Station (4)\nclick ▶ Bob Kerman\nclick ▶ Unclear assignment (1)\n" +
+                "click ▶ Other status (1)\nscreen\nclick Go to Vessel\nframes 1\nscreen\n" +
+                "click Go to Vessel#2\nframes 1\nprint scene\nprint vessel\n");
             run.AssertClean();
             var screens = run.Each("screen");
             // Available, the ships by name with their comfort, then a kerbal assigned to no ship and a missing one.
-            Assert.Contains("[▶ #Koffee_Crew_Group_Available (3)]\n  #Koffee_Crew_NotApplicable\n" +
-                "  [▶ Salvage Hulk (1)]  [#Koffee_Crew_GoToVessel]\n  #Koffee_Crew_Komfort(16.7 %)  [komfort_bar 16.7 %]\n" +
-                "  [▶ Status Lander (1)]  [#Koffee_Crew_GoToVessel]\n  #Koffee_Crew_Komfort(16.7 %)  [komfort_bar 16.7 %]\n" +
-                "  [▼ Status Station (4)]  [#Koffee_Crew_GoToVessel]\n  #Koffee_Crew_Komfort(50.8 %)  [komfort_bar 50.8 %]\n  [▶ Ada Kerman]", screens[0]);
+            Assert.Contains("[▶ Available (3)]\n  Not applicable\n" +
+                "  [▶ Salvage Hulk (1)]  [Go to Vessel]\n  Komfort: 16.7 %  [komfort_bar 16.7 %]\n" +
+                "  [▶ Status Lander (1)]  [Go to Vessel]\n  Komfort: 16.7 %  [komfort_bar 16.7 %]\n" +
+                "  [▼ Status Station (4)]  [Go to Vessel]\n  Komfort: 50.8 %  [komfort_bar 50.8 %]\n  [▶ Ada Kerman]", screens[0]);
             // Kaffeinated Bob shows the coffee icon; Sam and Gus below show none.
-            Assert.Contains("[▼ Bob Kerman]\n  #Koffee_Crew_ProfessionLevel(Scientist, 2)\n  [KoffeeStatus]\n  #Koffee_Crew_Row(Bob Kerman, Scientist, 2)\n" +
-                "  #Koffee_Crew_OtherState(Assigned)\n  #Koffee_Research_Specialties(", screens[0]);
-            Assert.Contains("#Koffee_Research_Category_Physics: ", screens[0]);
-            Assert.Contains("[▼ #Koffee_Crew_Group_Unknown (1)]\n  [▶ Sam Kerman]\n  #Koffee_Crew_ProfessionLevel(Pilot, 1)\n  #Koffee_Crew_OtherState(Assigned)\n" +
-                "  [▼ #Koffee_Crew_Group_Other (1)]\n  [▶ Gus Kerman]\n  #Koffee_Crew_ProfessionLevel(Engineer, 0)\n  #Koffee_Crew_OtherState(Missing)", screens[0]);
+            Assert.Contains("[▼ Bob Kerman]\n  Scientist, level 2\n  [KoffeeStatus]\n  Bob Kerman — Scientist, level 2\n" +
+                "  Assigned\n  ", screens[0]);
+            Assert.Contains("Physics: ", screens[0]);
+            Assert.Contains("[▼ Unclear assignment (1)]\n  [▶ Sam Kerman]\n  Pilot, level 1\n  Assigned\n" +
+                "  [▼ Other status (1)]\n  [▶ Gus Kerman]\n  Engineer, level 0\n  Missing", screens[0]);
             // The hulk is not the player's own: refused with the reason, the buttons answer again.
-            Assert.Contains("#Koffee_Crew_KomfortHelp\n  #Koffee_Crew_FlightUnowned\n", screens[1]);
-            Assert.DoesNotContain("(#Koffee_Crew_GoToVessel)", screens[1]);
+            Assert.Contains("Komfort rises with living space per kerbal, working Climate, Air, Hygiene and Leisure services and a link home. Low Komfort slows research and engineering.\n  This vessel is not yours to fly.\n", screens[1]);
+            Assert.DoesNotContain("(Go to Vessel)", screens[1]);
             // The lander: the game is saved into the saves folder, then a flight starts focused on it.
             Assert.Contains("scene: FLIGHT", run.After("print scene"));
             Assert.StartsWith("Status Lander (LANDED at Mun", run.After("print vessel"));
@@ -93,23 +93,23 @@ namespace Koffee.Tests
         [Fact]
         public void EditorPreviewsTheComfortAndCrewOfTheShipBeingBuilt()
         {
-            var run = KoffeeHostRun.Run(Status + "scene EDITOR\n" + App + "click #Koffee_Research_VesselTab\nscreen\n" +
+            var run = KoffeeHostRun.Run(Status + "scene EDITOR\n" + App + "click Vessel\nscreen\n" +
                 "build KoffeeCabin KoffeeClimateUnit KoffeeAirScrubber\nseat Dan_Kerman KoffeeCabin\nseat Lisa_Kerman KoffeeCabin\nframes 1\nscreen\n" +
-                "build longAntenna\nscreen\nclick #Koffee_EditorCrew_Tab\nscreen\nclick Lisa Kerman — Scientist — #Koffee_EditorCrew_Assigned\nscreen\n");
+                "build longAntenna\nscreen\nclick Crew\nscreen\nclick Lisa Kerman — Scientist — Assigned to this craft\nscreen\n");
             run.AssertClean();
             var screens = run.Each("screen");
-            Assert.Contains("#Koffee_EditorKomfort_NoShip", screens[0]);
+            Assert.Contains("No craft to evaluate.", screens[0]);
             // Two seated of three seats, climate and air; no antenna under CommNet, then one.
-            Assert.Matches(@"#Koffee_EditorKomfort_Value\([0-9.]+ %\)\n  #Koffee_EditorKomfort_Crew\(2\)\n  #Koffee_EditorKomfort_AssumptionNoAntenna", screens[1]);
-            Assert.Contains("#Koffee_EditorKomfort_Crew(2)\n  #Koffee_EditorKomfort_AssumptionHome", screens[2]);
+            Assert.Matches(@"Komfort: [0-9.]+ %\n  Crew: 2\n  No antenna for a home connection, so the home bonus is not counted\.", screens[1]);
+            Assert.Contains("Crew: 2\n  Assumes a home connection through the craft's antenna.", screens[2]);
             // The crew tab: engineers and scientists free or seated here (not Bill on the station, not Kim on the hulk).
-            Assert.Contains("[x] Dan Kerman — Engineer — #Koffee_EditorCrew_Assigned\n  [ ] Lisa Kerman — Scientist — #Koffee_EditorCrew_Assigned\n" +
-                "  #Koffee_EditorCrew_Level(Dan Kerman, Engineer, 1)\n  #Koffee_EditorCrew_Assigned\n  #Koffee_Engineering_Score(", screens[3]);
-            Assert.Contains("#Koffee_EditorCrew_PotentialHelp", screens[3]);
+            Assert.Contains("[x] Dan Kerman — Engineer — Assigned to this craft\n  [ ] Lisa Kerman — Scientist — Assigned to this craft\n" +
+                "  Dan Kerman — Engineer, level 1\n  Assigned to this craft\n  ", screens[3]);
+            Assert.Contains("Potential at full Komfort:", screens[3]);
             Assert.DoesNotContain("Bill Kerman", screens[3]);
             Assert.DoesNotContain("Kim Kerman", screens[3]);
-            Assert.Contains("#Koffee_EditorCrew_Level(Lisa Kerman, Scientist, 1)\n  #Koffee_EditorCrew_Assigned\n  #Koffee_Research_Specialties(", screens[4]);
-            Assert.Contains("#Koffee_Research_Category_Astronomy: ", screens[4]);
+            Assert.Contains("Lisa Kerman — Scientist, level 1\n  Assigned to this craft\n  ", screens[4]);
+            Assert.Contains("Astronomy: ", screens[4]);
         }
 
         [Fact]
@@ -136,31 +136,31 @@ namespace Koffee.Tests
         [Fact]
         public void GoToVesselIsRefusedWhenTheFleetCannotLoadOrTheGameCannotBeSaved()
         {
-            const string go = "click #Koffee_Crew_GoToVessel\nframes 1\nprint scene\nscreen\n";
+            const string go = "click Go to Vessel\nframes 1\nprint scene\nscreen\n";
             // A probe of a part no longer installed blocks every flight, not only its own.
             var fleet = KoffeeHostRun.Run("load " + Data + "fleet.sfs\n" + App + go);
             fleet.AssertClean();
             Assert.Contains("scene: SPACECENTER", fleet.After("print scene"));
-            Assert.Contains("#Koffee_Crew_FlightInvalidFleet\n", fleet.After("screen"));
+            Assert.Contains("A vessel in this save cannot be loaded, so no flight can be started.\n", fleet.After("screen"));
             // A file where the saves folder should be: the save fails, nothing starts, the button answers again.
-            var unsaved = KoffeeHostRun.Run(Status + "save $TMP/saves\n" + App + "click #Koffee_Crew_GoToVessel#3\nframes 1\nprint scene\nscreen\n");
+            var unsaved = KoffeeHostRun.Run(Status + "save $TMP/saves\n" + App + "click Go to Vessel#3\nframes 1\nprint scene\nscreen\n");
             Assert.DoesNotContain("[fail]", unsaved.Output);
             Assert.Contains("[error] [Koffee] Roster flight transition failed", unsaved.Output);
             Assert.Contains("scene: SPACECENTER", unsaved.After("print scene"));
-            Assert.Contains("#Koffee_Crew_FlightFailed\n", unsaved.After("screen"));
-            Assert.Contains("[▶ Status Station (4)]  [#Koffee_Crew_GoToVessel]", unsaved.After("screen"));
+            Assert.Contains("The flight could not be started.\n", unsaved.After("screen"));
+            Assert.Contains("[▶ Status Station (4)]  [Go to Vessel]", unsaved.After("screen"));
         }
 
         [Fact]
         public void EmergencySupportSwitchesOnlyWhileDeadlyModeIsOn()
         {
-            const string open = "click ▶ #Koffee_Komfort_VesselServices\nclick ▶ #Koffee_Health_Service\n";
-            var run = KoffeeHostRun.Run(Station + App + open + "screen\n" + DeadlyOn + "screen\nclick #Koffee_Komfort_ServiceOn#5\nrun 1\nscreen\nprint vessel\n");
+            const string open = "click ▶ Vessel Services\nclick ▶ Emergency Support\n";
+            var run = KoffeeHostRun.Run(Station + App + open + "screen\n" + DeadlyOn + "screen\nclick Turn On#5\nrun 1\nscreen\nprint vessel\n");
             run.AssertClean();
             var screens = run.Each("screen");
-            Assert.Contains("#Koffee_Health_SupportHelp\n  [(#Koffee_Komfort_ServiceOn)]", screens[0]);
-            Assert.Contains("#Koffee_Health_SupportHelp\n  [#Koffee_Komfort_ServiceOn]", screens[1]);
-            Assert.Contains("#Koffee_Health_SupportHelp\n  [#Koffee_Komfort_ServiceOff]", screens[2]);
+            Assert.Contains("Emergency support keeps the crew alive when the regular services fail. While it is on, the other services and the managers are switched off. It needs Deadly mode and Komfort enabled.\n  [(Turn On)]", screens[0]);
+            Assert.Contains("Emergency support keeps the crew alive when the regular services fail. While it is on, the other services and the managers are switched off. It needs Deadly mode and Komfort enabled.\n  [Turn On]", screens[1]);
+            Assert.Contains("Emergency support keeps the crew alive when the regular services fail. While it is on, the other services and the managers are switched off. It needs Deadly mode and Komfort enabled.\n  [Turn Off]", screens[2]);
             Assert.Contains("KoffeeEmergencySupport [700011] crew: ; \n    ModuleGenerator: Status: Active", run.After("print vessel"));
         }
 

@@ -23,10 +23,10 @@ target Mun
 point Mun TelescopeCameraTransform
 frames 2
 screen
-click #LOC_Koffee_STS25_Viewer_ZoomIn
-click #LOC_Koffee_STS25_Viewer_ZoomIn
+click Zoom In
+click Zoom In
 frames 2
-click #Koffee_Telescope_Capture
+click Capture Image
 frames 2
 screen
 ";
@@ -52,33 +52,33 @@ point Duna TelescopeCameraTransform
 frames 2
 screen
 point Kerbin TelescopeCameraTransform
-click #LOC_Koffee_STS25_Viewer_ZoomIn
-click #LOC_Koffee_STS25_Viewer_ZoomIn
-click #LOC_Koffee_STS25_Viewer_ZoomOut
+click Zoom In
+click Zoom In
+click Zoom Out
 frames 2
 screen
-click #Koffee_Telescope_NextExperiment
+click Next Experiment
 frames 2
 screen
-click #LOC_Koffee_STS25_Viewer_Close
+click Close
 frames 2
 screen
 ");
             run.AssertClean();
             Assert.DoesNotContain("[OpenViewer:", run.After("print vessel"));   // nothing ready to image
             var screens = run.Each("screen");
-            Assert.Contains("#LOC_Koffee_STS25_Viewer_UnsupportedTarget", screens[0]);
+            Assert.Contains("Target not supported: target a planet or moon", screens[0]);
             Assert.Contains("Telescope Imaging Device / ED-01 [110003]", screens[0]);
-            Assert.Contains("#LOC_Koffee_STS25_Viewer_Occluded", screens[1]);
-            Assert.Contains("#Koffee_Telescope_Reason_Occluded", screens[1]);
+            Assert.Contains("Target hidden behind another body", screens[1]);
+            Assert.Contains("Another body blocks the target.", screens[1]);
             // Pointed at Duna, Kerbin is 127.7 degrees off the axis: straight behind, 52.3 degrees up.
-            Assert.Matches(@"#LOC_Koffee_STS25_Viewer_OutsideAngles\(-?180\.0, 52\.3\)", screens[2]);
-            Assert.Contains("[(#Koffee_Telescope_Capture)]", screens[2]);
-            Assert.Contains("#LOC_Koffee_STS25_Viewer_Ready", screens[3]);
-            Assert.Contains("#LOC_Koffee_STS25_Viewer_Fov(30.000, 2.2)", screens[3]);
-            Assert.Contains("[#Koffee_Telescope_Capture]", screens[3]);
+            Assert.Matches(@"Target outside the field of view: azimuth -?180\.0 deg, elevation 52\.3 deg from the axis", screens[2]);
+            Assert.Contains("[(Capture Image)]", screens[2]);
+            Assert.Contains("Target in view", screens[3]);
+            Assert.Contains("Field of view: 30.000 deg · Magnification: 2.2x", screens[3]);
+            Assert.Contains("[Capture Image]", screens[3]);
             Assert.Contains("Telescope Imaging Device / ED-01 [110004]", screens[4]);
-            Assert.DoesNotContain("#LOC_Koffee_STS25_Viewer_Title", screens[5]);
+            Assert.DoesNotContain("Telescope Viewer", screens[5]);
         }
 
         [Fact]
@@ -94,8 +94,8 @@ print vessel
 ");
             run.AssertClean();
             var screens = run.Each("screen");
-            Assert.Contains("#Koffee_Telescope_Reason_DiskTooSmall", screens[0]);
-            Assert.Contains("#Koffee_Telescope_Saved(Mun, 5000.", screens[1]);
+            Assert.Contains("Target too small: zoom in.", screens[0]);
+            Assert.Contains("Saved image of Mun at UT 5000.", screens[1]);
             var capture = ConfigNode.Load(Path.Combine(run.Dir, "captured.sfs")).GetNode("GAME").GetNode("FLIGHTSTATE").GetNodes("VESSEL")[0]
                 .GetNodes("PART").Single(p => p.GetValue("persistentId") == "210003").GetNode("MODULE").GetNode(TelescopeCaptureCodec.NodeName);
             Assert.Equal(new[] { "Mun", "Kerbin", "InSpaceHigh", "210002", "15" },
@@ -128,22 +128,22 @@ frames 2
 click Mun
 frames 2
 screen
-click #LOC_Koffee_STS25_Viewer_ZoomIn
-click #LOC_Koffee_STS25_Viewer_ZoomIn
-click #LOC_Koffee_STS25_Viewer_ZoomIn
+click Zoom In
+click Zoom In
+click Zoom In
 frames 2
 screen
-click #Koffee_Pair_Capture
+click Capture Pair Image
 frames 2
 screen
 save $TMP/pair.sfs
 ");
             run.AssertClean();
             var screens = run.Each("screen");
-            Assert.Contains("[> Mun]\n  #Koffee_Pair_Reason_Overlap", screens[0]);
-            Assert.Contains("[> Mun]\n  #Koffee_Pair_Reason_Small", screens[1]);
-            Assert.Contains("[#Koffee_Pair_Capture]", screens[2]);
-            Assert.Contains("#Koffee_Pair_Reason_Saved", screens[3]);
+            Assert.Contains("[> Mun]\n  Planet and moon overlap or another body blocks them.", screens[0]);
+            Assert.Contains("[> Mun]\n  Planet or moon too small: zoom in.", screens[1]);
+            Assert.Contains("[Capture Pair Image]", screens[2]);
+            Assert.Contains("Pair image saved.", screens[3]);
             var capture = ConfigNode.Load(Path.Combine(run.Dir, "pair.sfs")).GetNode("GAME").GetNode("FLIGHTSTATE").GetNodes("VESSEL")[0]
                 .GetNodes("PART").Single(p => p.GetValue("persistentId") == "210005").GetNode("MODULE").GetNode(TelescopeCaptureCodec.NodeName);
             Assert.Equal("3", capture.GetValue("version"));
@@ -154,7 +154,7 @@ save $TMP/pair.sfs
         [Fact]
         public void TelescopeResultNamesTheTargetInSpaceHigh()
         {
-            var run = KoffeeHostRun.Run(Start + BobOnImaging + CaptureMun + @"click #LOC_Koffee_STS25_Viewer_Close
+            var run = KoffeeHostRun.Run(Start + BobOnImaging + CaptureMun + @"click Close
 event KoffeeTelescopeImagingDevice ModuleKoffeeExperiment StartExperiment
 run 80000 5
 save $TMP/done.sfs
@@ -163,7 +163,7 @@ save $TMP/done.sfs
             string save = File.ReadAllText(Path.Combine(run.Dir, "done.sfs"));
             Assert.Contains("subjectID = koffeeTelescopeImaging@MunInSpaceHigh", save);
             Assert.Contains("title = Telescope Imaging in space high over Mun", save);
-            Assert.Contains(", Kerbin, InSpaceHigh, 210002)", save);
+            Assert.Contains("observed from Kerbin (InSpaceHigh) by instrument 210002.", save);
         }
 
         // ---- the rules the captures rest on ----

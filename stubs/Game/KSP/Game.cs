@@ -585,11 +585,20 @@ public class DifficultyOptionsMenu : MonoBehaviour
         m.SetValue(target, parsed);
         return true;
     }
+    /// <summary>Each page's title, then its settings: NODE.MEMBER = value, with the setting's title and tooltip.</summary>
     public IEnumerable<string> Lines()
     {
         foreach (GameParameters.ParameterNode n in new GameParameters.ParameterNode[] { gPars.Difficulty, gPars.Career }.Concat(gPars.AllCustom))
+        {
+            yield return "[" + n.Title + "]";
             foreach (var (m, ui) in n.Members)
-                yield return n.GetType().Name + "." + m.Name + " = " + ConfigNode.Format(m.GetValue(n));
+                yield return n.GetType().Name + "." + m.Name + " = " + ConfigNode.Format(m.GetValue(n)) + Caption(ui, "title", " — ") + Caption(ui, "toolTip", ": ");
+        }
+    }
+    static string Caption(Attribute ui, string field, string before)
+    {
+        string text = KSP.Localization.Localizer.Format((string)ui.GetType().GetField(field).GetValue(ui) ?? "");
+        return text == "" ? "" : before + text;
     }
     public void Dismiss(bool accept)
     {

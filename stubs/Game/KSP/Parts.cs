@@ -7,6 +7,7 @@ using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
+using KSP.Localization;
 using UnityEngine;
 
 [AttributeUsage(AttributeTargets.Field | AttributeTargets.Property)]
@@ -92,7 +93,7 @@ public class BaseField
     internal BaseField(object host, MemberInfo member, KSPField a)
     {
         this.host = host; this.member = member; name = member.Name;
-        guiName = a.guiName; guiUnits = a.guiUnits; guiFormat = a.guiFormat; guiActive = a.guiActive; guiActiveEditor = a.guiActiveEditor;
+        guiName = Localizer.Format(a.guiName); guiUnits = a.guiUnits; guiFormat = a.guiFormat; guiActive = a.guiActive; guiActiveEditor = a.guiActiveEditor;
         guiActiveUnfocused = a.guiActiveUnfocused; isPersistant = a.isPersistant; guiUnfocusedRange = a.unfocusedRange;
         group = new BasePAWGroup(a.groupName, a.groupDisplayName, a.groupStartCollapsed);
         foreach (var ui in member.GetCustomAttributes<UI_Control>())
@@ -170,7 +171,7 @@ public class BaseEvent
     internal BaseEvent(object host, MethodInfo method, KSPEvent a)
     {
         this.host = host; this.method = method; name = method.Name;
-        guiName = a.guiName; active = a.active; guiActive = a.guiActive; guiActiveEditor = a.guiActiveEditor;
+        guiName = Localizer.Format(a.guiName); active = a.active; guiActive = a.guiActive; guiActiveEditor = a.guiActiveEditor;
         guiActiveUnfocused = a.guiActiveUnfocused; externalToEVAOnly = a.externalToEVAOnly; unfocusedRange = a.unfocusedRange;
         group = new BasePAWGroup(a.groupName, a.groupDisplayName, a.groupStartCollapsed);
     }
@@ -205,7 +206,7 @@ public class BaseAction
     public bool active = true;
     public KSPActionGroup actionGroup;
     internal BaseAction(object host, MethodInfo method, KSPAction a)
-    { this.host = host; this.method = method; name = method.Name; guiName = a.guiName; actionGroup = a.actionGroup; }
+    { this.host = host; this.method = method; name = method.Name; guiName = Localizer.Format(a.guiName); actionGroup = a.actionGroup; }
     public void Invoke(KSPActionParam param)
     {
         try { method.Invoke(host, new object[] { param }); }
