@@ -17,6 +17,8 @@ namespace Koffee.Tests
             "event RadialDrill ModuleResourceHarvester StartResourceConverter\nevent ISRU ModuleResourceConverter StartResourceConverter\n";
         const string EngineeringWindow = "click TalbeRel/Koffee/Icons/KoffeeApp\nclick ▶ Engineering\nscreen\n";
         const string Readout = "click toolbar_icon\nscreen\n";
+        const string Station = "load " + Data + "station.sfs\nscene FLIGHT\nevent KoffeeLab ModuleScienceConverter StartResourceConverter\n" +
+            "event RadialDrill ModuleResourceHarvester StartResourceConverter\n";
 
         [Fact]
         public void EngineersAboardLowerTheDrillAndConverterDrawAndBuyACoffeeEach()
@@ -72,18 +74,22 @@ namespace Koffee.Tests
         [Fact]
         public void PowerDiagnosticsLogTheFactsOfEachConsumersDebitOncePerThrottleWindow()
         {
-            var run = RunInstalled(Miner + "run 1\n", gameData => Edit(gameData, "TalbeRel/Koffee/Settings.cfg",
+            var run = RunInstalled(Station + "field KoffeeExperimentManager ModuleKoffeeExperimentManager engineerCandidate Bill Kerman\n" +
+                "event KoffeeExperimentManager ModuleKoffeeExperimentManager AssignEngineer\nrun 1\n", gameData => Edit(gameData, "TalbeRel/Koffee/Settings.cfg",
                 cfg => cfg.Replace("engineeringPowerDiagnostics = false", "engineeringPowerDiagnostics = true")));
             Assert.Equal(0, run.Code);
-            var lines = run.After("run 1").Split('\n').Where(l => l.StartsWith("[log] [Koffee][EngineeringPower] ")).ToList();
+            var lines = run.After("run 1").Split('\n').Where(l => l.StartsWith("[log] [Koffee][EngineeringPower] route=loaded-stock UT=[1000,1000.02] ")).ToList();
             Assert.Equal(2, lines.Count);
-            Assert.Contains("module=ModuleResourceHarvester#0:", lines[0]);
-            Assert.Contains("module=ModuleResourceConverter#0:", lines[1]);
-            foreach (var line in lines)
-                Assert.Contains("route=loaded-stock UT=[1000,1000.02]", line);
-            Assert.Contains("reason=first-baseline result=work", lines[0]);
-            Assert.Contains("physicalRequested=0.299999993EC physicalReceived=0.299999993EC receipts=1 observation=Part.RequestResource-return", lines[0]);
-            Assert.Contains("physicalRequested=0.599999987EC physicalReceived=0.599999987EC receipts=1", lines[1]);
+            // The lab's 1.5 EC/s on station power, less Bill's Systems 2 × 0.03 × Komfort 0.508 (0.5 × 5 seats with the lab's for 4
+            // crew, climate, air and the home link at 0.1 each) with no cup yet: 3.05 % off.
+            Assert.Contains("module=ModuleKoffeePowerConsumer#3:", lines[0]);
+            Assert.Contains("engineer=Bill Kerman score=2 stockLevel=2 coffee=False komfort=0.508333333 saving=0.0305 ", lines[0]);
+            Assert.Contains("nominalCoeff=1.5EC/work-s adjustedCoeff=1.45425EC/work-s", lines[0]);
+            Assert.Contains("physicalRequested=0.0290849993EC physicalReceived=0.0290849993EC receipts=1", lines[0]);
+            // The drill's first frame is its baseline, at stock draw.
+            Assert.Contains("module=ModuleResourceHarvester#0:", lines[1]);
+            Assert.Contains("reason=first-baseline result=work", lines[1]);
+            Assert.Contains("physicalRequested=0.299999993EC physicalReceived=0.299999993EC receipts=1 observation=Part.RequestResource-return", lines[1]);
         }
 
         [Fact]
@@ -104,8 +110,7 @@ namespace Koffee.Tests
         [Fact]
         public void ThePowerReadoutShowsTheDiscountedConvertersAndTheLabOnce()
         {
-            var script = "load " + Data + "station.sfs\nscene FLIGHT\nevent KoffeeLab ModuleScienceConverter StartResourceConverter\n" +
-                "event RadialDrill ModuleResourceHarvester StartResourceConverter\nevent ISRU ModuleResourceConverter StartResourceConverter\nrun 5\n" + Readout;
+            var script = Station + "event ISRU ModuleResourceConverter StartResourceConverter\nrun 5\n" + Readout;
             var run = KoffeeHostRun.Run(script, "DynamicBatteryStorage");
             Assert.Equal(0, run.Code);
             var readout = run.After("screen");
@@ -125,8 +130,7 @@ namespace Koffee.Tests
         [Fact]
         public void AKoffeeHandlerInstalledTwiceLeavesTheReadoutAtStockValues()
         {
-            var run = RunInstalled("load " + Data + "station.sfs\nscene FLIGHT\nevent KoffeeLab ModuleScienceConverter StartResourceConverter\n" +
-                "event RadialDrill ModuleResourceHarvester StartResourceConverter\nrun 5\n" + Readout,
+            var run = RunInstalled(Station + "run 5\n" + Readout,
                 gameData => File.Copy(Path.Combine(gameData, "TalbeRel/Koffee/DynamicBatteryStorage.cfg"), Path.Combine(gameData, "TalbeRel/Koffee/Copy.cfg")),
                 "DynamicBatteryStorage");
             Assert.Equal(0, run.Code);
@@ -267,7 +271,7 @@ namespace Koffee.Tests
         static IReadOnlyDictionary<string, string> Target(string name, string part, string module, string effect, string enabled) =>
             new Dictionary<string, string> { ["name"] = name, ["part"] = part, ["module"] = module, ["experienceEffect"] = effect, ["enabled"] = enabled };
 
-        static void Edit(string gameData, string file, Func<string, string> change)
+        internal static void Edit(string gameData, string file, Func<string, string> change)
         {
             string path = Path.Combine(gameData, file), text = File.ReadAllText(path), changed = change(text);
             Assert.NotEqual(text, changed);
@@ -276,7 +280,7 @@ namespace Koffee.Tests
 
         /// <summary>Runs the start from a copy of the install (the host, the game's, the plug-in's and the named mods'
         /// GameData) whose GameData the edit changed, as a modder edits a config file.</summary>
-        static KoffeeHostRun.Result RunInstalled(string script, Action<string> editGameData, params string[] mods)
+        internal static KoffeeHostRun.Result RunInstalled(string script, Action<string> editGameData, params string[] mods)
         {
             string dir = KoffeeHostRun.TempDir(), install = Path.Combine(dir, "install"), root = KoffeeHostRun.Root;
             string config = AppContext.BaseDirectory.Contains(Path.DirectorySeparatorChar + "Release" + Path.DirectorySeparatorChar) ? "Release" : "Debug";
@@ -285,7 +289,7 @@ namespace Koffee.Tests
                 if (Directory.Exists(Path.Combine(root, folder))) Copy(Path.Combine(root, folder), Path.Combine(install, folder));
             File.WriteAllText(Path.Combine(install, "Koffee.sln"), "");
             editGameData(Path.Combine(install, "GameData"));
-            File.WriteAllText(Path.Combine(dir, "commands.txt"), script);
+            File.WriteAllText(Path.Combine(dir, "commands.txt"), script.Replace("$TMP", dir));
             var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = root };
             foreach (var arg in new[] { Path.Combine(install, "bin", "KoffeeHost.dll"), "--saves", dir }
                 .Concat(mods.SelectMany(m => new[] { "--mod", m })).Append(Path.Combine(dir, "commands.txt")))

@@ -121,11 +121,9 @@ namespace Koffee.Tests
             var panel = run.After("screen");
             Assert.Contains("Maintenance in progress\nKoffee Air Scrubber\n[white]\n[white]\n33 %", panel);
             Assert.Contains("Repair paused — Bill Kerman — 33.3 %", PartOf(vessels[0], "KoffeeAirScrubber"));
-            var air = PartOf(vessels[1], "KoffeeAirScrubber");
-            var hours = Regex.Match(air, @"([0-9.]+) / ([0-9.]+) h; Maintenance: Operational");
-            Assert.True(hours.Success, air);
-            Assert.Equal(hours.Groups[1].Value, hours.Groups[2].Value);
-            Assert.True(double.Parse(hours.Groups[1].Value, CultureInfo.InvariantCulture) > 1278, air);   // base hours and Bill's bonus
+            // Bill's grant: 1278 h × (1 + (Maintenance 10 × 0.05 + 0.05 for his cup) × Komfort 0.392), the Komfort of 7 seats for the 4
+            // aboard (0.5 × 7/12) and the home link (0.1) with no service powered yet.
+            Assert.Contains("1553.3 / 1553.3 h; Maintenance: Operational", PartOf(vessels[1], "KoffeeAirScrubber"));
             // Dan's kit went on the climate unit; after the cancel the unit runs again and a new start needs a kit.
             Assert.Contains("[ToggleService: Turn Off]", PartOf(vessels[1], "KoffeeClimateUnit"));
             Assert.Contains("[dialog] EVA Maintenance: An EVA repair kit is needed for maintenance.", run.Output);

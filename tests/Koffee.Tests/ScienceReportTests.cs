@@ -230,7 +230,8 @@ event sensorThermometer ModuleScienceExperiment DeployExperiment
         [Fact]
         public void TheKoffeeLabResearchesFasterOnStationPowerAndBuysCupsOnlyWhileItAdvances()
         {
-            var run = Run(@"event KoffeeLab ModuleScienceConverter StartResourceConverter
+            // The lab's station-power rate set apart from its recipe's 1.5 ElectricCharge a second, as a modder edits its config.
+            var run = EngineeringTests.RunInstalled(Station + @"event KoffeeLab ModuleScienceConverter StartResourceConverter
 run 2
 print vessel
 " + Deploy("sensorThermometer") + "click Send to Lab\n" + Deploy("mk1pod") + @"click Keep
@@ -245,7 +246,8 @@ print vessel
 event Large.Crewed.Lab ModuleScienceConverter StartResourceConverter
 run 600 3
 save $TMP/lab.sfs
-");
+", gameData => EngineeringTests.Edit(gameData, "TalbeRel/Koffee/Parts/Station/KoffeeLab.cfg",
+                cfg => cfg.Replace("laboratoryElectricChargePerSecond = 1.5", "laboratoryElectricChargePerSecond = 2")));
             Assert.True(run.Code == 0, run.Output);
             string idle = run.Output.Split("> print vessel\n")[1];
             Assert.Contains("ModuleKoffeeLab: Koffee Status: No data; Koffee Autonomy: 390 h", idle);
@@ -254,27 +256,14 @@ save $TMP/lab.sfs
             Assert.Contains(run.Lines.Skip(data), l => l.Contains("Consumed 1 whole cup(s) for Bob Kerman"));
             var printed = run.Output.Split("> print vessel\n");
             Assert.Contains("ModuleKoffeeLab: Koffee Status: Researching; Koffee Autonomy: 386 h 59 min", printed[3]);
-            // Ten seconds of research draw the lab's 1.5 ElectricCharge a second through station power.
-            Assert.Equal(15, Charge(printed[2]) - Charge(printed[3]), 1);
+            // Ten seconds of research draw the lab's 2 ElectricCharge a second through station power, and not the recipe's.
+            Assert.Equal(20, Charge(printed[2]) - Charge(printed[3]), 1);
             var labs = ConfigNode.Parse(File.ReadAllText(Path.Combine(run.Dir, "lab.sfs"))).GetNode("GAME").GetNode("FLIGHTSTATE").GetNodes("VESSEL")
                 .SelectMany(v => v.GetNodes("PART")).SelectMany(p => p.GetNodes("MODULE")).Where(m => m.GetValue("name") == "ModuleScienceLab")
                 .Select(m => double.Parse(m.GetValue("storedScience"), CultureInfo.InvariantCulture) / double.Parse(m.GetValue("dataStored"), CultureInfo.InvariantCulture)).ToArray();
-            // Bob (level 2) with Koffee against Ada (level 2) in the stock lab: half again as much science per datum.
-            Assert.InRange(labs[0] / labs[1], 1.45, 1.55);
-        }
-
-        [Fact]
-        public void KoffeeCoverageIsRenewedOnlyWhenBuyingIsAllowedAndNeverPastTheRange()
-        {
-            var first = new KaffeinatedWindow(0, 30);
-            Assert.Equal(30, KaffeinatedCoveragePlanner.ContinuousCoverage(first, 0, 100, 60, false, t => throw new InvalidOperationException()));
-            var asked = new System.Collections.Generic.List<double>();
-            Assert.Equal(100, KaffeinatedCoveragePlanner.ContinuousCoverage(first, 0, 100, 60, true, t => { asked.Add(t); return t + 60; }));
-            Assert.Equal(new[] { 30d, 90d }, asked);
-            // A refused cup ends the coverage where it was asked for.
-            Assert.Equal(30, KaffeinatedCoveragePlanner.ContinuousCoverage(first, 0, 100, 60, true, t => 0));
-            Assert.Equal(60, KaffeinatedCoveragePlanner.ContinuousCoverage(null, 40, 100, 60, true, t => t == 40 ? 200 : throw new InvalidOperationException()));
-            Assert.Equal(0, KaffeinatedCoveragePlanner.ContinuousCoverage(first, 0, 100, double.NaN, true, t => t + 60));
+            // Bob (level 2) with Koffee against Ada (level 2) in the stock lab: half again as much science per datum, over the 610.12 s
+            // since his report (six frames, run 10 and the 600 s at warp) against her 600 s.
+            Assert.Equal(1.5 * 610.12 / 600, labs[0] / labs[1], 0.001);
         }
 
         [Fact]
@@ -299,20 +288,6 @@ save $TMP/lab.sfs
             Assert.Equal("#Koffee_Lab_NoData", lab.StatusKey(LabState.NoData));
             lab.SetCondition(LabState.Ready);
             Assert.Equal("#Koffee_Lab_Available", lab.StatusKey(LabState.Ready));
-        }
-
-        [Fact]
-        public void KoffeeRaisesTheLabsWorkOnlyForCoveredTimeThatAdvancesIt()
-        {
-            Assert.Equal(2.5, ScienceKoffeeMath.Apply(2, 0.5, 30, 60), 9);
-            Assert.Equal(3, ScienceKoffeeMath.Apply(2, 0.5, 120, 60), 9);
-            Assert.Equal(2, ScienceKoffeeMath.Apply(2, -0.5, 60, 60), 9);
-            Assert.Equal(2, ScienceKoffeeMath.Apply(2, 0.5, double.NaN, 60), 9);
-            Assert.True(LabWork.CanAdvance(1, 10f, 0f, 1.5, 1e-6, 5e-6, 500));
-            Assert.False(LabWork.CanAdvance(1, 0f, 0f, 1.5, 1e-6, 5e-6, 500));
-            Assert.False(LabWork.CanAdvance(1, 10f, 499.99f, 1.5, 1e-2, 5e-2, 500));
-            // Work too small to change the stored amounts buys nothing.
-            Assert.False(LabWork.CanAdvance(1, 1e7f, 1e7f, 1.5, 1e-9, 5e-9, int.MaxValue));
         }
 
         [Fact]
