@@ -14,6 +14,8 @@ namespace TalbeRel.Koffee
         {
             Patch(harmony, typeof(ModuleScienceExperiment), "sendDataToLab", "ExperimentLab");
             Patch(harmony, typeof(ModuleScienceContainer), "sendDataToLab", "ContainerLab");
+            Patch(harmony, typeof(ModuleScienceExperiment), "sendDataToComms", "KeepPhysical");
+            Patch(harmony, typeof(ModuleScienceContainer), "sendDataToComms", "KeepPhysical");
             Patch(harmony, typeof(ModuleScienceContainer), "StoreData", "Store");
             Patch(harmony, typeof(ModuleScienceContainer), "AddData", "Add");
             Patch(harmony, typeof(ModuleScienceContainer), "ReturnData", "Return");
@@ -115,6 +117,16 @@ namespace TalbeRel.Koffee
 
         private static bool ReturnInstrument(ScienceData __0) { return !ScienceReportPolicy.Physical(__0); }
 
+        /// <summary>
+        /// A results page's Transmit leaves a physical sample where it is: the stock send would
+        /// take it out of its part even though the transmitter drops it.
+        /// </summary>
+        private static bool KeepPhysical(ScienceData __0)
+        {
+            if (!ScienceReportPolicy.Physical(__0)) return true;
+            ScienceReportUI.Message("PhysicalRecovery");
+            return false;
+        }
         private static void Transmitter(ref List<ScienceData> __0)
         { if (__0 != null) __0 = __0.Where(d => !ScienceReportPolicy.Physical(d)).ToList(); }
         /// <summary>

@@ -136,6 +136,7 @@ event GooExperiment ModuleScienceExperiment ReviewDataEvent
 screen
 click Transmit
 print science
+print vessel
 ");
             Assert.True(run.Code == 0, run.Output);
             Assert.Contains("[Experiment Storage Unit] 1 science reports stored", run.After("event ScienceBox ModuleScienceContainer CollectAllEvent"));
@@ -143,6 +144,9 @@ print science
             Assert.Equal("[log] [Communotron 16] transmitted Crew Report in space near Kerbin", run.After("event longAntenna ModuleDataTransmitter StartTransmission").Trim());
             Assert.Contains("Mystery Goo Observation in space near Kerbin\nRecovery: 10.0 science  Transmit: 3.0 science  Lab: 0 data\n[Reset]  [Keep]  [Transmit]  (Send to Lab)", run.After("screen"));
             Assert.Equal(2, run.Lines.Count(l => l == "science: 5.00"));
+            // Transmit from its page is refused too: the sample is still in the canister, to be recovered.
+            Assert.Contains("[message] This result must be recovered physically.", run.After("click Transmit"));
+            Assert.Contains("GooExperiment [300205] crew: ; \n    ModuleScienceExperiment: [ReviewDataEvent: Review Data]", run.After("print vessel"));
         }
 
         [Fact]

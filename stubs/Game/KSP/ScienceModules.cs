@@ -143,7 +143,7 @@ public class ModuleScienceExperiment : PartModule, IScienceDataContainer
         if (experimentData == null || resultsDialog != null && resultsDialog.Shows(experimentData)) return;
         var data = experimentData;
         var page = new ExperimentResultDialogPage(part, data, data.baseTransmitValue, data.transmitBonus, false, "", resettable,
-            new ScienceLabSearch(vessel, data), discardData, keepData, transmitData, sendDataToLab);
+            new ScienceLabSearch(vessel, data), discardData, keepData, sendDataToComms, sendDataToLab);
         resultsDialog = ExperimentsResultDialog.DisplayResult(page);
     }
     public void ReviewDataItem(ScienceData data) { if (data != null && data == experimentData) ReviewData(); }
@@ -171,7 +171,8 @@ public class ModuleScienceExperiment : PartModule, IScienceDataContainer
         if (resettable) ResetExperiment();
         else DumpData(data);
     }
-    void transmitData(ScienceData data)
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    void sendDataToComms(ScienceData data)
     {
         resultsDialog = null;
         var transmitter = ScienceUtil.GetBestTransmitter(vessel);
@@ -256,6 +257,7 @@ public class ModuleScienceContainer : PartModule, IScienceDataContainer
         data.container = part.flightID;
         dataStore.Add(data);
     }
+    [MethodImpl(MethodImplOptions.NoInlining)]
     void sendDataToComms(ScienceData data)
     {
         pagesWithDialogs.Remove(data);
