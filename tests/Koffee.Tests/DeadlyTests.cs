@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Koffee.Tests
 {
-    /// <summary>Survival mode: air reserve, health and death, the EVA suit filter, notices, catch-up, strict save, status, the pre-save flush (issue 12).</summary>
+    /// <summary>Survival mode: air reserve, health and death, the EVA suit filter, notices, catch-up, strict save, the pre-save flush (issue 12).</summary>
     public class DeadlyTests
     {
         const string Save = "tests/Koffee.Tests/Data/Deadly/deadly.sfs";
@@ -178,48 +178,6 @@ save $TMP/ambiguous.sfs
             var kept = Scenario(run.Dir, "ambiguous.sfs");
             Assert.Equal(new[] { "50", "60" }, Record(kept, "DEADLY_HEALTH", "crew", "Valentina Kerman").GetValues("hp"));
             Assert.Equal(("100", "1000"), (Record(kept, "DEADLY_AIR", "name", "Mun Lander").GetValue("air"), Record(kept, "DEADLY_AIR", "name", "Mun Lander").GetValue("ut")));
-        }
-
-        [Fact]
-        public void StatusWindowsShowAirHealthAndTheWarning()
-        {
-            var run = KoffeeHostRun.Run($@"load {Save}
-focus ""Airless Tin""
-run 10
-{Window}
-click Crew
-click Bill Kerman
-run 30000 7
-run 1
-screen
-run 45000 7
-run 1
-screen
-scene SPACECENTER
-{Window}
-screen
-settings open
-settings set DeadlyGameParameters.DeadlyEnabled false
-settings accept
-run 1
-screen
-");
-            Assert.Equal(0, run.Code);
-            var screens = run.Output.Split("> screen").Skip(1).ToArray();
-            // Half the reserve used (34790 of 64800 s left), health full.
-            Assert.Contains("Air quality  [air_quality 53.7 %]", screens[0]);
-            Assert.Contains("[deadly_progress 100 %]", screens[0]);
-            Assert.Contains("Health: stable", screens[0]);
-            // The reserve is out; 10202 of 21600 health points are gone.
-            Assert.Contains("Air quality\n", screens[1]);
-            Assert.Contains("[deadly_progress 52.7 %]", screens[1]);
-            Assert.Contains("Health: worsening", screens[1]);
-            Assert.Contains("[▶ Airless Tin — Air shortage (2)]", screens[2]);
-            Assert.Contains("[▶ Mun Lander — Air shortage (1)]", screens[2]);
-            Assert.Contains("[▶ Scrubbed Hab (2)]  [Go to Vessel]\n  Komfort: 43.3 %  [komfort_bar 43.3 %]\n  Air quality  [air_quality 100 %]", screens[2]);
-            // With the mode off, no warning and no air row.
-            Assert.DoesNotContain("Air shortage", screens[3]);
-            Assert.DoesNotContain("Air quality", screens[3]);
         }
 
         [Fact]

@@ -35,20 +35,16 @@ namespace Koffee.Tests
             Assert.Contains("Status Station — Survival reserve: ", screens[0]);
             Assert.Contains("Koffee aboard: 130\n  Experiments: 0 running, 0 stopped, 0 completed\n  1 ready to start, 0 in an unknown state", screens[0]);
             // The attention line jumps to the experiment, opened.
-            Assert.Contains("[x] Experiments", screens[1]);
-            Assert.Contains("[▼ Crystal Growth — Ready to start]", screens[1]);
+            Assert.Contains("[x] Experiments  [ ] Crew\n  [▼ Crystal Growth — Ready to start]", screens[1]);
             Assert.Contains("Valid situations: In space low", screens[1]);
-            // Running: counts, the supply forecast from the kaffeinated scientist and engineer, crew coffee time, labs and slots.
+            // Running: counts, coffee time, labs, slots; the forecast: Ada (materials chemistry 1, level 0) makes 6 RP/h × Komfort
+            // 0.508, so the 24 RP last to UT 29300, past her boost to 11800: cups at 11800 and 22600.
             Assert.Contains("Experiments: 1 running, 0 stopped, 0 completed", screens[2]);
-            Assert.Contains("Koffee needed to finish: ", screens[2]);
-            Assert.Contains("Engineer Bill Kerman: ", screens[2]);
+            Assert.Contains("Koffee needed to finish: 2\n  Ada Kerman: 2 Koffee needed (boost left: 02:59:00)\n  Engineer Bill Kerman: 0 Koffee", screens[2]);
             Assert.Contains("Bill Kerman — Engineer — Kaffeinated — 2 h 59 min", screens[2]);
-            Assert.Contains("Jebediah Kerman — Pilot — Not Kaffeinated", screens[2]);
-            Assert.Contains("Managing engineer: Bill Kerman", screens[2]);
-            Assert.Contains("Koffee Station Laboratory — Slots: 2", screens[2]);
+            Assert.Contains("Jebediah Kerman — Pilot — Not Kaffeinated\n  Managing engineer: Bill Kerman\n  Laboratories\n  Koffee Station Laboratory — Slots: 2", screens[2]);
             // The second "off" is the air service's: air goes off, climate stays on.
-            Assert.Contains("Climate — 1 of 1 on", screens[2]);
-            Assert.Contains("Air — 0 of 1 on", screens[2]);
+            Assert.Contains("Climate — 1 of 1 on\n  [(Turn On)]  [Turn Off]\n  Air — 0 of 1 on", screens[2]);
             Assert.Contains("[ ] ▶ Emergency Support", screens[2]);
             Assert.Matches(@"KoffeeAirScrubber \[\d+\] crew: ; \n    ModuleKomfortService: .*\[ToggleService: Turn On\]", run.After("print vessel"));
             // Reports: the station's two stores.
@@ -64,7 +60,8 @@ namespace Koffee.Tests
         public void RosterGroupsTheCrewAndGoToVesselSavesAndFliesOrSaysWhyNot()
         {
             var run = KoffeeHostRun.Run(Status + App + "click ▶ Status Station (4)\nclick ▶ Bob Kerman\nclick ▶ Unclear assignment (1)\n" +
-                "click ▶ Other status (1)\nscreen\nclick Go to Vessel\nframes 1\nscreen\n" +
+                "click ▶ Other status (1)\nscreen\n" + DeadlyOn + "run 60000 7\nrun 1\nscreen\nrun 20000 7\nrun 1\nclick ▶ Status Lander — Air shortage (1)\n" +
+                "click ▶ Valentina Kerman\nscreen\n" + DeadlyOn.Replace("True", "False") + "click Go to Vessel\nframes 1\nscreen\n" +
                 "click Go to Vessel#2\nframes 1\nprint scene\nprint vessel\n");
             run.AssertClean();
             var screens = run.Each("screen");
@@ -79,9 +76,16 @@ namespace Koffee.Tests
             Assert.Contains("Physics: ", screens[0]);
             Assert.Contains("[▼ Unclear assignment (1)]\n  [▶ Sam Kerman]\n  Pilot, level 1\n  Assigned\n" +
                 "  [▼ Other status (1)]\n  [▶ Gus Kerman]\n  Engineer, level 0\n  Missing", screens[0]);
-            // The hulk is not the player's own: refused with the reason, the buttons answer again.
-            Assert.Contains("Komfort rises with living space per kerbal, working Climate, Air, Hygiene and Leisure services and a link home. Low Komfort slows research and engineering.\n  This vessel is not yours to fly.\n", screens[1]);
-            Assert.DoesNotContain("(Go to Vessel)", screens[1]);
+            // Deadly mode on: the warp stops at the shortage notice, UT 53000; 12800 of the lander's 64800 s of air are left.
+            Assert.Contains("[▶ Status Lander — Air shortage (1)]  [Go to Vessel]\n  Komfort: 16.7 %  [komfort_bar 16.7 %]\n  Air quality  [air_quality 19.8 %]", screens[1]);
+            Assert.Contains("Health: stable", screens[1]);
+            // UT 73000, out of air since 65800: 7200 of 21600 health points lost; 4 started days of salary since UT 0.
+            Assert.Contains("[▼ Valentina Kerman]\n  Pilot, level 2\n  [deadly_progress 66.7 %]\n  Valentina Kerman — Pilot, level 2\n  Health: worsening\n" +
+                "  Assigned\n  Salary owed: 40.00 funds at 10.00 per day (level 2)", screens[2]);
+            // Mode off: no warning or air row. The hulk is not the player's own: refused with the reason, the buttons answer again.
+            Assert.DoesNotMatch("Air (shortage|quality)", screens[3]);
+            Assert.Contains("engineering.\n  This vessel is not yours to fly.\n", screens[3]);
+            Assert.DoesNotContain("(Go to Vessel)", screens[3]);
             // The lander: the game is saved into the saves folder, then a flight starts focused on it.
             Assert.Contains("scene: FLIGHT", run.After("print scene"));
             Assert.StartsWith("Status Lander (LANDED at Mun", run.After("print vessel"));
@@ -99,9 +103,9 @@ namespace Koffee.Tests
             run.AssertClean();
             var screens = run.Each("screen");
             Assert.Contains("No craft to evaluate.", screens[0]);
-            // Two seated of three seats, climate and air; no antenna under CommNet, then one.
-            Assert.Matches(@"Komfort: [0-9.]+ %\n  Crew: 2\n  No antenna for a home connection, so the home bonus is not counted\.", screens[1]);
-            Assert.Contains("Crew: 2\n  Assumes a home connection through the craft's antenna.", screens[2]);
+            // 0.5 × 2 seats / (3 a kerbal × 2 crew) + 0.1 each for climate and air (4 each); no antenna under CommNet, then one: +0.1.
+            Assert.Contains("Komfort: 36.7 %\n  Crew: 2\n  No antenna for a home connection, so the home bonus is not counted.", screens[1]);
+            Assert.Contains("Komfort: 46.7 %\n  Crew: 2\n  Assumes a home connection through the craft's antenna.", screens[2]);
             // The crew tab: engineers and scientists free or seated here (not Bill on the station, not Kim on the hulk).
             Assert.Contains("[x] Dan Kerman — Engineer — Assigned to this craft\n  [ ] Lisa Kerman — Scientist — Assigned to this craft\n" +
                 "  Dan Kerman — Engineer, level 1\n  Assigned to this craft\n  ", screens[3]);
@@ -158,9 +162,9 @@ namespace Koffee.Tests
             var run = KoffeeHostRun.Run(Station + App + open + "screen\n" + DeadlyOn + "screen\nclick Turn On#5\nrun 1\nscreen\nprint vessel\n");
             run.AssertClean();
             var screens = run.Each("screen");
-            Assert.Contains("Emergency support keeps the crew alive when the regular services fail. While it is on, the other services and the managers are switched off. It needs Deadly mode and Komfort enabled.\n  [(Turn On)]", screens[0]);
-            Assert.Contains("Emergency support keeps the crew alive when the regular services fail. While it is on, the other services and the managers are switched off. It needs Deadly mode and Komfort enabled.\n  [Turn On]", screens[1]);
-            Assert.Contains("Emergency support keeps the crew alive when the regular services fail. While it is on, the other services and the managers are switched off. It needs Deadly mode and Komfort enabled.\n  [Turn Off]", screens[2]);
+            Assert.Contains("Komfort enabled.\n  [(Turn On)]", screens[0]);
+            Assert.Contains("Komfort enabled.\n  [Turn On]", screens[1]);
+            Assert.Contains("Komfort enabled.\n  [Turn Off]", screens[2]);
             Assert.Contains("KoffeeEmergencySupport [700011] crew: ; \n    ModuleGenerator: Status: Active", run.After("print vessel"));
         }
 
