@@ -2,6 +2,8 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Reflection.Emit;
 using System.Text.RegularExpressions;
 using TalbeRel.Koffee;
 using Xunit;
@@ -61,7 +63,7 @@ scene SPACECENTER
         // ---- the jobs, run as a player runs them ----
 
         [Fact]
-        public void ResearchGoesOnAtTheSpaceCentreInTheTrackingStationAndInFlightAwayThenFinishesIntoScienceData()
+        public void ResearchGoesOnAtTheSpaceCentreInTheTrackingStationAndInFlightAwayThenFinishesIntoScienceDataShownOnLoading()
         {
             var run = KoffeeHostRun.Run(Start + @"save $TMP/0.sfs
 run 600 4
@@ -77,6 +79,8 @@ scene SPACECENTER
 run 12000 5
 print inbox
 save $TMP/4.sfs
+focus ""Koffee Station""
+print vessel
 ");
             Assert.Equal(0, run.Code);
             Assert.Contains("Koffee Station: Station ORBITING at Kerbin, unloaded", run.After("print vessels"));
@@ -100,6 +104,14 @@ save $TMP/4.sfs
             Assert.Equal("11800", saves[4].GetNodes("SCENARIO").First(s => s.GetValue("name") == "KerbalKoffeeScenario")
                 .GetNodes("KERBAL").First(k => k.GetValue("name") == "Ada Kerman").GetValue("startUT"));
             Assert.Equal(Koffee(saves[3]) - 1, Koffee(saves[4]));
+            // Loaded again, the station shows the progress made while away.
+            var shown = run.After("print vessel").Split('\n');
+            string Module(uint part) => shown[Array.FindIndex(shown, l => l.Contains("[" + part + "]")) + 1];
+            Assert.Contains("Result ready", Module(Bob));
+            Assert.Contains("Progress: 100.0 %", Module(Bob));
+            Assert.Contains("[ReviewExperiment: Review Data]", Module(Bob));
+            Assert.Contains("Running", Module(Ada));
+            Assert.Contains("Progress: " + (100d * Points(Container(saves[4], Ada)) / 24).ToString("0.0", Inv) + " %", Module(Ada));
         }
 
         [Fact]
@@ -169,28 +181,6 @@ save $TMP/paused-out.sfs
                 }
         }
 
-        [Fact]
-        public void LoadingTheStationAgainShowsTheProgressMadeWhileAway()
-        {
-            var run = KoffeeHostRun.Run(Start + @"run 12000 5
-save $TMP/away.sfs
-scene TRACKSTATION
-focus ""Koffee Station""
-print vessel
-");
-            Assert.Equal(0, run.Code);
-            var away = Game(Path.Combine(run.Dir, "away.sfs"));
-            var shown = run.After("print vessel").Split('\n');
-            string Module(uint part) => shown[Array.FindIndex(shown, l => l.Contains("[" + part + "]")) + 1];
-            Assert.Contains("Result ready", Module(Bob));
-            Assert.Contains("Progress: 100.0 %", Module(Bob));
-            Assert.Contains("[ReviewExperiment: Review Data]", Module(Bob));
-            double points = Points(Container(away, Ada));
-            Assert.True(points > 5, "Ada's run went on while away");
-            Assert.Contains("Running", Module(Ada));
-            Assert.Contains("Progress: " + (100d * points / 24).ToString("0.0", Inv) + " %", Module(Ada));
-        }
-
         // ---- the rules the jobs rest on ----
 
         [Fact]
@@ -203,19 +193,20 @@ print vessel
                 .Replace("SystemEnabled = True", "SystemEnabled = False");
             plain = Regex.Replace(plain, @"(FLIGHTSTATE\n\t\{\n\t\tUT = )([0-9.]+)",
                 m => m.Groups[1].Value + (double.Parse(m.Groups[2].Value, Inv) + 600).ToString("R", Inv));
-            var stamps = new[] { ("stock", "stock", "1"), ("brp", "brp", "1"), ("schema", "stock", "2"), ("twice", "stock\n\t\t\t\t\tkoffeePowerProvider = stock", "1") };
+            const string Stamp = "koffeePowerSchema = 1\n\t\t\t\t\tkoffeePowerProvider = stock";
+            var stamps = new[] { ("stock", Stamp), ("unstamped", ""), ("brp", Stamp.Replace("stock", "brp")), ("schema", Stamp.Replace("1", "2")),
+                ("twice", Stamp + "\n\t\t\t\t\tkoffeePowerProvider = stock") };
             string script = "";
-            foreach (var (name, provider, schema) in stamps)
+            foreach (var (name, stamp) in stamps)
             {
-                Write(dir, name + ".sfs", plain.Replace("koffeePowerProvider = stock", "koffeePowerProvider = " + provider)
-                    .Replace("koffeePowerSchema = 1", "koffeePowerSchema = " + schema));
+                Write(dir, name + ".sfs", plain.Replace(Stamp, stamp));
                 script += $"load {Path.Combine(dir, name + ".sfs")}\nrun 1\nsave $TMP/{name}.sfs\n";
             }
             var run = KoffeeHostRun.Run(script);
             Assert.Equal(0, run.Code);
             var saved = Game(Path.Combine(dir, "stock.sfs"));
             double Gain(string name, uint part) => Points(Container(Game(Path.Combine(run.Dir, name + ".sfs")), part)) - Points(Container(saved, part));
-            foreach (var (name, _, _) in stamps)
+            foreach (var (name, _) in stamps)
             {
                 var loaded = Game(Path.Combine(run.Dir, name + ".sfs"));
                 foreach (uint part in new[] { Bob, Ada })
@@ -224,10 +215,11 @@ print vessel
                     Assert.Equal("stock", container.GetValue("koffeePowerProvider"));
                     Assert.Equal("1", container.GetValue("koffeePowerSchema"));
                     Assert.True(Checkpoint(container) >= double.Parse(loaded.GetNode("FLIGHTSTATE").GetValue("UT"), Inv) - 1);
-                    // The stock stamp matches the stock provider: the 600 s are research time. Any other stamp moves the
-                    // checkpoint to the load time first, so only the second that passes after it is credited.
-                    if (name == "stock") Assert.True(Gain(name, part) > 0);
-                    else Assert.True(Gain(name, part) < Gain("stock", part) / 100, $"{name}: {part}");
+                    // The stock stamp matches the stock provider, as does no stamp (a save from before the stamp): the 600 s
+                    // are research time. Any other stamp moves the checkpoint to the load time first, so only the second
+                    // that passes after it is credited.
+                    double gain = Gain(name, part), stock = Gain("stock", part);
+                    Assert.True(name == "stock" || name == "unstamped" ? gain > 0 && gain > 0.99 * stock : gain < stock / 100, $"{name}: {part}");
                 }
             }
         }
@@ -255,58 +247,29 @@ print vessel
         }
 
         [Fact]
-        public void TheProviderIsChosenOnceAndAFailingChoiceFallsBackToStock()
+        public void TheProviderIsChosenOnceByTheChecksOfTheModsApiAndAFailingChoiceFallsBackToStock()
         {
+            // The mod's assembly (built beside the tests) has every type and member the core uses; one of its name has none.
+            Assembly brp = Assembly.Load(StationBrpApi.AssemblyName),
+                bare = AssemblyBuilder.DefineDynamicAssembly(new AssemblyName(StationBrpApi.AssemblyName), AssemblyBuilderAccess.Run);
+            string detail = null;
             var selection = new StationPowerProviderSelection();
             Assert.Throws<InvalidOperationException>(() => selection.Provider);
-            Assert.Equal(StationPowerProviderKind.Brp, selection.Initialize(() => true));
-            Assert.Equal(StationPowerProviderKind.Brp, selection.Initialize(() => false));
+            Assert.Equal(StationPowerProviderKind.Brp, selection.Initialize(() => StationBrpApi.Compatible(new[] { brp }, out detail)));
+            Assert.Equal(StationPowerProviderKind.Brp, selection.Initialize(() => StationBrpApi.Compatible(new[] { bare }, out detail)));
+            Assert.Equal(brp.FullName, detail);
             Assert.Equal("", selection.Failure);
 
+            Assert.Equal(StationPowerProviderKind.Stock, new StationPowerProviderSelection().Initialize(() => StationBrpApi.Compatible(new[] { bare }, out detail)));
+            Assert.StartsWith("BRP API is unavailable: TypeLoadException", detail);
             var failing = new StationPowerProviderSelection();
-            Assert.Equal(StationPowerProviderKind.Stock, failing.Initialize(() => throw new InvalidOperationException("adapter")));
+            Assert.Equal(StationPowerProviderKind.Stock, failing.Initialize(() => StationBrpApi.Compatible(null, out _)));
             Assert.True(failing.Initialized);
-            Assert.Contains("adapter", failing.Failure);
+            Assert.Contains("ArgumentNullException", failing.Failure);
 
             var nested = new StationPowerProviderSelection();
-            Assert.Equal(StationPowerProviderKind.Stock, nested.Initialize(() => nested.Initialize(() => true) == StationPowerProviderKind.Brp));
+            Assert.Equal(StationPowerProviderKind.Stock, nested.Initialize(() => nested.Initialize(() => StationBrpApi.Compatible(new[] { brp }, out _)) == StationPowerProviderKind.Brp));
             Assert.Contains("already in progress", nested.Failure);
-        }
-
-        [Fact]
-        public void ASaveStampIsReadStrictlyAndOnlyARunningUnfinishedRunIsRebasedOnce()
-        {
-            Assert.True(StationPowerSaveMarker.TryRead(null, null, out var unstamped));
-            Assert.Equal(StationPowerProviderKind.Stock, unstamped.Provider);
-            Assert.True(StationPowerSaveMarker.TryRead("1", "brp", out var brp));
-            Assert.Equal(StationPowerProviderKind.Brp, brp.Provider);
-            foreach (var (schema, provider) in new[] { ("1", null), (null, "stock"), ("2", "stock"), ("1", "BRP"), ("1", "") })
-                Assert.False(StationPowerSaveMarker.TryRead(schema, provider, out _), $"{schema}/{provider}");
-
-            Assert.False(new StationPowerSaveContinuity(null, null, StationPowerProviderKind.Stock, 50).RequiresRebase);
-            Assert.True(new StationPowerSaveContinuity(null, null, StationPowerProviderKind.Brp, 50).RequiresRebase);
-            Assert.True(new StationPowerSaveContinuity("1", "stock", StationPowerProviderKind.Brp, 50).RequiresRebase);
-            Assert.False(new StationPowerSaveContinuity("1", "brp", StationPowerProviderKind.Brp, 50).RequiresRebase);
-            Assert.Throws<ArgumentOutOfRangeException>(() => new StationPowerSaveContinuity("1", "brp", StationPowerProviderKind.Brp, double.NaN));
-
-            var available = ExperimentContainerState.CreateAvailable("koffeeCrystalGrowth", Guid.NewGuid()).Assign("Bob Kerman", "Bob Kerman", 200002);
-            var running = available.Start(Guid.NewGuid(), 10, "Kerbin", "InSpaceLow", 0, ScienceCategory.MaterialsChemistry, 24, 2, 2)
-                .CheckpointResearch(40, 0.5, 30, true, "Kerbin", "InSpaceLow", 2);
-            var change = new StationPowerSaveContinuity("1", "brp", StationPowerProviderKind.Stock, 100);
-            var rebased = change.Rebase(running);
-            Assert.Equal(100, rebased.LastCheckpointUT);
-            Assert.False(rebased.CheckpointVerified);
-            Assert.Equal(running.AccumulatedResearchPoints, rebased.AccumulatedResearchPoints);
-            Assert.Same(rebased, change.Rebase(rebased));
-            // The span after a rebase moves the checkpoint but earns nothing.
-            var next = rebased.CheckpointResearch(160, 0.5, 60, true, "Kerbin", "InSpaceLow", 2);
-            Assert.Equal(running.AccumulatedResearchPoints, next.AccumulatedResearchPoints);
-            Assert.Equal(160, next.LastCheckpointUT);
-            Assert.Same(running, new StationPowerSaveContinuity("1", "stock", StationPowerProviderKind.Stock, 100).Rebase(running));
-            Assert.Same(available, change.Rebase(available));
-            var complete = running.CheckpointResearch(200, 23.5, 160, true, "Kerbin", "InSpaceLow", 2);
-            Assert.True(complete.WorkComplete());
-            Assert.Same(complete, change.Rebase(complete));
         }
     }
 }

@@ -28,6 +28,7 @@ field KoffeeCrystalGrowth#2 ModuleKoffeeExperiment scientistCandidate 210002:Ada
 event KoffeeCrystalGrowth#2 ModuleKoffeeExperiment AssignScientist
 event KoffeeCrystalGrowth#2 ModuleKoffeeExperiment StartExperiment
 ";
+        const string KomfortOff = "settings open\nsettings set KomfortGameParameters.SystemEnabled false\nsettings accept\n";
 
         static ConfigNode Game(string dir, string file) => ConfigNode.Load(Path.Combine(dir, file)).GetNode("GAME");
         static ConfigNode Vessel(ConfigNode game, string name) =>
@@ -39,6 +40,7 @@ event KoffeeCrystalGrowth#2 ModuleKoffeeExperiment StartExperiment
             vessel.GetNodes("PART").SelectMany(p => p.GetNodes("MODULE")).Where(m => m.GetValue("name") == name).ToArray();
         static double[] Points(ConfigNode vessel) =>
             Modules(vessel, "ModuleKoffeeExperiment").Select(m => Number(m.GetValue("accumulatedResearchPoints"))).ToArray();
+        static double Checkpoint(ConfigNode vessel) => Number(Modules(vessel, "ModuleKoffeeExperiment")[0].GetValue("lastCheckpointUT"));
         static double[] Hours(ConfigNode vessel) => Modules(vessel, "ModuleKomfortService")
             .Select(m => Number(m.GetNode("KOFFEE_MAINTENANCE").GetValue("remainingHours"))).ToArray();
         /// <summary>The mod's converters of the vessel: behaviour type (and source module) with the rate it runs at.</summary>
@@ -63,7 +65,8 @@ event KoffeeCrystalGrowth#2 ModuleKoffeeExperiment StartExperiment
         [Fact]
         public void UnloadedResearchPaysForItsPowerAndProgressesOnlyAsFarAsItIsPaid()
         {
-            var started = KoffeeHostRun.Run(Research + "run 10\nscene SPACECENTER\nsave $TMP/started.sfs\n", Mod);
+            // Comfort off: only research draws power, at a rate with no comfort factor.
+            var started = KoffeeHostRun.Run(Research + KomfortOff + "run 10\nscene SPACECENTER\nsave $TMP/started.sfs\n", Mod);
             Assert.Equal(0, started.Code);
             string dir = started.Dir, save = File.ReadAllText(Path.Combine(dir, "started.sfs"));
             // Its batteries empty, the station has the rtg's 0.75 EC/s alone; without the rtg (and the mod's record of it)
@@ -89,17 +92,20 @@ save $TMP/dark.sfs
             var powered = Vessel(Game(run.Dir, "powered.sfs"), "Koffee Station");
             var slow = Vessel(Game(run.Dir, "starved.sfs"), "Koffee Station");
             var none = Vessel(Game(run.Dir, "dark.sfs"), "Koffee Station");
-            // Both runs go on, the station's charge pays for them, and a run that goes on brings no pause notice.
-            Assert.True(Amount(powered, "ElectricCharge") < Amount(before, "ElectricCharge") - 400);
+            // Research draws the lab's 1.5 EC/s and the manager's and both containers' 0.05, 12 % off for Bill (Systems 3 × 3 %
+            // and 3 % with coffee): 1.452 EC/s, up to the mod's last changepoint (each save's checkpoint).
+            const double draw = 1.65 * 0.88;
+            double Span(ConfigNode vessel) => Checkpoint(vessel) - Checkpoint(before);
+            // Both runs go on, the station's charge pays what the rtg does not, and a run that goes on brings no pause notice.
+            Assert.Equal((draw - 0.75) * Span(powered), Amount(before, "ElectricCharge") - Amount(powered, "ElectricCharge"), 6);
             Assert.DoesNotContain("Station Experiment Paused", Session(run, Path.Combine(dir, "started.sfs")));
-            // On the rtg alone they are paid for part of the time and go on slower; the charge stays at 0.
+            // On the rtg alone they are paid 0.75 / 1.452 of the time and go on that much slower; the charge stays at 0.
             double paid = Rate(slow, "KoffeeResearchPowerBehaviour");
-            Assert.InRange(paid, 0.3, 0.6);
+            Assert.Equal(0.75 / draw, paid, 9);
             Assert.Equal(0, Amount(slow, "ElectricCharge"));
             for (int i = 0; i < 2; i++)
             {
-                double full = Points(powered)[i] - Points(before)[i], part = Points(slow)[i] - Points(before)[i];
-                Assert.InRange(part, 0.2 * full, paid * full);
+                Assert.Equal(paid * (Points(powered)[i] - Points(before)[i]) / Span(powered), (Points(slow)[i] - Points(before)[i]) / Span(slow), 9);
                 // Unpaid, nothing.
                 Assert.Equal(Points(before)[i], Points(none)[i]);
             }
@@ -184,8 +190,7 @@ save $TMP/dark.sfs
         public void AStationLoadedAgainKeepsTheResearchTheModPublishedAsItRestoredTheStation()
         {
             // Comfort off, so the span up to the load is continuous; the player flies the hab while the station researches.
-            var run = KoffeeHostRun.Run(Research + "settings open\nsettings set KomfortGameParameters.SystemEnabled false\nsettings accept\n" +
-                "run 10\nfocus \"Komfort Hab\"\nrun 600 4\nsave $TMP/away.sfs\nfocus \"Koffee Station\"\nsave $TMP/back.sfs\n", Mod);
+            var run = KoffeeHostRun.Run(Research + KomfortOff + "run 10\nfocus \"Komfort Hab\"\nrun 600 4\nsave $TMP/away.sfs\nfocus \"Koffee Station\"\nsave $TMP/back.sfs\n", Mod);
             Assert.Equal(0, run.Code);
             Assert.DoesNotContain("[Koffee][BRPRestore]", run.Output);
             var away = Vessel(Game(run.Dir, "away.sfs"), "Koffee Station");
@@ -199,7 +204,7 @@ save $TMP/dark.sfs
         [Fact]
         public void TheSolversWorkerThreadLogReachesTheGameLogInOrder()
         {
-            var run = KoffeeHostRun.RunWith("load " + Save + "\nrun 600 4\n",
+            var run = KoffeeHostRun.RunWith("load " + Save + "\nframes 1\nrun 600 4\n",
                 new[] { "--gamedata", "tests/Koffee.Tests/Data/BackgroundResource/GameData" }, Mod);
             Assert.Equal(0, run.Code);
             var times = Regex.Matches(run.Output, @"\[log\] \[BackgroundResourceProcessing\] Vessel Koffee Station at UT ([0-9.]+): ConstantConverter \(ModuleGenerator\) 1,")
@@ -207,6 +212,9 @@ save $TMP/dark.sfs
             Assert.True(times.Length >= 10, run.Output);
             Assert.Equal(times.OrderBy(t => t), times);
             Assert.True(times.Last() > 1500);
+            // The solves of the load's own frame log on the solver's thread: their lines reach the game log at the next frame.
+            Assert.DoesNotContain("[BackgroundResourceProcessing]", run.After("load " + Save));
+            Assert.StartsWith("[log] [BackgroundResourceProcessing] Vessel Koffee Station at UT 1000:", run.After("frames 1"));
             // Without the setting the solver is quiet.
             Assert.DoesNotContain("[BackgroundResourceProcessing] Vessel", KoffeeHostRun.Run("load " + Save + "\nrun 60 4\n", Mod).Output);
         }

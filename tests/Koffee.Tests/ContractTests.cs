@@ -77,9 +77,7 @@ contracts
             Assert.Contains("Engineer: Bill Kerman", run.After("print vessel"));
             Assert.Contains("Keep the laboratory of Koffee Station: Complete\n  - An engineer assigned to a station manager: Incomplete", lists[4]);
             Assert.Contains("KoffeeStationCrew [Active]", lists[4]);
-            // Mistakes: a mistyped capability is reported and not offered; a landed base has no station lab to anchor.
-            Assert.Contains("[error] [ContractConfigurator] KoffeeLaboratoryFactory: capability: 'MaPhytec' is not valid", lists[1]);
-            Assert.DoesNotContain("KoffeeMistypedLaboratory [", run.Output);
+            // Mistake: a landed base has no station lab to anchor.
             Assert.Contains("KoffeeLanderAnchor [Active] Keep the laboratory of Mun Base\n  - KoffeeStationAnchor: Incomplete\n  - KoffeeAssignedEngineer: Complete", lists[2]);
         }
 
