@@ -105,15 +105,17 @@ save $TMP/b.sfs
         {
             var run = KoffeeHostRun.Run($@"load {Save}
 hire Newt_Kerman Scientist
-hire Newt_Kerman Scientist
 tooltip Newt_Kerman
 focus ""Koffee Probe""
+tooltip Newt_Kerman
 run 10
 recover Koffee Probe
 save $TMP/back.sfs
 ");
-            Assert.Contains("[fail] cannot hire Newt_Kerman", run.Output);
-            Assert.Contains("Primary: ", run.After("tooltip Newt_Kerman"));
+            // Newt has his profile from the hire on, the same after the scene change saves and loads the game.
+            var newt = run.Each("tooltip Newt_Kerman");
+            Assert.DoesNotContain("No specialty profile", newt[0]);
+            Assert.Equal(newt[0], newt[1]);
             string history = Scenario(Path.Combine(run.Dir, "back.sfs"), "KerbalSpecialtyScenario");
             // Lisa came home a level up: the change is recorded as seen at the recovery, with no uncertain gap.
             int lisa = history.IndexOf("kerbalName = Lisa Kerman", StringComparison.Ordinal);

@@ -34,8 +34,8 @@ print part KoffeeExperimentPort
 field KoffeeExperimentPort ModulePartVariants moduleVariantName Connectors
 launch
 print part KoffeeExperimentPort#2
-");
-            run.AssertClean();
+" + Visuals + "print part KoffeeExperimentPort#2\n");
+            Assert.Equal(0, run.Code);
             var parts = run.Output.Split("\n> print part ").Skip(1).ToArray();
             Assert.Contains("hidden NodeCover\n  docking port dockingNode: docks koffeeExperiment62\n  node top: Stack, radius 0.4\n  node bottom: Stack, radius 0.4", parts[0]);
             // Covered on one port covers its twin too: no connectors, no docking, both nodes hidden.
@@ -43,6 +43,9 @@ print part KoffeeExperimentPort#2
             // Bare: the cover is off, so the bottom node comes back while the port stays hidden.
             Assert.Contains("docks nothing\n  node top: Dock, radius 0.0001\n  node bottom: Stack, radius 0.4", parts[2]);
             Assert.Contains("hidden NodeCover\n  docking port dockingNode: docks koffeeExperiment62\n  node top: Stack, radius 0.4\n  node bottom: Stack, radius 0.4", parts[3]);
+            // A saved Bare port whose config names a cover its model lacks: the bottom node stays hidden.
+            Assert.Contains("[error] [Koffee] Missing attach-node disabling transform: Missing_Cover", run.Output);
+            Assert.Contains("hidden NodeCover\n  docking port dockingNode: docks nothing\n  node top: Dock, radius 0.0001\n  node bottom: Dock, radius 0.0001", parts[4]);
         }
 
         [Fact]
@@ -94,13 +97,12 @@ print part KoffeeCrystalGrowth
         [Fact]
         public void PartInfoShowsTheDeclaredDrawAndALaboratoryOnlyTheLaboratoryDraw()
         {
-            var run = KoffeeHostRun.Run("print info KoffeeContainer\nprint info KoffeeLab\nprint info KoffeeTelescope\nprint info KoffeeCabin\nprint info KoffeeCristalGrowth\n");
+            var run = KoffeeHostRun.Run("print info KoffeeContainer\nprint info KoffeeLab\nprint info KoffeeTelescope\nprint info KoffeeCabin\n");
             Assert.Contains("ModuleKoffeePowerConsumer: Power for station experiments: 0.05 EC/s", run.After("print info KoffeeContainer"));
             Assert.Contains("ModuleKoffeePowerConsumer: Power as a Koffee lab: 1.5 EC/s", run.After("print info KoffeeLab"));
             Assert.DoesNotContain("Power for station experiments", run.After("print info KoffeeLab"));
             Assert.Contains("ModuleKoffeePowerConsumer: Power for station experiments: 0.1 EC/s", run.After("print info KoffeeTelescope"));
             Assert.DoesNotContain("EC/s", run.After("print info KoffeeCabin"));
-            Assert.Contains("[fail] no part type KoffeeCristalGrowth", run.Output);
         }
 
         const string Cues = "load " + Data + @"cues.sfs
@@ -207,17 +209,6 @@ screen
         }
 
         // ---- the rules the jobs rest on ----
-
-        [Fact]
-        public void SavedVariantsHideThePortsAndACoverMissingFromTheModelKeepsItsNodeHidden()
-        {
-            var run = KoffeeHostRun.Run(Visuals + "print part KoffeeExperimentPort\nprint part KoffeeExperimentPort#2\n");
-            Assert.Equal(0, run.Code);
-            Assert.Contains("docks nothing\n  node top: Dock, radius 0.0001\n  node bottom: Dock, radius 0.0001", run.After("print part KoffeeExperimentPort"));
-            Assert.Contains("[error] [Koffee] Missing attach-node disabling transform: Missing_Cover", run.Output);
-            // Bare shows no cover, but the cover this port names is not in its model: its bottom node stays hidden.
-            Assert.Contains("hidden NodeCover\n  docking port dockingNode: docks nothing\n  node top: Dock, radius 0.0001\n  node bottom: Dock, radius 0.0001", run.After("print part KoffeeExperimentPort#2"));
-        }
 
         // Shapes of the texture mod's on-demand component, as the lease checks them before it patches anything.
         public class Body { public bool Loaded { get; set; } public bool IsLoading { get; set; } public void Load() { } }

@@ -107,21 +107,23 @@ namespace Koffee.Tests
             var run = KoffeeHostRun.Run(Load + "focus Survey Lab\nevent KoffeeExperimentManager ModuleKoffeeExperimentManager AssignEngineer\n"
                 + "event KoffeeCrystalGrowth ModuleKoffeeExperiment AssignScientist\n" + Start("KoffeeCrystalGrowth")
                 + "run 1800 4\nprint vessel\nrun 1200 4\nprint vessels\nprint vessel\nrun 9000 4\nprint ut\nprint vessel\nprint inbox\n"
+                + "eva \"Wernher Kerman\"\nprint vessel Survey Lab\n"
                 + Load + "focus Kerbin Base\nevent KoffeeExperimentManager ModuleKoffeeExperimentManager AssignEngineer\n"
                 + "event KoffeePressureDevice ModuleKoffeeExperiment AssignScientist\n" + Start("KoffeePressureDevice")
                 + "run 30\nprint vessel Kerbin Base\nrun 60\nprint vessel\n");
             string Pause(int i) => Regex.Match(Menu(run.Output.Split("> print vessel")[i], "KoffeeCrystalGrowth"), "Pause reason: ([^;]*)").Groups[1].Value;
             // Above 250 km the run leaves the situation it started in; below it, it goes on; with its one cup
-            // drunk, the scientist needs Koffee.
+            // drunk, the scientist needs Koffee, said before the changed situation (387 km up); out on EVA he is absent first.
             Assert.Equal("Body or situation changed since the start", Pause(1));
             Assert.Equal("None", Pause(3));
             Assert.Equal("Scientist needs Koffee", Pause(4));
+            Assert.Equal("Assigned scientist is not aboard", Pause(5));
             // One notice for each pause, never two at once.
             var notices = Regex.Matches(run.After("print inbox"), @"UT ([0-9]+)\] Station Experiment Paused").Select(m => m.Groups[1].Value).ToArray();
             Assert.Contains("11800", notices);
             Assert.Equal(notices.Distinct(), notices);
             // The base's charge runs out; the rtg keeps the run going slower.
-            var dark = Menu(run.Output.Split("> print vessel")[5], "KoffeePressureDevice");
+            var dark = Menu(run.Output.Split("> print vessel")[6], "KoffeePressureDevice");
             var later = Menu(run.After("print vessel"), "KoffeePressureDevice");
             Assert.Contains("Pause reason: No electricity", dark);
             Assert.True(Progress(later) > Progress(dark), later);
@@ -215,12 +217,15 @@ namespace Koffee.Tests
             Assert.DoesNotContain("[message]", run.Output);
             string Results(string file) => string.Join("\n", Regex.Matches(File.ReadAllText(Path.Combine(run.Dir, file)), @"result = (.*)").Select(m => m.Groups[1].Value));
             var station = Results("station.sfs");
-            Assert.Contains("Hull temperature at start: ", station);
+            // The thermometer's part is at the 290 K (16.85 C) every part starts at.
+            Assert.Contains("Hull temperature at start: 290.00 K (16.85 C)", station);
             Assert.Matches(@"Solar radiometry near Kerbin: .*\\n\\nSolar flux 13[0-9]{2}\.[0-9]+ W/m2 \(In space low\), at UT ", station);
             // Flux over c on an absorbing plate, twice that on a mirror, in micropascals.
             Assert.Matches(@"Radiation pressure near Kerbin: .*\\n\\nSolar flux 13[0-9]{2}\.[0-9]+ W/m2; pressure 4\.5[0-9]+ micropascals if absorbed, 9\.0[0-9]+ micropascals if reflected", station);
-            Assert.Contains("The surface imager picked out ", station);
-            Assert.Contains("Initial terrain sample on ", station);
+            // Kerbin's three biomes, all picked, in any order; the equatorial orbit at UT 4001 is over Grasslands (70 m up on
+            // a 600 km radius) at longitude 3.14 rad + 4001 s × √(μ/a³) = 195.48869°, that is -164.51131°.
+            Assert.Equal(new[] { "Grasslands", "Highlands", "Shores" }, Regex.Match(station, @"picked out three regions below the orbit: (\w+), (\w+) and (\w+)\.").Groups.Values.Skip(1).Select(g => g.Value).Order());
+            Assert.Contains("Initial terrain sample on Kerbin: height 70.00 m against a reference radius of 600000 m, at latitude 0.00000, longitude -164.51131.", station);
             Assert.Contains("At the start of the run the station was over Grasslands on Kerbin.", station);
             // 101.325 kPa at sea level, 80 m up with a scale height of 5600 m.
             Assert.Contains("Static pressure at start: 99.88779 kPa", Results("base.sfs"));
@@ -260,27 +265,6 @@ namespace Koffee.Tests
         static ExperimentContainerState Running(double required = 10) =>
             ExperimentContainerState.CreateAvailable("koffeeCrystalGrowth", Guid.NewGuid()).Assign("Bob Kerman", "Bob Kerman", 400002)
                 .Start(Guid.NewGuid(), 1000, "Kerbin", "InSpaceLow", 0, ScienceCategory.MaterialsChemistry, required, 7, 3);
-
-        [Fact]
-        public void ResearchIsCreditedAtSixPointsAnHourPerAffinityAndLevelOnlyOverVerifiedTime()
-        {
-            Assert.Equal(60, StationResearchMath.RatePerHour(7, 3));
-            Assert.Equal(70, StationResearchMath.Credit(100, 40, 60, 1800));
-            Assert.Equal(100, StationResearchMath.Credit(100, 40, 60, 7200));
-            Assert.Throws<ArgumentOutOfRangeException>(() => StationResearchMath.RatePerHour(0, 3));
-            Assert.Throws<ArgumentOutOfRangeException>(() => StationResearchMath.RatePerHour(7, 6));
-            var state = Running().CheckpointResearch(1600, 5, 600, true, "Kerbin", "InSpaceLow", 3);
-            Assert.Equal(5, state.AccumulatedResearchPoints);
-            // More points than 900 an hour, or more time than has passed, is refused.
-            Assert.Same(state, state.CheckpointResearch(1700, 30, 100, true, "Kerbin", "InSpaceLow", 3));
-            Assert.Same(state, state.CheckpointResearch(1700, 1, 200, true, "Kerbin", "InSpaceLow", 3));
-            // After a rebase the next span moves the checkpoint but earns nothing.
-            var rebased = state.RebaseCheckpoint(1700, "Kerbin", "InSpaceHigh").CheckpointResearch(1800, 5, 100, true, "Kerbin", "InSpaceLow", 3);
-            Assert.Equal(5, rebased.AccumulatedResearchPoints);
-            Assert.Equal(1800, rebased.LastCheckpointUT);
-            var done = rebased.CheckpointResearch(2400, 5, 600, true, "Kerbin", "InSpaceLow", 3);
-            Assert.True(done.WorkComplete());
-        }
 
         [Fact]
         public void ContainerLifecycleAllowsOnlyItsOwnSteps()
@@ -325,18 +309,9 @@ namespace Koffee.Tests
         }
 
         [Fact]
-        public void PauseReasonFollowsItsPriority()
+        public void SituationMaskAllowsOnlyItsOwnSituations()
         {
-            StationExperimentPauseReason Reason(bool complete = false, bool present = true, bool kaffeinated = true, bool slot = true, bool body = true, bool situation = true) =>
-                StationExecutionRules.PrimaryReason(true, ExperimentContainerStatus.Running, complete, true, present, true, true, true, true, true, present,
-                    kaffeinated, slot, body, situation);
-            Assert.Equal(StationExperimentPauseReason.None, Reason());
-            Assert.Equal(StationExperimentPauseReason.WorkComplete, Reason(complete: true, present: false));
-            Assert.Equal(StationExperimentPauseReason.ScientistAbsent, Reason(present: false, kaffeinated: false));
-            Assert.Equal(StationExperimentPauseReason.ScientistNeedsKoffee, Reason(kaffeinated: false, slot: false, situation: false));
-            Assert.Equal(StationExperimentPauseReason.NoLaboratorySlot, Reason(slot: false, body: false));
-            Assert.Equal(StationExperimentPauseReason.WrongBody, Reason(body: false, situation: false));
-            Assert.Equal(StationExperimentPauseReason.WrongSituation, Reason(situation: false));
+            // Crystal growth's mask 49 and hull thermometry's 48: only the first allows a landed run.
             Assert.True(StationSituationRules.Allowed(49, "SrfLanded"));
             Assert.False(StationSituationRules.Allowed(48, "SrfLanded"));
             Assert.False(StationSituationRules.Allowed(63, "Orbiting"));

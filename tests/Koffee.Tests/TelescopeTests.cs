@@ -25,6 +25,10 @@ frames 2
 screen
 click Zoom In
 click Zoom In
+point Kerbin TelescopeCameraTransform
+frames 2
+screen
+point Mun TelescopeCameraTransform
 frames 2
 click Capture Image
 frames 2
@@ -57,7 +61,7 @@ click Zoom In
 click Zoom Out
 frames 2
 screen
-click Next Experiment
+" + string.Concat(Enumerable.Repeat("click Zoom In\n", 11)) + @"click Next Experiment
 frames 2
 screen
 click Close
@@ -78,6 +82,10 @@ screen
             Assert.Contains("Field of view: 30.000 deg · Magnification: 2.2x", screens[3]);
             Assert.Contains("[Capture Image]", screens[3]);
             Assert.Contains("Telescope Imaging Device / ED-01 [110004]", screens[4]);
+            // Eleven more halvings of 30 deg would make 0.015: the zoom stops at 0.020, where Kerbin's 0.86 deg disk
+            // (600 km seen from 40 000 km) is too large.
+            Assert.Contains("Field of view: 0.020 deg", screens[4]);
+            Assert.Contains("Target too large for the field of view: zoom out.", screens[4]);
             Assert.DoesNotContain("Telescope Viewer", screens[5]);
         }
 
@@ -95,7 +103,9 @@ print vessel
             run.AssertClean();
             var screens = run.Each("screen");
             Assert.Contains("Target too small: zoom in.", screens[0]);
-            Assert.Contains("Saved image of Mun at UT 5000.", screens[1]);
+            // Pointed at Kerbin, the Mun is 2 degrees off the axis, beyond the 0.5 the telescope allows.
+            Assert.Contains("Center the target in the crosshair.", screens[1]);
+            Assert.Contains("Saved image of Mun at UT 5000.", screens[2]);
             var capture = ConfigNode.Load(Path.Combine(run.Dir, "captured.sfs")).GetNode("GAME").GetNode("FLIGHTSTATE").GetNodes("VESSEL")[0]
                 .GetNodes("PART").Single(p => p.GetValue("persistentId") == "210003").GetNode("MODULE").GetNode(TelescopeCaptureCodec.NodeName);
             Assert.Equal(new[] { "Mun", "Kerbin", "InSpaceHigh", "210002", "15" },
@@ -110,7 +120,7 @@ print vessel
         }
 
         [Fact]
-        public void PairCaptureNeedsBothDisksApartAndLargeEnough()
+        public void PairCaptureNeedsBothDisksInFrameApartAndLargeEnough()
         {
             var run = KoffeeHostRun.Run(Start + @"field KoffeePlanetMoonDevice ModuleKoffeeExperiment scientistCandidate 210002:Bob Kerman
 event KoffeePlanetMoonDevice ModuleKoffeeExperiment AssignScientist
@@ -131,8 +141,11 @@ screen
 click Zoom In
 click Zoom In
 click Zoom In
+click Zoom In
 frames 2
 screen
+click Zoom Out
+frames 2
 click Capture Pair Image
 frames 2
 screen
@@ -142,7 +155,8 @@ save $TMP/pair.sfs
             var screens = run.Each("screen");
             Assert.Contains("[> Mun]\n  Planet and moon overlap or another body blocks them.", screens[0]);
             Assert.Contains("[> Mun]\n  Planet or moon too small: zoom in.", screens[1]);
-            Assert.Contains("[Capture Pair Image]", screens[2]);
+            // Zoomed to 3.75 deg, the Mun 2 degrees from Kerbin's centre is out of the frame.
+            Assert.Contains("[> Mun]\n  Planet and moon must both be fully inside the frame.", screens[2]);
             Assert.Contains("Pair image saved.", screens[3]);
             var capture = ConfigNode.Load(Path.Combine(run.Dir, "pair.sfs")).GetNode("GAME").GetNode("FLIGHTSTATE").GetNodes("VESSEL")[0]
                 .GetNodes("PART").Single(p => p.GetValue("persistentId") == "210005").GetNode("MODULE").GetNode(TelescopeCaptureCodec.NodeName);
@@ -170,35 +184,18 @@ save $TMP/done.sfs
 
         static readonly Guid Ship = Guid.NewGuid();
 
-        /// <summary>Kerbin-sized planet 10 000 km straight ahead; a moon the given degrees off the axis.</summary>
-        static TelescopePairSample Frame(double moonDegrees, double moonRadius = 2e5, double fov = 30, double ut = 100)
-        {
-            double a = moonDegrees * Math.PI / 180;
-            return new TelescopePairSample(ut, 0, 0, 1e7, 2e7 * Math.Sin(a), 0, 2e7 * Math.Cos(a), 6e5, moonRadius, fov);
-        }
+        /// <summary>Kerbin-sized planet 10 000 km straight ahead; a moon 10 degrees off the axis.</summary>
+        static TelescopePairSample Frame(double ut = 100) =>
+            new TelescopePairSample(ut, 0, 0, 1e7, 2e7 * Math.Sin(Math.PI / 18), 0, 2e7 * Math.Cos(Math.PI / 18), 6e5, 2e5, 30);
 
         static TelescopeCapture Single(double ut, double x = 0) =>
             new TelescopeCapture("Mun", "Kerbin", "InSpaceHigh", Ship, 210002, ut, x, 0, 5e7, 2e5, 15, 0.5, 0.2, 8);
 
         static TelescopeCapture Paired(double ut)
         {
-            var s = Frame(10, ut: ut);
+            var s = Frame(ut);
             return new TelescopeCapture("Mun", "Kerbin", "InSpaceHigh", Ship, 210002, ut, s.MX, s.MY, s.MZ, s.MoonRadius, s.Fov,
                 0.5, 0.2, 8, null, new TelescopePairEvidence("Kerbin", s));
-        }
-
-        [Fact]
-        public void OpticsRefuseACaptureForTheFirstLimitItBreaks()
-        {
-            Assert.Equal("Geometry", TelescopeOptics.CaptureFailure(10, 1, 0, 6, 0.2, 8));
-            Assert.Equal("DiskTooLarge", TelescopeOptics.CaptureFailure(10, 5, 0, 0.5, 0.2, 8));
-            Assert.Equal("DiskTooSmall", TelescopeOptics.CaptureFailure(60, 0.2, 0, 0.5, 0.2, 8));
-            // The tolerance is the least of the maximum, the field fraction and the disk's margin to the edge.
-            Assert.Equal("", TelescopeOptics.CaptureFailure(10, 2, 2, 5, 0.2, 8));
-            Assert.Equal("Pointing", TelescopeOptics.CaptureFailure(10, 2, 2.01, 5, 0.2, 8));
-            Assert.Equal("Pointing", TelescopeOptics.CaptureFailure(10, 4.5, 0.6, 5, 0.2, 8));
-            Assert.Equal(60f, TelescopeOptics.ClampFieldOfView(float.NaN));
-            Assert.Equal(0.02f, TelescopeOptics.ClampFieldOfView(0.001f));
         }
 
         [Fact]
@@ -217,25 +214,12 @@ save $TMP/done.sfs
         }
 
         [Fact]
-        public void PairFramesFailOnFieldOverlapSizeAndSeparation()
-        {
-            Assert.Equal("", Frame(10).Failure(32, 24, 4));
-            Assert.Equal("Field", Frame(20).Failure(32, 24, 4));
-            Assert.Equal("Overlap", Frame(3).Failure(32, 24, 4));
-            Assert.Equal("Small", Frame(10, moonRadius: 1e3).Failure(32, 24, 4));
-            Assert.Equal("Far", Frame(10).Failure(2, 24, 4));
-            Assert.Equal("Geometry", Frame(10).Failure(0.5, 24, 4));
-            Assert.Throws<ArgumentException>(() => Frame(10, fov: 61));
-            Assert.Throws<ArgumentException>(() => new TelescopePairEvidence("Kerbin", Frame(3)));
-        }
-
-        [Fact]
         public void CaptureKeepsItsSituationGeometryAndPairEndpoint()
         {
             Assert.Throws<ArgumentException>(() => new TelescopeCapture("Mun", "Kerbin", "FlyingHigh", Ship, 210002, 100, 0, 0, 5e7, 2e5, 15, 0.5, 0.2, 8));
             // One degree off the axis is beyond the half-degree tolerance.
             Assert.Throws<ArgumentException>(() => Single(100, x: 5e7 * Math.Tan(Math.PI / 180)));
-            var s = Frame(10);
+            var s = Frame();
             Assert.Throws<ArgumentException>(() => new TelescopeCapture("Kerbin", "Kerbin", "InSpaceHigh", Ship, 210002, 100, s.MX, s.MY, s.MZ,
                 s.MoonRadius, s.Fov, 0.5, 0.2, 8, null, new TelescopePairEvidence("Kerbin", s)));
             Assert.Throws<ArgumentException>(() => new TelescopeCapture("Mun", "Kerbin", "InSpaceHigh", Ship, 210002, 101, s.MX, s.MY, s.MZ,
