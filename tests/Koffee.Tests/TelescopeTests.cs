@@ -10,14 +10,14 @@ namespace Koffee.Tests
     public class TelescopeTests
     {
         // Sky Eye orbits Kerbin 39 400 km up; at UT 1000 the Mun hides behind Kerbin, at UT 5000 it is 2 degrees beside it.
-        const string Start = @"load tests/Koffee.Tests/Data/Telescope/telescope.sfs
+        internal const string Start = @"load tests/Koffee.Tests/Data/Telescope/telescope.sfs
 focus Sky Eye
 event KoffeeExperimentManager ModuleKoffeeExperimentManager AssignEngineer
 ";
-        const string BobOnImaging = @"field KoffeeTelescopeImagingDevice ModuleKoffeeExperiment scientistCandidate 210002:Bob Kerman
+        internal const string BobOnImaging = @"field KoffeeTelescopeImagingDevice ModuleKoffeeExperiment scientistCandidate 210002:Bob Kerman
 event KoffeeTelescopeImagingDevice ModuleKoffeeExperiment AssignScientist
 ";
-        const string CaptureMun = @"run 4000 4
+        internal const string CaptureMun = @"run 4000 4
 event KoffeeTelescopeImagingDevice ModuleKoffeeExperiment OpenTelescopeObservation
 target Mun
 point Mun TelescopeCameraTransform
@@ -279,18 +279,30 @@ save $TMP/done.sfs
             static ExperimentContainerState Running(ExperimentContainerState s) =>
                 s.Start(Guid.NewGuid(), 300, "Kerbin", "InSpaceHigh", 0, ScienceCategory.Astronomy, 18, 4, 2);
         }
+    }
 
+    /// <summary>Runs alone, after the others: the start runs in this process, so a listener of the plug-in's public capture
+    /// event hears a real capture, as another mod's would.</summary>
+    [CollectionDefinition("In-process host", DisableParallelization = true)] public class InProcessHost { }
+
+    [Collection("In-process host")]
+    public class TelescopeCaptureEventTests
+    {
         [Fact]
-        public void AFailingListenerDoesNotKeepTheOthersFromHearingACapture()
+        public void ARealCaptureIsHeardByEveryListenerEvenWhenOneFails()
         {
-            int heard = 0;
+            var heard = new System.Collections.Generic.List<string>();
             Action<Guid, string, TelescopeCapture> failing = (id, experiment, capture) => throw new InvalidOperationException();
-            Action<Guid, string, TelescopeCapture> counting = (id, experiment, capture) => heard++;
+            Action<Guid, string, TelescopeCapture> counting = (id, experiment, capture) => heard.Add(experiment + " " + capture.Target);
+            var output = new StringWriter();
+            var host = new KoffeeHost.Host(output, new string[0], KoffeeHostRun.TempDir());
+            host.Start();
             TelescopeObservationEvents.Captured += failing;
             TelescopeObservationEvents.Captured += counting;
-            try { TelescopeObservationEvents.Publish(Guid.NewGuid(), "koffeeTelescopeImaging", Single(100)); }
+            try { foreach (var line in (TelescopeTests.Start + TelescopeTests.BobOnImaging + TelescopeTests.CaptureMun).Split('\n')) host.Execute(line); }
             finally { TelescopeObservationEvents.Captured -= failing; TelescopeObservationEvents.Captured -= counting; }
-            Assert.Equal(1, heard);
+            Assert.Equal(new[] { "koffeeTelescopeImaging Mun" }, heard);
+            Assert.Contains("[error] [Koffee] Telescope observation listener failed after recording", output.ToString());
         }
     }
 }
