@@ -71,8 +71,8 @@ namespace Koffee.Tests
                 "  [▶ Status Lander (1)]  [Go to Vessel]\n  Komfort: 16.7 %  [komfort_bar 16.7 %]\n" +
                 "  [▼ Status Station (4)]  [Go to Vessel]\n  Komfort: 50.8 %  [komfort_bar 50.8 %]\n  [▶ Ada Kerman]", screens[0]);
             // Kaffeinated Bob shows the coffee icon; Sam and Gus below show none.
-            Assert.Contains("[▼ Bob Kerman]\n  Scientist, level 2\n  [KoffeeStatus]\n  Bob Kerman — Scientist, level 2\n" +
-                "  Assigned\n  ", screens[0]);
+            Assert.Matches(@"\[▼ Bob Kerman\]\n  Scientist, level 2\n  \[KoffeeStatus\]\n  Bob Kerman — Scientist, level 2\n" +
+                @"  Assigned\n  [\w ]+ \(primary\), [\w ]+ \(secondary\)", screens[0]);
             Assert.Contains("Physics: ", screens[0]);
             Assert.Contains("[▼ Unclear assignment (1)]\n  [▶ Sam Kerman]\n  Pilot, level 1\n  Assigned\n" +
                 "  [▼ Other status (1)]\n  [▶ Gus Kerman]\n  Engineer, level 0\n  Missing", screens[0]);
@@ -107,12 +107,12 @@ namespace Koffee.Tests
             Assert.Contains("Komfort: 36.7 %\n  Crew: 2\n  No antenna for a home connection, so the home bonus is not counted.", screens[1]);
             Assert.Contains("Komfort: 46.7 %\n  Crew: 2\n  Assumes a home connection through the craft's antenna.", screens[2]);
             // The crew tab: engineers and scientists free or seated here (not Bill on the station, not Kim on the hulk).
-            Assert.Contains("[x] Dan Kerman — Engineer — Assigned to this craft\n  [ ] Lisa Kerman — Scientist — Assigned to this craft\n" +
-                "  Dan Kerman — Engineer, level 1\n  Assigned to this craft\n  ", screens[3]);
+            Assert.Matches(@"\[x\] Dan Kerman — Engineer — Assigned to this craft\n  \[ \] Lisa Kerman — Scientist — Assigned to this craft\n" +
+                @"  Dan Kerman — Engineer, level 1\n  Assigned to this craft\n  \w+: \d+/10 \(", screens[3]);
             Assert.Contains("Potential at full Komfort:", screens[3]);
             Assert.DoesNotContain("Bill Kerman", screens[3]);
             Assert.DoesNotContain("Kim Kerman", screens[3]);
-            Assert.Contains("Lisa Kerman — Scientist, level 1\n  Assigned to this craft\n  ", screens[4]);
+            Assert.Matches(@"Lisa Kerman — Scientist, level 1\n  Assigned to this craft\n  [\w ]+ \(primary\), ", screens[4]);
             Assert.Contains("Astronomy: ", screens[4]);
         }
 
