@@ -278,7 +278,8 @@ namespace TalbeRel.Koffee.Brp
             BrpNativeIdentity.Preserve(processor);
             // Each live module's current state is written into a copy of its saved snapshot so the
             // recorded vessel matches the live one.
-            foreach (var snapshot in processor.Vessel.protoVessel.protoPartSnapshots)
+            foreach (var snapshot in processor.Vessel.protoVessel?.protoPartSnapshots ??
+                     Enumerable.Empty<ProtoPartSnapshot>())
             {
                 var part = processor.Vessel.parts.FirstOrDefault(p => p.flightID == snapshot.flightID);
                 if (part == null) continue;
