@@ -166,10 +166,11 @@ namespace TalbeRel.Koffee
                 if (attributes == null || attributes.Length == 0) return false;
                 biome = ScienceUtil.GetExperimentBiome(body, latitude, longitude);
                 string identity = biome;
-                // The biome name must be one of the map's attribute names, so an empty or unmapped
-                // result is not accepted as a biome.
+                // The biome name must match one of the map's attribute names with spaces removed,
+                // so an empty or unmapped result is not accepted as a biome.
                 hasBiome = !string.IsNullOrWhiteSpace(identity) &&
-                           attributes.Any(a => a != null && a.name == identity);
+                           attributes.Any(a => a != null && a.name != null &&
+                                               a.name.Replace(" ", "") == identity);
                 return hasBiome;
             }
             catch (Exception e)

@@ -179,7 +179,8 @@ namespace TalbeRel.Koffee {
                         && (body.BiomeMap?.Attributes == null
                             || !body.BiomeMap.Attributes.Any(attribute =>
                                 attribute != null
-                                && attribute.name == biome))) {
+                                && attribute.name != null
+                                && attribute.name.Replace(" ", "") == biome))) {
                         throw new InvalidOperationException(
                             "Certified surface biome is unavailable."
                         );

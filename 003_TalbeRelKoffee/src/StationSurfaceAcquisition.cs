@@ -40,9 +40,9 @@ namespace TalbeRel.Koffee {
                     lon = (((lon + 180d) % 360d) + 360d) % 360d - 180d;
                     string biome; bool registered; if (!StationExperimentEnvironment.TryBiome(body, lat, lon, out biome, out registered)) return Fail(reason, out error);
                     // Runs only when TryBiome reports the name as registered in the map; First
-                    // throws if no attribute carries that exact name, and the catch below turns
-                    // that into the Biome error.
-                    var held = registered ? body.BiomeMap.Attributes.First(a => a != null && a.name == biome) : null;
+                    // throws if no attribute carries that name once its spaces are removed, and the
+                    // catch below turns that into the Biome error.
+                    var held = registered ? body.BiomeMap.Attributes.First(a => a != null && a.name != null && a.name.Replace(" ", "") == biome) : null;
                     // An unregistered biome yields an empty list, which ResultText reports with
                     // the no-map message instead of a name.
                     var biomes = registered ? new[] { new StationObservedBiome(biome, held.localizationTag, ScienceUtil.GetBiomedisplayName(body, biome)) } : Array.Empty<StationObservedBiome>();

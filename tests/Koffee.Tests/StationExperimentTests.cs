@@ -81,6 +81,17 @@ namespace Koffee.Tests
         }
 
         [Fact]
+        public void ALandedRunInABiomeOfTwoWordsIsBoundToItAndDelivers()
+        {
+            var run = EngineeringTests.RunInstalled(Load + "focus Kerbin Base\nevent KoffeeExperimentManager ModuleKoffeeExperimentManager AssignEngineer\n"
+                + "event KoffeePressureDevice ModuleKoffeeExperiment AssignScientist\n" + Start("KoffeePressureDevice") + "run 6000 4\nprint vessel\n",
+                gameData => EngineeringTests.Edit(gameData, "../stubs/Game/GameData/Stock/Bodies.cfg", cfg => cfg.Replace("name = Grasslands", "name = Grass Lands")));
+            var menu = Menu(run.After("print vessel"), "KoffeePressureDevice");
+            Assert.Contains("Status: Result delivered", menu);
+            Assert.Contains("Bound surface site: Kerbin / Grass Lands", menu);
+        }
+
+        [Fact]
         public void RunIsPausedAndResumedByHandAndItsProgressWaits()
         {
             var run = KoffeeHostRun.Run(Station + "print vessel\n"

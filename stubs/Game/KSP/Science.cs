@@ -124,12 +124,13 @@ public static class ScienceUtil
             return v.altitude < Threshold(body, "flyingAltitudeThreshold", body.atmosphereDepth / 2) ? ExperimentSituations.FlyingLow : ExperimentSituations.FlyingHigh;
         return v.altitude < Threshold(body, "spaceAltitudeThreshold", body?.Radius ?? 0) ? ExperimentSituations.InSpaceLow : ExperimentSituations.InSpaceHigh;
     }
-    /// <summary>The name of the biome at the latitude and longitude (degrees); empty where the body has no biomes.</summary>
+    /// <summary>The name of the biome at the latitude and longitude (degrees), without its spaces as in a subject's id;
+    /// empty where the body has no biomes.</summary>
     public static string GetExperimentBiome(CelestialBody body, double lat, double lon) =>
-        body?.BiomeMap?.GetAtt(lat * Math.PI / 180, lon * Math.PI / 180)?.name ?? "";
+        body?.BiomeMap?.GetAtt(lat * Math.PI / 180, lon * Math.PI / 180)?.name.Replace(" ", "") ?? "";
     public static string GetBiomedisplayName(CelestialBody body, string biome)
     {
-        var att = body?.BiomeMap?.Attributes?.FirstOrDefault(a => a.name == biome);
+        var att = body?.BiomeMap?.Attributes?.FirstOrDefault(a => a.name == biome || a.name.Replace(" ", "") == biome);
         return string.IsNullOrEmpty(att?.displayname) ? biome ?? "" : att.displayname;
     }
     /// <summary>The strongest antenna on the vessel that can reach home; null when none can.</summary>
