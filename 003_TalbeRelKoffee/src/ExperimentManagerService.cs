@@ -99,14 +99,15 @@ internal static class ExperimentManagerService {
             string name = manager.Node.GetValue("assignedEngineer") ?? "";
             if (string.IsNullOrEmpty(name) || !seen.Add(name)) { continue; }
             if (!ValidEngineer(crew.FirstOrDefault(c => c.name == name))) { reason = StationExperimentPauseReason.EngineerAbsentOrInvalid; continue; }
-            if (update && managers.Any(m => m.Node.GetValue("activeManagerId") != manager.Part.persistentId.ToString(CultureInfo.InvariantCulture))) {
+            bool changed = managers.Any(m => m.Node.GetValue("activeManagerId") != manager.Part.persistentId.ToString(CultureInfo.InvariantCulture));
+            if (update && changed) {
                 manager.Node.SetValue("validSinceUT", now.ToString("R", CultureInfo.InvariantCulture), true);
                 foreach (var peer in managers) { peer.Node.SetValue("activeManagerId", manager.Part.persistentId.ToString(CultureInfo.InvariantCulture), true); }
             }
             double valid;
             double.TryParse(manager.Node.GetValue("validSinceUT"), NumberStyles.Float, CultureInfo.InvariantCulture, out valid);
             // If validSinceUT is missing, unparsable or not finite, it falls back to now.
-            if (!ExperimentContainerState.Finite(valid)) { valid = now; }
+            if (!ExperimentContainerState.Finite(valid) || manager.Node.GetValue("topologySignature") != signature || (!update && changed)) { valid = now; }
             reason = StationExperimentPauseReason.None;
             return new ExperimentManagerContext { Id = manager.Part.persistentId, EngineerName = name, ValidSince = valid };
         }
