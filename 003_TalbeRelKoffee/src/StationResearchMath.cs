@@ -64,8 +64,9 @@ namespace TalbeRel.Koffee
                     accumulated = StationResearchMath.Credit(
                         required, accumulated, rate, Math.Min(remaining, slice.WeightedSeconds));
                     consumed += slice.WorkSeconds;
-                    // Any slice covered less than fully, beyond 1e-8, marks the whole interval as
-                    // partly covered.
+                    if (accumulated >= required) { break; }
+                    // Any slice that does not finish the work and is covered less than fully,
+                    // beyond 1e-8, marks the whole interval as partly covered.
                     if (slice.WorkSeconds + 1e-08 < end - cursor) { full = false; }
                     cursor = end;
                 }
