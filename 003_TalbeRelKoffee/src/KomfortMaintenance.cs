@@ -324,13 +324,13 @@ namespace TalbeRel.Koffee
                 // time they fall.
                 if (!state.LowAutonomy) state.LowAutonomyWarned = false;
                 bool completed = state.ProgressSeconds >= state.Duration;
-                bool degraded = state.RepairStartHours > 0;
+                bool preventive = state.RepairStartHours > 0;
                 // Completion clears all repair fields, since TryRead treats a zero RepairSeconds
                 // as no active repair; the service re-enables only with hours left and outside the
                 // deadly scenario.
                 if (completed) { state.RemainingHours = state.RepairTargetHours; state.InProgress = false; state.ProgressSeconds = 0; state.Paused = false; state.KitsPaid = false; state.RepairSeconds = state.RepairStartHours = state.RepairTargetHours = 0; unit.Definition.serviceEnabled = state.RemainingHours > 0 && !DeadlyScenario.Active(vessel); changed = true; }
                 unit.Store(state);
-                if (completed) KoffeeLonapse.MaintenanceCompleted(unit.Definition.part, kerbal, degraded, end);
+                if (completed) KoffeeLonapse.MaintenanceCompleted(unit.Definition.part, kerbal, preventive, end);
             }
             return changed;
         }

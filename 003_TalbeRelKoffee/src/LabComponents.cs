@@ -141,11 +141,11 @@ namespace TalbeRel.Koffee {
 			// The second Inputs.Count read marks where inputs are debited; Adjust is inserted just
 			// before it.
 			for (int i = 1; i + 6 < code.Count; i++) if (code[i].Calls(inputs) && code[i + 3].Calls(count)) { calls++; if (calls == 2) debit = i - 1; }
-			int efficiencyIndex = code.FindIndex(c => c.opcode == OpCodes.Stloc_3) - 1, outputIndex = code.FindIndex(c => c.opcode == OpCodes.Ldsfld && c.operand is FieldInfo && ((FieldInfo)c.operand).Name == "OnResourceConverterOutput") + 1;
-			if (calls != 2 || debit < 0 || efficiencyIndex < 0 || outputIndex <= 0 || !code[debit].IsLdarg() || !code[efficiencyIndex].IsLdarg() || !code[outputIndex].IsLdarg()) throw new InvalidOperationException("Unknown ProcessRecipe input debit boundary.");
-			// Pushes interval, delta, efficiency and the module into Adjust and stores the result
+			int deltaIndex = code.FindIndex(c => c.opcode == OpCodes.Stloc_3) - 1, outputIndex = code.FindIndex(c => c.opcode == OpCodes.Ldsfld && c.operand is FieldInfo && ((FieldInfo)c.operand).Name == "OnResourceConverterOutput") + 1;
+			if (calls != 2 || debit < 0 || deltaIndex < 0 || outputIndex <= 0 || !code[debit].IsLdarg() || !code[deltaIndex].IsLdarg() || !code[outputIndex].IsLdarg()) throw new InvalidOperationException("Unknown ProcessRecipe input debit boundary.");
+			// Pushes interval, efficiency, delta and the module into Adjust and stores the result
 			// back as the interval.
-			var call = new List<CodeInstruction> { new CodeInstruction(OpCodes.Ldloc_3), new CodeInstruction(OpCodes.Ldloc_1), new CodeInstruction(code[efficiencyIndex].opcode, code[efficiencyIndex].operand), new CodeInstruction(code[outputIndex].opcode, code[outputIndex].operand), new CodeInstruction(OpCodes.Call, AccessTools.DeclaredMethod(typeof(LabPatches), "Adjust")), new CodeInstruction(OpCodes.Stloc_3) };
+			var call = new List<CodeInstruction> { new CodeInstruction(OpCodes.Ldloc_3), new CodeInstruction(OpCodes.Ldloc_1), new CodeInstruction(code[deltaIndex].opcode, code[deltaIndex].operand), new CodeInstruction(code[outputIndex].opcode, code[outputIndex].operand), new CodeInstruction(OpCodes.Call, AccessTools.DeclaredMethod(typeof(LabPatches), "Adjust")), new CodeInstruction(OpCodes.Stloc_3) };
 			// Jumps to the old debit start must land on the inserted call, so its labels are
 			// moved.
 			call[0].labels.AddRange(code[debit].labels); code[debit].labels.Clear(); code.InsertRange(debit, call);
