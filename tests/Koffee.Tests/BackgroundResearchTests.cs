@@ -11,7 +11,7 @@ using Xunit;
 namespace Koffee.Tests
 {
     /// <summary>Station research on unloaded vessels, its pauses, the power provider stamp of a save, and loading the
-    /// station again (issue 6).</summary>
+    /// station again.</summary>
     public class BackgroundResearchTests
     {
         const string Save = "tests/Koffee.Tests/Data/Background/station.sfs";

@@ -9,7 +9,7 @@ namespace Koffee.Tests
 {
     /// <summary>The add-on for the background-resource mod: research, comfort services, emergency generation and engineers
     /// on unloaded vessels through the mod's solver, the plug-in's module states after the mod restores a vessel, and the
-    /// mod's worker-thread log (issue 17).</summary>
+    /// mod's worker-thread log.</summary>
     public class BackgroundResourceTests
     {
         const string Mod = "BackgroundResourceProcessing";

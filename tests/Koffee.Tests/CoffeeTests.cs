@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Koffee.Tests
 {
-    /// <summary>Coffee, Kaffeinated state, crew profiles, the crew tooltip and an EVA kerbal's cup (issue 4).</summary>
+    /// <summary>Coffee, Kaffeinated state, crew profiles, the crew tooltip and an EVA kerbal's cup.</summary>
     public class CoffeeTests
     {
         const string Save = "tests/Koffee.Tests/Data/Coffee/coffee.sfs";

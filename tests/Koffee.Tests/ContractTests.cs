@@ -6,7 +6,7 @@ using Xunit;
 namespace Koffee.Tests
 {
     /// <summary>The contracts add-on with the contracts mod: the hardware requirement, the laboratory, assigned engineer
-    /// and station anchor parameters, the KoffeeCanExpand expression (issue 16). The contract pack is test data given
+    /// and station anchor parameters, the KoffeeCanExpand expression. The contract pack is test data given
     /// to the host as an extra GameData folder; a second folder holds a pack with mistakes.</summary>
     public class ContractTests
     {

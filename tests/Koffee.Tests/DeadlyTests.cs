@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Koffee.Tests
 {
-    /// <summary>Survival mode: air reserve, health and death, the EVA suit filter, notices, catch-up, strict save, the pre-save flush (issue 12).</summary>
+    /// <summary>Survival mode: air reserve, health and death, the EVA suit filter, notices, catch-up, strict save, the pre-save flush.</summary>
     public class DeadlyTests
     {
         const string Save = "tests/Koffee.Tests/Data/Deadly/deadly.sfs";

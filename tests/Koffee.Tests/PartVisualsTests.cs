@@ -9,7 +9,7 @@ using Xunit;
 namespace Koffee.Tests
 {
     /// <summary>Part visuals: docking ports and attach nodes shown with a model piece, cabin lights and window glow, model
-    /// textures from the config, the declared power draw in the part info; the cue mod and the texture mod (issue 15).</summary>
+    /// textures from the config, the declared power draw in the part info; the cue mod and the texture mod.</summary>
     public class PartVisualsTests
     {
         const string Data = "tests/Koffee.Tests/Data/Visuals/";
