@@ -127,7 +127,7 @@ namespace TalbeRel.Koffee
     {
         internal const double FilterMaximum = 21600d;
         internal readonly DeadlyAirState Air = new DeadlyAirState();
-        internal double Filter = 21600d;
+        internal double Filter = FilterMaximum;
     }
 
     internal sealed class DeadlyEnvironment

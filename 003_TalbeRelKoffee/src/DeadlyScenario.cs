@@ -107,7 +107,7 @@ namespace TalbeRel.Koffee
         // The last vessel to baseline a part owns it. OnSave writes a part only under the vessel
         // that owns it now.
         foreach (uint part in parts) owner.partOrigins[part] = vessel.id;
-      } else foreach (string name in members) if (!owner.evas.ContainsKey(name)) { var air = new DeadlyEva(); air.Air.Start(now); owner.evas.Add(name, air); }
+      } else foreach (string name in members) if (!owner.evas.ContainsKey(name)) { var suit = new DeadlyEva(); suit.Air.Start(now); owner.evas.Add(name, suit); }
       // UT only moves forward, so a crew member who returns is never charged again for time
       // already applied.
       foreach (string name in members) { if (!owner.health.TryGetValue(name, out var h)) owner.health.Add(name, h = new DeadlyHealth()); h.UT = Math.Max(h.UT, now); }
@@ -129,8 +129,8 @@ namespace TalbeRel.Koffee
       if (!owner.vessels.TryGetValue(vessel.id, out var entry)) return Math.Min(to, from + 1);
       // If air is unknown, the step limit falls back to the smallest positive health of the crew.
       // With no crew, it is 21600 s.
-      double fallback = entry.Members.Where(owner.health.ContainsKey).Select(n=>owner.health[n].Points).Where(p=>p>0).DefaultIfEmpty(21600).Min();
-      if (vessel.isEVA) { foreach (string name in entry.Members) if (owner.evas.TryGetValue(name, out var air)) to = Math.Min(to, from + Math.Max(0.0000001, air.Filter > 0 ? air.Filter : (air.Air.Air > 0 ? air.Air.Air : fallback))); }
+      double fallback = entry.Members.Where(owner.health.ContainsKey).Select(n=>owner.health[n].Points).Where(p=>p>0).DefaultIfEmpty(DeadlyHealth.Maximum).Min();
+      if (vessel.isEVA) { foreach (string name in entry.Members) if (owner.evas.TryGetValue(name, out var suit)) to = Math.Min(to, from + Math.Max(0.0000001, suit.Filter > 0 ? suit.Filter : (suit.Air.Air > 0 ? suit.Air.Air : fallback))); }
       else to = Math.Min(to, from + Math.Max(0.0000001, entry.State.Air > 0 ? entry.State.Air : fallback));
       return to;
     }
@@ -175,10 +175,10 @@ namespace TalbeRel.Koffee
           foreach (string name in members)
           {
             if (!owner.health.ContainsKey(name)) owner.health.Add(name, new DeadlyHealth { UT = cursor }); var h = owner.health[name]; var air = vessel.isEVA ? owner.evas[name].Air : entry.State;
-            bool exposed = vessel.isEVA ? owner.evas[name].Filter > 0 || c.Oxygen : sufficient;
+            bool breathing = vessel.isEVA ? owner.evas[name].Filter > 0 || c.Oxygen : sufficient;
             // Without breathable air, the slice ends when both the remaining air and the health
             // run out. With 100 s of air and 50 health points, it ends at cursor + 150.
-            if (enabled && !exposed) { h.Recovering = false; end = Math.Min(end, cursor + air.Air + h.Points); }
+            if (enabled && !breathing) { h.Recovering = false; end = Math.Min(end, cursor + air.Air + h.Points); }
             // A suit filter that runs out partway changes exposure, so the slice ends when the
             // filter is used up.
             if (enabled && vessel.isEVA && owner.evas[name].Filter > 0) end = Math.Min(end, cursor + owner.evas[name].Filter);
@@ -194,7 +194,7 @@ namespace TalbeRel.Koffee
             // EVA crew each step their own suit air. The vessel entry is only rebased so that its
             // UT keeps pace.
             foreach (string name in members.Where(n => owner.health[n].Points > 0))
-            { var air = owner.evas[name]; bool filtered = air.Filter > 0 || c.Oxygen; Step(air.Air, new[] { name }, filtered, ref cursor, ref end, owner, entry, enabled); if (enabled) air.Filter = Math.Max(0, air.Filter - (end - cursor)); }
+            { var suit = owner.evas[name]; bool filtered = suit.Filter > 0 || c.Oxygen; Step(suit.Air, new[] { name }, filtered, ref cursor, ref end, owner, entry, enabled); if (enabled) suit.Filter = Math.Max(0, suit.Filter - (end - cursor)); }
             entry.State.Rebase(end);
           }
           else Step(entry.State, members, sufficient, ref cursor, ref end, owner, entry, enabled);
@@ -202,8 +202,8 @@ namespace TalbeRel.Koffee
           {
             var h = owner.health[name]; h.UT = Math.Max(h.UT, end);
             // The critical notice fires once per crew member, at one hour of health or less, and
-            // not while recovering. The flag stays set after it fires.
-            if (enabled && h.Points <= 3600 && h.Points > 0 && !h.Recovering && !h.CriticalAnnounced) { h.CriticalAnnounced = true; entry.Raise(DeadlyNotice.Critical); }
+            // not while recovering. Health rising above Critical again clears the flag.
+            if (enabled && h.Points <= DeadlyHealth.Critical && h.Points > 0 && !h.Recovering && !h.CriticalAnnounced) { h.CriticalAnnounced = true; entry.Raise(DeadlyNotice.Critical); }
             if (enabled && h.Points <= 0) Died(owner, vessel, entry, name, crewChanged);
           }
           cursor = end;
@@ -223,8 +223,8 @@ namespace TalbeRel.Koffee
       else { var part=vessel.protoVessel?.protoPartSnapshots.FirstOrDefault(p=>p.protoModuleCrew.Any(c=>c.name==name));crew=part?.protoModuleCrew.FirstOrDefault(c=>c.name==name);if(part==null||crew==null)return false;part.RemoveCrew(crew);vessel.RemoveCrew(crew);if(crew.rosterStatus!=ProtoCrewMember.RosterStatus.Dead)crew.Die();if(vessel.isEVA)vessel.Die();}
       return true;
     }
-    static void Step(DeadlyAirState air, string[] exposed, bool filtered, ref double cursor, ref double end, DeadlyScenario owner, Entry entry, bool enabled)
-      => entry.Raise(air.Advance(cursor, end, enabled, filtered, (c, d, recovery) => { foreach (string n in exposed) owner.health[n].Apply(c, d, recovery); }));
+    static void Step(DeadlyAirState air, string[] exposed, bool sufficient, ref double cursor, ref double end, DeadlyScenario owner, Entry entry, bool enabled)
+      => entry.Raise(air.Advance(cursor, end, enabled, sufficient, (c, d, recovery) => { foreach (string n in exposed) owner.health[n].Apply(c, d, recovery); }));
     static void Died(DeadlyScenario owner, Vessel vessel, Entry e, string name, Action<int> crewChanged)
     {
       var h=owner.health[name];if(!Kill(vessel,name))return;
@@ -241,12 +241,12 @@ namespace TalbeRel.Koffee
     /// 6*3600 health points count as full health, so the fraction can go above 1 if points exceed
     /// that.
     /// </summary>
-    internal static double? HealthFraction(string name)=>OptionsAt(Planetarium.GetUniversalTime()).Enabled&&Health(name)!=null?Health(name).Points/(6*3600):(double?)null;
+    internal static double? HealthFraction(string name)=>OptionsAt(Planetarium.GetUniversalTime()).Enabled&&Health(name)!=null?Health(name).Points/DeadlyHealth.Maximum:(double?)null;
     /// <summary>
     /// 64800 s of air counts as full. lastKnown marks a value that has not been advanced to the
     /// current time.
     /// </summary>
-    internal static double? AirFraction(Guid id,out bool lastKnown){lastKnown=false;var owner=Current;if(!OptionsAt(Planetarium.GetUniversalTime()).Enabled||owner==null||!owner.vessels.TryGetValue(id,out var entry))return null;var air=entry.Members.Select(Eva).FirstOrDefault(s=>s!=null)?.Air??entry.State;if(!air.Initialized)return null;lastKnown=air.UT<Planetarium.GetUniversalTime();return air.Air/64800;}
+    internal static double? AirFraction(Guid id,out bool lastKnown){lastKnown=false;var owner=Current;if(!OptionsAt(Planetarium.GetUniversalTime()).Enabled||owner==null||!owner.vessels.TryGetValue(id,out var entry))return null;var air=entry.Members.Select(Eva).FirstOrDefault(s=>s!=null)?.Air??entry.State;if(!air.Initialized)return null;lastKnown=air.UT<Planetarium.GetUniversalTime();return air.Air/DeadlyAirState.AirMaximum;}
     internal static string Warning(Guid vesselId)
     {
       Entry entry=null;
@@ -259,7 +259,7 @@ namespace TalbeRel.Koffee
     {
       if(!OptionsAt(Planetarium.GetUniversalTime()).Enabled||Read(vesselId)==null)return"";
       var state=Read(vesselId);
-      return Localizer.Format("#Koffee_Health_Air"+(state.Air<=0?"Dangerous":state.Air>=64800?"Clean":"Deteriorating"));
+      return Localizer.Format("#Koffee_Health_Air"+(state.Air<=0?"Dangerous":state.Air>=DeadlyAirState.AirMaximum?"Clean":"Deteriorating"));
     }
     public void Update()
     {
@@ -336,7 +336,7 @@ namespace TalbeRel.Koffee
         string crew = child.GetValue("crew") ?? ""; var state = new DeadlyHealth();
         if (!DeadlyStateCodec.One(child,"crew")||string.IsNullOrWhiteSpace(crew) || health.ContainsKey(crew)
             || !DeadlyStateCodec.One(child,"schema")||child.GetValue("schema") != "2"
-            || !DeadlyStateCodec.ReadNumber(child, "hp", 21600, out state.Points)
+            || !DeadlyStateCodec.ReadNumber(child, "hp", DeadlyHealth.Maximum, out state.Points)
             || !DeadlyStateCodec.ReadNumber(child, "ut", double.MaxValue, out state.UT)
             || !DeadlyStateCodec.Boolean(child, "recovering", out state.Recovering)
             || !DeadlyStateCodec.Boolean(child, "dead", out state.DeathApplied)
@@ -348,7 +348,7 @@ namespace TalbeRel.Koffee
       {
         string crew = child.GetValue("crew") ?? "";
         // A suit record needs a health record already loaded for the same crew member.
-        if (!DeadlyStateCodec.One(child,"crew")||!health.ContainsKey(crew) || evas.ContainsKey(crew) || !DeadlyStateCodec.TryRead(child, out var state) || !DeadlyStateCodec.ReadNumber(child, "filter", 21600, out double filter)) Preserve(child);
+        if (!DeadlyStateCodec.One(child,"crew")||!health.ContainsKey(crew) || evas.ContainsKey(crew) || !DeadlyStateCodec.TryRead(child, out var state) || !DeadlyStateCodec.ReadNumber(child, "filter", DeadlyEva.FilterMaximum, out double filter)) Preserve(child);
         else { var value = new DeadlyEva { Filter = filter }; value.Air.Start(state.UT); value.Air.Air = state.Air; value.Air.Episode = state.Episode; evas.Add(crew, value); }
       }
       // Crew listed on a vessel with no health record would give KeyNotFound during Advance.

@@ -25,7 +25,7 @@ namespace TalbeRel.Koffee
                 Boolean(n, "initialized", out s.Initialized) &&
                 Boolean(n, "episode", out s.Episode) && Boolean(n, "emergency", out s.Emergency) &&
                 ReadNumber(n, "ut", double.MaxValue, out s.UT) &&
-                ReadNumber(n, "air", 64800d, out s.Air);
+                ReadNumber(n, "air", DeadlyAirState.AirMaximum, out s.Air);
         }
 
         internal static bool One(ConfigNode n, string key) { return n.GetValues(key).Length == 1; }
