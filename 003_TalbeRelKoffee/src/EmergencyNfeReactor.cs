@@ -112,16 +112,16 @@ namespace TalbeRel.Koffee
                 // Parts with zero or several emergency modules are skipped since their snapshot
                 // modules cannot be paired unambiguously.
                 if (emergency.Length != 1) continue;
-                var partModule = proto.partPrefab ?? proto.partInfo?.partPrefab;
-                var module = partModule?.Modules.OfType<ModuleEmergencySupport>().ToArray();
-                if (module == null || module.Length != 1 || !module[0].Configured) continue;
-                var services = proto.modules.Where(m => m.moduleName == "ModuleKomfortService").ToArray(); var nuclear = module[0].UsesNfeReactor;
+                var prefab = proto.partPrefab ?? proto.partInfo?.partPrefab;
+                var modules = prefab?.Modules.OfType<ModuleEmergencySupport>().ToArray();
+                if (modules == null || modules.Length != 1 || !modules[0].Configured) continue;
+                var services = proto.modules.Where(m => m.moduleName == "ModuleKomfortService").ToArray(); var nuclear = modules[0].UsesNfeReactor;
                 var generators = proto.modules.Where(m => m.moduleName == (nuclear ? "ModuleSystemHeatFissionReactor" : "ModuleGenerator")).ToArray();
                 if (services.Length != 1 || generators.Length != 1) continue;
                 var service = services[0]; var generator = generators[0];
                 // An absent or unparsable value counts as disabled.
                 bool enabled; bool.TryParse(service.moduleValues.GetValue("serviceEnabled"), out enabled);
-                result.Add(new Device { Id = proto.persistentId, GenerationRate = module[0].electricChargePerSecond, NativeReactor = nuclear, Enabled = enabled, Switch = on => { service.moduleValues.SetValue("serviceEnabled", on.ToString(), true); if (nuclear) EmergencyNfeReactor.SwitchSnapshot(generator.moduleValues, on, Planetarium.GetUniversalTime()); else generator.moduleValues.SetValue("generatorIsActive", on.ToString(), true); } });
+                result.Add(new Device { Id = proto.persistentId, GenerationRate = modules[0].electricChargePerSecond, NativeReactor = nuclear, Enabled = enabled, Switch = on => { service.moduleValues.SetValue("serviceEnabled", on.ToString(), true); if (nuclear) EmergencyNfeReactor.SwitchSnapshot(generator.moduleValues, on, Planetarium.GetUniversalTime()); else generator.moduleValues.SetValue("generatorIsActive", on.ToString(), true); } });
             }
             // Sorted by persistent id so both paths yield a stable order.
             return result.OrderBy(d => d.Id).ToList();

@@ -315,11 +315,11 @@ namespace TalbeRel.Koffee
             // Usable fuel is limited by both the remaining fuel and the free waste space, less a
             // 1e-6 margin. With 2 fuel, waste max 5 and waste amount 4, this gives min(2, 1) -
             // 1e-6 = 0.999999.
-            var freeWaste = Math.Max(0d, Math.Min(fuel?.amount ?? 0d, waste == null ? 0d : waste.maxAmount - waste.amount) - 1e-6);
+            var usableFuel = Math.Max(0d, Math.Min(fuel?.amount ?? 0d, waste == null ? 0d : waste.maxAmount - waste.amount) - 1e-6);
             // Amount over rate gives seconds, which are divided by 9201600 for the years shown. A
             // rate that is not above zero, including NaN, shows no data.
             nuclearYearsDisplay = fuel == null || waste == null || !(reactorFuelPerSecond > 0d) ? Localizer.Format("#Koffee_Crew_NoData") :
-                Localizer.Format("#Koffee_Emergency_YearsValue", (freeWaste / reactorFuelPerSecond / 9201600d).ToString("0.0", CultureInfo.CurrentCulture));
+                Localizer.Format("#Koffee_Emergency_YearsValue", (usableFuel / reactorFuelPerSecond / 9201600d).ToString("0.0", CultureInfo.CurrentCulture));
         }
         internal static string Nuclear(PartResource resource) => resource == null ? Localizer.Format("#Koffee_Crew_NoData") :
             Localizer.Format("#Koffee_Emergency_Units", resource.amount.ToString("0.000", CultureInfo.CurrentCulture), resource.maxAmount.ToString("0.000", CultureInfo.CurrentCulture));
