@@ -242,8 +242,8 @@ namespace TalbeRel.Koffee
                 return new EngineeringCandidate<ProtoCrewMember>[0];
             }
 
-            // Only the exact harvester type gets Harvester affinity; any other type, including
-            // harvester subclasses, counts as Converter.
+            // Only the exact harvester type gets Extraction affinity; any other type, including
+            // harvester subclasses, gets Refining.
             EngineeringAffinity affinity = converter.GetType()
                   == typeof(ModuleResourceHarvester)
                 ? EngineeringAffinity.Extraction

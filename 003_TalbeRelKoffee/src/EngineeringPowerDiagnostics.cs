@@ -94,7 +94,7 @@ namespace TalbeRel.Koffee {
                     return "route=" + visibility + " UT=[" + Number(from) + "," + Number(to) + "] elapsedUT=" + Number(elapsed)
                         + "s vessel=" + part.vessel.id + ":" + Text(part.vessel.vesselName)
                         + " part=" + part.flightID + ":" + part.persistentId + ":" + Text(part.partInfo?.name ?? part.name)
-                        + " module=" + module.GetType().Name + "#" + ((IList<PartModule>)part.Modules.Cast<PartModule>().ToList()).IndexOf(module) + ":"
+                        + " module=" + module.GetType().Name + "#" + part.Modules.Cast<PartModule>().ToList().IndexOf(module) + ":"
                         + RuntimeHelpers.GetHashCode(module)
                         + " mode=" + Text(mode) + " loaded=" + part.vessel.loaded + " packed=" + part.vessel.packed
                         + " warp=" + TimeWarp.WarpMode + "/" + Number(TimeWarp.CurrentRate)

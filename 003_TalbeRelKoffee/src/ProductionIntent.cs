@@ -4,7 +4,7 @@ using System.Linq;
 using static TalbeRel.Koffee.EngineeringMath;
 
 namespace TalbeRel.Koffee {
-    /// <summary>Small deterministic comparator for strict AI guards.</summary>
+    /// <summary>A crew member offered for engineering work, with the score, persistent id and name that order it.</summary>
     internal readonly struct EngineeringCandidate<T>
     {
         internal readonly T Worker;
