@@ -304,7 +304,7 @@ namespace TalbeRel.Koffee
             if (string.IsNullOrEmpty(name)) throw new ArgumentException("name");
             if (laboratoryPersistentId == 0) throw new ArgumentException("laboratoryPersistentId");
             // Reassigning the same scientist and lab returns this without a new revision. A null
-            // display name is compared as empty, but line 279 stores the name in its place. So a
+            // display name is compared as empty, but Copy below stores the name in its place. So a
             // repeated call with a null display name still counts as a change.
             if (string.Equals(AssignedKerbalName, name, StringComparison.Ordinal) && string.Equals(AssignedKerbalDisplayName, displayName ?? "", StringComparison.Ordinal) && AssignedLaboratoryPersistentId == laboratoryPersistentId) return this;
             // A new assignment always drops any slot binding.
@@ -411,7 +411,7 @@ namespace TalbeRel.Koffee
             // may carry at most 900 points. The 1e-8 slack absorbs floating-point rounding in the
             // caller's arithmetic.
             if (seconds == 0 && points != 0 || seconds > measured + 1e-8 ||
-                points > seconds * 900.0 / 3600 + 1e-8) return this;
+                points > seconds * StationResearchMath.MaximumRatePerHour / 3600 + 1e-8) return this;
             // Time and points are credited only when the previous checkpoint was verified. After a
             // rebase or a clock reversal the next interval still advances the checkpoint but earns
             // nothing.

@@ -91,7 +91,7 @@ namespace TalbeRel.Koffee
             int schemaValue;
             if (!int.TryParse(schema, NumberStyles.Integer,
                 CultureInfo.InvariantCulture, out schemaValue) ||
-                schemaValue != 5)
+                schemaValue != ExperimentContainerState.CurrentSchemaVersion)
                 return Invalid("Unsupported container schemaVersion '" +
                     schema + "'.", out error);
             string id = node.GetValue("containerId");
@@ -235,7 +235,7 @@ namespace TalbeRel.Koffee
                     out error);
                 // For an Available container, a named scientist needs a nonzero lab id. A lab-id
                 // key without a scientist is rejected even if its value fails to parse.
-                if (schemaValue == 5 &&
+                if (schemaValue == ExperimentContainerState.CurrentSchemaVersion &&
                     ((!string.IsNullOrEmpty(assignedName) && !hasLabId) ||
                     (string.IsNullOrEmpty(assignedName) &&
                     node.HasValue("assignedLaboratoryPersistentId"))))
@@ -248,7 +248,7 @@ namespace TalbeRel.Koffee
                 // ExperimentContainerState exactly. The nulls and zeros stand for the run, result,
                 // extraction and research fields that this state lacks.
                 state = new ExperimentContainerState(
-                    5, containerId,
+                    ExperimentContainerState.CurrentSchemaVersion, containerId,
                     persistedExperiment, status, revision, null, assignedName,
                     assignedDisplayName, parsedLabId, -1, null, 0, null, false,
                     null, null, null, null, null, null, null, null, null,
@@ -420,7 +420,7 @@ namespace TalbeRel.Koffee
                         "Running container contains completed-result fields.",
                         out error);
                 state = new ExperimentContainerState(
-                    5, containerId,
+                    ExperimentContainerState.CurrentSchemaVersion, containerId,
                     persistedExperiment, status, revision, runId, assignedName,
                     assignedDisplayName, parsedLabId, parsedSlot, startUT,
                     effectiveUT, lastUT, verified, checkpointBody,
@@ -522,7 +522,7 @@ namespace TalbeRel.Koffee
             // checkpointVerified is always stored as false on completed states, whatever the node
             // said.
             state = new ExperimentContainerState(
-                5, containerId,
+                ExperimentContainerState.CurrentSchemaVersion, containerId,
                 persistedExperiment, status, revision, runId, assignedName,
                 assignedDisplayName, parsedLabId, parsedSlot, startUT,
                 effectiveUT, lastUT, false, checkpointBody, checkpointSituation,
@@ -546,7 +546,7 @@ namespace TalbeRel.Koffee
             // once".
             Remove(node);
             node.AddValue("schemaVersion",
-                5.ToString(
+                ExperimentContainerState.CurrentSchemaVersion.ToString(
                     CultureInfo.InvariantCulture));
             node.AddValue("containerId", state.ContainerId.ToString("N"));
             node.AddValue("experimentID", state.ExperimentId);

@@ -69,10 +69,10 @@ namespace TalbeRel.Koffee
                 error = KSP.Localization.Localizer.Format("#Koffee_Station_Error_AssignScientist");
                 return false;
             }
-            var part = vessel.parts
+            var lab = vessel.parts
                 .Where(part => part.State != PartStates.DEAD && part.persistentId == state.AssignedLaboratoryPersistentId)
                 .SelectMany(part => part.Modules.OfType<ModuleKoffeeLab>()).FirstOrDefault();
-            var scientist = part?.part.protoModuleCrew?.FirstOrDefault(kerbal =>
+            var scientist = lab?.part.protoModuleCrew?.FirstOrDefault(kerbal =>
                 kerbal != null && string.Equals(kerbal.name, state.AssignedKerbalName, StringComparison.Ordinal));
             if (!ValidScientist(scientist, definition))
             {
@@ -80,12 +80,12 @@ namespace TalbeRel.Koffee
                 return false;
             }
             var body = CurrentBody(vessel);
-            var scientific = CurrentSituation(vessel);
+            var situation = CurrentSituation(vessel);
             var pause = StationExperimentEnvironment.Evaluate(
                 definition,
                 state,
                 vessel,
-                scientific,
+                situation,
                 module.part,
                 null);
             if (pause != StationExperimentPauseReason.None)
@@ -95,7 +95,7 @@ namespace TalbeRel.Koffee
             }
             // The lab is checked again at start because it may have lost the capability or left
             // the vessel since assignment.
-            if (part == null || !part.Supports(definition.LabCapability))
+            if (lab == null || !lab.Supports(definition.LabCapability))
             {
                 error = KSP.Localization.Localizer.Format("#Koffee_Station_Error_AssignedLabUnavailable");
                 return false;
@@ -117,17 +117,17 @@ namespace TalbeRel.Koffee
                 }
                 // Entries with a negative slot are not counted, so only real slot indices on this
                 // same lab part block a start.
-                if (otherState.AssignedLaboratoryPersistentId == part.part.persistentId &&
+                if (otherState.AssignedLaboratoryPersistentId == lab.part.persistentId &&
                     otherState.AssignedLaboratorySlot >= 0)
                     occupied.Add(otherState.AssignedLaboratorySlot);
             }
             // With capacity 3 and slots 0 and 2 held by other running work on this lab, the first
             // free slot picked is 1.
-            var slot = Enumerable.Range(0, part.StationSlotCapacity)
+            var slot = Enumerable.Range(0, lab.StationSlotCapacity)
                 .FirstOrDefault(candidate => !occupied.Contains(candidate));
             // FirstOrDefault on an int range yields 0 both for a free slot 0 and for no free slot
             // at all, so the capacity and occupied checks here are what tell the two apart.
-            if (part.StationSlotCapacity <= 0 || occupied.Contains(slot))
+            if (lab.StationSlotCapacity <= 0 || occupied.Contains(slot))
             {
                 error = KSP.Localization.Localizer.Format("#Koffee_Station_Error_NoAssignedLabSlot");
                 return false;
@@ -208,18 +208,18 @@ namespace TalbeRel.Koffee
                 error = KSP.Localization.Localizer.Format("#Koffee_Station_Pause_" + reason);
                 return false;
             }
-            var managerStep = new[] { context.Part, module.part, StationExperimentReadings.RequiredInstrument(definition, vessel, module.part) }
+            var stockPowered = new[] { context.Part, module.part, StationExperimentReadings.RequiredInstrument(definition, vessel, module.part) }
                 .Where(part => part != null)
                 .Any(part => StationStockPower.Rate(part) > 0);
             // When any of the engineer's part, the container or the required instrument draws
             // stock power, the run starts straight away and no team transaction is opened.
-            if (managerStep)
+            if (stockPowered)
             {
                 StationPowerPolicy.Observe(vessel, now);
                 return module.TryStartRun(
                     now,
                     body,
-                    scientific,
+                    situation,
                     slot,
                     out error);
             }
@@ -239,7 +239,7 @@ namespace TalbeRel.Koffee
             if (!module.TryStartRun(
                 now,
                 body,
-                scientific,
+                situation,
                 slot,
                 out error))
                 return false;

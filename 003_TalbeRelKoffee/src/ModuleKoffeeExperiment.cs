@@ -523,8 +523,8 @@ namespace TalbeRel.Koffee
         }
 
         /// <summary>
-        /// This method and TracePersonnel are compiled only when KOFFEE_PERSONNEL_DIAGNOSTICS is
-        /// defined; calls to them vanish otherwise.
+        /// Calls to this method and TracePersonnel are compiled only when
+        /// KOFFEE_PERSONNEL_DIAGNOSTICS is defined; they vanish otherwise.
         /// </summary>
         [System.Diagnostics.Conditional("KOFFEE_PERSONNEL_DIAGNOSTICS")]
         private void TracePersonnelSelector(string observedCandidate,
@@ -731,8 +731,7 @@ namespace TalbeRel.Koffee
                 error = Localizer.Format("#Koffee_Station_Error_PersonnelRequirement");
                 return false;
             }
-            // The kerbal name is passed twice; the shown code gives no separate value for the
-            // second argument.
+            // The kerbal name also serves as the display name.
             state = state.Assign(kerbal.name, kerbal.name, laboratoryPersistentId);
             return true;
         }
@@ -1112,8 +1111,7 @@ namespace TalbeRel.Koffee
             {
                 return;
             }
-            var next = state.MarkSpent(Guid.NewGuid(), kind, now);
-            state = next;
+            state = state.MarkSpent(Guid.NewGuid(), kind, now);
             scienceData = null;
             resultsDialog = null;
             RefreshReviewEvent();

@@ -117,10 +117,10 @@ namespace TalbeRel.Koffee
             // While moving, a positive speed means opening, so a toggle is needed only when the
             // current direction differs from the request; at rest it is needed only when progress
             // is not already at the target end.
-            bool direction = moving
+            bool toggleNeeded = moving
                 ? state.speed > 0f != open
                 : open ? stock.Progress < 1f : stock.Progress > 0f;
-            if (!direction) return;
+            if (!toggleNeeded) return;
             bool manual = stock.allowManualControl;
             bool shielded = stock.allowAnimationWhileShielded;
             try
