@@ -69,8 +69,7 @@ namespace TalbeRel.Koffee
             Store.Load(loaded);
             // Counts parsed nodes before the ledger removes duplicate names, so it can be higher
             // than the number of records kept.
-            int n = loaded.Count;
-            Debug.Log("[Koffee] Loaded " + n + " saved Kaffeinated state(s).");
+            Debug.Log("[Koffee] Loaded " + loaded.Count + " saved Kaffeinated state(s).");
         }
 
         public void Update()

@@ -185,9 +185,8 @@ namespace TalbeRel.Koffee
                 {
                     throw new InvalidOperationException("Invalid saved Koffee salary.");
                 }
-                int level = parsedLevel;
                 var entry = new KerbalSalaryEntry(
-                    level, Read(child, "startUT"), Read(child, "dailyRate"), earning);
+                    parsedLevel, Read(child, "startUT"), Read(child, "dailyRate"), earning);
                 entry.LastUT = Read(child, "lastUT");
                 entry.Dead = dead;
                 double legacyAccrued = Read(child, "accrued");

@@ -106,7 +106,7 @@ namespace TalbeRel.Koffee {
             // Consumers are the caller's part, the experiment part and any required instrument,
             // kept only if alive and on the experiment's vessel; duplicates collapse into one
             // entry.
-            Dictionary<Part,double> consumers=new Part[]{context.part,experiment.part,StationExperimentReadings.RequiredInstrument(definition,experiment.vessel,experiment.part)}.Where(p=>p!=null&&p.State!=PartStates.DEAD&&ReferenceEquals(p.vessel,experiment.vessel)&&experiment.vessel.parts.Contains(p)).Distinct().Cast<Part>().ToArray().ToDictionary(p=>p,p=>Rate(p));
+            Dictionary<Part,double> consumers=new Part[]{context.part,experiment.part,StationExperimentReadings.RequiredInstrument(definition,experiment.vessel,experiment.part)}.Where(p=>p!=null&&p.State!=PartStates.DEAD&&ReferenceEquals(p.vessel,experiment.vessel)&&experiment.vessel.parts.Contains(p)).Distinct().ToArray().ToDictionary(p=>p,p=>Rate(p));
             // The laboratory is billed once, at the higher of its normal rate and its laboratory
             // rate.
             if(laboratory!=null&&laboratory.State!=PartStates.DEAD&&ReferenceEquals(laboratory.vessel,experiment.vessel)&&experiment.vessel.parts.Contains(laboratory))consumers[laboratory]=Math.Max(consumers.TryGetValue(laboratory,out double current)?current:0,Rate(laboratory,true));
@@ -136,7 +136,7 @@ namespace TalbeRel.Koffee {
             // role.
             HashSet<string> scientists=new HashSet<string>(work.Select(w=>w.Scientist),StringComparer.Ordinal),engineers=new HashSet<string>(work.Where(w=>w.IncludeOptionalEngineer).Select(w=>w.Engineer),StringComparer.Ordinal);if(scientists.Overlaps(engineers))return false;
             Dictionary<string,List<KaffeinatedWindow>> simulated=new Dictionary<string,List<KaffeinatedWindow>>(StringComparer.Ordinal);Dictionary<string,int> purchases=new Dictionary<string,int>(StringComparer.Ordinal),existing=new Dictionary<string,int>(StringComparer.Ordinal);
-            foreach(string reviewer in scientists.Concat(engineers)){List<KaffeinatedWindow> windows=paid.TryGetValue(reviewer,out IReadOnlyList<KaffeinatedWindow> value)?value.ToList():new List<KaffeinatedWindow>();if(windows.Any(w=>!Finite(w.StartUT)||w.StartUT<0||!Finite(w.EndUT)||w.EndUT<=w.StartUT))return false;simulated.Add(reviewer,windows);existing.Add(reviewer,windows.Count);purchases.Add(reviewer,0);}
+            foreach(string crewName in scientists.Concat(engineers)){List<KaffeinatedWindow> windows=paid.TryGetValue(crewName,out IReadOnlyList<KaffeinatedWindow> value)?value.ToList():new List<KaffeinatedWindow>();if(windows.Any(w=>!Finite(w.StartUT)||w.StartUT<0||!Finite(w.EndUT)||w.EndUT<=w.StartUT))return false;simulated.Add(crewName,windows);existing.Add(crewName,windows.Count);purchases.Add(crewName,0);}
             // Zero-length work is ignored. Spans longer than 100000 durations, or loops of more
             // than 100000 steps, fail rather than run unbounded.
             StationSupplyWork[] active=work.Where(w=>w.EndUT>w.StartUT).ToArray();double cursor=active.Select(w=>w.StartUT).DefaultIfEmpty(0).Min(),end=active.Select(w=>w.EndUT).DefaultIfEmpty(0).Max();if((end-cursor)/duration>100000)return false;int guard=0;
@@ -147,8 +147,8 @@ namespace TalbeRel.Koffee {
                 double nextCoveredBeginning=item.IncludeOptionalEngineer?Math.Max(NextStart(simulated[item.Scientist],cursor),NextStart(simulated[item.Engineer],cursor)):NextStart(simulated[item.Scientist],cursor);
                 if(nextCoveredBeginning>cursor){next=Math.Min(next,nextCoveredBeginning);continue;}
                 // When no window covers the cursor, a window of length duration is bought starting
-                // at the cursor. Only the slot at the reviewer's original window count is
-                // overwritten, so at most one simulated purchase is kept per reviewer beyond the
+                // at the cursor. Only the slot at the crew member's original window count is
+                // overwritten, so at most one simulated purchase is kept per crew member beyond the
                 // supplied windows; each purchase still raises the count.
                 foreach(string name in item.IncludeOptionalEngineer?new[]{item.Scientist,item.Engineer}:new[]{item.Scientist}){KaffeinatedWindow? window=At(simulated[name],cursor);if(window==null){double expiry=cursor+duration;if(!Finite(expiry)||expiry<=cursor)return false;window=new KaffeinatedWindow(cursor,expiry);int index=existing[name];if(simulated[name].Count==index)simulated[name].Add(window.Value);else simulated[name][index]=window.Value;purchases[name]++;}next=Math.Min(next,window.Value.EndUT);}}
                 // A step that does not advance means no progress is possible, so the estimate

@@ -92,8 +92,7 @@ namespace TalbeRel.Koffee
       }
       if (member.Name != nameof(ExperimentDuration))
         return base.ValidValues(member);
-      IList result = Array.AsReadOnly(durations);
-      return result;
+      return Array.AsReadOnly(durations);
     }
 
     /// <summary>

@@ -341,7 +341,7 @@ namespace TalbeRel.Koffee
         }
         internal double ActivationDuration { get; }
         internal int ActivationCost { get; }
-        internal static KoffeeSettings Defaults { get; } = new KoffeeSettings(DefaultActivationDuration, 1);
+        internal static KoffeeSettings Defaults { get; } = new KoffeeSettings(DefaultActivationDuration, DefaultActivationCost);
         internal static KoffeeSettings Parse(
             System.Collections.Generic.IReadOnlyList<System.Collections.Generic.IReadOnlyDictionary<string, string>> nodes,
             out System.Collections.Generic.IReadOnlyList<string> warnings)
@@ -353,7 +353,7 @@ namespace TalbeRel.Koffee
             {
                 messages.Add("KOFFEE_SETTINGS is missing; defaults will be used: activationDuration="
                     + DefaultActivationDuration.ToString("R", System.Globalization.CultureInfo.InvariantCulture)
-                    + ", activationCost=" + 1.ToString(System.Globalization.CultureInfo.InvariantCulture) + ".");
+                    + ", activationCost=" + DefaultActivationCost.ToString(System.Globalization.CultureInfo.InvariantCulture) + ".");
                 warnings = messages;
                 return Defaults;
             }
@@ -361,13 +361,13 @@ namespace TalbeRel.Koffee
             {
                 messages.Add("Multiple KOFFEE_SETTINGS nodes found; defaults will be used: activationDuration="
                     + DefaultActivationDuration.ToString("R", System.Globalization.CultureInfo.InvariantCulture)
-                    + ", activationCost=" + 1.ToString(System.Globalization.CultureInfo.InvariantCulture) + ".");
+                    + ", activationCost=" + DefaultActivationCost.ToString(System.Globalization.CultureInfo.InvariantCulture) + ".");
                 warnings = messages;
                 return Defaults;
             }
             var node = nodes[0];
             double duration = DefaultActivationDuration;
-            int cost = 1;
+            int cost = DefaultActivationCost;
             // Duration must be a finite value above zero; anything else keeps the default and adds
             // a warning.
             if (!TryGet(node, "activationDuration", out string durationText)
@@ -383,11 +383,11 @@ namespace TalbeRel.Koffee
                     System.Globalization.CultureInfo.InvariantCulture, out int parsedCost)
                 || parsedCost <= 0)
                 messages.Add(Invalid("activationCost", costText,
-                    1.ToString(System.Globalization.CultureInfo.InvariantCulture)));
+                    DefaultActivationCost.ToString(System.Globalization.CultureInfo.InvariantCulture)));
             else cost = parsedCost;
             warnings = messages;
             // Returns the shared defaults instance when both values match it.
-            return duration == DefaultActivationDuration && cost == 1 ? Defaults : new KoffeeSettings(duration, cost);
+            return duration == DefaultActivationDuration && cost == DefaultActivationCost ? Defaults : new KoffeeSettings(duration, cost);
         }
         private static string Invalid(string field, string value, string fallback) =>
             "KOFFEE_SETTINGS." + field + " has invalid value '" + (value ?? "<missing>")
