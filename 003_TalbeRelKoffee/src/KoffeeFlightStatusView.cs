@@ -160,7 +160,7 @@ namespace TalbeRel.Koffee
             // placeholder.
             if (scrollToSupply && Event.current.type == EventType.Repaint)
             {
-                pageScroll[0].y = Math.Max(0,
+                pageScroll[(int)KoffeeFlightTab.Summary].y = Math.Max(0,
                     GUILayoutUtility.GetLastRect().y);
                 scrollToSupply = false;
                 // Closing the other local folds here keeps the page short enough for the forecast
@@ -456,7 +456,7 @@ namespace TalbeRel.Koffee
                     // The offset is taken from this experiment's box within the scroll view's
                     // content, so the scroll view opens with the box at the top; Math.Max keeps
                     // the offset from going negative.
-                    pageScroll[1].y = Math.Max(0, GUILayoutUtility.GetLastRect().y);
+                    pageScroll[(int)KoffeeFlightTab.Experiments].y = Math.Max(0, GUILayoutUtility.GetLastRect().y);
                     // Clearing the target makes the jump happen once, so the player can scroll
                     // away afterwards without being pulled back each frame.
                     scrollToExperiment = null;

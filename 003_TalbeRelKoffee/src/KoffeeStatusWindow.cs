@@ -23,8 +23,8 @@ namespace TalbeRel.Koffee
         /// The width follows the mode: 640 for the roster, 540 in flight, and 460 otherwise.
         /// Dragging uses the same value so the grab strip spans the whole title bar.
         /// </summary>
-        private float CurrentWidth => rosterView != null ? 640f
-            : flightView != null ? 540f : WindowWidth;
+        private float CurrentWidth => rosterView != null ? KoffeeSpaceCenterView.Width
+            : flightView != null ? KoffeeFlightStatusView.Width : WindowWidth;
         private Rect windowRect = new Rect(0, 80, WindowWidth, 120);
         /// <summary>
         /// These positions are static so a reopened or rebuilt window comes back where it was. Each
