@@ -4,8 +4,8 @@ namespace TalbeRel.Koffee
     {
         /// <summary>
         /// Area under the rate as it moves linearly from a to b over the span, each point clamped
-        /// to [lower, upper]. Example: a=0, b=1, seconds=4 gives 0.25 until halfway, then 0.25 to
-        /// 1, total 2.25.
+        /// to [lower, upper]. Example: a=0, b=1, seconds=4 gives 0.25 for the first quarter, then
+        /// 0.25 to 1, total 2.125.
         /// </summary>
         internal static double Integral(double a, double b, double seconds, double lower = 0.25, double upper = 1.0)
         {

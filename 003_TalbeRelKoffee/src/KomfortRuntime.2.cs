@@ -97,8 +97,8 @@ namespace TalbeRel.Koffee
         public void OnDestroy() => indicators?.Dispose();
         public void Update()
         {
-            // Indicators refresh every frame outside the throttle; the false argument marks this
-            // as an unthrottled pass.
+            // Indicators refresh every frame outside the throttle; without force they repaint only
+            // when their state has changed.
             indicators?.SetEnabled(serviceEnabled, overCapacity, false, AutonomyExhausted);
             BaseEvent toggle = Events["ToggleService"];
             if (toggle != null && displayedServiceEnabled != serviceEnabled)

@@ -724,7 +724,7 @@ namespace TalbeRel.Koffee
                 {
                     throw new InvalidOperationException("Komfort observation boundary must advance simulation time.");
                 }
-                bool initial = previous.Sample.Crew > 0;
+                bool crewedAtStart = previous.Sample.Crew > 0;
                 long environmentRevision = DeadlyScenario.Revision;
                 // With no crew or no equipment, nothing draws power, and the span is recorded as
                 // unpowered unless a repair is in progress, since repairs must still go through
@@ -891,7 +891,7 @@ namespace TalbeRel.Koffee
                 {
                     // Life is spent only while enabled and crewed at the start of the step, and
                     // its expiry also zeroes draw.
-                    if (serviceOptions.Enabled && initial && item.Life != null)
+                    if (serviceOptions.Enabled && crewedAtStart && item.Life != null)
                     {
                         item.Life.Spend(to - from);
                         if (item.Life.Remaining <= 0)
