@@ -221,9 +221,9 @@ namespace TalbeRel.Koffee
             // divides by 100.
             double generated = effective * science.dataProcessingMultiplier * contribution * data /
                 Math.Pow(10D, science.researchTime);
-            double science1 = science.scienceMultiplier * generated;
+            double producedScience = science.scienceMultiplier * generated;
             return LabWork.CanAdvance(interval * efficiency / delta,
-                data, ready, contribution, generated, science1, science.scienceCap);
+                data, ready, contribution, generated, producedScience, science.scienceCap);
         }
         private static float TotalContribution(IEnumerable<ProtoCrewMember> scientists, float scientistBonus) =>
             (float)scientists.Sum(kerbal => KerbalPerformance.StockLabContribution(kerbal, scientistBonus));

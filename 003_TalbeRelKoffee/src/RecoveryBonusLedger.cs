@@ -307,7 +307,7 @@ namespace TalbeRel.Koffee
                 state.Dialog = dialog;
             }
 
-            Grant container = submission;
+            Grant outerSubmission = submission;
             // A fresh Grant per call; the outer one is restored in finally so nested submissions
             // stay separate.
             var grantState = new Grant();
@@ -319,7 +319,7 @@ namespace TalbeRel.Koffee
             }
             finally
             {
-                submission = container;
+                submission = outerSubmission;
             }
 
             try
@@ -329,7 +329,7 @@ namespace TalbeRel.Koffee
                 // seen in this recovery, or ineligible parts all get stock science only.
                 if (HighLogic.CurrentGame == null || HighLogic.CurrentGame.Mode == Game.Modes.CAREER ||
                     state == null || scenario == null || !scenario.CanPay || !state.Seen.Add(dataNode) ||
-                    !Eligible(source, part, dataNode, subject.id, out ExperimentContainerState container2,
+                    !Eligible(source, part, dataNode, subject.id, out ExperimentContainerState container,
                         out StationExperimentDefinition definition))
                 {
                     return stock;
@@ -342,8 +342,8 @@ namespace TalbeRel.Koffee
                 // Keyed by container and run, so staging an already-known receipt returns it and a
                 // container is paid at most once across saves.
                 RecoveryBonusReceipt receipt = scenario.Ledger.Stage(
-                    container2.ContainerId,
-                    container2.RunId.Value,
+                    container.ContainerId,
+                    container.RunId.Value,
                     KSP.Localization.Localizer.Format(
                         ResearchAndDevelopment.GetExperiment(definition.Id).experimentTitle),
                     RecoveryBonusLedger.Calculate(stockAmount, definition.RecoveryScienceBonusPercent));

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 
 namespace TalbeRel.Koffee {
-    // Receiver-side electric charge lease. Debits are restored on dispose
+    // Electric charge lease on the parts a consumer part draws from. Debits are restored on dispose
     // unless the lease was committed.
     internal sealed class ScienceOperationCharge : IDisposable {
         private readonly List<KeyValuePair<PartResource, double>> debits =

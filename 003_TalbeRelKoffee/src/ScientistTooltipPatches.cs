@@ -61,10 +61,10 @@ namespace TalbeRel.Koffee
                     if (original.Crew.trait == "Scientist" ||
                         original.Crew.trait == "Engineer")
                     {
-                        string primary = KoffeeResearchDisplay.Specialties(null);
+                        string extraText = KoffeeResearchDisplay.Specialties(null);
                         if (KerbalSpecialtyScenario.TryGetScientistProfile(
                                 original.Crew.name, out ScientistSpecialtyProfile profile))
-                            primary = Localizer.Format(
+                            extraText = Localizer.Format(
                                 "#Koffee_Research_TooltipPrimary",
                                 KoffeeResearchDisplay.Category(profile.PrimaryCategory),
                                 profile.Score(profile.PrimaryCategory).ToString(
@@ -76,9 +76,9 @@ namespace TalbeRel.Koffee
                                     System.Globalization.CultureInfo.InvariantCulture));
                         // Engineers get the engineering text in place of the specialty lines.
                         if (original.Crew.trait == "Engineer")
-                            primary = EngineeringDisplay.Tooltip(original.Crew.name);
-                        description = string.IsNullOrEmpty(description) ? primary :
-                            description + "\n\n" + primary;
+                            extraText = EngineeringDisplay.Tooltip(original.Crew.name);
+                        description = string.IsNullOrEmpty(description) ? extraText :
+                            description + "\n\n" + extraText;
                         show = true;
                     }
                 }

@@ -232,9 +232,9 @@ namespace TalbeRel.Koffee
         /// Maps contract names to mask bits. "Any" is 0, meaning no particular capability, and an
         /// unknown name is -1, which every check rejects.
         /// </summary>
-        public static int Capability(string name) { return name == "Any" ? 0 : name == "StationBasic" ? 1 : name == "BiGEn" ? 2 : name == "MaPhyTec" ? 4 : -1; }
+        public static int Capability(string name) { return name == "Any" ? 0 : name == "StationBasic" ? StationContractRules.Basic : name == "BiGEn" ? StationContractRules.BiGEn : name == "MaPhyTec" ? StationContractRules.MaPhyTec : -1; }
         public static bool HardwareAvailable(string name) { return Capability(name) >= 0 && StationContractFleet.HardwareAvailable(Capability(name)); }
-        public static bool HasLaboratory(Vessel vessel, string name) { var c = StationContractFleet.Observe(vessel); int capability = Capability(name); return c != null && StationContractRules.HasLaboratory(c, capability); }
+        public static bool HasLaboratory(Vessel vessel, string name) { var c = StationContractFleet.Observe(vessel); return c != null && StationContractRules.HasLaboratory(c, Capability(name)); }
         public static bool HasAssignedEngineer(Vessel vessel) { return StationContractFleet.Observe(vessel)?.Engineer == true; }
         public static bool CanExpand(Vessel vessel, string name) { var c = StationContractFleet.Observe(vessel); return c != null && StationContractRules.MissingAdvanced(c, Capability(name)); }
         /// <summary>

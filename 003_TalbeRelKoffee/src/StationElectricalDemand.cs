@@ -13,7 +13,7 @@ internal static class StationElectricalDemand {
         // An unloaded or out-of-policy vessel yields an empty map, which Refresh turns into zero
         // flight demand on every consumer.
         var result=new Dictionary<Part,double>();if(vessel==null||!vessel.loaded||!StationPowerPolicy.Applies(vessel))return result;
-        double now=Planetarium.GetUniversalTime();ExperimentManagerContext manager;bool crewUnknownMayExist;StationExperimentPauseReason pause;
+        double now=Planetarium.GetUniversalTime();ExperimentManagerContext manager;bool hasCrew;StationExperimentPauseReason pause;
         manager=ExperimentManagerService.Select(vessel,now,false,out pause,true);
         if(manager?.Part!=null){
             // First() throws if the manager's part has no ModuleKoffeeExperimentManager.
@@ -31,11 +31,11 @@ internal static class StationElectricalDemand {
             // when a manager exists and by 1 otherwise.
             if(part.Modules.OfType<ModuleKoffeeLab>().Any(l=>l.NativePowerActive()))Add(result,part,StationStockPower.Rate(part,true)*(manager==null?1:EngineeringContribution.ManagementFactor(vessel,manager.EngineerName,now,true)));
         }
-        crewUnknownMayExist=vessel.GetVesselCrew().Count>0;
+        hasCrew=vessel.GetVesselCrew().Count>0;
         foreach(var part in vessel.parts.Where(p=>p!=null&&p.State!=PartStates.DEAD)){
             // Comfort is added on top of whatever was recorded, not merged by Max, so it always
             // stacks onto experiment or lab draw.
-            double komfort=KomfortRuntime.ServiceRate(part,false,crewUnknownMayExist);if(komfort>0)result[part]=(result.TryGetValue(part,out var v)?v:0)+komfort;
+            double komfort=KomfortRuntime.ServiceRate(part,false,hasCrew);if(komfort>0)result[part]=(result.TryGetValue(part,out var v)?v:0)+komfort;
         }
         return result;
     }

@@ -90,14 +90,14 @@ namespace TalbeRel.Koffee
                         rate);
                     if (remaining <= 0d)
                         continue;
-                    var dedicated = stockLaboratory(lab.Part.flightID);
+                    var sharedStock = stockLaboratory(lab.Part.flightID);
                     result.Work.Add(new StationBackgroundWork
                     {
                         ContainerId = state.ContainerId,
                         RunId = state.RunId.Value,
                         LaboratoryFlightId = lab.Part.flightID,
                         RemainingSeconds = remaining,
-                        SharedStockLaboratory = dedicated
+                        SharedStockLaboratory = sharedStock
                     });
                     // These three parts are optional consumers; only a non-stock lab is mandatory,
                     // and stock labs are removed from Consumers after the loop because their power
@@ -114,7 +114,7 @@ namespace TalbeRel.Koffee
                             .ThenBy(p => p.flightID)
                             .FirstOrDefault(),
                         laboratory: false);
-                    if (!dedicated)
+                    if (!sharedStock)
                         result.Add(lab.Part, laboratory: true);
                     else
                         powerOwners.Add(lab.Part.persistentId);
@@ -549,7 +549,7 @@ namespace TalbeRel.Koffee
                 // completing; it is reported as a lack of power if the team can still be ensured.
                 var exhausted = authorize != null && !uncheckpointed
                     && credit.CoveredSeconds == 0d && !credit.Complete;
-                var refundMaintained = !exhausted || engineer.EnsureTeam(activations, now);
+                var teamEnsured = !exhausted || engineer.EnsureTeam(activations, now);
                 var published = checkpointed.WorkComplete()
                     ? Finalize(vessel, experiment, checkpointed, now, activations, engineer,
                         credit.Points > 0d ? manager : null)
@@ -573,7 +573,7 @@ namespace TalbeRel.Koffee
                     StationExperimentNotifications.Observe(
                         experiment.State,
                         vessel.vesselName,
-                        exhausted ? refundMaintained
+                        exhausted ? teamEnsured
                             ? StationExperimentPauseReason.NoElectricity
                             : StationExperimentPauseReason.TeamNeedsKoffee
                             : hasCoveredProgress ? StationExperimentPauseReason.None
@@ -689,8 +689,8 @@ namespace TalbeRel.Koffee
 
         private static BackgroundLab ReadLab(ProtoPartSnapshot part)
         {
-            var partInfo = part.partPrefab;
-            if (partInfo == null)
+            var prefab = part.partPrefab;
+            if (prefab == null)
                 return null;
             var labs = (part.modules?.Where(module => module != null
                                                       && (string.Equals(module.moduleName, "ModuleKoffeeLab",
@@ -699,7 +699,7 @@ namespace TalbeRel.Koffee
                                                               "ModuleKoffeeLab",
                                                               StringComparison.Ordinal)))
                              ?? Enumerable.Empty<ProtoPartModuleSnapshot>()).ToArray();
-            var components = (partInfo.Modules?.OfType<ModuleKoffeeLab>()
+            var components = (prefab.Modules?.OfType<ModuleKoffeeLab>()
                               ?? Enumerable.Empty<ModuleKoffeeLab>()).ToArray();
             // A lab needs exactly one lab module in both snapshot and prefab and a non-zero
             // persistent id; if execution is unavailable it keeps its slots but supports no
@@ -707,7 +707,7 @@ namespace TalbeRel.Koffee
             return labs.Length == 1 && components.Length == 1 && part.persistentId != 0u
                 ? new BackgroundLab(
                     part,
-                    partInfo.CrewCapacity,
+                    prefab.CrewCapacity,
                     components[0].SnapshotExecutionAvailable(labs[0].moduleValues)
                         ? components[0].stationCapabilities
                         : "")
@@ -739,10 +739,10 @@ namespace TalbeRel.Koffee
             var allocations = StationSlotAllocator.Allocate(requests, sources);
             // Each assigned Kerbal may hold only one slot; later experiments for the same name, in
             // start order, get none and are ineligible.
-            var engineers = new HashSet<string>(StringComparer.Ordinal);
+            var scientists = new HashSet<string>(StringComparer.Ordinal);
             foreach (var experiment in experiments)
                 if (allocations.TryGetValue(experiment.State.ContainerId, out var allocation)
-                    && engineers.Add(experiment.State.AssignedKerbalName))
+                    && scientists.Add(experiment.State.AssignedKerbalName))
                     result.Add(experiment.State.ContainerId, allocation);
             return result;
         }

@@ -97,8 +97,8 @@ namespace TalbeRel.Koffee
 			{
 				if (EngineeringContribution.CoffeeAt(vessel,manager.EngineerName,now) || EngineeringContribution.MayBuyOptional(vessel,manager.Part,now))
 				{
-					var engineerPrediction = vessel.GetVesselCrew().First(c=>c.name==manager.EngineerName);
-					using var transaction = session.Begin(engineerPrediction,manager.Part);
+					var engineer = vessel.GetVesselCrew().First(c=>c.name==manager.EngineerName);
+					using var transaction = session.Begin(engineer,manager.Part);
 					if (transaction.Ensure(now)) transaction.Commit();
 				}
 			}
@@ -228,14 +228,14 @@ namespace TalbeRel.Koffee
 			bool capabilitySupported = laboratory != null && laboratory.Supports(definition.LabCapability);
 			bool presentInLaboratory = laboratory != null && laboratory.part.protoModuleCrew.Any(c=>c!=null && string.Equals(c.name,state.AssignedKerbalName,StringComparison.Ordinal));
 			var science = ResearchAndDevelopment.GetExperiment(definition.Id);
-			// Equipment counts as owned when a renewal window covers the last checkpoint or
-			// overlaps the span up to now, or when the part's koffee sources meet the activation
-			// cost. LastCheckpointUT is null before the first checkpoint, and in that case now is
+			// The scientist counts as Kaffeinated or renewable when a Kaffeinated window covers the
+			// last checkpoint or overlaps the span up to now, or when the part's koffee sources meet
+			// the activation cost. LastCheckpointUT is null before the first checkpoint, and in that case now is
 			// used.
-			bool equipmentOwned = kerbal != null && ((readOnly ? EngineeringRenewalCoordinator.CaptureWindows(kerbal) : EngineeringRenewalCoordinator.Windows(kerbal)).Any(window=>{double ut=state.LastCheckpointUT ?? Planetarium.GetUniversalTime(); return window.Contains(ut) || (window.StartUT<Planetarium.GetUniversalTime() && window.EndUT>(state.LastCheckpointUT ?? Planetarium.GetUniversalTime()));})
+			bool kaffeinatedOrRenewable = kerbal != null && ((readOnly ? EngineeringRenewalCoordinator.CaptureWindows(kerbal) : EngineeringRenewalCoordinator.Windows(kerbal)).Any(window=>{double ut=state.LastCheckpointUT ?? Planetarium.GetUniversalTime(); return window.Contains(ut) || (window.StartUT<Planetarium.GetUniversalTime() && window.EndUT>(state.LastCheckpointUT ?? Planetarium.GetUniversalTime()));})
 				|| KoffeeSources.Available(module.part)>=KoffeeSettingsLoader.Current.ActivationCost);
 			var reason = StationExecutionRules.PrimaryReason(true,state.Status,state.WorkComplete(),state.HasAssignment,kerbal!=null,kerbal!=null && ValidScientist(kerbal,definition),
-				state.HasSlotBinding,laboratory!=null,laboratoryInVessel,capabilitySupported,presentInLaboratory,equipmentOwned,
+				state.HasSlotBinding,laboratory!=null,laboratoryInVessel,capabilitySupported,presentInLaboratory,kaffeinatedOrRenewable,
 				reservation.HasValue,definition.AllowsBody(body),science!=null && StationSituationRules.Allowed(science.situationMask,situation));
 			if (reason != StationExperimentPauseReason.None) return reason;
 			var environment = StationExperimentEnvironment.Evaluate(definition,state,vessel,situation,module.part,equipment);

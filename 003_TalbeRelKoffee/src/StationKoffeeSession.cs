@@ -72,7 +72,7 @@ namespace TalbeRel.Koffee
         }
 
         /// <summary>
-        /// Undisposed work is rolled back: Dispose reverts every renewal unless Commit ran first,
+        /// Uncommitted work is rolled back: Dispose reverts every renewal unless Commit ran first,
         /// so use it in a using block and call Commit only on success.
         /// </summary>
         internal sealed class Transaction : IDisposable

@@ -136,11 +136,11 @@ namespace TalbeRel.Koffee
             var payment = StationStockPower.For(relay, applies, end).BeginLaboratory(
                 converter.part, relay);
             try {
-                bool test = StationDbsIntegration.Active && !applies;
+                bool dbsWithoutPolicy = StationDbsIntegration.Active && !applies;
                 // Authorizes at most the interval length and never past end; e.g. start 100, end
                 // 160, interval 90 authorizes up to 160. Non-processable or DBS-without-policy
                 // gives zero seconds.
-                double seconds = processable && !test
+                double seconds = processable && !dbsWithoutPolicy
                     ? payment.Authorize(start, start +
                         Math.Min(end - start, Math.Max(0, interval))) : 0;
                 return new Lease(payment, start, seconds);
