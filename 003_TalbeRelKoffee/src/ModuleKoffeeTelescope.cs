@@ -481,10 +481,10 @@ namespace TalbeRel.Koffee
                     close)) CloseViewer();
             ModuleKoffeeExperiment[] scientificModules =
                 ObservationExperiments();
-            bool scientificState =
+            bool experimentValid =
                 observationExperiment != null &&
                 scientificModules.Contains(observationExperiment);
-            string experiment = !scientificState
+            string experiment = !experimentValid
                 ? Localizer.Format("#Koffee_Telescope_NoExperiment")
                 : observationExperiment.part.partInfo.title +
                   " / ED-01 [" +
@@ -494,7 +494,7 @@ namespace TalbeRel.Koffee
                 experiment);
             // The Next button appears when there is a choice, or when the current experiment is no
             // longer valid and a replacement exists.
-            if ((scientificModules.Length > 1 || !scientificState &&
+            if ((scientificModules.Length > 1 || !experimentValid &&
                  scientificModules.Length > 0) &&
                 UnityEngine.GUI.Button(
                     new UnityEngine.Rect(16f, 708f, 512f, 22f),
@@ -511,7 +511,7 @@ namespace TalbeRel.Koffee
                 pendingExperiment = null;
                 captureReason = "Image";
             }
-            TelescopeCapture saved = scientificState
+            TelescopeCapture saved = experimentValid
                 ? observationExperiment.State?.TelescopeCapture
                 : null;
             // With a saved image, an empty reason means capturing is possible but only the stored
@@ -539,7 +539,7 @@ namespace TalbeRel.Koffee
             bool guiEnabled = UnityEngine.GUI.enabled;
             // Capture requires a matched, freshly rendered, ready view and no request already
             // pending. This prevents a second press from overwriting a pending request.
-            UnityEngine.GUI.enabled = guiEnabled && !paired && scientificState &&
+            UnityEngine.GUI.enabled = guiEnabled && !paired && experimentValid &&
                                       matchedTarget && hasFrame &&
                                       captureReason == "" &&
                                       pendingExperiment == null;

@@ -45,19 +45,19 @@ namespace TalbeRel.Koffee
                 v.mainBody == null || string.IsNullOrWhiteSpace(
                     v.mainBody.bodyDisplayName) ||
                 !StationSolarPublication.TryRead(
-                    v, now, out double flux, out bool fluxKnown,
-                    out string source, out bool sourceKnown))
+                    v, now, out double flux, out bool sunlight,
+                    out string source, out bool stockSunlight))
                 return "RPA_NotReady";
             if (source != "StockFlightIntegrator" &&
                 source != "KopernicusAggregate")
                 return "RPA_Source";
             // Checks run in order so the result names the first problem: unknown source, then zero
             // flux as darkness, then any other invalid flux.
-            if (fluxKnown && !sourceKnown)
+            if (sunlight && !stockSunlight)
                 return "RPA_Source";
-            if (!fluxKnown && flux == 0)
+            if (!sunlight && flux == 0)
                 return "RPA_NoLight";
-            if (!fluxKnown || !sourceKnown ||
+            if (!sunlight || !stockSunlight ||
                 !ExperimentContainerState.Finite(flux) || flux <= 0)
                 return "RPA_NotReady";
             return "";
@@ -83,18 +83,18 @@ namespace TalbeRel.Koffee
             var kopernicus = StationSolarPublication.KopernicusType;
             if (source == "StockFlightIntegrator")
                 return kopernicus == null ? sun : null;
-            var stars1 = kopernicus == null ? null :
+            var kopernicusStars = kopernicus == null ? null :
                 AccessTools.Field(kopernicus, "Stars")?.GetValue(null) as
                 System.Collections.IList;
-            var flux1 = kopernicus == null ? null :
+            var kopernicusFluxes = kopernicus == null ? null :
                 AccessTools.Field(kopernicus, "SolarFlux")?.GetValue(null) as
                 System.Collections.IDictionary;
-            if (stars1 == null || stars1.Count != 1 || flux1 == null ||
-                flux1.Count != 1 || stars1[0] == null)
+            if (kopernicusStars == null || kopernicusStars.Count != 1 || kopernicusFluxes == null ||
+                kopernicusFluxes.Count != 1 || kopernicusStars[0] == null)
                 return null;
-            var star = stars1[0];
+            var star = kopernicusStars[0];
             if (!(AccessTools.Field(kopernicus, "StarName")?.GetValue(star) is string name) ||
-                !flux1.Contains(name) || !(flux1[name] is double k) || k != flux ||
+                !kopernicusFluxes.Contains(name) || !(kopernicusFluxes[name] is double k) || k != flux ||
                 AccessTools.Field(kopernicus, "sun")?.GetValue(star) != (object)sun)
                 return null;
             return sun;
@@ -109,13 +109,13 @@ namespace TalbeRel.Koffee
             var axis = p.FindModelTransform("RPA_OpticalAxis");
             if (axis == null || !axis.gameObject.activeInHierarchy)
                 return "RPA_Optics";
-            var toSurface = sun.position - (Vector3d)axis.position;
-            double distance = toSurface.magnitude;
+            var toSun = sun.position - (Vector3d)axis.position;
+            double distance = toSun.magnitude;
             if (!ExperimentContainerState.Finite(distance) ||
                 !ExperimentContainerState.Finite(sun.Radius) || sun.Radius <= 0 ||
                 distance <= sun.Radius)
                 return "RPA_NotReady";
-            var u = toSurface / distance;
+            var u = toSun / distance;
             cosine = u.x * axis.forward.x + u.y * axis.forward.y +
                      u.z * axis.forward.z;
             // A small tolerance above 1 allows rounding; anything not facing the sun fails, and
@@ -132,8 +132,8 @@ namespace TalbeRel.Koffee
                 if (body == null)
                     return "RPA_NotReady";
                 var toBody = body.position - (Vector3d)axis.position;
-                if (TelescopeOptics.DiskOccluded(toSurface.x, toSurface.y,
-                        toSurface.z, sun.Radius, toBody.x, toBody.y, toBody.z,
+                if (TelescopeOptics.DiskOccluded(toSun.x, toSun.y,
+                        toSun.z, sun.Radius, toBody.x, toBody.y, toBody.z,
                         body.Radius))
                     return "RPA_NoLight";
             }
@@ -186,8 +186,8 @@ namespace TalbeRel.Koffee
                 return false;
             }
             if (!StationSolarPublication.TryRead(
-                    v, now, out double flux, out bool fluxKnown,
-                    out string source, out bool sourceKnown)) {
+                    v, now, out double flux, out bool sunlight,
+                    out string source, out bool stockSunlight)) {
                 error = StationSolarAcquisition.Error("RPA_NotReady");
                 return false;
             }
@@ -208,17 +208,17 @@ namespace TalbeRel.Koffee
                                     d, v, container)) ||
                             !StationSolarPublication.TryRead(
                                 v, now, out double currentFlux,
-                                out bool currentFluxKnown,
+                                out bool currentSunlight,
                                 out string currentSource,
-                                out bool currentSourceKnown) ||
+                                out bool currentStockSunlight) ||
                             flux != currentFlux || source != currentSource ||
-                            sourceKnown != currentSourceKnown)
+                            stockSunlight != currentStockSunlight)
                             state = "RPA_NotReady";
                     }
                     if (state == "")
                         capture = new StationSolarCapture(
                             run, now, body, v.mainBody.bodyDisplayName, situation,
-                            instrument.persistentId, flux, source, sourceKnown,
+                            instrument.persistentId, flux, source, stockSunlight,
                             StationRadiationPressure.Calculate(
                                 flux, star.bodyName, cosine));
                 }

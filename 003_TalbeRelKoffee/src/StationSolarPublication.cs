@@ -262,7 +262,7 @@ namespace TalbeRel.Koffee
             }
             double integratorFlux = IntegratorFlux(fi);
             // Tolerance is the larger of 1e-6 absolute or one part per billion; for a total of
-            // 1361 that is 1e-6, since 1361e-9 is smaller.
+            // 1361 that is 1361e-9, since that is larger than 1e-6.
             if (seen.Count == 0 || !ExperimentContainerState.Finite(total)
                 || !ExperimentContainerState.Finite(integratorFlux)
                 || Math.Abs(integratorFlux - total)

@@ -79,10 +79,10 @@ namespace TalbeRel.Koffee
             var x = Dot(ray, optics.right);
             var y = Dot(ray, optics.up);
             var z = Dot(ray, optics.forward);
-            var radius = Math.Asin(target.Radius / distance) * 180 / Math.PI;
+            var angularRadius = Math.Asin(target.Radius / distance) * 180 / Math.PI;
             var error = Math.Atan2(Math.Sqrt(x * x + y * y), z) * 180 / Math.PI;
             var failure = TelescopeOptics.CaptureFailure(telescope.FieldOfView,
-                radius, error, telescope.captureMaximumErrorDegrees,
+                angularRadius, error, telescope.captureMaximumErrorDegrees,
                 telescope.captureFieldFraction,
                 telescope.captureMinimumDiameterPixels);
             if (failure != "") return failure;

@@ -42,7 +42,7 @@ namespace TalbeRel.Koffee
         }
         /// <summary>
         /// Magnification is measured against a 60° field: tan(30°) / tan(fov/2). A 6° field gives
-        /// about 5.5×.
+        /// about 11×.
         /// </summary>
         public static double Magnification(float degrees)
         {

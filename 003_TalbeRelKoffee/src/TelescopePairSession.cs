@@ -80,7 +80,7 @@ namespace TalbeRel.Koffee
             // Rejects any non-finite component, negative time, non-positive radii, a field of view
             // outside 0.02–60 degrees, and a camera inside either body. Every derived angle below
             // depends on these bounds.
-            if (new[] { ut, px, py, pz, mx, my, mz, planetRadius, moonRadius, fov }.Any(n => !Finite(n)) || ut < 0 || planetRadius <= 0 || moonRadius <= 0 || fov < 0.02f || fov > 60 ||
+            if (new[] { ut, px, py, pz, mx, my, mz, planetRadius, moonRadius, fov }.Any(n => !Finite(n)) || ut < 0 || planetRadius <= 0 || moonRadius <= 0 || fov < TelescopeOptics.MinFieldOfView || fov > TelescopeOptics.MaxFieldOfView ||
                 !Finite(Norm(px, py, pz)) || !Finite(Norm(mx, my, mz)) || Norm(px, py, pz) <= planetRadius || Norm(mx, my, mz) <= moonRadius)
                 throw new ArgumentException("Invalid planet/moon frame.");
             UT = ut; PX = px; PY = py; PZ = pz; MX = mx; MY = my; MZ = mz; PlanetRadius = planetRadius; MoonRadius = moonRadius; Fov = fov;
