@@ -26,12 +26,12 @@ sealed class BrpRestoreQueue
   var snapshots=vessel.protoVessel?.protoPartSnapshots;
   if(snapshots!=null)foreach(var part in snapshots)foreach(var name in new[]{nameof(ModuleKoffeeExperiment),nameof(ModuleKomfortService),nameof(ModuleEmergencySupport),nameof(ModuleKoffeeExperimentManager),nameof(ModuleKoffeeScienceStore)})
   {
-   int index=0;var liveRoot=vessel.parts.FirstOrDefault(p=>p.flightID==part.flightID);
+   int index=0;var livePart=vessel.parts.FirstOrDefault(p=>p.flightID==part.flightID);
    foreach(var node in part.modules.Where(m=>m.moduleName==name))
    {
     // Modules are matched by position among same-named modules on a part, so index 1 means the
     // second module of that type.
-    var live=liveRoot==null?null:Modules(liveRoot,name).ElementAtOrDefault(index);
+    var live=livePart==null?null:Modules(livePart,name).ElementAtOrDefault(index);
     items.Add(new Item{FlightId=part.flightID,Name=name,Index=index++,Node=node.moduleValues.CreateCopy(),Live=live,Before=live==null?"":Saved(live)});
    }
   }
@@ -198,9 +198,8 @@ public sealed class EmergencyReactorGenerationBehaviour : BackgroundResourceProc
  /// </summary>
  bool CanRun()
  {
-  var saved=Vessel.protoVessel?.protoPartSnapshots
+  var parts=Vessel.protoVessel?.protoPartSnapshots
    .Where(p=>p.persistentId==PartId).ToArray();
-  var parts=saved;
   if(parts?.Length!=1)return false;
   var nodes=parts[0].modules.Where(m=>m.moduleName=="ModuleSystemHeatFissionReactor").ToArray();
   if(nodes.Length!=1||!bool.TryParse(nodes[0].moduleValues.GetValue("Enabled"),out bool enabled)||!enabled)return false;
@@ -209,9 +208,9 @@ public sealed class EmergencyReactorGenerationBehaviour : BackgroundResourceProc
   var processor=Vessel.FindVesselModuleImplementing<BackgroundResourceProcessing.BackgroundResourceProcessor>();
   if(processor==null)return false;
   var part=parts[0];
-  var item=processor.Inventories.Where(i=>i.FlightId==part.flightID&&!i.ModuleId.HasValue).ToArray();
-  return item.Any(i=>i.ResourceName=="EnrichedUranium"&&i.Amount>1e-6)&&
-   item.Any(i=>i.ResourceName=="DepletedFuel"&&i.Available>1e-6);
+  var inventories=processor.Inventories.Where(i=>i.FlightId==part.flightID&&!i.ModuleId.HasValue).ToArray();
+  return inventories.Any(i=>i.ResourceName=="EnrichedUranium"&&i.Amount>EmergencyNfeReactor.FuelReserve)&&
+   inventories.Any(i=>i.ResourceName=="DepletedFuel"&&i.Available>1e-6);
  }
  public override BackgroundResourceProcessing.ConverterResources GetResources(BackgroundResourceProcessing.VesselState state)
  {

@@ -133,7 +133,7 @@ namespace TalbeRel.Koffee.Brp
                     __instance.SourceModule != "ModuleScienceConverter"))
                 return;
             // Komfort is solver-visible demand, not reactive reporting. Feed the
-            // BRP-selected price into the host-owned photo before recipe prices
+            // BRP-selected Komfort rate into the Komfort forecast before recipe prices
             // or EC loss are evaluated at this same CurrentTime.
             var komfortConverter = processor.Converters.FirstOrDefault(
                 c => c.Behaviour is KomfortPowerBehaviour);

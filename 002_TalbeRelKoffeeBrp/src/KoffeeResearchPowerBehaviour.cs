@@ -248,7 +248,7 @@ namespace TalbeRel.Koffee.Brp
                 if (!converter.Inputs.Any(r => r.Value.ResourceName == "ElectricCharge" && r.Value.Ratio > 0.0) ||
                     !converter.Outputs.Any(r => r.Value.ResourceName == "BRPScience"  && r.Value.Ratio > 0.0))
                     continue;
-                bool scrubber = false, sink = false;
+                bool source = false, sink = false;
                 for (int i = 0; i < processor.Inventories.Count; i++)
                 {
                     var inventory = processor.Inventories[i];
@@ -256,10 +256,10 @@ namespace TalbeRel.Koffee.Brp
                     // The laboratory counts as active only if it can pull lab data that is
                     // actually present and push science into free space; a 1e-8 threshold ignores
                     // rounding leftovers.
-                    if (converter.Pull[i] && inventory.ResourceName == "BRPScienceLabData" && inventory.Amount > 1e-8) scrubber = true;
+                    if (converter.Pull[i] && inventory.ResourceName == "BRPScienceLabData" && inventory.Amount > 1e-8) source = true;
                     if (converter.Push[i] && inventory.ResourceName == "BRPScience" && inventory.Available > 1e-8) sink = true;
                 }
-                if (scrubber && sink) return converter;
+                if (source && sink) return converter;
             }
             return null;
         }
