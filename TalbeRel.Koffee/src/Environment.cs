@@ -169,8 +169,7 @@ namespace TalbeRel.Koffee
                 // The biome name must match one of the map's attribute names with spaces removed,
                 // so an empty or unmapped result is not accepted as a biome.
                 hasBiome = !string.IsNullOrWhiteSpace(identity) &&
-                           attributes.Any(a => a != null && a.name != null &&
-                                               a.name.Replace(" ", "") == identity);
+                           attributes.Any(a => IsExperimentBiome(a, identity));
                 return hasBiome;
             }
             catch (Exception e)
@@ -179,6 +178,10 @@ namespace TalbeRel.Koffee
                 return false;
             }
         }
+
+        /// <summary>An experiment's biome is a map attribute's name with its spaces removed.</summary>
+        internal static bool IsExperimentBiome(CBAttributeMapSO.MapAttribute attribute, string biome) =>
+            attribute?.name != null && attribute.name.Replace(" ", "") == biome;
 
         internal static string Bodies(StationExperimentDefinition definition)
         {

@@ -178,9 +178,7 @@ namespace TalbeRel.Koffee {
                     if (running.SurfaceHasBiome
                         && (body.BiomeMap?.Attributes == null
                             || !body.BiomeMap.Attributes.Any(attribute =>
-                                attribute != null
-                                && attribute.name != null
-                                && attribute.name.Replace(" ", "") == biome))) {
+                                StationExperimentEnvironment.IsExperimentBiome(attribute, biome)))) {
                         throw new InvalidOperationException(
                             "Certified surface biome is unavailable."
                         );

@@ -42,7 +42,7 @@ namespace TalbeRel.Koffee {
                     // Runs only when TryBiome reports the name as registered in the map; First
                     // throws if no attribute carries that name once its spaces are removed, and the
                     // catch below turns that into the Biome error.
-                    var held = registered ? body.BiomeMap.Attributes.First(a => a != null && a.name != null && a.name.Replace(" ", "") == biome) : null;
+                    var held = registered ? body.BiomeMap.Attributes.First(a => StationExperimentEnvironment.IsExperimentBiome(a, biome)) : null;
                     // An unregistered biome yields an empty list, which ResultText reports with
                     // the no-map message instead of a name.
                     var biomes = registered ? new[] { new StationObservedBiome(biome, held.localizationTag, ScienceUtil.GetBiomedisplayName(body, biome)) } : Array.Empty<StationObservedBiome>();
