@@ -89,6 +89,7 @@ namespace Koffee.Tests
             // The drill's first frame is its baseline, at stock draw.
             Assert.Contains("module=ModuleResourceHarvester#0:", lines[1]);
             Assert.Contains("reason=first-baseline result=work", lines[1]);
+            Assert.Contains(" activity=Extraction engineer=", lines[1]);
             Assert.Contains("physicalRequested=0.299999993EC physicalReceived=0.299999993EC receipts=1 observation=Part.RequestResource-return", lines[1]);
         }
 
